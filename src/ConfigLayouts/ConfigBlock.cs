@@ -1,0 +1,89 @@
+using BitFields;
+using PrileNia;
+using System.Runtime.InteropServices;
+using ByteConversion;
+using RegisterLayouts;
+using SecurityLayouts;
+using SectorLayouts;
+using Cryptography2;
+using CompositeLayout;
+using PackedBlockLayout;
+using VendorDatabase;
+
+namespace ConfigLayouts
+{
+	/// <summary>
+	/// Pack = 1 gives 11 bytes. Nibbles is byte 6, secondNibbles byte 7, trailingNibbles byte 10.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
+	internal struct ConfigBlock
+	{
+		internal byte ConfigByte0;
+
+		internal byte ConfigByte1;
+
+		internal byte ConfigByte2;
+
+		internal byte ConfigByte3;
+
+		internal byte ConfigByte4;
+
+		internal byte ConfigByte5;
+
+		private byte nibbles;
+
+		private byte secondNibbles;
+
+		internal byte ConfigByte8;
+
+		internal byte ConfigByte9;
+
+		private byte trailingNibbles;
+
+		/// <summary>
+		/// For nibbles 0xA7 this returns 7 and HighNibble returns 10.
+		/// </summary>
+		internal byte LowNibble()
+		{
+			uint dat = nibbles;
+			int start_bit = 0;
+			int end_bit = 3;
+			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
+		}
+
+		internal byte HighNibble()
+		{
+			uint dat = nibbles;
+			int start_bit = 4;
+			int end_bit = 7;
+			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
+		}
+
+		/// <summary>
+		/// Only the low nibble of secondNibbles is exposed; no accessor reads its upper four bits.
+		/// </summary>
+		internal byte SecondLowNibble()
+		{
+			uint dat = secondNibbles;
+			int start_bit = 0;
+			int end_bit = 3;
+			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
+		}
+
+		internal byte TrailingLowNibble()
+		{
+			uint dat = trailingNibbles;
+			int start_bit = 0;
+			int end_bit = 3;
+			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
+		}
+
+		internal byte TrailingHighNibble()
+		{
+			uint dat = trailingNibbles;
+			int start_bit = 4;
+			int end_bit = 7;
+			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace PrileNia
+{
+    public partial class SetPage
+    {
+    }
+}
