@@ -1,4 +1,3 @@
-using PrileNia.Dialog;
 using PrileNia.Resources;
 using Microsoft.Win32.SafeHandles;
 using System;
@@ -12,7 +11,6 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using System.IO;
 using System.Runtime.CompilerServices;
-using WPFLocalizeExtension.Engine;
 using System.Windows.Media.Animation;
 using Newtonsoft.Json.Linq;
 using System.Threading.Channels;
@@ -25,8 +23,30 @@ namespace BinVerification
     {
 private sealed partial class ChipWriteStep
 {
+	/// <summary>
+	/// Streams the file through Channel, then writes the ID and UQID entries at their own
+	/// addresses; a failure clears Confirmed and leaves the message in FilePath.
+	/// </summary>
+	[AsyncStateMachine(typeof(TailWriteMachine))]
+	internal Task WriteTailAsync()
+	{
+		TailWriteMachine stateMachine = default(TailWriteMachine);
+		stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+		stateMachine.Owner = this;
+		stateMachine.State = -1;
+		stateMachine.Builder.Start(ref stateMachine);
+		return stateMachine.Builder.Task;
+	}
+
+	[StructLayout(LayoutKind.Auto)]
 	private partial struct TailWriteMachine : IAsyncStateMachine
 	{
+		public int State;
+
+		public AsyncTaskMethodBuilder Builder;
+
+		public ChipWriteStep Owner;
+
 		void IAsyncStateMachine.MoveNext()
 		{
 			ChipWriteStep step = Owner;
@@ -55,7 +75,7 @@ private sealed partial class ChipWriteStep
 					UqidChipEncoding.UqidChipHelper.EncodeBuffer(step.ChunkBuffer, step.read, (uint)step.BytesWritten);
 					// A failed write clears Confirmed and stores the message in FilePath. This
 					// also skips both fill blocks and the UQID note below.
-					if (!step.Session.State.Channel.WriteData(step.ChunkBuffer, step.read, 2000))
+					if (!step.Session.State.Channel.TrySendWithTimeout(step.ChunkBuffer, step.read, 2000))
 					{
 						step.Session.State.Flags.Confirmed = false;
 						step.Session.FilePath = Langs.write_ng + Localization.ResourceDecryptor.LoadString(unchecked(-(-1198704321)) ^ 1198672599);
@@ -74,12 +94,12 @@ private sealed partial class ChipWriteStep
 				}
 				// This runs after every exit from the loop, including a write failure or a stop
 				// request, before any fill data is sent.
-				step.Session.State.Channel.WaitReady(2000u);
+				step.Session.State.Channel.WaitUntilReady(2000u);
 				// The leftover fill bytes are sent only when TryGetUnfilledAddress returns false,
 				// the chunk loop left Confirmed set, and no stop was requested.
 				if (!Verifier.TryGetUnfilledAddress(step.PrimaryBlocks, ref step.UnfilledAddress) && step.Session.State.Flags.Confirmed && !BurnPara.Instance.Stop)
 				{
-					step.Session.State.Flags.Confirmed = step.Session.State.Channel.SendAddress(UsbSupport.UsbFlashProgrammer.AddressCommand.SetFillAddress, step.UnfilledAddress);
+					step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.SPIEEPROM_Address, step.UnfilledAddress);
 					if (!step.Session.State.Flags.Confirmed)
 					{
 						step.Session.FilePath = Langs.fill_id_fail + Localization.ResourceDecryptor.LoadString(654642151 ^ 654639711);
@@ -88,12 +108,12 @@ private sealed partial class ChipWriteStep
 					if (bytes != null)
 					{
 						UqidChipEncoding.UqidChipHelper.EncodeBuffer(bytes, bytes.Length, step.UnfilledAddress);
-						step.Session.State.Flags.Confirmed = step.Session.State.Channel.WriteData(bytes, bytes.Length, 1000);
+						step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendWithTimeout(bytes, bytes.Length, 1000);
 						if (!step.Session.State.Flags.Confirmed)
 						{
 							step.Session.FilePath = Langs.fill_id_fail + Localization.ResourceDecryptor.LoadString(unchecked(-(450658404)) ^ -450628674);
 						}
-						step.Session.State.Channel.WaitReady(300u);
+						step.Session.State.Channel.WaitUntilReady(300u);
 					}
 				}
 				// The note line is added only when Confirmed is still set and ID entries exist.
@@ -113,7 +133,7 @@ private sealed partial class ChipWriteStep
 				// entries.
 				if (!Verifier.TryGetUnfilledAddress(step.SecondaryBlocks, ref step.UnfilledAddress) && step.Session.State.Flags.Confirmed && !BurnPara.Instance.Stop)
 				{
-					step.Session.State.Flags.Confirmed = step.Session.State.Channel.SendAddress(UsbSupport.UsbFlashProgrammer.AddressCommand.SetFillAddress, step.UnfilledAddress);
+					step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.SPIEEPROM_Address, step.UnfilledAddress);
 					if (!step.Session.State.Flags.Confirmed)
 					{
 						step.Session.FilePath = Langs.fill_uqid_fail + Localization.ResourceDecryptor.LoadString(963667126 ^ 963669262);
@@ -122,12 +142,12 @@ private sealed partial class ChipWriteStep
 					if (bytes2 != null)
 					{
 						UqidChipEncoding.UqidChipHelper.EncodeBuffer(bytes2, bytes2.Length, step.UnfilledAddress);
-						step.Session.State.Flags.Confirmed = step.Session.State.Channel.WriteData(bytes2, bytes2.Length, 1000);
+						step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendWithTimeout(bytes2, bytes2.Length, 1000);
 						if (!step.Session.State.Flags.Confirmed)
 						{
 							step.Session.FilePath = Langs.fill_uqid_fail + Localization.ResourceDecryptor.LoadString(963667126 ^ 963700884);
 						}
-						step.Session.State.Channel.WaitReady(300u);
+						step.Session.State.Channel.WaitUntilReady(300u);
 					}
 				}
 				if (step.Session.State.Flags.Confirmed && step.SecondaryBlocks != null)
@@ -167,7 +187,7 @@ private sealed partial class BurnJob
 
 	public long Offset;
 
-	public List<FillEntry> l_addr;
+	public List<FillEntry> FillIdSegments;
 
 	public List<FillEntry> FillUqidSegments;
 
@@ -207,6 +227,45 @@ private sealed partial class BurnJob
 
 		public BurnJob Owner;
 	}
+}
+
+/// <summary>
+/// One chip's file and programmers, shared by the write and verify steps of an auto run. Only
+/// the programmer of the chosen chip type is set: Port for the I2C EEPROM, Channel for the SPI
+/// EEPROM, Session for the flash.
+/// </summary>
+private sealed class BurnSession
+{
+	public FileStream File;
+
+	public I2cEeprom.I2cEepromProgrammer Port;
+
+	public SpiEeprom.SpiEepromProgrammer Channel;
+
+	public Flashing.FlashProgrammer Session;
+
+	public BurnFlags Flags;
+}
+
+/// <summary>
+/// Confirmed is cleared by the first failed step. Cancelled turns true once the UQID note has
+/// been written for this chip.
+/// </summary>
+private struct BurnFlags
+{
+	public bool Confirmed;
+
+	public bool Cancelled;
+}
+
+/// <summary>
+/// State of a write step; FilePath receives the error text of a failed write or fill.
+/// </summary>
+private sealed class FileTransferContext
+{
+	public string FilePath;
+
+	public BurnSession State;
 }
 
 private sealed class VerifyStep
@@ -288,7 +347,7 @@ private sealed class BinVerifyStep
 					Verifier.FillBytesFromEntries(ref step.FillUqidSegments, (uint)step.Offset, ref step.buffer, step.read);
 					// A failed chip read clears Confirmed and ends verification with a read error
 					// instead of a mismatch.
-					if (step.Result.Target.Session.ReadData(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, (uint)step.Offset, step.ExpectedBuffer, (uint)step.read, 2000))
+					if (step.Result.Target.Session.TrySendWithRetry(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, (uint)step.Offset, step.ExpectedBuffer, (uint)step.read, 2000))
 					{
 						// The chip bytes pass through the same EncodeBuffer step as the written
 						// chunks, keyed by the same absolute offset, so they can be compared
@@ -335,7 +394,7 @@ private sealed class BinVerifyStep
 					byte[] bytes = Verifier.GetUnfilledBytes(step.l_addr);
 					if (bytes != null)
 					{
-						if (!step.Result.Target.Session.ReadData(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, step.SegmentOffset, step.ExpectedBuffer, (uint)bytes.Length, 2000))
+						if (!step.Result.Target.Session.TrySendWithRetry(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, step.SegmentOffset, step.ExpectedBuffer, (uint)bytes.Length, 2000))
 						{
 							step.Result.Target.Flags.Confirmed = false;
 							step.Result.ErrorMessage = Langs.fillid_verify_fail + Localization.ResourceDecryptor.LoadString(1025974670 ^ 1025966188);
@@ -354,7 +413,7 @@ private sealed class BinVerifyStep
 				// When a stop is requested, communication is reset after each fill check.
 				if (BurnPara.Instance.Stop)
 				{
-					step.Result.Target.Session.ResetCommunication();
+					step.Result.Target.Session.TryPingDevice();
 				}
 				// ErrorMessage must be non-null before VerifyAsync runs. A null value throws here,
 				// and the returned task faults.
@@ -377,7 +436,7 @@ private sealed class BinVerifyStep
 					byte[] bytes2 = Verifier.GetUnfilledBytes(step.FillUqidSegments);
 					if (bytes2 != null)
 					{
-						if (!step.Result.Target.Session.ReadData(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, step.SegmentOffset, step.ExpectedBuffer, (uint)bytes2.Length, 2000))
+						if (!step.Result.Target.Session.TrySendWithRetry(UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash, step.SegmentOffset, step.ExpectedBuffer, (uint)bytes2.Length, 2000))
 						{
 							step.Result.Target.Flags.Confirmed = false;
 							step.Result.ErrorMessage = Langs.fill_uqid_verify_fail + Localization.ResourceDecryptor.LoadString(1838232859 ^ 1838224633);
@@ -395,7 +454,7 @@ private sealed class BinVerifyStep
 				}
 				if (BurnPara.Instance.Stop)
 				{
-					step.Result.Target.Session.ResetCommunication();
+					step.Result.Target.Session.TryPingDevice();
 				}
 				if (step.Result.ErrorMessage.Length == 0 && step.Result.Target.Flags.Confirmed && step.FillUqidSegments != null && !BurnPara.Instance.Stop)
 				{

@@ -17,7 +17,7 @@ namespace BinVerification
         /// end. A failed device check, an exception, a short write or an unmatched chip type all
         /// return false.
         /// </summary>
-        private static async Task<bool> EraseAsync(bool showRes = true)
+        public static async Task<bool> EraseAsync(bool showRes = true)
         {
             EraseContext context = new EraseContext();
             bool succeeded = false;
@@ -267,6 +267,55 @@ namespace BinVerification
             }
             // Reached after a caught exception, or when none of the three chip types matched.
             return false;
+        }
+
+        /// <summary>
+        /// The programmers of one erase run; ReadSucceeded carries the result of each step.
+        /// </summary>
+        private sealed class EraseContext
+        {
+            public I2cEepromProgrammer Port;
+            public SpiEepromProgrammer Channel;
+            public bool ReadSucceeded;
+        }
+
+        /// <summary>
+        /// Fills the I2C EEPROM with 0xFF. The programmer's ReadPayloadAsync streams the 0xFF
+        /// buffer over IdleTimeout bytes from address 0 and is true only when every byte went out.
+        /// </summary>
+        private sealed class FirstPassRunner
+        {
+            public EraseContext Context;
+            public byte[] Buffer;
+            public int Percent;
+            public int LastReportedPercent;
+            public long TotalWritten;
+            public uint TotalLength;
+
+            internal async Task RunWriteAsync()
+            {
+                if (await Context.Port.ReadPayloadAsync())
+                    TotalWritten = TotalLength;
+            }
+        }
+
+        /// <summary>
+        /// Same 0xFF fill as FirstPassRunner, through the SPI EEPROM programmer.
+        /// </summary>
+        private sealed class SecondPassRunner
+        {
+            public EraseContext Context;
+            public byte[] Buffer;
+            public int Percent;
+            public int LastReportedPercent;
+            public long TotalWritten;
+            public uint TotalLength;
+
+            internal async Task RunWriteAsync()
+            {
+                if (await Context.Channel.ReadPayloadAsync())
+                    TotalWritten = TotalLength;
+            }
         }
     }
 }

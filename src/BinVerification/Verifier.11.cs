@@ -73,7 +73,7 @@ namespace BinVerification
                             }
                             // The OTP path reads in fixed 4096-byte chunks. The EEPROM path uses
                             // BlockSize and the SPI path uses SectorSize.
-                            primaryJob.cwt7ttey39u = new byte[4096];
+                            primaryJob.ChunkBuffer = new byte[4096];
                             primaryJob.Percent = 0;
                             primaryJob.LastPercent = 0;
                             primaryJob.Offset = 0;
@@ -118,7 +118,7 @@ namespace BinVerification
                             secondaryJob.LastPercent = 0;
                             secondaryJob.Offset = 0;
                             secondaryJob.Context.Output.Seek(0, SeekOrigin.Begin);
-                            await Task.Run(secondaryJob.PWe7thydFPd);
+                            await Task.Run(secondaryJob.StartAsync);
                             if (secondaryJob.Offset == PrileNia.Resources.UIInfo.Instance.IdleTimeout)
                                 secondaryJob.Context.Succeeded = true;
                             runFail = true;
@@ -177,10 +177,10 @@ namespace BinVerification
                 {
                     if (info.Reader != null)
                     {
-                        // On a manual stop, only JNA7Oq3GNFO is sent. Otherwise the secondary or
+                        // On a manual stop, only TrySetStopFlag is sent. Otherwise the secondary or
                         // tertiary flag reports failure or success.
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Reader.JNA7Oq3GNFO();
+                            info.Reader.TrySetStopFlag();
                         else
                         {
 
@@ -195,7 +195,7 @@ namespace BinVerification
                     if (info.Disc != null)
                     {
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Disc.JNA7Oq3GNFO();
+                            info.Disc.TrySetStopFlag();
                         else
                         {
                             if (!info.Succeeded)
@@ -209,7 +209,7 @@ namespace BinVerification
                     if (info.Buffered != null)
                     {
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Buffered.JNA7Oq3GNFO();
+                            info.Buffered.TrySetStopFlag();
                         else
                         {
                             if (!info.Succeeded)

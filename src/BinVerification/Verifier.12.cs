@@ -37,7 +37,7 @@ namespace BinVerification
                 I2cEepromProgrammer auxDrive = null;
                 SpiEepromProgrammer spiDrive = null;
 
-                Stream source = null;
+                FileStream source = null;
                 UIInfo.Instance.NoteClear();
 
                 try
@@ -88,6 +88,8 @@ namespace BinVerification
                                     if (!drive.SendUiFlaggedCommand()) { throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-464039624 ^ -464031526)); }
 
                                     UIInfo.Instance.NoteAddLineString($"{Langs.verify_start}, {UIInfo.Instance.ChipName}, {UIInfo.Instance.ChipManufacturer}");
+#if VERIFIER_INLINE_LOOPS
+                                    // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                     byte[] buffer = new byte[4096];
                                     byte[] compareBuffer = new byte[4096];
                                     int readPosition = 0;
@@ -141,6 +143,30 @@ namespace BinVerification
                                     if (offset == source.Length) succeeded = true;
                                     // Set after any completed pass, matching or not. It gates the
                                     // result sound, the elapsed time and the result dialog.
+#else
+                                    FileVerifyState state = new FileVerifyState();
+                                    state.Job = new VerifyJob();
+                                    state.Job.Succeeded = true;
+                                    state.Job.ErrorMessage = "";
+                                    state.Job.Source = source;
+                                    state.Job.Drive = drive;
+                                    state.Buffer = new byte[4096];
+                                    state.CompareBuffer = new byte[4096];
+                                    state.Offset = 0;
+                                    state.Percent = 0;
+                                    state.LastPercent = 0;
+                                    // Rewinds so that file offset 0 lines up with chip position 0.
+                                    source.Seek(0, SeekOrigin.Begin);
+                                    // Runs the loop off the calling thread: each file chunk is
+                                    // compared with the chip bytes read at the same offset, and
+                                    // the first difference ends the loop with its address.
+                                    await Task.Run(state.VerifyFileAsync);
+                                    jobErrorMessage = state.Job.ErrorMessage;
+                                    // Success needs every chunk compared and matched. An empty
+                                    // file skips the loop, so 0 == 0 and the pass counts as
+                                    // succeeded.
+                                    if (state.Job.Succeeded && state.Offset == source.Length) succeeded = true;
+#endif
                                     passRan = true;
 
 
@@ -164,6 +190,8 @@ namespace BinVerification
                                     UIInfo.Instance.NoteAddLineString($"{Langs.verify_start}, {UIInfo.Instance.ChipName}, {UIInfo.Instance.ChipManufacturer}");
                                     // BlockSize and SectorSize come from the statically imported
                                     // ChipProgrammer.
+#if VERIFIER_INLINE_LOOPS
+                                    // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                     byte[] buffer = new byte[BlockSize];
                                     byte[] compareBuffer = new byte[BlockSize];
                                     int readPosition = 0;
@@ -196,6 +224,23 @@ namespace BinVerification
                                     await verifyTask;
                                     if (offset == source.Length) succeeded = true;
 
+#else
+                                    DiscVerifyState state = new DiscVerifyState();
+                                    state.Job = new VerifyJob();
+                                    state.Job.Succeeded = true;
+                                    state.Job.ErrorMessage = "";
+                                    state.Job.Source = source;
+                                    state.Job.AuxDrive = auxDrive;
+                                    state.Buffer = new byte[BlockSize];
+                                    state.CompareBuffer = new byte[BlockSize];
+                                    state.Offset = 0;
+                                    state.Percent = 0;
+                                    state.LastPercent = 0;
+                                    source.Seek(0, SeekOrigin.Begin);
+                                    await Task.Run(state.VerifyDiscAsync);
+                                    jobErrorMessage = state.Job.ErrorMessage;
+                                    if (state.Job.Succeeded && state.Offset == source.Length) succeeded = true;
+#endif
                                     passRan = true;
 
                                 }
@@ -215,6 +260,8 @@ namespace BinVerification
                                     if (!spiDrive.ApplyProtectionSetting()) { throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-1250442747 ^ -1250434073)); }
 
                                     UIInfo.Instance.NoteAddLineString($"{Langs.verify_start}, {UIInfo.Instance.ChipName}, {UIInfo.Instance.ChipManufacturer}");
+#if VERIFIER_INLINE_LOOPS
+                                    // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                     byte[] buffer = new byte[SectorSize];
                                     byte[] compareBuffer = new byte[SectorSize];
                                     int readPosition = 0;
@@ -247,6 +294,23 @@ namespace BinVerification
                                     });
                                     await verifyTask;
                                     if (offset == source.Length) succeeded = true;
+#else
+                                    ThirdCopyState state = new ThirdCopyState();
+                                    state.Job = new VerifyJob();
+                                    state.Job.Succeeded = true;
+                                    state.Job.ErrorMessage = "";
+                                    state.Job.Source = source;
+                                    state.Job.SpiDrive = spiDrive;
+                                    state.Buffer = new byte[SectorSize];
+                                    state.CompareBuffer = new byte[SectorSize];
+                                    state.Offset = 0;
+                                    state.Percent = 0;
+                                    state.LastPercent = 0;
+                                    source.Seek(0, SeekOrigin.Begin);
+                                    await Task.Run(state.CompareWithChipAsync);
+                                    jobErrorMessage = state.Job.ErrorMessage;
+                                    if (state.Job.Succeeded && state.Offset == source.Length) succeeded = true;
+#endif
                                     passRan = true;
 
 
@@ -293,9 +357,9 @@ namespace BinVerification
                         // passed or failed.
                         if (BurnPara.Instance.Stop)
                         {
-                            drive?.MarkStopped();
-                            auxDrive?.MarkStopped();
-                            spiDrive?.MarkStopped();
+                            drive?.TrySetStopFlag();
+                            auxDrive?.TrySetStopFlag();
+                            spiDrive?.TrySetStopFlag();
                         }
                         else if (succeeded)
                         {

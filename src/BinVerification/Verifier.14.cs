@@ -15,7 +15,7 @@ namespace BinVerification
     /// returns false, including an error, a missing or oversized file, or an unmatched chip type.
     /// showRes only controls the final OK/NG dialog.
     /// </summary>
-    private static async Task<bool> WriteBinAsync(bool showRes = true)
+    public static async Task<bool> WriteBinAsync(bool showRes = true)
         {
             bool Succeeded = true; Flashing.FlashProgrammer Reader = null; I2cEeprom.I2cEepromProgrammer Disc = null; SpiEeprom.SpiEepromProgrammer Buffered = null;  FileStream Output = null;
             string errorMessage = ""; bool fullyWritten = false, writeAttempted = false, burnStarted = false;
@@ -79,6 +79,8 @@ namespace BinVerification
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
                                             Reader.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSIntegrated, 0u);
+#if VERIFIER_INLINE_LOOPS
+                                            // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] ChunkBuffer = new byte[4096];
                                             int Percent = 0;
                                             int LastPercent = 0;
@@ -138,6 +140,27 @@ namespace BinVerification
                                             // fullyWritten depends only on Offset and the file
                                             // length. Percent is not compared here.
                                             if (Offset == Output.Length) fullyWritten = true;
+#else
+                                            CdWriteContext writer = new CdWriteContext();
+                                            writer.Context = new BurnSession2();
+                                            writer.Context.Succeeded = true;
+                                            writer.Context.Output = Output;
+                                            writer.Context.Reader = Reader;
+                                            writer.ChunkBuffer = new byte[4096];
+                                            writer.Percent = 0;
+                                            writer.LastPercent = 0;
+                                            writer.Offset = 0;
+                                            Output.Seek(0, System.IO.SeekOrigin.Begin);
+                                            // The loop sends the file chunk by chunk and ends early on a failed send or a
+                                            // stop; the stop flag is polled once per chunk.
+                                            await Task.Run(writer.SendFileAsync);
+                                            Succeeded = writer.Context.Succeeded;
+                                            if (!Succeeded)
+                                            { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
+                                            // fullyWritten counts the bytes actually sent, so a loop that stopped early
+                                            // is not reported as a full write.
+                                            if (writer.Offset == Output.Length) fullyWritten = true;
+#endif
                                             writeAttempted = true;
                                             // Returning here still runs the finally block first.
                                             // That block sets the chip's final state, closes the
@@ -162,6 +185,8 @@ namespace BinVerification
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
                                             Disc.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit, 0u);
+#if VERIFIER_INLINE_LOOPS
+                                            // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
@@ -205,6 +230,23 @@ namespace BinVerification
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
                                             if (Offset == Output.Length) fullyWritten = true;
+#else
+                                            DvdWriteContext writer = new DvdWriteContext();
+                                            writer.Session = new BurnSession2();
+                                            writer.Session.Succeeded = true;
+                                            writer.Session.Output = Output;
+                                            writer.Session.Disc = Disc;
+                                            writer.Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
+                                            writer.Percent = 0;
+                                            writer.LastPercent = 0;
+                                            writer.Offset = 0;
+                                            Output.Seek(0, System.IO.SeekOrigin.Begin);
+                                            await Task.Run(writer.ReadStreamAsync);
+                                            Succeeded = writer.Session.Succeeded;
+                                            if (!Succeeded)
+                                            { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
+                                            if (writer.Offset == Output.Length) fullyWritten = true;
+#endif
                                             writeAttempted = true;
                                             return fullyWritten;
                                         }
@@ -225,6 +267,8 @@ namespace BinVerification
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
                                             Buffered.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit_0x14, 0u);
+#if VERIFIER_INLINE_LOOPS
+                                            // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
@@ -268,6 +312,23 @@ namespace BinVerification
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
                                             if (Offset == Output.Length) fullyWritten = true;
+#else
+                                            BdWriteContext writer = new BdWriteContext();
+                                            writer.Session = new BurnSession2();
+                                            writer.Session.Succeeded = true;
+                                            writer.Session.Output = Output;
+                                            writer.Session.Buffered = Buffered;
+                                            writer.Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
+                                            writer.Percent = 0;
+                                            writer.LastPercent = 0;
+                                            writer.Offset = 0;
+                                            Output.Seek(0, System.IO.SeekOrigin.Begin);
+                                            await Task.Run(writer.ReadChannelAsync);
+                                            Succeeded = writer.Session.Succeeded;
+                                            if (!Succeeded)
+                                            { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
+                                            if (writer.Offset == Output.Length) fullyWritten = true;
+#endif
                                             writeAttempted = true;
                                             return fullyWritten;
                                         }
@@ -301,7 +362,7 @@ namespace BinVerification
                     finally
                     {
                         // The final chip state is set only once writing has begun, so an oversized
-                        // or missing file leaves the chip untouched. On a stop JNA7Oq3GNFO is
+                        // or missing file leaves the chip untouched. On a stop TrySetStopFlag is
                         // sent. Otherwise the tertiary flag follows a full write and the secondary
                         // flag anything short of it. Only one programmer is ever created, so the
                         // null-conditional calls reach just that one.
@@ -309,9 +370,9 @@ namespace BinVerification
                         {
                             if (PrileNia.Resources.BurnPara.Instance.Stop)
                             {
-                                Reader?.JNA7Oq3GNFO();
-                                Disc?.JNA7Oq3GNFO();
-                                Buffered?.JNA7Oq3GNFO();
+                                Reader?.TrySetStopFlag();
+                                Disc?.TrySetStopFlag();
+                                Buffered?.TrySetStopFlag();
                             }
                             else
                             {

@@ -51,7 +51,7 @@ internal static partial class Verifier
                 FillBytesFromEntries(ref SecondaryBlocks, (uint)BytesWritten, ref ChunkBuffer, read);
                 UqidChipEncoding.UqidChipHelper.EncodeBuffer(ChunkBuffer, read, (uint)BytesWritten);
 
-                if (!Session.State.Port.WriteBlock(ChunkBuffer, read, 2000))
+                if (!Session.State.Port.TrySendWithTimeout(ChunkBuffer, read, 2000))
                 {
                     Session.State.Flags.Confirmed = false;
                     Session.FilePath = Langs.write_ng + LoadString(-353979580 ^ 2037036747 ^ -1819506279);
@@ -70,12 +70,12 @@ internal static partial class Verifier
             }
 
             // Called even after a break, so the device is given time before the fill commands.
-            Session.State.Port.WaitReady(2000);
+            Session.State.Port.WaitUntilReady(2000);
             // Runs only when TryGetUnfilledAddress returns false, the stream succeeded and no stop
             // was requested. Crc receives the address through ref.
             if (!TryGetUnfilledAddress(PrimaryBlocks, ref Crc) && Session.State.Flags.Confirmed && !BurnPara.Instance.Stop)
             {
-                Session.State.Flags.Confirmed = Session.State.Port.SendCommand(AddressCommand.AreaID, Crc);
+                Session.State.Flags.Confirmed = Session.State.Port.TrySendAddressCommand(AddressCommand.EEPROM24_Address, Crc);
 
                 if (!Session.State.Flags.Confirmed)
                 {
@@ -89,13 +89,13 @@ internal static partial class Verifier
                     // offset.
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Crc);
 
-                    Session.State.Flags.Confirmed = Session.State.Port.WriteBlock(fillBytes, fillBytes.Length, 1000);
+                    Session.State.Flags.Confirmed = Session.State.Port.TrySendWithTimeout(fillBytes, fillBytes.Length, 1000);
                     if (!Session.State.Flags.Confirmed)
                     {
                         Session.FilePath = Langs.fill_id_fail + LoadString(unchecked(-1125739698 - 739848275) ^ -1865552167);
                     }
 
-                    Session.State.Port.WaitReady(300);
+                    Session.State.Port.WaitUntilReady(300);
                 }
             }
 
@@ -109,7 +109,7 @@ internal static partial class Verifier
             // A failure in the primary fill clears Confirmed and so skips this fill.
             if (!TryGetUnfilledAddress(SecondaryBlocks, ref Crc) && Session.State.Flags.Confirmed && !BurnPara.Instance.Stop)
             {
-                Session.State.Flags.Confirmed = Session.State.Port.SendCommand(AddressCommand.AreaID, Crc);
+                Session.State.Flags.Confirmed = Session.State.Port.TrySendAddressCommand(AddressCommand.EEPROM24_Address, Crc);
 
                 if (!Session.State.Flags.Confirmed)
                 {
@@ -121,13 +121,13 @@ internal static partial class Verifier
                 {
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Crc);
 
-                    Session.State.Flags.Confirmed = Session.State.Port.WriteBlock(fillBytes, fillBytes.Length, 1000);
+                    Session.State.Flags.Confirmed = Session.State.Port.TrySendWithTimeout(fillBytes, fillBytes.Length, 1000);
                     if (!Session.State.Flags.Confirmed)
                     {
                         Session.FilePath = Langs.fill_uqid_fail + LoadString(unchecked(-706879656 - 128537238) ^ -835452704);
                     }
 
-                    Session.State.Port.WaitReady(300);
+                    Session.State.Port.WaitUntilReady(300);
                 }
             }
 
@@ -154,6 +154,10 @@ internal static partial class Verifier
         public uint UnfilledAddress;
         public FileTransferContext Session;
 
+#if CHIPWRITESTEP_COPY
+        // Left out of the build: the same loop as TailWriteMachine (BurnProcess.cs), which
+        // ChipWriteStep.WriteTailAsync starts; this copy sends through Session, the flash
+        // programmer, instead of Channel.
         /// <summary>
         /// Same sequence as WriteBlocksAsync, sent through Session instead of Port. UnfilledAddress
         /// carries the fill address into the area command and the encoding.
@@ -257,5 +261,6 @@ internal static partial class Verifier
                 Session.State.Flags.Cancelled = true;
             }
         }
+#endif
     }
 }

@@ -1,6 +1,7 @@
 using PrileNia.Resources;
 
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using static Localization.ResourceDecryptor;
 using static UsbSupport.UsbFlashProgrammer;
@@ -11,6 +12,16 @@ internal static partial class Verifier
 {
     private sealed partial class BinWriteStep
     {
+        public int read;
+        public byte[] Buffer;
+        public long TotalRead;
+        public List<FillEntry> Entries;
+        public List<FillEntry> PendingEntries;
+        public int ChunkCount;
+        public int Index;
+        public uint Address;
+        public FileTransferContext Context;
+
         /// <summary>
         /// Streams the open file to the chip block by block, then writes the ID entries and the
         /// UQID entries at their own addresses. Each later step checks Confirmed, so the first
@@ -33,7 +44,7 @@ internal static partial class Verifier
                 FillBytesFromEntries(ref PendingEntries, (uint)TotalRead, ref Buffer, read);
                 UqidChipEncoding.UqidChipHelper.EncodeBuffer(Buffer, read, (uint)TotalRead);
 
-                if (!Context.State.Session.WriteBlock(Buffer, read, 2000))
+                if (!Context.State.Session.TrySendWithTimeout(Buffer, read, 2000))
                 {
                     Context.State.Flags.Confirmed = false;
                     Context.FilePath = Langs.write_ng + LoadString(unchecked(-436338850 + -1355224390) ^ -1791597042);
@@ -52,13 +63,13 @@ internal static partial class Verifier
             }
 
             // Runs even after a failed write or a stop, before any fill command is sent.
-            Context.State.Session.WaitReady(2000);
+            Context.State.Session.WaitUntilReady(2000);
 
             // Entered only when TryGetUnfilledAddress returns false and nothing has failed or been
             // stopped.
             if (!TryGetUnfilledAddress(Entries, ref Address) && Context.State.Flags.Confirmed && !BurnPara.Instance.Stop)
             {
-                Context.State.Flags.Confirmed = Context.State.Session.SendCommand(AddressCommand.FlashAddress, Address);
+                Context.State.Flags.Confirmed = Context.State.Session.TrySendAddressCommand(AddressCommand.FlashAddress, Address);
 
                 if (!Context.State.Flags.Confirmed)
                 {
@@ -72,13 +83,13 @@ internal static partial class Verifier
                     // file offsets.
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Address);
 
-                    Context.State.Flags.Confirmed = Context.State.Session.WriteBlock(fillBytes, fillBytes.Length, 1000);
+                    Context.State.Flags.Confirmed = Context.State.Session.TrySendWithTimeout(fillBytes, fillBytes.Length, 1000);
                     if (!Context.State.Flags.Confirmed)
                     {
                         Context.FilePath = Langs.fill_id_fail + LoadString(-1438502636 ^ -1438466762);
                     }
 
-                    Context.State.Session.WaitReady(300);
+                    Context.State.Session.WaitUntilReady(300);
                 }
 
             }
@@ -89,7 +100,7 @@ internal static partial class Verifier
 
             if (!TryGetUnfilledAddress(PendingEntries, ref Address) && Context.State.Flags.Confirmed && !BurnPara.Instance.Stop)
             {
-                Context.State.Flags.Confirmed = Context.State.Session.SendCommand(AddressCommand.FlashAddress, Address);
+                Context.State.Flags.Confirmed = Context.State.Session.TrySendAddressCommand(AddressCommand.FlashAddress, Address);
 
                 if (!Context.State.Flags.Confirmed)
                 {
@@ -100,13 +111,13 @@ internal static partial class Verifier
                 {
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Address);
 
-                    Context.State.Flags.Confirmed = Context.State.Session.WriteBlock(fillBytes, fillBytes.Length, 1000);
+                    Context.State.Flags.Confirmed = Context.State.Session.TrySendWithTimeout(fillBytes, fillBytes.Length, 1000);
                     if (!Context.State.Flags.Confirmed)
                     {
                         Context.FilePath = Langs.fill_uqid_fail + LoadString(unchecked(-678031025 + -981251822) ^ -1659251133);
                     }
 
-                    Context.State.Session.WaitReady(300);
+                    Context.State.Session.WaitUntilReady(300);
                 }
 
             }

@@ -37,7 +37,7 @@ namespace BinVerification
               Verifier.FillBytesFromEntries(ref job.FillIdSegments, (uint)job.Offset, ref job.ReadBuffer, job.read);
               Verifier.FillBytesFromEntries(ref job.FillUqidSegments, (uint)job.Offset, ref job.ReadBuffer, job.read);
               if (job.Result.Target.Port.TrySendWithRetry(
-                UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash,
+                UsbSupport.UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                 (uint)job.Offset,
                 job.ExpectedBuffer,
                 (uint)job.read,
@@ -45,7 +45,7 @@ namespace BinVerification
               {
                 // The chip's bytes go through EncodeBuffer, keyed by the chunk's start address,
                 // before the compare. The same bytes at another offset would encode differently,
-                // so the offset must match the one sent to ReadFlash.
+                // so the offset must match the one sent to ReadI2cEeprom.
                 UqidChipEncoding.UqidChipHelper.EncodeBuffer(job.ExpectedBuffer, job.read, (uint)job.Offset);
                 // A non-negative result is the index of the first differing byte within this
                 // chunk. A negative result means the whole chunk matched.
@@ -107,7 +107,7 @@ namespace BinVerification
               {
                 // ExpectedBuffer is reused here, so it must be at least array.Length bytes long.
                 if (job.Result.Target.Port.TrySendWithRetry(
-                  UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash,
+                  UsbSupport.UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                   job.SegmentOffset,
                   job.ExpectedBuffer,
                   (uint)array.Length,
@@ -161,7 +161,7 @@ namespace BinVerification
               if (array != null)
               {
                 if (job.Result.Target.Port.TrySendWithRetry(
-                  UsbSupport.UsbFlashProgrammer.AddressCommand.ReadFlash,
+                  UsbSupport.UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                   job.SegmentOffset,
                   job.ExpectedBuffer,
                   (uint)array.Length,
@@ -223,8 +223,8 @@ namespace BinVerification
     }
 
     /// <summary>
-    /// Runs the same verification against the secondary flash through Channel with
-    /// ReadSecondaryFlash. The fields carry the loop state between awaits.
+    /// Runs the same verification against the SPI EEPROM through Channel with
+    /// ReadSpiEeprom. The fields carry the loop state between awaits.
     /// </summary>
     private sealed class SecondVerifyStep
     {
@@ -254,7 +254,7 @@ namespace BinVerification
           Verifier.FillBytesFromEntries(ref primaryHashes, (uint)offset, ref chunk, read);
           Verifier.FillBytesFromEntries(ref secondaryHashes, (uint)offset, ref chunk, read);
           if (verifyTarget.Target.Channel.TrySendWithRetry(
-            UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSecondaryFlash,
+            UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
             (uint)offset,
             deviceBuffer,
             (uint)read,
@@ -310,7 +310,7 @@ namespace BinVerification
           if (array != null)
           {
             if (verifyTarget.Target.Channel.TrySendWithRetry(
-              UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSecondaryFlash,
+              UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
               hashOffset,
               deviceBuffer,
               (uint)array.Length,
@@ -362,7 +362,7 @@ namespace BinVerification
           if (array != null)
           {
             if (verifyTarget.Target.Channel.TrySendWithRetry(
-              UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSecondaryFlash,
+              UsbSupport.UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
               hashOffset,
               deviceBuffer,
               (uint)array.Length,

@@ -13,7 +13,7 @@ namespace BinVerification
         private sealed partial class BlankCheckLoopOne
         {
             /// <summary>
-            /// Blank check over the flash range through XNn7tefrS4B.primaryPort, stopping at the
+            /// Blank check over the flash range through Job.primaryPort, stopping at the
             /// first differing byte or at the first failed read. ChunkBuffer must be non-empty, or
             /// Offset never advances.
             /// </summary>
@@ -31,7 +31,7 @@ namespace BinVerification
                     if (Offset + read > (long)PrileNia.Resources.UIInfo.Instance.IdleTimeout)
                         read = (int)((long)PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
 
-                    if (XNn7tefrS4B.primaryPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
+                    if (Job.primaryPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
                         (uint)Offset, ReadBuffer, (uint)read, 2000))
                     {
                         // ChunkBuffer holds the expected bytes and ReadBuffer what the chip
@@ -40,18 +40,18 @@ namespace BinVerification
                         int mismatch = CompareBytesFrom(ref ChunkBuffer, ref ReadBuffer, 0, read);
                         if (mismatch >= 0)
                         {
-                            XNn7tefrS4B.ok17RnWnnis = false;
+                            Job.succeeded = false;
                             // Offset + mismatch turns the index within the chunk into the chip
                             // address reported to the user, e.g. Offset 8192 and mismatch 5 give
                             // 8197.
-                            XNn7tefrS4B.message = PrileNia.Resources.Langs.check_blank_ng
+                            Job.message = PrileNia.Resources.Langs.check_blank_ng
                                 + ResourceDecryptor.LoadString(994722465 ^ 994757445)
                                 + PrileNia.Resources.Langs.chip
                                 + ResourceDecryptor.LoadString(569067482 ^ -113728984 ^ -657232894)
                                 + ReadBuffer[mismatch].ToString(ResourceDecryptor.LoadString(-324242588 ^ -324246682))
                                 + ResourceDecryptor.LoadString(-1438502636 ^ -1438467858)
                                 + (Offset + mismatch).ToString(ResourceDecryptor.LoadString(-1802567377 ^ -1802563943));
-                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(XNn7tefrS4B.message);
+                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(Job.message);
                             break;
                         }
 
@@ -70,11 +70,11 @@ namespace BinVerification
                     }
                     else
                     {
-                        XNn7tefrS4B.message = PrileNia.Resources.Langs.read_data_fail
+                        Job.message = PrileNia.Resources.Langs.read_data_fail
                             + ResourceDecryptor.LoadString(unchecked(-(-1785710936)) ^ 1785718970);
-                        PrileNia.Resources.UIInfo.Instance.NoteAddLineString(XNn7tefrS4B.message);
+                        PrileNia.Resources.UIInfo.Instance.NoteAddLineString(Job.message);
                         // A read failure also counts as a failed blank check.
-                        XNn7tefrS4B.ok17RnWnnis = false;
+                        Job.succeeded = false;
                         break;
                     }
                 }
@@ -82,7 +82,7 @@ namespace BinVerification
                 // Runs only when the loop ended because of a stop request, not on mismatch, read
                 // failure or normal completion.
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    XNn7tefrS4B.primaryPort.TryPingDevice();
+                    Job.primaryPort.TryPingDevice();
             }
         }
 
@@ -117,7 +117,7 @@ namespace BinVerification
                         int mismatch = CompareBytesFrom(ref ChunkBuffer, ref ReadBuffer, 0, read);
                         if (mismatch >= 0)
                         {
-                            Job.ok17RnWnnis = false;
+                            Job.succeeded = false;
                             Job.message = PrileNia.Resources.Langs.check_blank_ng
                                 + ResourceDecryptor.LoadString(unchecked(-1006534657 - -990649699) ^ -15919994)
                                 + PrileNia.Resources.Langs.chip
@@ -142,7 +142,7 @@ namespace BinVerification
                         Job.message = PrileNia.Resources.Langs.read_data_fail
                             + ResourceDecryptor.LoadString(unchecked(-(807198750)) ^ -807191040);
                         PrileNia.Resources.UIInfo.Instance.NoteAddLineString(Job.message);
-                        Job.ok17RnWnnis = false;
+                        Job.succeeded = false;
                         break;
                     }
                 }
@@ -179,7 +179,7 @@ namespace BinVerification
                         int mismatch = CompareBytesFrom(ref ChunkBuffer, ref ReadBuffer, 0, read);
                         if (mismatch >= 0)
                         {
-                            Job.ok17RnWnnis = false;
+                            Job.succeeded = false;
                             Job.message = PrileNia.Resources.Langs.check_blank_ng
                                 + ResourceDecryptor.LoadString(796418503 ^ 796452899)
                                 + PrileNia.Resources.Langs.chip
@@ -204,7 +204,7 @@ namespace BinVerification
                         Job.message = PrileNia.Resources.Langs.read_data_fail
                             + ResourceDecryptor.LoadString(~-826153385 ^ 826161226);
                         PrileNia.Resources.UIInfo.Instance.NoteAddLineString(Job.message);
-                        Job.ok17RnWnnis = false;
+                        Job.succeeded = false;
                         break;
                     }
                 }

@@ -22,18 +22,18 @@ namespace BinVerification
                     read = Job.Source.Read(Buffer, 0, read);
                     // Read data from the chip
                     // If the read fails, display an error message
-                    if (Job.Device.ReadBlock(
-                        UsbSupport.UsbFlashProgrammer.AddressCommand.ReadData, (uint)Offset, ChipBuffer, (uint)read, 2000))
+                    if (Job.SpiDrive.TrySendWithRetry(
+                        UsbSupport.UsbFlashProgrammer.AddressCommand.ReadData, (uint)Offset, CompareBuffer, (uint)read, 2000))
                     {
                         // The index is relative to the block, so the address shown adds Offset. A
                         // mismatch at index 5 of the block at 0x1000 reports 00001005.
-                        int mismatchIndex = CompareBytesFrom(ref Buffer, ref ChipBuffer, 0, read);
+                        int mismatchIndex = CompareBytesFrom(ref Buffer, ref CompareBuffer, 0, read);
                         if (mismatchIndex >= 0)
                         {
                             Job.Succeeded = false;
                             Job.ErrorMessage =
                                 $"{PrileNia.Resources.Langs.verify_ng}{PrileNia.Resources.Langs.file}{Buffer[mismatchIndex]:X2}" +
-                                $"{PrileNia.Resources.Langs.chip}{ChipBuffer[mismatchIndex]:X2}" +
+                                $"{PrileNia.Resources.Langs.chip}{CompareBuffer[mismatchIndex]:X2}" +
                                 $"{Offset + mismatchIndex:X8}";
                             PrileNia.Resources.UIInfo.Instance.NoteAddLineString(Job.ErrorMessage);
                             break;
@@ -62,7 +62,7 @@ namespace BinVerification
                 // aborting the device transfer.
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
                 {
-                    Job.Device.AbortTransfer();
+                    Job.SpiDrive.TryPingDevice();
                 }
             }
         }

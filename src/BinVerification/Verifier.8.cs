@@ -9,7 +9,6 @@
  */
 using PrileNia;
 using PrileNia.Resources;
-using PrileNia.Service;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -34,8 +33,8 @@ namespace BinVerification
 		/// <summary>
 		/// Loops once per chip: in bulk mode it repeats after each chip is removed, otherwise it
 		/// makes a single pass. The outcome is reported through the note, the log, sounds and
-		/// dialogs. Every exit path returns false. showRes only controls the final OK/NG dialog in
-		/// non-bulk runs.
+		/// dialogs. It returns true only when the last chip passed every enabled stage. showRes
+		/// only controls the final OK/NG dialog in non-bulk runs.
 		/// </summary>
 		public static async Task<bool> RunAutoProcessAsync(bool showRes = true)
 		{
@@ -98,7 +97,7 @@ namespace BinVerification
 				if (BurnPara.Instance.IsBulk)
 				{
 					UIInfo.Instance.NoteAddLineString(Langs.wait_chip_on + ResourceDecryptor.LoadString(unchecked(-1493173207 - -2147269611) ^ 654062108));
-					res = await WaitChipOnline();
+					res = await WaitChipOnAsync();
 
 					if (!BurnPara.Instance.Stop & res)
 					{
@@ -139,6 +138,8 @@ namespace BinVerification
 						I2cEepromProgrammer id_h = null;
 						SpiEepromProgrammer sf_h = null;
 						FileStream fs = null;
+						// The file and programmer of this chip, shared by the write and verify steps.
+						BurnSession session = new BurnSession();
 						Stopwatch stopwatch = null;
 						try
 						{
@@ -286,7 +287,7 @@ namespace BinVerification
 											}
 											UIInfo.Instance.NoteAddLineString(Langs.erase_start + ResourceDecryptor.LoadString(-915330875 >> 4 ^ -57175730) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(1504732530 << 1 ^ -1285504170) + UIInfo.Instance.ChipManufacturer);
 											UIInfo.Instance.NoteAddLineString(Langs.erasing ?? "");
-											res = await sf_h.RunEraseAsync();
+											res = await sf_h.ReadPayloadAsync();
 											if (!res && !BurnPara.Instance.Stop)
 											{
 												throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-353908947 ^ -353900849));
@@ -345,6 +346,8 @@ namespace BinVerification
 										{
 											throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292038438));
 										}
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										// The file is read in 4096-byte blocks. For example, a
 										// 10000-byte file gives blocks of 4096, 4096 and 1808, and
 										// num22 ends at 10000.
@@ -442,6 +445,49 @@ namespace BinVerification
 											}
 										}
 										buffer3 = null;
+#else
+										session.File = fs;
+										session.Session = cf_h;
+										session.Flags.Confirmed = true;
+										BinWriteStep writeStep = new BinWriteStep();
+										writeStep.Context = new FileTransferContext();
+										writeStep.Context.FilePath = "";
+										writeStep.Context.State = session;
+										writeStep.Buffer = new byte[4096];
+										writeStep.TotalRead = 0L;
+										writeStep.ChunkCount = 0;
+										writeStep.Index = 0;
+										writeStep.Address = 0u;
+										// The fill-ID entries and, when the UQID is read, the UQID entries are patched into
+										// the file bytes by the write step.
+										writeStep.Entries = BuildFillIdEntries();
+										writeStep.PendingEntries = null;
+										if (await ReadUqidFromChipWriterCAsync(cf_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											writeStep.PendingEntries = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(writeStep.WriteBinData);
+										errMsgWriteAuto = writeStep.Context.FilePath;
+										if (errMsgWriteAuto.Length > 0)
+										{
+											throw new Exception(errMsgWriteAuto);
+										}
+										// A short total means the loop stopped early. It throws only when no stop was
+										// requested; a stopped run just leaves res false.
+										if (writeStep.TotalRead != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(1025974670 ^ 1026010016));
+											}
+										}
+#endif
 									}
 									else if (UIInfo.Instance.IsEeprom24ChipType)
 									{
@@ -471,6 +517,8 @@ namespace BinVerification
 										{
 											throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-34406032 ^ -34370732));
 										}
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										byte[] buffer = new byte[ChipProgrammer.MaxReadSize];
 										int num = 0;
 										int num2 = 0;
@@ -532,6 +580,49 @@ namespace BinVerification
 											}
 										}
 										buffer = null;
+#else
+										session.File = fs;
+										session.Port = id_h;
+										session.Flags.Confirmed = true;
+										EepromWriteStep writeStep = new EepromWriteStep();
+										writeStep.Session = new FileTransferContext();
+										writeStep.Session.FilePath = "";
+										writeStep.Session.State = session;
+										writeStep.ChunkBuffer = new byte[ChipProgrammer.MaxReadSize];
+										writeStep.BytesWritten = 0L;
+										writeStep.PercentDone = 0;
+										writeStep.LastReportedPercent = 0;
+										writeStep.Crc = 0u;
+										// The fill-ID entries and, when the UQID is read, the UQID entries are patched into
+										// the file bytes by the write step.
+										writeStep.PrimaryBlocks = BuildFillIdEntries();
+										writeStep.SecondaryBlocks = null;
+										if (await ReadUqidFromWriterAsync(id_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											writeStep.SecondaryBlocks = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(writeStep.WriteBlocksAsync);
+										errMsgWriteAuto = writeStep.Session.FilePath;
+										if (errMsgWriteAuto.Length > 0)
+										{
+											throw new Exception(errMsgWriteAuto);
+										}
+										// A short total means the loop stopped early. It throws only when no stop was
+										// requested; a stopped run just leaves res false.
+										if (writeStep.BytesWritten != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-(807198750)) ^ -807168564));
+											}
+										}
+#endif
 									}
 									else if (UIInfo.Instance.IsSpiChipType)
 									{
@@ -561,6 +652,8 @@ namespace BinVerification
 										{
 											throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-1775327603 - 837083439) ^ 1682526074));
 										}
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										byte[] buffer2 = new byte[ChipProgrammer.MaxWriteSize];
 										int num7 = 0;
 										int num8 = 0;
@@ -622,6 +715,49 @@ namespace BinVerification
 											}
 										}
 										buffer2 = null;
+#else
+										session.File = fs;
+										session.Channel = sf_h;
+										session.Flags.Confirmed = true;
+										ChipWriteStep writeStep = new ChipWriteStep();
+										writeStep.Session = new FileTransferContext();
+										writeStep.Session.FilePath = "";
+										writeStep.Session.State = session;
+										writeStep.ChunkBuffer = new byte[ChipProgrammer.MaxWriteSize];
+										writeStep.BytesWritten = 0L;
+										writeStep.PercentDone = 0;
+										writeStep.LastReportedPercent = 0;
+										writeStep.UnfilledAddress = 0u;
+										// The fill-ID entries and, when the UQID is read, the UQID entries are patched into
+										// the file bytes by the write step.
+										writeStep.PrimaryBlocks = BuildFillIdEntries();
+										writeStep.SecondaryBlocks = null;
+										if (await ReadUqidFromChipWriterBAsync(sf_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											writeStep.SecondaryBlocks = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(writeStep.WriteTailAsync);
+										errMsgWriteAuto = writeStep.Session.FilePath;
+										if (errMsgWriteAuto.Length > 0)
+										{
+											throw new Exception(errMsgWriteAuto);
+										}
+										// A short total means the loop stopped early. It throws only when no stop was
+										// requested; a stopped run just leaves res false.
+										if (writeStep.BytesWritten != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(2139469925 ^ 2139435595));
+											}
+										}
+#endif
 									}
 									// Reached only after a write stage with no exception; the time
 									// shown covers the whole write including the setup calls.
@@ -659,6 +795,8 @@ namespace BinVerification
 											throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(~-812546357 ^ 812538070));
 										}
 										UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(~-32190109 ^ 32222558) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1995606112 ^ -1995604462) + UIInfo.Instance.ChipManufacturer);
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										// buffer6 receives each file block and buffer7 is passed
 										// alongside it to directReadAndCheck for the same chunk.
 										byte[] buffer6 = new byte[4096];
@@ -723,6 +861,50 @@ namespace BinVerification
 										}
 										buffer6 = null;
 										buffer7 = null;
+#else
+										session.File = fs;
+										session.Session = cf_h;
+										session.Flags.Confirmed = true;
+										BinVerifyStep verifyStep = new BinVerifyStep();
+										verifyStep.Result = new VerifyStep();
+										verifyStep.Result.ErrorMessage = "";
+										verifyStep.Result.Target = session;
+										verifyStep.buffer = new byte[4096];
+										verifyStep.ExpectedBuffer = new byte[4096];
+										verifyStep.Offset = 0L;
+										verifyStep.Percent = 0;
+										verifyStep.LastPercent = 0;
+										verifyStep.SegmentOffset = 0u;
+										// The same fill entries as the write step, so the expected bytes match what was
+										// written.
+										verifyStep.l_addr = BuildFillIdEntries();
+										verifyStep.FillUqidSegments = null;
+										if (await ReadUqidFromChipWriterCAsync(cf_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											verifyStep.FillUqidSegments = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(verifyStep.VerifyAsync);
+										errMsgVerifyAuto = verifyStep.Result.ErrorMessage;
+										if (errMsgVerifyAuto.Length > 0)
+										{
+											res = false;
+											throw new Exception(errMsgVerifyAuto);
+										}
+										// Verify passes only when every byte of the file was read back and compared.
+										if (verifyStep.Offset != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng);
+											}
+										}
+#endif
 									}
 									else if (UIInfo.Instance.IsEeprom24ChipType)
 									{
@@ -744,6 +926,8 @@ namespace BinVerification
 											throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-1032619251 ^ -1032627473));
 										}
 										UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(-861180136 ^ -861147942) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(52982214 ^ 52983924) + UIInfo.Instance.ChipManufacturer);
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										// EEPROM verify uses BlockSize for both the block and the
 										// chunk, so each block is checked in one call.
 										byte[] buffer4 = new byte[ChipProgrammer.BlockSize];
@@ -802,6 +986,50 @@ namespace BinVerification
 										}
 										buffer4 = null;
 										buffer5 = null;
+#else
+										session.File = fs;
+										session.Port = id_h;
+										session.Flags.Confirmed = true;
+										BurnJob verifyStep = new BurnJob();
+										verifyStep.Result = new VerifyStep();
+										verifyStep.Result.ErrorMessage = "";
+										verifyStep.Result.Target = session;
+										verifyStep.ReadBuffer = new byte[ChipProgrammer.BlockSize];
+										verifyStep.ExpectedBuffer = new byte[ChipProgrammer.BlockSize];
+										verifyStep.Offset = 0L;
+										verifyStep.Percent = 0;
+										verifyStep.LastPercent = 0;
+										verifyStep.SegmentOffset = 0u;
+										// The same fill entries as the write step, so the expected bytes match what was
+										// written.
+										verifyStep.FillIdSegments = BuildFillIdEntries();
+										verifyStep.FillUqidSegments = null;
+										if (await ReadUqidFromWriterAsync(id_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											verifyStep.FillUqidSegments = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(verifyStep.BurnAsync);
+										errMsgVerifyAuto = verifyStep.Result.ErrorMessage;
+										if (errMsgVerifyAuto.Length > 0)
+										{
+											res = false;
+											throw new Exception(errMsgVerifyAuto);
+										}
+										// Verify passes only when every byte of the file was read back and compared.
+										if (verifyStep.Offset != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng);
+											}
+										}
+#endif
 									}
 									else if (UIInfo.Instance.IsSpiChipType)
 									{
@@ -823,6 +1051,8 @@ namespace BinVerification
 											throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-861180136 ^ -861188358));
 										}
 										UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922213441) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(587062985 ^ 587061115) + UIInfo.Instance.ChipManufacturer);
+#if VERIFIER_INLINE_LOOPS
+										// Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
 										// SPI verify reads SectorSize blocks, prepares each with
 										// PrepareSectorRead instead of the DataWrRpt command, and
 										// checks them in chunks of up to 4096 bytes.
@@ -886,6 +1116,51 @@ namespace BinVerification
 										}
 										buffer8 = null;
 										buffer9 = null;
+#else
+										session.File = fs;
+										session.Channel = sf_h;
+										session.Flags.Confirmed = true;
+										SecondVerifyStep verifyStep = new SecondVerifyStep();
+										verifyStep.verifyTarget = new VerifyStep();
+										verifyStep.verifyTarget.ErrorMessage = "";
+										verifyStep.verifyTarget.Target = session;
+										verifyStep.chunk = new byte[ChipProgrammer.SectorSize];
+										verifyStep.deviceBuffer = new byte[ChipProgrammer.SectorSize];
+										verifyStep.offset = 0L;
+										verifyStep.percent = 0;
+										verifyStep.lastPercent = 0;
+										verifyStep.hashOffset = 0u;
+										// The same fill entries as the write step, so the expected bytes match what was
+										// written.
+										verifyStep.primaryHashes = BuildFillIdEntries();
+										verifyStep.secondaryHashes = null;
+										if (await ReadUqidFromChipWriterBAsync(sf_h, bFisrtLock))
+										{
+											bFisrtLock = true;
+											verifyStep.secondaryHashes = BuildUqidChipBytes(bOtpWritten);
+											bOtpWritten = true;
+										}
+										NoteEncodeAllInfo(bEpWritten);
+										bEpWritten = true;
+										await Task.Delay(50);
+										fs.Seek(0L, SeekOrigin.Begin);
+										await Task.Run(verifyStep.RunAsync);
+										errMsgVerifyAuto = verifyStep.verifyTarget.ErrorMessage;
+										if (errMsgVerifyAuto.Length > 0)
+										{
+											res = false;
+											throw new Exception(errMsgVerifyAuto);
+										}
+										// Verify passes only when every byte of the file was read back and compared.
+										if (verifyStep.offset != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng);
+											}
+										}
+#endif
 									}
 									TimeSpan elapsed3 = stopwatch.Elapsed;
 									UIInfo.Instance.NoteAddLineString(Langs.verify_ok + ResourceDecryptor.LoadString(796418503 ^ 796422605) + string.Format(ResourceDecryptor.LoadString(unchecked(-(-1785710936)) ^ 1785720872), elapsed3.Minutes, elapsed3.Seconds));
@@ -1055,7 +1330,8 @@ namespace BinVerification
 			ChipProgrammer.EndBusy();
 			BurnPara.Instance.ProcessAuto = false;
 			BurnPara.Instance.Stop = true;
-			return false;
+			// True only when the last chip ran every enabled stage to success.
+			return readOK;
 		}
 
 	}

@@ -8,7 +8,6 @@ using PrileNia.Resources;
 using mgonkA7lnr6VcuwWirby;
 using Microsoft.Win32;
 using SpiEeprom;
-using WPFLocalizeExtension.Engine;
 
 
 namespace BinVerification
@@ -27,6 +26,9 @@ namespace BinVerification
             bool bProc = false;  // burning process
             bool isBlank = false;
             string message = "";
+            BlankCheckJob job = new BlankCheckJob();
+            job.succeeded = true;
+            job.message = "";
 
             // detect device
             if (!await ChipProgrammer.CheckDeviceAndChipAsync())
@@ -46,7 +48,7 @@ namespace BinVerification
                 // manual-stop line.
                 bProc = true;
 
-                UIInfo.LogInsertTitle(Langs.check_blank + UIInfo.Instance.Note.Length + Langs.changgui);
+                UIInfo.LogInsertTitle(Langs.check_blank + ' ' + Langs.changgui);
                 UIInfo.Instance.ProgressValue = 0;
                 ChipProgrammer.BeginBusy();
 
@@ -67,6 +69,8 @@ namespace BinVerification
                             throw new Exception(Langs.check_blank_ng + Langs.blank_ng);
 
                         UIInfo.Instance.NoteAddLineString(Langs.check_blank_start + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer); ;
+#if VERIFIER_INLINE_LOOPS
+                        // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                         byte[] ChunkBuffer = new byte[4096];
                         byte[] ReadBuffer = new byte[4096];
                         int Percent = 0, LastPercent = 0;
@@ -92,6 +96,29 @@ namespace BinVerification
                         {
                             isBlank = true;
                         }
+#else
+                        BlankCheckLoopOne loop = new BlankCheckLoopOne();
+                        loop.Job = job;
+                        loop.Job.primaryPort = primaryPort;
+                        loop.ChunkBuffer = new byte[4096];
+                        loop.ReadBuffer = new byte[4096];
+                        loop.Percent = 0; loop.LastPercent = 0;
+                        loop.Offset = 0;
+                        // Pre-filled with 0xFF, the value an erased flash or EEPROM byte reads as.
+                        Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
+                        // Runs the read loop off the UI thread, so progress updates and a stop
+                        // request can reach it. The loop reads the chip chunk by chunk and
+                        // compares each chunk against ChunkBuffer.
+                        await Task.Run(loop.Run);
+                        // Blank only when every chunk was read and matched. A stop, a read
+                        // failure or a mismatch leaves Offset short or clears succeeded. An
+                        // IdleTimeout of zero skips the loop and counts as blank.
+                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        {
+                            isBlank = true;
+                        }
+                        message = job.message;
+#endif
                         bResult = true;
                         res = isBlank;
                     }
@@ -111,6 +138,8 @@ namespace BinVerification
                             throw new Exception(Langs.check_blank_ng + Langs.blank_ng);
 
                         UIInfo.Instance.NoteAddLineString(Langs.check_blank_start + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer); ;
+#if VERIFIER_INLINE_LOOPS
+                        // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                         byte[] ChunkBuffer = new byte[512];
                         byte[] ReadBuffer = new byte[512];
                         int Percent = 0, LastPercent = 0;
@@ -129,6 +158,22 @@ namespace BinVerification
                         {
                             isBlank = true;
                         }
+#else
+                        BlankCheckLoopTwo loop = new BlankCheckLoopTwo();
+                        loop.Job = job;
+                        loop.Job.secondaryPort = secondaryPort;
+                        loop.ChunkBuffer = new byte[512];
+                        loop.ReadBuffer = new byte[512];
+                        loop.Percent = 0; loop.LastPercent = 0;
+                        loop.Offset = 0;
+                        System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
+                        await Task.Run(loop.Run);
+                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        {
+                            isBlank = true;
+                        }
+                        message = job.message;
+#endif
                         bResult = true;
                         res = isBlank;
                     }
@@ -148,6 +193,8 @@ namespace BinVerification
                             throw new Exception(Langs.check_blank_ng + Langs.blank_ng);
 
                         UIInfo.Instance.NoteAddLineString(Langs.check_blank_start + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer); ;
+#if VERIFIER_INLINE_LOOPS
+                        // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                         byte[] ChunkBuffer = new byte[512];
                         byte[] ReadBuffer = new byte[512];
                         int Percent = 0, LastPercent = 0;
@@ -166,6 +213,22 @@ namespace BinVerification
                         {
                             isBlank = true;
                         }
+#else
+                        BlankCheckLoopThree loop = new BlankCheckLoopThree();
+                        loop.Job = job;
+                        loop.Job.session = session;
+                        loop.ChunkBuffer = new byte[512];
+                        loop.ReadBuffer = new byte[512];
+                        loop.Percent = 0; loop.LastPercent = 0;
+                        loop.Offset = 0;
+                        System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
+                        await Task.Run(loop.Run);
+                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        {
+                            isBlank = true;
+                        }
+                        message = job.message;
+#endif
                         bResult = true;
                         res = isBlank;
                     }

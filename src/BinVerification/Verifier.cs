@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using walid109ruSJxJnLXx4kydGe.s7qT;
-using WinUSBNet;
 
 namespace BinVerification
 {
@@ -247,9 +246,12 @@ namespace BinVerification
             return true;
         }
 
+        /// <summary>
+        /// Waits for the chip to be taken out (bulk mode, after "wait_chip_off").
+        /// </summary>
         public static async Task<bool> ValidateChipAsync()
         {
-            return true;
+            return await WaitForDeviceReadyAsync();
         }
         #endregion
 
@@ -257,7 +259,7 @@ namespace BinVerification
 
         public static async Task<bool> BlockReadAsync(bool showRes = true)
         {
-            using (I2cEeprom.I2cEepromProgrammer usbPort = I2cEeprom.I2cEepromProgrammer.g7Dnk3dT2ThgogaOuC9s(PrileNia.Resources.UIInfo.Instance.YiW2GpOGp2s2aQotKvOj))
+            using (I2cEeprom.I2cEepromProgrammer usbPort = new I2cEeprom.I2cEepromProgrammer())
             {
                 // Setup steps run in this order and the first failure aborts. The using block
                 // disposes the port on every return path.
@@ -433,5 +435,55 @@ namespace BinVerification
             return true;
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Which switch mode RunShowResultAsync checks first.
+    /// </summary>
+    public enum EnumSwitchMode
+    {
+        SwitchNone,
+        SwitchGUI
+    }
+}
+
+namespace walid109ruSJxJnLXx4kydGe.s7qT
+{
+    /// <summary>
+    /// The setup steps BlockReadAsync runs on its I2C EEPROM programmer before it streams data;
+    /// each is true when the device accepted it.
+    /// </summary>
+    internal static class syjI06figD48HiJDLQ6V
+    {
+        /// <summary>Opens the programmer and powers the chip.</summary>
+        public static async Task<bool> Ufa64FRTO5k9xkKLYjyv(I2cEeprom.I2cEepromProgrammer port)
+        {
+            return await port.TryPowerOnAsync();
+        }
+
+        /// <summary>Announces length bytes from start with the given command.</summary>
+        public static Task<bool> kCb650wofbUUZPH3F5Uk(I2cEeprom.I2cEepromProgrammer port, UsbSupport.UsbFlashProgrammer.AddressCommand command, uint length, uint start)
+        {
+            return Task.FromResult(port.TrySendAddressAndLength(command, start, length));
+        }
+
+        /// <summary>Sends the chip's protection setting.</summary>
+        public static Task<bool> pDU73pyjhyIIXYT5KP09(I2cEeprom.I2cEepromProgrammer port)
+        {
+            return Task.FromResult(port.ApplyProtectionSetting());
+        }
+
+        /// <summary>Sends the selected chip's settings block.</summary>
+        public static Task<bool> hbe73YExbHvqhpLuKkGK(I2cEeprom.I2cEepromProgrammer port)
+        {
+            return Task.FromResult(port.WriteChipInfo());
+        }
+
+        /// <summary>Sets the run flags: the primary (run started) flag when both values are 0,
+        /// otherwise the secondary or tertiary flag.</summary>
+        public static Task<bool> EBk73mQWXvl3F8ndMj13(I2cEeprom.I2cEepromProgrammer port, uint secondary, uint tertiary)
+        {
+            return Task.FromResult(port.TrySetFlags(secondary == 0 && tertiary == 0, secondary != 0, tertiary != 0));
+        }
     }
 }

@@ -13,12 +13,13 @@ namespace BinaryBurnVerification
         /// Returns (true, label plus serial in hex) on success and (false, "") in every other case,
         /// including when no device is ready or the chip is not a 24-series EEPROM.
         /// </summary>
-        private static async Task<(bool, string)> ReadChipSerialAsync()
+        public static async Task<(bool, string)> ReadChipSerialAsync()
         {
             if ((await ChipProgrammer.CheckDeviceAndChipAsync())
                 && UIInfo.Instance.IsEeprom24ChipType)
             {
                 bool succeeded = false, started = false, resultSet = false;
+                uint readValue = 0;
                 I2cEepromProgrammer? connection = null;
                 // The note is cleared first so that only this run's lines are appended to the log
                 // at the end.
@@ -60,6 +61,7 @@ namespace BinaryBurnVerification
                             UIInfo.Instance.NoteAddLineString(Langs.read_ng + "empty");
                             throw new Exception(Langs.read_ng + "empty");
                         }
+                        readValue = snm;
                         succeeded = true;
                         resultSet = true;
                         // The "X" format gives uppercase hex without leading zeros: a serial of
@@ -90,7 +92,7 @@ namespace BinaryBurnVerification
                             if (succeeded)
                             {
                                 SoundPlayer.Play(SoundPlayer.SoundType.Success);
-                                UIInfo.Instance.NoteAddLineString(Langs.read_ok + "[0x9A42]");
+                                UIInfo.Instance.NoteAddLineString(Langs.read_ok + "[0x" + readValue.ToString("X") + "]");
                             }
                             else
                             {

@@ -247,9 +247,9 @@ namespace BinaryBurnVerification
                     // stopped even if every byte was already sent.
                     if (BurnPara.Instance.Stop)
                     {
-                        context.Transport?.TrySetStoppedFlag();
-                        context.Connection?.TrySetStoppedFlag();
-                        context.Session?.TrySetStoppedFlag();
+                        context.Transport?.TrySetStopFlag();
+                        context.Connection?.TrySetStopFlag();
+                        context.Session?.TrySetStopFlag();
                     }
                     else if (allWritten)
                     {

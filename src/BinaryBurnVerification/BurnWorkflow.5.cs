@@ -38,12 +38,12 @@ namespace BinaryBurnVerification
                     // Verification depends on the same transform, at the same address, turning the
                     // read-back bytes into the file bytes again.
                     UqidChipHelper.EncodeBuffer(Buffer, read, (uint)chip_addr);
-                    Context.State.Succeeded = Context.Session.Nly7e8y22fw(Buffer, read, 2000);
+                    Context.State.Succeeded = Context.Session.TrySendWithTimeout(Buffer, read, 2000);
                     if (!Context.State.Succeeded)
                     {
                         // Leaves Offset on the failed chunk. Succeeded stays false, which skips
                         // both ID writes below.
-                        ErrorMessage = PrileNia.Resources.Langs.write_ng + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                        ErrorMessage = PrileNia.Resources.Langs.write_ng + string.Empty;
                         break;
                     }
                     Offset = Offset + read;
@@ -60,17 +60,17 @@ namespace BinaryBurnVerification
                     }
                 }
                 // Runs even when the loop ended on a failure or a stop.
-                Context.Session.uQZ7eH14jfs(2000);
+                Context.Session.WaitUntilReady(2000);
 
                 // The non-short-circuit & means TryGetUnfilledAddress always runs and sets
                 // BlockAddress, even after a failure.
                 if (!Verifier.TryGetUnfilledAddress(PrimaryBlocks, ref BlockAddress) & Context.State.Succeeded)
                     if (!PrileNia.Resources.BurnPara.Instance.Stop)
                     {
-                        Context.State.Succeeded = Context.Session.ygh7e3N2wke(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
+                        Context.State.Succeeded = Context.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
                         if (!Context.State.Succeeded)
                         {
-                            ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                            ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + string.Empty;
                         }
                         // A null result means there is nothing to send, and the write is skipped.
                         byte[] idbuf = Verifier.GetUnfilledBytes(PrimaryBlocks);
@@ -79,12 +79,12 @@ namespace BinaryBurnVerification
                             // Encoded with BlockAddress, the same address the preceding command
                             // sent.
                             UqidChipHelper.EncodeBuffer(idbuf, idbuf.Length, BlockAddress);
-                            Context.State.Succeeded = Context.Session.Nly7e8y22fw(idbuf, idbuf.Length, 2000);
+                            Context.State.Succeeded = Context.Session.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
                             if (!Context.State.Succeeded)
                             {
-                                ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + string.Empty;
                             }
-                            Context.Session.uQZ7eH14jfs(300);
+                            Context.Session.WaitUntilReady(300);
                         }
                     }
 
@@ -107,21 +107,21 @@ namespace BinaryBurnVerification
                 if (!Verifier.TryGetUnfilledAddress(SecondaryBlocks, ref BlockAddress) & Context.State.Succeeded)
                     if (!PrileNia.Resources.BurnPara.Instance.Stop)
                     {
-                        Context.State.Succeeded = Context.Session.ygh7e3N2wke(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
+                        Context.State.Succeeded = Context.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
                         if (!Context.State.Succeeded)
                         {
-                            ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                            ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + string.Empty;
                         }
                         byte[] idbuf = Verifier.GetUnfilledBytes(SecondaryBlocks);
                         if (idbuf != null)
                         {
                             UqidChipHelper.EncodeBuffer(idbuf, idbuf.Length, BlockAddress);
-                            Context.State.Succeeded = Context.Session.Nly7e8y22fw(idbuf, idbuf.Length, 2000);
+                            Context.State.Succeeded = Context.Session.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
                             if (!Context.State.Succeeded)
                             {
-                                ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + string.Empty;
                             }
-                            Context.Session.uQZ7eH14jfs(300);
+                            Context.Session.WaitUntilReady(300);
                         }
                     }
 
@@ -174,7 +174,7 @@ namespace BinaryBurnVerification
                     Verifier.FillBytesFromEntries(ref FillUidChunks, (uint)chip_addr, ref ChunkBuffer, read);
 
                     // The uint cast wraps addresses beyond 4 GiB.
-                    if (Device.Session.yDS7eJWT6HO(UsbFlashProgrammer.AddressCommand.BULK_CTRL, PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + (uint)VerifiedBytes, VerifyBuffer, (uint)read, 2000))
+                    if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + (uint)VerifiedBytes, VerifyBuffer, (uint)read, 2000))
                     {
                         // Decodes with the chip address of this chunk, which must match the one
                         // used when it was written.
@@ -206,7 +206,7 @@ namespace BinaryBurnVerification
                     }
                     else
                     {
-                        ErrorMessage = PrileNia.Resources.Langs.read_data_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                        ErrorMessage = PrileNia.Resources.Langs.read_data_fail + string.Empty;
                         Device.State.Succeeded = false;
                         break;
                     }
@@ -219,7 +219,7 @@ namespace BinaryBurnVerification
                         byte[] idbuf = Verifier.GetUnfilledBytes(FillIdChunks);
                         if (idbuf != null)
                         {
-                            if (Device.Session.yDS7eJWT6HO(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
+                            if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
                             {
                                 UqidChipHelper.EncodeBuffer(VerifyBuffer, idbuf.Length, VerifyAddress);
 
@@ -227,13 +227,13 @@ namespace BinaryBurnVerification
                                 if (pos >= 0)
                                 {
                                     Device.State.Succeeded = false;
-                                    ErrorMessage = PrileNia.Resources.Langs.fillid_verify_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                    ErrorMessage = PrileNia.Resources.Langs.fillid_verify_fail + string.Empty;
                                 }
                             }
                             else
                             {
                                 Device.State.Succeeded = false;
-                                ErrorMessage = PrileNia.Resources.Langs.fillid_verify_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                ErrorMessage = PrileNia.Resources.Langs.fillid_verify_fail + string.Empty;
                             }
                         }
                     }
@@ -241,7 +241,7 @@ namespace BinaryBurnVerification
 
                 // Checked after each ID section, so a stop can make this call twice.
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Device.Session.PnJ7e6PNEqU();
+                    Device.Session.TrySetStopFlag();
 
                 // ErrorMessage must not be null here, or Length throws.
                 if (ErrorMessage.Length == 0 & Device.State.Succeeded)
@@ -262,7 +262,7 @@ namespace BinaryBurnVerification
                         byte[] idbuf = Verifier.GetUnfilledBytes(FillUidChunks);
                         if (idbuf != null)
                         {
-                            if (Device.Session.yDS7eJWT6HO(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
+                            if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
                             {
                                 UqidChipHelper.EncodeBuffer(VerifyBuffer, idbuf.Length, VerifyAddress);
 
@@ -270,19 +270,19 @@ namespace BinaryBurnVerification
                                 if (pos >= 0)
                                 {
                                     Device.State.Succeeded = false;
-                                    ErrorMessage = PrileNia.Resources.Langs.fill_uqid_verify_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                    ErrorMessage = PrileNia.Resources.Langs.fill_uqid_verify_fail + string.Empty;
                                 }
                             }
                             else
                             {
                                 Device.State.Succeeded = false;
-                                ErrorMessage = PrileNia.Resources.Langs.fill_uqid_verify_fail + PrileNia.Resources.BurnPara.Instance.ERR_INFO;
+                                ErrorMessage = PrileNia.Resources.Langs.fill_uqid_verify_fail + string.Empty;
                             }
                         }
                     }
 
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Device.Session.PnJ7e6PNEqU();
+                    Device.Session.TrySetStopFlag();
 
                 if (ErrorMessage.Length == 0 & Device.State.Succeeded)
                     if (FillUidChunks != null)

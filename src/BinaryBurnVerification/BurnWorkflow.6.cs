@@ -1,18 +1,18 @@
 using BinVerification;
-using DeviceProtocol;
 using DialogHelpers;
 using Flashing;
 using I2cEeprom;
 using PrileNia.Resources;
 using Localization;
 using OtpBurnerApp;
-using Programmers;
+using mgonkA7lnr6VcuwWirby;
 using SpiEeprom;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using UqidChipEncoding;
+using UsbSupport;
 
 namespace BinaryBurnVerification
 {
@@ -253,7 +253,7 @@ namespace BinaryBurnVerification
                                             UIInfo.Instance.ProgressAuto = false;
                                             UIInfo.Instance.ProgressValue = 0;
                                         }
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.ERASE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
                                         if (burnContext.Programmer == null)
                                             burnContext.Programmer = new FlashProgrammer(true);
                                         // A session opened by an earlier phase of this chip is
@@ -343,7 +343,7 @@ namespace BinaryBurnVerification
                                                 {
                                                     if (BurnPara.Instance.FillAddr < chipEraseStartAddr)
                                                         isAlignmentChipEraseAddr = true;
-                                                    else if (BurnPara.Instance.FillAddr > chipEraseEndAddr)
+                                                    else if (BurnPara.Instance.FillAddr >= chipEraseEndAddr)
                                                         isAlignmentChipEraseAddr = true;
                                                 }
                                                 // The same check applies to the address where the
@@ -353,7 +353,7 @@ namespace BinaryBurnVerification
                                                 {
                                                     if (UIInfo.Instance.UQIDInsertToChipAddr < chipEraseStartAddr)
                                                         isAlignmentCapacity = true;
-                                                    else if (UIInfo.Instance.UQIDInsertToChipAddr > chipEraseEndAddr)
+                                                    else if (UIInfo.Instance.UQIDInsertToChipAddr >= chipEraseEndAddr)
                                                         isAlignmentCapacity = true;
                                                 }
                                                 // Erase-area note: start address, inclusive end (end
@@ -418,7 +418,7 @@ namespace BinaryBurnVerification
                                         writeContext.Owner = burnContext;
                                         writeContext.ErrorMessage = "";
                                         stopwatch = Stopwatch.StartNew();
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.WRITE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         if (burnContext.Programmer == null)
@@ -522,7 +522,7 @@ namespace BinaryBurnVerification
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.VERIFY;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
                                         if (burnContext.Programmer == null)
                                             burnContext.Programmer = new FlashProgrammer(true);
                                         if (burnContext.Programmer.HasSession() || (!burnContext.Programmer.HasSession() && await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -530,10 +530,10 @@ namespace BinaryBurnVerification
                                             burnContext.Programmer.TrySetPrimaryFlag();
                                             runContext.Succeeded = burnContext.Programmer.ProgramDevice();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-706879656 - 128537238) ^ -835408608));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(unchecked(-706879656 - 128537238) ^ -835408608));
                                             runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(~-985133406 ^ 985103169));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(~-985133406 ^ 985103169));
 
                                             UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(-353908947 ^ -353942289) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-3163241 ^ -3165659) + UIInfo.Instance.ChipManufacturer);
 
@@ -753,7 +753,7 @@ namespace BinaryBurnVerification
                                                 // The register value comes from the UI as a hex
                                                 // string and is sent through WriteSerialNumber after
                                                 // the chip info and protection setting.
-                                                uint remobeData = NumberHelper.HexStringToUint(UIInfo.Instance.IICEEPROMWPRegRemoveShow);
+                                                uint remobeData = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegRemoveShow);
                                                 UIInfo.Instance.NoteAddLineString(Langs.pre_deal + ResourceDecryptor.LoadString(-1001738732 ^ -1001771562) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(unchecked(-436338850 + -1355224390) ^ -1791564886) + UIInfo.Instance.ChipManufacturer);
                                                 UIInfo.Instance.NoteAddLineString(Langs.remove_write_protection + ResourceDecryptor.LoadString(~-812546357 ^ 812577620) + UIInfo.Instance.IICEEPROMWPRegRemoveShow + ResourceDecryptor.LoadString(-1417103595 >> 2 ^ -354271233));
                                                 runContext.Succeeded = burnContext.Descriptor.WriteSerialNumber(remobeData);
@@ -766,7 +766,7 @@ namespace BinaryBurnVerification
                                     {
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.ERASE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
                                         if (burnContext.Descriptor == null)
                                             burnContext.Descriptor = new I2cEepromProgrammer();
                                         if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -806,7 +806,7 @@ namespace BinaryBurnVerification
                                         postWriteContext.Owner = burnContext;
                                         postWriteContext.ErrorMessage = "";
                                         stopwatch = Stopwatch.StartNew();
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.WRITE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         if (burnContext.Descriptor == null)
@@ -879,12 +879,12 @@ namespace BinaryBurnVerification
                                     if (BurnPara.Instance.IsAutoVerify && !BurnPara.Instance.Stop && runContext.Succeeded)
                                     {
                                         PostVerifyContext postVerifyContext = new PostVerifyContext();
-                                        postVerifyContext.Owner = burnContext;
+                                        postVerifyContext.Context = burnContext;
                                         postVerifyContext.ErrorMessage = "";
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.VERIFY;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
                                         if (burnContext.Descriptor == null)
                                             burnContext.Descriptor = new I2cEepromProgrammer();
                                         if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -892,10 +892,10 @@ namespace BinaryBurnVerification
                                             burnContext.Descriptor.TrySetPrimaryFlag();
                                             runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-905875672 >> 6 ^ -14146466));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-905875672 >> 6 ^ -14146466));
                                             runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-678963479 ^ -678994699));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-678963479 ^ -678994699));
                                             UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(unchecked(1707437377 - -504114613) ^ -2083448524) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(1184366890 ^ 1184368792) + UIInfo.Instance.ChipManufacturer);
 
                                             postVerifyContext.Buffer = new byte[ChipProgrammer.BlockSize];
@@ -984,7 +984,7 @@ namespace BinaryBurnVerification
                                             // The enable value is parsed from hex and written
                                             // after the prelude, so protection is the final write
                                             // to the chip.
-                                            uint wPData = NumberHelper.HexStringToUint(UIInfo.Instance.IICEEPROMWPRegEnableShow);
+                                            uint wPData = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegEnableShow);
                                             UIInfo.Instance.NoteAddLineString(Langs.post_process + ResourceDecryptor.LoadString(~1545715533 ^ -1545682064) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-592310293 ^ -592312743) + UIInfo.Instance.ChipManufacturer);
                                             UIInfo.Instance.NoteAddLineString(Langs.write_protect + ResourceDecryptor.LoadString(874045265 ^ 874009905) + UIInfo.Instance.IICEEPROMWPRegEnableShow + ResourceDecryptor.LoadString(unchecked(-1859969372 - -1089500070) ^ -770473872));
                                             runContext.Succeeded = burnContext.Descriptor.WriteSerialNumber(wPData);
@@ -1020,7 +1020,7 @@ namespace BinaryBurnVerification
                                             UIInfo.Instance.NoteAddLineString(Langs.remove_write_protection ?? "");
                                             // Writing 0 clears every block-protect bit before
                                             // erase and write.
-                                            runContext.Succeeded = burnContext.Session.WriteStatusRegister(0);
+                                            runContext.Succeeded = burnContext.Session.WriteVersion(0);
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(796418503 ^ 796409893));
                                         }
@@ -1029,7 +1029,7 @@ namespace BinaryBurnVerification
                                     {
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.ERASE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
                                         if (burnContext.Session == null)
                                             burnContext.Session = new SpiEepromProgrammer();
                                         if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -1047,7 +1047,7 @@ namespace BinaryBurnVerification
                                             UIInfo.Instance.NoteAddLineString(Langs.erasing ?? "");
                                             // SPI EEPROM erase is a single whole-chip call, with
                                             // no range or alignment handling.
-                                            runContext.Succeeded = await burnContext.Session.EraseChipAsync();
+                                            runContext.Succeeded = await burnContext.Session.ReadPayloadAsync();
                                             if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(~-812546357 ^ 812538070));
                                         }
@@ -1067,7 +1067,7 @@ namespace BinaryBurnVerification
                                         idWriteContext.Context = burnContext;
                                         idWriteContext.ErrorMessage = "";
                                         stopwatch = Stopwatch.StartNew();
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.WRITE;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         if (burnContext.Session == null)
@@ -1142,7 +1142,7 @@ namespace BinaryBurnVerification
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        BurnPara.Instance.Process = BurnPara.ProcessEnum.VERIFY;
+                                        BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
                                         if (burnContext.Session == null)
                                             burnContext.Session = new SpiEepromProgrammer();
                                         if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -1150,10 +1150,10 @@ namespace BinaryBurnVerification
                                             burnContext.Session.TrySetPrimaryFlag();
                                             runContext.Succeeded = burnContext.Session.WriteChipInfo();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(2110299328 >> 2 ^ 527566546));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(2110299328 >> 2 ^ 527566546));
                                             runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
-                                                throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-251686508 >> 2 ^ -62951815));
+                                                throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-251686508 >> 2 ^ -62951815));
                                             UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(874045265 ^ 874011795) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1995606112 ^ -1995604462) + UIInfo.Instance.ChipManufacturer);
 
                                             idVerifyContext.ChunkBuffer = new byte[ChipProgrammer.SectorSize];
@@ -1263,7 +1263,7 @@ namespace BinaryBurnVerification
                                             // The assembled bits are written in one status
                                             // register write, after the ID page, as the final step
                                             // for the chip.
-                                            runContext.Succeeded = burnContext.Session.WriteStatusRegister(wpBits);
+                                            runContext.Succeeded = burnContext.Session.WriteVersion(wpBits);
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(2007197107 ^ 2007188561));
                                         }
@@ -1302,13 +1302,13 @@ namespace BinaryBurnVerification
                             {
                                 // The outcome flag order is: a stop request takes precedence over
                                 // success, and anything else counts as failure. Exactly one of
-                                // AbortOperation, TrySetTertiaryFlag or TrySetSecondaryFlag is
+                                // TrySetStopFlag, TrySetTertiaryFlag or TrySetSecondaryFlag is
                                 // sent to each open handle.
                                 if (BurnPara.Instance.Stop)
                                 {
-                                    burnContext.Programmer?.AbortOperation();
-                                    burnContext.Descriptor?.AbortOperation();
-                                    burnContext.Session?.AbortOperation();
+                                    burnContext.Programmer?.TrySetStopFlag();
+                                    burnContext.Descriptor?.TrySetStopFlag();
+                                    burnContext.Session?.TrySetStopFlag();
                                 }
                                 else if (autoSucceeded)
                                 {
@@ -1340,7 +1340,7 @@ namespace BinaryBurnVerification
                             burnContext.Session?.ResetAndClose();
                             burnContext.Stream?.Close();
                             UIInfo.Instance.ProgressValue = 100;
-                            BurnPara.Instance.Process = BurnPara.ProcessEnum.NONE;
+                            BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
                             // errorMessage holds the first exception text of this chip. It is
                             // declared outside the loop but stays empty across bulk iterations,
                             // because the loop only continues after a run that reached the success

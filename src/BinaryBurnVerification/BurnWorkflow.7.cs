@@ -138,7 +138,7 @@ namespace BinaryBurnVerification
 						UIInfo.Instance.NoteAddLineString(text);
 						UIInfo.Instance.NoteAddLineString($"{Langs.erasing}");
 						// The mode number is cast straight to EraseModeEnum.
-						eraseOk = await flashChip.EraseAsync((EraseModeEnum)BurnPara.Instance.EraseMode, BurnPara.Instance.ChipEraseAddr, endAddress);
+						eraseOk = await flashChip.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, BurnPara.Instance.ChipEraseAddr, endAddress);
 					}
 					// This is set only when the erase call returned without throwing, so the
 					// result dialog never follows an exception dialog.
@@ -154,13 +154,13 @@ namespace BinaryBurnVerification
 			}
 			finally
 			{
-				// Device status is set before ResetAndClose: StopAccess after a user stop, the
+				// Device status is set before ResetAndClose: TrySetStopFlag after a user stop, the
 				// tertiary flag on success, the secondary flag otherwise.
 				if (eraseStarted)
 				{
 					if (BurnPara.Instance.Stop)
 					{
-						flashChip?.StopAccess();
+						flashChip?.TrySetStopFlag();
 					}
 					else if (eraseOk)
 					{

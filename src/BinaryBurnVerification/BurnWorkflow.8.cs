@@ -17,7 +17,7 @@ namespace BinaryBurnVerification
         /// Applies the selected protection to the connected chip. Returns true only when every step
         /// succeeded. showRes adds a result dialog on success.
         /// </summary>
-        private static async Task<bool> BurnGlbProcess(bool showRes)
+        public static async Task<bool> BurnGlbProcess(bool showRes)
         {
             bool succeeded = false;
             bool processed = false;
@@ -102,7 +102,7 @@ namespace BinaryBurnVerification
                                 {
                                     UsbFlashProgrammer.VersionInfo2 jedecObj = new UsbFlashProgrammer.VersionInfo2();
 
-                                    jedecObj.Enabled = 1;
+                                    jedecObj.ProtectEnable = 1;
 
                                     string strTmp = "";
 
@@ -207,7 +207,7 @@ namespace BinaryBurnVerification
                                 throw new Exception(Langs.wp_reg_enable_not_set + ":" + new StackTrace().GetFrame(0).GetFileLineNumber());
                             }
 
-                            UInt32 writePara = NumberHelper.HexStringToUint(UIInfo.Instance.IICEEPROMWPRegEnableShow);
+                            UInt32 writePara = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegEnableShow);
 
                             titleLogged = true;
                             UIInfo.LogInsertTitle(Langs.post_process + "..." + Langs.professional);
@@ -310,7 +310,7 @@ namespace BinaryBurnVerification
                                 }
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(strTmp);
 
-                                if (false == spiProtector.WriteBlockProtect(spieewpbp))
+                                if (false == spiProtector.WriteVersion(spieewpbp))
                                 {
                                     throw new Exception(Langs.post_deal_ng + ":" + new StackTrace().GetFrame(0).GetFileLineNumber());
                                 }

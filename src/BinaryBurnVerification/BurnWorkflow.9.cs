@@ -93,9 +93,9 @@ partial class BurnWorkflow
                 if (CanEnableRemoveWp())
                 {
                     // The config starts from default, so every field other than
-                    // IICEEPROMWPRegValue is written as zero or null along with it.
+                    // ProtectEnable is written as zero or null along with it.
                     var config = default(UsbFlashProgrammer.VersionInfo2);
-                    config.IICEEPROMWPRegValue = 0;
+                    config.ProtectEnable = 0;
 
                     if (!protectionDevice.WriteConfig(config))
                     {
@@ -138,7 +138,7 @@ partial class BurnWorkflow
 
                     // The register value is parsed before the device is opened. It is logged in
                     // its original text form and written as the parsed number.
-                    uint wpRegisterValue = NumberHelper.HexStringToUint(UIInfo.Instance.IICEEPROMWPRegRemoveShow);
+                    uint wpRegisterValue = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegRemoveShow);
 
                     attempted = true;
                     UIInfo.LogInsertTitle($"{Langs.pre_deal}{ResourceDecryptor.LoadString(18820)}{Langs.professional}");
@@ -221,7 +221,7 @@ partial class BurnWorkflow
 
                     UIInfo.Instance.NoteAddLineString($"{Langs.remove_write_protection}");
 
-                    if (!flashDevice.WriteProtectionRegister(0))
+                    if (!flashDevice.WriteVersion(0))
                     {
                         throw new Exception($"{Langs.pre_deal_ng}{ResourceDecryptor.LoadString(8674)}");
                     }

@@ -20,7 +20,7 @@ namespace BinaryBurnVerification
     /// Returns true only when the whole image from FileBaseAddr to the end of the file matched the
     /// chip. Every other path, including an empty range or a thrown error, returns false.
     /// </summary>
-    public async Task<bool> VerifyAsync(bool showRes = false)
+    public static async Task<bool> VerifyAsync(bool showRes = false)
     {
       VerifyContext context;
       // With no image chosen the user is warned and the device is never opened.
@@ -35,7 +35,7 @@ namespace BinaryBurnVerification
         context.Succeeded = false;
         bool verified = false;
         bool started = false;
-        context.ErrorMessage = "";
+        context.Message = "";
         string errorMessage = "";
         // The note is cleared here because it is appended to the log as a whole when the run ends.
         UIInfo.Instance.NoteClear();
@@ -201,9 +201,9 @@ namespace BinaryBurnVerification
           {
             if (BurnPara.Instance.Stop)
             {
-              context.Device?.TrySetStoppedFlag();
-              context.VerifyLink?.TrySetStoppedFlag();
-              context.ProgramLink?.TrySetStoppedFlag();
+              context.Device?.TrySetStopFlag();
+              context.VerifyLink?.TrySetStopFlag();
+              context.ProgramLink?.TrySetStopFlag();
             }
             else if (context.Succeeded)
             {
@@ -259,7 +259,7 @@ namespace BinaryBurnVerification
               if (context.Succeeded)
                 await MessageDialogs.ShowMessageAsync(verify_ok + "!");
               else
-                await MessageDialogs.ShowMessageAsync(verify_ng + " - " + context.ErrorMessage);
+                await MessageDialogs.ShowMessageAsync(verify_ng + " - " + context.Message);
             }
           }
           // Stop is left set at the end of every run, whether or not it started.

@@ -61,6 +61,16 @@ namespace BitFields
         }
 
         /// <summary>
+        /// SetBits on a one-byte target, such as a packet header.
+        /// </summary>
+        internal static void SetBits(ref byte target, uint value, in int start_bit, in int end_bit)
+        {
+            uint bits = target;
+            SetBits(ref bits, value, in start_bit, in end_bit);
+            target = (byte)bits;
+        }
+
+        /// <summary>
         /// Reads the most significant digit first, so "101" gives 5. Past 32 digits the earliest
         /// ones shift out.
         /// </summary>

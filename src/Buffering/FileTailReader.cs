@@ -1,4 +1,3 @@
-using PrileNia.Resources;
 using System;
 using System.IO;
 
@@ -355,6 +354,14 @@ namespace Buffering
       return num1;
     }
 
+    /// <summary>
+    /// True when path is the file open in this window.
+    /// </summary>
+    internal bool IsBinFile(string path)
+    {
+      return this.stream != null && !string.IsNullOrEmpty(path) && string.Equals(System.IO.Path.GetFullPath(path), System.IO.Path.GetFullPath(this.filePath), StringComparison.OrdinalIgnoreCase);
+    }
+
     internal void UpdateChecksum()
     {
       // Zeroed first, so no path or no open file reports 0.
@@ -394,7 +401,6 @@ namespace Buffering
       if (this.fileOpened != null)
         this.fileOpened();
       this.UpdateChecksum();
-      UIInfo.Instance.FileSize = this.GetFileLength();
       return true;
     }
 

@@ -1,7 +1,6 @@
 using PrileNia;
 using PrileNia.Resources;
 using System.Collections.Generic;
-using static PrileNia.IAP.IAPInfo;
 
 namespace ChipData
 {
@@ -23,10 +22,13 @@ namespace ChipData
         List<flash_vendor0_type> flash_vendor0 = null;
 
         public static string Note => Langs.spi_flash_note;
+#if HIDDEN_CHIP_TABLES
+        // Reads a table that is not in the source (see Init); nothing calls it.
         public string GetDisplayLabel()
         {
             return global::KeyTables5.LookupTables.ResolvedPrefix;
         }
+#endif
 
         public FlashVendorRegistry() 
         {
@@ -37,10 +39,12 @@ namespace ChipData
         {
             // The order of this list is the search order. Name lookups use the first vendor whose
             // name matches, and GetChipsByCode uses the first vendor that holds the id. Calling
-            // Init again replaces the list.
+            // Init again replaces the list. The tables under HIDDEN_CHIP_TABLES are not in the
+            // source (the program's hidden chip data), so they stay out of the list.
             flash_vendor0 = new List<flash_vendor0_type>()
             {
                 global::Resources.ResourceTables.Writer,
+#if HIDDEN_CHIP_TABLES
                 VendorTablesB.VendorTableB.Vendor,
                 VendorTablesC.VendorTableC.Vendor,
                 CipherKeys.KeyTables5.VendorRecord,
@@ -52,7 +56,9 @@ namespace ChipData
                 Crypto.EncryptedTables.Writer,
                 TableSetOne.CodeTables.OutputWriter,
                 TableSetTwo.CodeTablesExtra.AltOutputWriter,
+#endif
                 KeyStore.KeyVault.Writer,
+#if HIDDEN_CHIP_TABLES
                 Cryptography.SubstitutionTables.TableRegistry.VendorConfig,
                 VendorTablesO.VendorTableO.Vendor,
                 CipherTables.KeyTables5.DefaultDescriptor,
@@ -64,6 +70,7 @@ namespace ChipData
                 Setup.Bootstrapper.VendorWriter,
                 StringKeys.StringKeyTable.KeyWriter,
                 Keys.KeyTables5.VendorWriter,
+#endif
                 Settings.ThemeTables.VendorTables
             };
         }
@@ -175,7 +182,7 @@ namespace ChipData
                     // sharing an id yield both names.
                     for (int i = 0; i < vendor.chip.Length; i++)
                     {
-                        if (vendor.chip[i].Registers.get_device_id() == id)
+                        if (vendor.chip[i].Registers.ChipCapacity() == id)
                         {
                             chips.Add(vendor.chip[i].Name);
                             found = true;

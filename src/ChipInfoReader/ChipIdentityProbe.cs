@@ -66,28 +66,30 @@ namespace ChipInfoReader
             FlashProgrammer programmer = null;
             string message = "";
             // Cleared first so an earlier result never survives a failed read.
-            UIInfo.Instance.fyZA8x7hd12FZnOp2N = null;
+            UIInfo.Instance.SfdpBytes = null;
 
             try
             {
                 UIInfo.Instance.NoteClear();
                 (bool result, bool retry, FlashProgrammer e) opened = await OtpBurner.OpenWriterAsync();
+                // Power-on alone (retry) is enough to need the cleanup below, even when setup failed.
+                retry = opened.retry;
+                if (retry)
+                    programmer = opened.e;
                 if (opened.result)
                 {
-                    retry = opened.retry;
-                    programmer = opened.e;
                     if (programmer != null)
                     {
                         (bool s, byte[] d) read = await ReadSfdp(programmer);
                         // Stored before the success check, so whatever came back is kept even when
                         // the note line is not added.
-                        UIInfo.Instance.fyZA8x7hd12FZnOp2N = read.d;
+                        UIInfo.Instance.SfdpBytes = read.d;
                         if (read.s)
                         {
-                            if (UIInfo.Instance.fyZA8x7hd12FZnOp2N != null && UIInfo.Instance.fyZA8x7hd12FZnOp2N.Length > 0)
+                            if (UIInfo.Instance.SfdpBytes != null && UIInfo.Instance.SfdpBytes.Length > 0)
                             {
                                 sfdpRead = true;
-                                string info = UIInfo.Instance.FhklXaABH9Eb0ptGPB74;
+                                string info = UIInfo.Instance.SfdpContent;
                                 UIInfo.Instance.NoteAddLineString(info);
                             }
                         }
@@ -146,26 +148,28 @@ namespace ChipInfoReader
             FlashProgrammer programmer = null;
             string message = "";
             // Cleared first so an earlier result never survives a failed read.
-            UIInfo.Instance.n7XR7UnKFi7LgcB7c = null;
+            UIInfo.Instance.FileBytes = null;
 
             try
             {
                 UIInfo.Instance.NoteClear();
                 (bool result, bool retry, FlashProgrammer e) opened = await OtpBurner.OpenWriterAsync();
+                // Power-on alone (retry) is enough to need the cleanup below, even when setup failed.
+                retry = opened.retry;
+                if (retry)
+                    programmer = opened.e;
                 if (opened.result)
                 {
-                    retry = opened.retry;
-                    programmer = opened.e;
                     if (programmer != null)
                     {
                         (bool s, byte[] d) read = await ReadUid(programmer);
-                        UIInfo.Instance.n7XR7UnKFi7LgcB7c = read.d;
+                        UIInfo.Instance.FileBytes = read.d;
                         if (read.s)
                         {
-                            if (UIInfo.Instance.n7XR7UnKFi7LgcB7c != null && UIInfo.Instance.n7XR7UnKFi7LgcB7c.Length > 0)
+                            if (UIInfo.Instance.FileBytes != null && UIInfo.Instance.FileBytes.Length > 0)
                             {
                                 uidRead = true;
-                                string info = UIInfo.Instance.WOsCn9lo2IswKcKN81V;
+                                string info = UIInfo.Instance.FileContent;
                                 UIInfo.Instance.NoteAddLineString(info);
                             }
                         }

@@ -46,13 +46,13 @@ namespace ChipUid
             SpiEepromProgrammer writer = null;
             string error = "";
             // Cleared first so that a failed run leaves no ID from an earlier chip.
-            UIInfo.Instance.UQIDBytes = null;
+            UIInfo.Instance.FileBytes = null;
 
             try
             {
                 UIInfo.Instance.NoteClear();
 
-                var GetUqidResult = await IIdPageWorkflow.GetChipIdentityAsync();
+                var GetUqidResult = await IIdPageWorkflow.PrepareWriterAsync();
                 bool identity_ok = GetUqidResult.Item1;
                 deviceConnected = GetUqidResult.Item2;
                 writer = GetUqidResult.Item3;
@@ -67,15 +67,15 @@ namespace ChipUid
 
                     var wrise_result = await UidReader.ReadUidBytesAsync(writer);
                     bool ret = wrise_result.ret;
-                    uiinfo.UQIDBytes = wrise_result.data;
+                    uiinfo.FileBytes = wrise_result.data;
                     uiinfo = null;
 
                     if (ret)
                     {
-                        if (UIInfo.Instance.UQIDBytes != null && UIInfo.Instance.UQIDBytes.Length > 0)
+                        if (UIInfo.Instance.FileBytes != null && UIInfo.Instance.FileBytes.Length > 0)
                         {
                             write_success = true;
-                            var notCont_UQID_Info = UIInfo.Instance.notConntMcuSlotUidText;
+                            var notCont_UQID_Info = UIInfo.Instance.FileContent;
                             UIInfo.Instance.NoteAddLineString(notCont_UQID_Info);
                         }
                     }

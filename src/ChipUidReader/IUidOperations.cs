@@ -2,8 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using PrileNia;
-using WinUSBNet;
-using ChipProgramming;
+using mgonkA7lnr6VcuwWirby;
 using DialogHelpers;
 using Localization;
 using LockService;
@@ -40,7 +39,7 @@ namespace ChipUidReader
                 Array.Fill<byte>(uid, 0xFF);
 
 
-                if (writer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.FlashRead, 0, uid, (uint)uid_id, 1000))
+                if (writer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadUniqueId, 0, uid, (uint)uid_id, 1000))
                 {
                     return (true, uid);
                 }
@@ -64,7 +63,7 @@ namespace ChipUidReader
             I2cEepromProgrammer? chip_obj = null;
 
             // Cleared first so a failed session never leaves the previous chip's UID behind.
-            UIInfo.Instance.UidBytes = null;
+            UIInfo.Instance.FileBytes = null;
 
             try
             {
@@ -80,12 +79,12 @@ namespace ChipUidReader
 
                         (bool is_success, byte[] version) = await ReadUid(chip_obj);
 
-                        uiInfo.UidBytes = version;
+                        uiInfo.FileBytes = version;
 
-                        if (is_success && UIInfo.Instance.UidBytes != null && UIInfo.Instance.UidBytes.Length > 0)
+                        if (is_success && UIInfo.Instance.FileBytes != null && UIInfo.Instance.FileBytes.Length > 0)
                         {
                             is_get_mcu_version = true;
-                            mcu_version = UIInfo.Instance.UidText;
+                            mcu_version = UIInfo.Instance.FileContent;
                             UIInfo.Instance.NoteAddLineString(mcu_version);
                         }
                     }

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices.ComTypes;
 namespace CompositeLayout
 {
     /// <summary>
-    /// Parts follow back to back at offsets 0, 12, 18, 21, 24, 28 and 31, for 35 bytes in total;
+    /// Parts follow back to back at offsets 0, 12, 18, 21, 24, 35 and 43, for 47 bytes in total;
     /// reordering shifts every later offset.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -13,10 +13,10 @@ namespace CompositeLayout
     {
         internal TwelveByteLayout.TwelveByteRecord TwelveBytePart;
         internal SixByteLayout.SixByteRecord SixBytePart;
-        internal TripleByteLayout.TripleByteRecord TripleBytePart;
-        internal HeaderLayout.TripleByteHeader HeaderPart;
-        internal ConfigLayouts.ConfigBlock ExtraPart;
-        internal SecurityLayouts.SecurityRegisters LastPart;
+        internal TripleByteLayout.TripleByteRecord SelUqidBlock;
+        internal HeaderLayout.TripleByteHeader UqidPageBlock;
+        internal ConfigLayouts.ConfigBlock RangeBlock;
+        internal SecurityLayouts.SecurityRegisters SpecialBlock;
         internal MixedWidthLayout.MixedWidthRecord MixedPart;
     }
 }

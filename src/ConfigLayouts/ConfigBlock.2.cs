@@ -1,3 +1,6 @@
+// Left out of the build: a second, shorter struct under the same name. The one built is in
+// ConfigBlock.cs, whose size makes the 123-byte flash record add up and whose members the callers use.
+#if false
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -15,3 +18,4 @@ namespace ConfigLayouts
         internal byte TrailingByte;
     }
 }
+#endif

@@ -18,32 +18,32 @@ namespace ConfigLayouts
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct ConfigBlock
 	{
-		internal byte ConfigByte0;
+		internal byte BaseRangeId;
 
-		internal byte ConfigByte1;
+		internal byte SecondRangeId;
 
-		internal byte ConfigByte2;
+		internal byte ThirdRangeId;
 
-		internal byte ConfigByte3;
+		internal byte FourthRangeId;
 
-		internal byte ConfigByte4;
+		internal byte BaseRangeMode;
 
-		internal byte ConfigByte5;
+		internal byte SecondRangeMode;
 
 		private byte nibbles;
 
 		private byte secondNibbles;
 
-		internal byte ConfigByte8;
+		internal byte ThirdRangeMode;
 
-		internal byte ConfigByte9;
+		internal byte FourthRangeMode;
 
 		private byte trailingNibbles;
 
 		/// <summary>
-		/// For nibbles 0xA7 this returns 7 and HighNibble returns 10.
+		/// For nibbles 0xA7 this returns 7 and BaseRangeIndex returns 10.
 		/// </summary>
-		internal byte LowNibble()
+		internal byte RangeCount()
 		{
 			uint dat = nibbles;
 			int start_bit = 0;
@@ -51,7 +51,7 @@ namespace ConfigLayouts
 			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
 		}
 
-		internal byte HighNibble()
+		internal byte BaseRangeIndex()
 		{
 			uint dat = nibbles;
 			int start_bit = 4;
@@ -62,7 +62,7 @@ namespace ConfigLayouts
 		/// <summary>
 		/// Only the low nibble of secondNibbles is exposed; no accessor reads its upper four bits.
 		/// </summary>
-		internal byte SecondLowNibble()
+		internal byte SecondRangeIndex()
 		{
 			uint dat = secondNibbles;
 			int start_bit = 0;
@@ -70,7 +70,7 @@ namespace ConfigLayouts
 			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
 		}
 
-		internal byte TrailingLowNibble()
+		internal byte ThirdRangeIndex()
 		{
 			uint dat = trailingNibbles;
 			int start_bit = 0;
@@ -78,7 +78,7 @@ namespace ConfigLayouts
 			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
 		}
 
-		internal byte TrailingHighNibble()
+		internal byte FourthRangeIndex()
 		{
 			uint dat = trailingNibbles;
 			int start_bit = 4;

@@ -76,8 +76,8 @@ namespace Cryptography2
 		}
 
 		/// <summary>
-		/// Returns 0 unless SectorMask() is exactly 4096. Above 16777216, a non-zero QqA8YoIu06
-		/// wins; otherwise uHG892Ou8s applies only when Ki28aifJT1 is non-zero.
+		/// Returns 0 unless SectorMask() is exactly 4096. Above 16777216, a non-zero SixBytePart.Byte2
+		/// wins; otherwise TwelveBytePart.Byte1 applies only when SixBytePart.Byte1 is non-zero.
 		/// </summary>
 		public byte GetSizeCode()
 		{
@@ -87,26 +87,26 @@ namespace Cryptography2
 			}
 			if (Registers.SectorSize() <= 16777216)
 			{
-				return ExtendedBlock.TwelveBytePart.uHG892Ou8s;
+				return ExtendedBlock.TwelveBytePart.Byte1;
 			}
 			byte sizeCode;
-			if (ExtendedBlock.SixBytePart.QqA8YoIu06 == 0)
+			if (ExtendedBlock.SixBytePart.Byte2 == 0)
 			{
-				if (ExtendedBlock.SixBytePart.Ki28aifJT1 == 0)
+				if (ExtendedBlock.SixBytePart.Byte1 == 0)
 				{
-					return ExtendedBlock.SixBytePart.QqA8YoIu06;
+					return ExtendedBlock.SixBytePart.Byte2;
 				}
-				sizeCode = ExtendedBlock.TwelveBytePart.uHG892Ou8s;
+				sizeCode = ExtendedBlock.TwelveBytePart.Byte1;
 			}
 			else
 			{
-				sizeCode = ExtendedBlock.SixBytePart.QqA8YoIu06;
+				sizeCode = ExtendedBlock.SixBytePart.Byte2;
 			}
 			return sizeCode;
 		}
 
 		/// <summary>
-		/// Needs BlockMask() 32768. Above 16777216 it returns 0 unless Ki28aifJT1 is non-zero.
+		/// Needs BlockMask() 32768. Above 16777216 it returns 0 unless SixBytePart.Byte1 is non-zero.
 		/// </summary>
 		public byte GetBlockCode()
 		{
@@ -116,12 +116,12 @@ namespace Cryptography2
 			}
 			if (Registers.SectorSize() <= 16777216)
 			{
-				return ExtendedBlock.TwelveBytePart.zoY87bb8ML;
+				return ExtendedBlock.TwelveBytePart.Byte2;
 			}
 			byte blockCode;
-			if (ExtendedBlock.SixBytePart.Ki28aifJT1 != 0)
+			if (ExtendedBlock.SixBytePart.Byte1 != 0)
 			{
-				blockCode = ExtendedBlock.TwelveBytePart.zoY87bb8ML;
+				blockCode = ExtendedBlock.TwelveBytePart.Byte2;
 			}
 			else
 			{
@@ -131,7 +131,7 @@ namespace Cryptography2
 		}
 
 		/// <summary>
-		/// Needs ChipMask() 65536. Above 16777216, a non-zero cpY8W7bOi0 wins over jBv8qXLFRv.
+		/// Needs ChipMask() 65536. Above 16777216, a non-zero SixBytePart.Byte3 wins over TwelveBytePart.Byte3.
 		/// </summary>
 		public byte GetSectorCode()
 		{
@@ -142,20 +142,20 @@ namespace Cryptography2
 			if (Registers.SectorSize() > 16777216)
 			{
 				byte sectorCode;
-				if (ExtendedBlock.SixBytePart.cpY8W7bOi0 == 0)
+				if (ExtendedBlock.SixBytePart.Byte3 == 0)
 				{
-					byte extended = ExtendedBlock.SixBytePart.Ki28aifJT1;
+					byte extended = ExtendedBlock.SixBytePart.Byte1;
 					if (extended == 0)
 					{
 						return 0;
 					}
-					sectorCode = ExtendedBlock.TwelveBytePart.jBv8qXLFRv;
+					sectorCode = ExtendedBlock.TwelveBytePart.Byte3;
 					return sectorCode;
 				}
-				sectorCode = ExtendedBlock.SixBytePart.cpY8W7bOi0;
+				sectorCode = ExtendedBlock.SixBytePart.Byte3;
 				return sectorCode;
 			}
-			return ExtendedBlock.TwelveBytePart.jBv8qXLFRv;
+			return ExtendedBlock.TwelveBytePart.Byte3;
 		}
 	}
 }

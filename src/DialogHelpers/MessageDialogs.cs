@@ -40,8 +40,9 @@ namespace DialogHelpers
             // marshalled onto the dispatcher.
             if (!System.Windows.Application.Current.Dispatcher.CheckAccess())
             {
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(
-                    async delegate { await ShowMessageBoxAsync(c, RootDlg, title); });
+                // InvokeAsync hands back the dialog's task; awaiting that too waits until it closes.
+                await await System.Windows.Application.Current.Dispatcher.InvokeAsync(
+                    () => ShowMessageBoxAsync(c, RootDlg, title));
                 return;
             }
             await ShowMessageBoxAsync(c, RootDlg, title);

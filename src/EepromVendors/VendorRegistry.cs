@@ -52,8 +52,12 @@ namespace EepromVendors
             {
                 // List order sets the order of GetVendorNames. It also decides which entry wins
                 // when two vendors share a name.
+                // The tables under HIDDEN_CHIP_TABLES are not in the source (the program's hidden
+                // chip data), so they stay out of the list.
                 vendors = new List<IICEEPROMLib.EEPROM24VendorType> {
-                    EepromChips2.EepromChipCatalog.Sajbut4UvF, Eeprom24Chips.Eeprom24ChipCatalog.VendorDetail,
+                    EepromChips2.EepromChipCatalog.Sajbut4UvF,
+#if HIDDEN_CHIP_TABLES
+                    Eeprom24Chips.Eeprom24ChipCatalog.VendorDetail,
                     Eeprom24Catalog.EepromChipCatalog.ChipVendor, nATOIN1Fx3mlSnqfIDn.TsoEwH1cuRlSisYZthy.hlL0xEaYVk,
                     tTxP8w0vVWQMV0eGMXB.BWvyRm0on1t3IRjA7D9.Mkl0kFDtIV, kIvtuk0ru0RrluEqRZl.Xt8moC0HKcQgG0ekO3u.xA9oaxs3rl,
                     EepromVendorData.EepromChipCatalog.VendorRecord, Eeprom24Chip.ChipCatalog2.VendorInfo,
@@ -64,6 +68,7 @@ namespace EepromVendors
                     QmodwKBSXhKp4IEOhqG.xxqs0wBtCT28kqa7jrI.hIjwVli4CT, hoHvLfwmtMkOc9GhUD9.CkAcrJw5EZSn28kAAyU.DcYwBgox6H,
                     IwlkPFwRrNVIjSEoMHv.hcof42wwEYNb3mXptEi.m5BKu0cuLd, yI9KFEKNTDdWtIT4w7h.z6k1L5KjijvVGxS3L4e.WKiKzMe79b,
                     d8uT7Ls7sQEegksjEDv.nEppaVs94fxPpKhPlQE.PW7smt9Wp1
+#endif
                 };
             }
         }

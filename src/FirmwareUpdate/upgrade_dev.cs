@@ -12,7 +12,7 @@ using MaterialDesignThemes.Wpf;
 using PrileNia;
 using PrileNia.Resources;
 using ChipData;
-using ChipProgramming;
+using mgonkA7lnr6VcuwWirby;
 using DialogHelpers;
 using Localization;
 using UsbSupport;
@@ -77,7 +77,7 @@ namespace FirmwareUpdate {
 					UIInfo.LogInsertTitle(Langs.upgrade);
 					UIInfo.Instance.NoteAddLineString(Langs.start_upgrade);
 					session?.StartCommand();
-					UsbFlashProgrammer.ProgramResult result = session.FlashImage(firmware, firmware.Length, regInfo.Value, new UsbFlashProgrammer.ProgressCallback(ReportProgress));
+					UsbFlashProgrammer.ProgramResult result = session.FlashImage(firmware, firmware.Length, regInfo.Value, new UsbFlashProgrammer.ProgressCallback(SetProgress));
 					session.ResetCommand();
 					// The default value of ProgramResult counts as success. Any other value is
 					// shown by name.
@@ -233,9 +233,9 @@ namespace PrileNia.FlashSel
 				if (list.SelectedIndex >= 0)
 				{
 					ChipObj chipObj = default(ChipObj);
-					chipObj.ChipType = FlashVendorRegistry.type;
-					chipObj.ChipManu = Manu;
-					chipObj.ChipModel = list.SelectedItem.ToString();
+					chipObj.Description = FlashVendorRegistry.type;
+					chipObj.Manufacturer = Manu;
+					chipObj.Model = list.SelectedItem.ToString();
 					// Closes the dialog and returns the chosen chip as its result.
 					DialogHost.CloseDialogCommand.Execute(chipObj, null);
 				}

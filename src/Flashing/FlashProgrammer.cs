@@ -17,6 +17,7 @@ class FlashProgrammer : ChipProgrammer
 {
     protected string modelName;
     protected string variantName;
+    protected string prod_type;
     public Cryptography2.ChipInfo currentDevice;
 
     public byte GetLevel()
@@ -134,14 +135,14 @@ class FlashProgrammer : ChipProgrammer
             tx_idx |= 0x80;
         rsp = [];
         // Any non-zero index sets the high bit.
-        return reg_getex(UsbFlashProgrammer.UsbCommand.BootControl, tx_idx, out rsp, wantbyte);
+        return TryReceiveData(UsbFlashProgrammer.UsbCommand.BootControl, tx_idx, out rsp, wantbyte);
     }
 
     public bool Obp2ReportForPercent(out byte per)
     {
         // A failed read leaves 0xFF, so callers must check the return value instead of the byte.
         per = 0xFF;
-        if (reg_getex(UsbFlashProgrammer.UsbCommand.FlashControl, 2, out var prssrp, 1)
+        if (TryReceiveData(UsbFlashProgrammer.UsbCommand.FlashControl, 2, out var prssrp, 1)
             && prssrp.Length == 1)
         {
             per = prssrp[0];
@@ -154,7 +155,7 @@ class FlashProgrammer : ChipProgrammer
     public bool ReadIdentityPair(out uint[] info)
     {
         info = [];
-        if (reg_getex(UsbFlashProgrammer.UsbCommand.FlashControl, 6, out var prssrp, 8)
+        if (TryReceiveData(UsbFlashProgrammer.UsbCommand.FlashControl, 6, out var prssrp, 8)
             && prssrp.Length == 8)
         {
             info = new uint[2];
@@ -187,7 +188,7 @@ class FlashProgrammer : ChipProgrammer
         byte tx_idx = 16;
         if (UIInfo.Instance.ChipCheckIndex != 0)
             tx_idx |= 0x80;
-        if (reg_getex(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var ret, 1))
+        if (TryReceiveData(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var ret, 1))
         {
             // Failure also returns 0, so a real zero can't be told apart from a failed read.
             return ret[0];
@@ -214,7 +215,7 @@ class FlashProgrammer : ChipProgrammer
         byte tx_idx = 18;
         if (UIInfo.Instance.ChipCheckIndex != 0)
             tx_idx |= 0x80;
-        if (reg_getex(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var ret, 2))
+        if (TryReceiveData(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var ret, 2))
         {
             // The reply is little-endian. The bytes [0x34, 0x12] give 0x1234. Failure returns 0.
             return (((ushort)(((ushort)((ret)[1] << 8)) | (ret)[0])));
@@ -372,7 +373,7 @@ class FlashProgrammer : ChipProgrammer
             byte tx_idx = 43;
             if (UIInfo.Instance.ChipCheckIndex != 0)
                 tx_idx |= 0x80;
-            if (reg_getex(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var rsp, 1) && rsp.Length == 1)
+            if (TryReceiveData(UsbFlashProgrammer.UsbCommand.FlashControl, tx_idx, out var rsp, 1) && rsp.Length == 1)
             {
                 ret = true;
                 padst = rsp[0];
@@ -550,7 +551,7 @@ class FlashProgrammer : ChipProgrammer
         return await Task.Run(() => WaitEraseReadyAsync());
     }
 
-    public async Task<bool> Obp2FlashCrty(EraseModeEnum erase_mode, uint start_addr, uint end_addr)
+    public async Task<bool> EraseRangeAsync(EraseModeEnum erase_mode, uint start_addr, uint end_addr)
     {
         bool ret_flag = false;
         await Task.Run(() =>

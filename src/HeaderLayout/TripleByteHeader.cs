@@ -10,7 +10,7 @@ namespace HeaderLayout
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     struct TripleByteHeader
     {
-        internal byte FirstByte;
+        internal byte Supported;
         internal byte SecondByte;
         internal byte ThirdByte;
     }

@@ -97,7 +97,7 @@ namespace HexControl
             Sum = label.Window.GetChecksum();
             if (label.Window.GetFileLength() > 0)
             {
-                foreach (AddressLayout.AddressRecord item in label.Changes)
+                foreach (AddressRecord item in label.Changes)
                 {
                     // Edits at or beyond the file length are left out of the sum.
                     if (item.addr < label.Window.GetFileLength())
@@ -129,7 +129,7 @@ namespace HexControl
 
             try
             {
-                foreach (AddressLayout.AddressRecord item in label.Changes)
+                foreach (AddressRecord item in label.Changes)
                 {
                     label.Window.Seek(item.addr, SeekOrigin.Begin);
                     label.Window.WriteByte(item.SecondByte);
@@ -182,7 +182,7 @@ namespace HexControl
             FileStream f = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
 
             byte[] arrWrite = new byte[1];
-            foreach (AddressLayout.AddressRecord item in label.Changes)
+            foreach (AddressRecord item in label.Changes)
             {
                 // Seeking past the end of the copy and writing extends it.
                 f.Seek(item.addr, SeekOrigin.Begin);
@@ -323,6 +323,8 @@ namespace HexControl
             // made from the bar.
             label.Window.AddPositionChanged(UpdateScrollBar);
             label.Window.AddFileChanged(OnWindowFileChanged);
+            // A newly opened file resets the bar to its length.
+            label.Window.AddFileOpened(UpdateScrollBar);
 
             label.OnHexModify += label_OnHexModify;
         }
@@ -341,7 +343,7 @@ namespace HexControl
             else if (e.ScrollEventType == ScrollEventType.SmallIncrement)
             {
                 // Steps down only while bytes remain past the last address shown.
-                if ((label.Window.GetLastAddress() + 1) < label.Window.GetFileLength())
+                if ((label.Window.GetWindowEnd() + 1) < label.Window.GetFileLength())
                 {
                     label.Window.SetPosition(label.Window.GetPosition() + 16);
                     label.RefreshView();

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Reflection;
-using JsonNET;
+using System.IO;
 
 namespace HttpDownload
 {

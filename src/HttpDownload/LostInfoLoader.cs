@@ -5,10 +5,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using NEXPro.Infrastructure.Codec.URL;
-using NEXPro.Infrastructure.Codec.CharCodec;
-using NEXPro.Infrastructure.Codec.Real;
-using NEXPro.Infrastructure.Codec.BitCodec;
 #nullable enable
 namespace HttpDownload
 {

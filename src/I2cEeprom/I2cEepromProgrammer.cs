@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using CommunityToolkit.Mvvm.Messaging;
 
-using WinUSBNet;
 
 using Localization;
 
@@ -94,7 +93,7 @@ namespace I2cEeprom
         public (bool, LockState) ReadStatus()
         {
             byte[] data;
-            if (TryReadData(UsbCommand.EEPROM24_Config, 4, out data, 1))
+            if (TryReceiveData(UsbCommand.EEPROM24_Config, 4, out data, 1))
             {
                 // Only the first returned byte is used, cast straight to LockState.
                 return (true, (LockState)data[0]);
@@ -113,7 +112,7 @@ namespace I2cEeprom
         public (bool, uint) ReadSerialNumber()
         {
             byte[] data;
-            if (TryReadData(UsbCommand.EEPROM24_Config, 6, out data, 4))
+            if (TryReceiveData(UsbCommand.EEPROM24_Config, 6, out data, 4))
             {
                 return (true, BitConverter.ToUInt32(data, 0));
             }

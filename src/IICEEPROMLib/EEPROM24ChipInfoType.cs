@@ -77,24 +77,24 @@ namespace IICEEPROMLib
         {
             return  "Eeprom Type:" + Cap.UintToString(TotalSize) + "\r\n" +
                     "FrequencyInKhz:" + DecHelper.UintToString(PageSize) + "\r\n" +
-                    "PlaneTypeWeightValue:0x" + HexHelper.UintToString(ManufacturerId, 0) + "\r\n" +
-                    "PlaneTypeWeightValueMask:0x" + HexHelper.UintToString(DeviceCode, 0) + "\r\n" +
+                    "PlaneTypeWeightValue:" + HexHelper.UintToString(ManufacturerId, 0) + "\r\n" +
+                    "PlaneTypeWeightValueMask:" + HexHelper.UintToString(DeviceCode, 0) + "\r\n" +
                     "PlaneToColumnRatio:" + DecHelper.UintToString(MajorVersion) + "\r\n" +
                     "PageToColumnRatio:" + DecHelper.UintToString(MinorVersion) + "\r\n" +
                     "VoltageBy10:" + (OperatingVoltage/10.0) + "\r\n" +
-                    "BusOwnershipNoDelayWeightValue:0x" + HexHelper.UintToString(Flags, 0) + "\r\n" +
-                    "WaitTimeAfterBit8or9To0:0x" + HexHelper.UintToString(SerialNumber, 0) + "\r\n" +
+                    "BusOwnershipNoDelayWeightValue:" + HexHelper.UintToString(Flags, 0) + "\r\n" +
+                    "WaitTimeAfterBit8or9To0:" + HexHelper.UintToString(SerialNumber, 0) + "\r\n" +
                     "WaitTimeAfterBit8or9To1:" + DecHelper.UintToString(WriteDelayMs) + "\r\n" +
                     "TrreTimingCount:" + BankIndex + "\r\n" +
-                    "BusOwnershipNoDelayWeightValue:0x" + HexHelper.UintToString(ControlFlags, 0) + "\r\n" +
-                    "FirstColumnAddress:0x" + HexHelper.UintToString(BlockAddress, 0) + "\r\n" +
-                    "FirstColumnAddressValue:0x" + HexHelper.UintToString(BlockAddressValue, 0) + "\r\n" +
-                    "FirstColumnAddressMask:0x" + HexHelper.UintToString(WriteProtectBits, 0) + "\r\n" +
-                    "LastColumnAddress:0x" + HexHelper.UintToString(Checksum, 0) + "\r\n" +
+                    "BusOwnershipTimingWeightValue:" + HexHelper.UintToString(ControlFlags, 0) + "\r\n" +
+                    "FirstColumnAddress:" + HexHelper.UintToString(BlockAddress, 0) + "\r\n" +
+                    "FirstColumnAddressValue:" + HexHelper.UintToString(BlockAddressValue, 0) + "\r\n" +
+                    "FirstColumnAddressMask:" + HexHelper.UintToString(WriteProtectBits, 0) + "\r\n" +
+                    "LastColumnAddress:" + HexHelper.UintToString(Checksum, 0) + "\r\n" +
                     "LastColumnAddressValue:" + DecHelper.UintToString(Retries) + "\r\n" +
-                    "LastColumnAddressMask:0x" + HexHelper.UintToString(StatusByte, 0) + "\r\n" +
-                    "WbufColumnAddress:0x" + HexHelper.UintToString(MaxFrequency, 0) + "\r\n" +
-                    "DwlstColumnAddress:0x" + HexHelper.UintToString(Timeout, 0) + "\r\n" +
+                    "LastColumnAddressMask:" + HexHelper.UintToString(StatusByte, 0) + "\r\n" +
+                    "WbufColumnAddress:" + HexHelper.UintToString(MaxFrequency, 0) + "\r\n" +
+                    "DwlstColumnAddress:" + HexHelper.UintToString(Timeout, 0) + "\r\n" +
                     "DefaultByteValueInDwlbr_tagEEPROM_ADDR:" + DecHelper.UintToString(Priority) + "\r\n";
         }
     }

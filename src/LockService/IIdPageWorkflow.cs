@@ -572,11 +572,11 @@ namespace LockService
                     {
                         if (Chip)
                         {
-                            // A manual stop cancels the operation and skips both the sound and the
+                            // A manual stop sets the stop flag and skips both the sound and the
                             // result flag.
                             if (BurnPara.Instance.Stop)
                             {
-                                writer?.CancelOperation();
+                                writer?.TrySetStopFlag();
                             }
                             else if (IDPage)
                             {

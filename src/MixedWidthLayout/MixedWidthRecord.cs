@@ -5,7 +5,8 @@ using System.Runtime.InteropServices.ComTypes;
 namespace MixedWidthLayout
 {
     /// <summary>
-    /// Same layout as ConfigBlock: the ushort is at offset 1 and the total is 4 bytes.
+    /// Same layout as the ConfigBlock left out in ConfigBlock.2.cs: the ushort is at offset 1 and
+    /// the total is 4 bytes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     struct MixedWidthRecord

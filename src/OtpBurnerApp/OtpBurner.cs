@@ -786,12 +786,12 @@ namespace OtpBurnerApp
                         {
                             if (act)
                             {
-                                // When Stop was set, the writer is cancelled instead of getting a
+                                // When Stop was set, the writer gets the stop flag instead of a
                                 // pass or fail flag and sound. It is still mode-reset and closed
                                 // after that.
                                 if (PrileNia.Resources.BurnPara.Instance.Stop)
                                 {
-                                    wr?.Cancel();
+                                    wr?.TrySetStopFlag();
                                 }
                                 else if (done)
                                 {

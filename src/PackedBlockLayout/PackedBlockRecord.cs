@@ -11,16 +11,16 @@ namespace PackedBlockLayout
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     struct PackedBlockRecord
     {
-        internal byte Byte1;
-        internal byte Byte2;
-        internal byte Byte3;
-        internal byte Byte4;
+        internal byte OtpBlockCount;
+        internal byte LockRegisterFlag;
+        internal byte LockRegisterValue;
+        internal byte LockCommand;
         internal byte Byte5;
         internal byte Byte6;
         internal byte Byte7;
-        internal SectorLayouts.SectorMapEntry Part1;
-        internal SectorLayouts.SectorMapEntry Part2;
-        internal SectorLayouts.SectorMapEntry Part3;
-        internal SectorLayouts.SectorMapEntry Part4;
+        internal SectorLayouts.SectorMapEntry Block1;
+        internal SectorLayouts.SectorMapEntry Block2;
+        internal SectorLayouts.SectorMapEntry Block3;
+        internal SectorLayouts.SectorMapEntry Block4;
     }
 }

@@ -275,9 +275,9 @@ namespace PrileNia
             string culture = LocalizeDictionary.Instance.Culture?.Name ?? "en-US";
             if (culture.StartsWith("zh", StringComparison.OrdinalIgnoreCase))
             {
-                return !string.IsNullOrEmpty(ad.En) ? ad.En : ad.Cn;
+                return !string.IsNullOrEmpty(ad.Cn) ? ad.Cn : ad.En;
             }
-            return !string.IsNullOrEmpty(ad.Cn) ? ad.Cn : ad.En;
+            return !string.IsNullOrEmpty(ad.En) ? ad.En : ad.Cn;
         }
     }
 }

@@ -1,7 +1,5 @@
-using Awesome_Writer_APM.IAP;
 using DeviceAccess;
 using DialogHelpers;
-using PrileNia.adv;
 using PrileNia.Resources;
 using System;
 using System.Globalization;
@@ -10,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using static PrileNia.IAP.IAPInfo;
 
 namespace PrileNia
 {
@@ -33,7 +30,7 @@ namespace PrileNia
                     return;
                 }
                 AdInfo info = await AdManager.GetNewAdAsync();
-                if (info != null && !AdManager.ContainsId(info.Id) && info.IsVisible)
+                if (info != null && !AdManager.ContainsId(info.Id) && (info.Show == "1" || (bool.TryParse(info.Show, out bool show) && show)))
                 {
                     // Lang 2 is what first run stores for non-Chinese cultures, so it gets the
                     // English text. Both 0 and 1 get the Cn text.
@@ -158,19 +155,19 @@ namespace PrileNia
         {
             if (Config.Instance.Default.First_run)
             {
-                // Example mapping: zh-TW gives 0, zh-CN gives 1, en-US gives 2. Any other zh name,
-                // such as zh-HK, gives 1.
+                // The values follow LangsIdx: zh-TW gives 1, zh-CN gives 0, en-US gives 2. Any other
+                // zh name, such as zh-HK, gives 0.
                 var culture = CultureInfo.CurrentUICulture;
                 Thread.CurrentThread.CurrentUICulture = culture;
                 if(culture.TwoLetterISOLanguageName == "zh")
                 {
                     if(culture.Name == "zh-TW")
                     {
-                        Config.Instance.Default.Lang = 0;
+                        Config.Instance.Default.Lang = (int)LangsIdx.zh_TW;
                     }
                     else
                     {
-                        Config.Instance.Default.Lang = 1;
+                        Config.Instance.Default.Lang = (int)LangsIdx.zh_CN;
                     }
                 }
                 else

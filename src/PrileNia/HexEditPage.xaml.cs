@@ -1,4 +1,5 @@
 using HexControl;
+using MaterialDesignThemes.Wpf;
 using PrileNia.MyControl;
 using PrileNia.Resources;
 using Microsoft.Win32;
@@ -93,8 +94,14 @@ namespace PrileNia
 
         private void bin_file_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // The checksum is recomputed only when BinPath passes IsBinFile.
-            if (hex.label.File.IsBinFile(UIInfo.Instance.BinPath))
+            // Each new BinPath is opened in the view; the checksum is recomputed only when
+            // BinPath passes IsBinFile.
+            if (!hex.label.Window.IsBinFile(UIInfo.Instance.BinPath))
+            {
+                hex.label.Window.OpenFile(UIInfo.Instance.BinPath);
+                UIInfo.Instance.FileSize = hex.GetFileLength();
+            }
+            if (hex.label.Window.IsBinFile(UIInfo.Instance.BinPath))
             {
                 UpdateCheckSum();
             }
@@ -178,7 +185,7 @@ namespace PrileNia
         private void save_as_Click(object sender, RoutedEventArgs e)
         {
             // Save As does nothing until a file with a non-empty path is open.
-            if (hex.label.File.Path != null && hex.label.File.Path != "")
+            if (hex.label.Window.Path != null && hex.label.Window.Path != "")
             {
                 string? filePath = SelectSaveFile("del.bin");
                 if (filePath != null)

@@ -56,7 +56,7 @@ namespace PrileNia
         {
             // Only the running button stays enabled, so pressing it again sets Stop instead of
             // starting another operation.
-            if (e.PropertyName == PrileNia.Resources.BurnPara.NameOf.Process)
+            if (e.PropertyName == nameof(PrileNia.Resources.BurnPara.Process))
             {
                 if (PrileNia.Resources.BurnPara.Instance.Process > 0)
                 {
@@ -264,7 +264,7 @@ namespace PrileNia
             }
             else
             {
-                bool set_erase = await BinVerification.Verifier.RunShowResultAsync(true);
+                bool set_erase = await BinVerification.Verifier.EraseAsync(true);
             }
         }
 
@@ -283,7 +283,7 @@ namespace PrileNia
             }
             else
             {
-                bool set_burn = await BinVerification.Verifier.ShowResultAsync(true);
+                bool set_burn = await BinVerification.Verifier.WriteBinAsync(true);
             }
         }
 
@@ -302,7 +302,7 @@ namespace PrileNia
             }
             else
             {
-                bool set_verify = await BinVerification.Verifier.ConfirmAsync(true);
+                bool set_verify = await BinVerification.Verifier.Verify(true);
             }
         }
 
@@ -321,7 +321,7 @@ namespace PrileNia
             }
             else
             {
-                bool set_verify = await BinVerification.Verifier.ConfirmVerifyAsync(true);
+                bool set_verify = await BinVerification.Verifier.ReadChipAsync(true);
             }
         }
 
@@ -340,7 +340,7 @@ namespace PrileNia
             }
             else
             {
-                bool set_blank = await BinVerification.Verifier.BlankCheckAsync(true);
+                bool set_blank = await BinVerification.Verifier.CheckBlankAsync(true);
             }
         }
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "VSTHRD100:避免使用 Async Void 方法", Justification = "Supper.")]
@@ -373,7 +373,7 @@ namespace PrileNia
                     || (OtpBurnerApp.OtpBurner.IsAutoAddToNormEnabled() && await OtpBurnerApp.OtpBurner.ShowAutoLockWarningAsync());
                 if (confirm)
                 {
-                    bool set_Auto = await BinVerification.Verifier.RunAutoAsync(true);
+                    bool set_Auto = await BinVerification.Verifier.RunAutoProcessAsync(true);
                 }
             }
         }

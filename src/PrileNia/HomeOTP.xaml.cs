@@ -1,7 +1,5 @@
-using PrileNia.Interface;
 using PrileNia.Resources;
-using PrileNia.Usb;
-using ChipProgramming;
+using mgonkA7lnr6VcuwWirby;
 using OtpBurnerApp;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;

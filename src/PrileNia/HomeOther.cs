@@ -23,16 +23,16 @@ namespace PrileNia
         private async void OnSaveSfdpClick(object c, RoutedEventArgs e)
         {
             // Only a null array counts as no data, so an empty array is still saved.
-            if (UIInfo.Instance.SfdpData != null)
+            if (UIInfo.Instance.SfdpBytes != null)
             {
                 // The suggested name is the chip name plus the byte count, so 256 bytes of SFDP
                 // gives "<ChipName>_256.bin".
                 string path = FolderFile.ShowSaveFileDialog(Langs.save, "bin", "",
-                    $"{UIInfo.Instance.ChipName}_{UIInfo.Instance.SfdpData.Length}.bin");
+                    $"{UIInfo.Instance.ChipName}_{UIInfo.Instance.SfdpBytes.Length}.bin");
                 // A null or empty path writes nothing.
                 if (!string.IsNullOrEmpty(path))
                 {
-                    File.WriteAllBytes(path, UIInfo.Instance.SfdpData);
+                    File.WriteAllBytes(path, UIInfo.Instance.SfdpBytes);
                 }
                 return;
             }

@@ -78,7 +78,7 @@ namespace PrileNia
         }
         private void Instance_PropertyChanged(object sender, PropertyChangedEventArgs c)
         {
-            if (c.PropertyName == nameof(UIInfo.WriteStatusPCBA))
+            if (c.PropertyName == nameof(BurnPara.ProcessAuto))
             {
                 // The parameter panel is editable only while ProcessAuto is off.
                 para.IsEnabled = !BurnPara.Instance.ProcessAuto;
@@ -134,17 +134,17 @@ namespace PrileNia
                 // The setter reads elements 0 and 1, so the array must hold at least two entries.
                 // ChipCheckIndex becomes -1 for none, -2 for both, 0 for the first slot only and 1
                 // for the second slot only.
-                if (ChipProgrammer.GetIdState(chipId[0]) == ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(chipId[1]) == ChipProgrammer.IdState.None)
+                if (ChipProgrammer.GetIdState(chipId[0]) == ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(chipId[1]) == ChipProgrammer.IdState.Null)
                 {
                     chip_sel.arr.Content = Langs.uncheck;//未检测
                     UIInfo.Instance.ChipCheckIndex = -1;
                 }
-                else if (ChipProgrammer.GetIdState(chipId[0]) != ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(chipId[1]) != ChipProgrammer.IdState.None)
+                else if (ChipProgrammer.GetIdState(chipId[0]) != ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(chipId[1]) != ChipProgrammer.IdState.Null)
                 {
                     chip_sel.arr.Content = Langs.two;//双片
                     UIInfo.Instance.ChipCheckIndex = -2;
                 }
-                else if (ChipProgrammer.GetIdState(chipId[0]) != ChipProgrammer.IdState.None)
+                else if (ChipProgrammer.GetIdState(chipId[0]) != ChipProgrammer.IdState.Null)
                 {
                     chip_sel.arr.Content = Langs.spi_flash;
                     UIInfo.Instance.ChipCheckIndex = 0;
@@ -193,12 +193,12 @@ namespace PrileNia
                                 if (node.TryReadDeviceIds(out uint[] id))
                                 {
                                     ChipId = id;
-                                    if (ChipProgrammer.GetIdState(id[0]) == ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(id[1]) == ChipProgrammer.IdState.None)
+                                    if (ChipProgrammer.GetIdState(id[0]) == ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(id[1]) == ChipProgrammer.IdState.Null)
                                     {
                                         SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                         await MessageDialogs.ShowMessageAsync(Langs.check_not_find, null, null);
                                     }
-                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.None)
+                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.Null)
                                     {
                                         SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                         await MessageDialogs.ShowMessageAsync(Langs.not_sup_two, null, null);
@@ -208,19 +208,19 @@ namespace PrileNia
                                         // Exactly one slot is non-None here, and that slot's ID is
                                         // used.
                                         uint chip_id;
-                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None)
+                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null)
                                             chip_id = id[0];
                                         else
                                             chip_id = id[1];
                                         m_last_chip_id = chip_id;
 
-                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.Eeprom)
+                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.PreAssocated)
                                         {
                                             SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                             chip_sel.listType.SelectedIndex = 1;
                                             await MessageDialogs.ShowMessageAsync(Langs.find_eeprom, null, null);
                                         }
-                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.SpiEeprom)
+                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.AssocatedByMe)
                                         {
                                             SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                             chip_sel.listType.SelectedIndex = 2;
@@ -253,7 +253,7 @@ namespace PrileNia
                                                     // selection is kept.
                                                     if (ret.HasValue)
                                                     {
-                                                        chip_sel.listChip.SelectedItem = ret.Value.ChipType;
+                                                        chip_sel.listChip.SelectedItem = ret.Value.Model;
                                                     }
                                                 }
                                             }
@@ -327,12 +327,12 @@ namespace PrileNia
                                 if (node.TryReadDeviceIds(out uint[] id))
                                 {
                                     ChipId = id;
-                                    if (ChipProgrammer.GetIdState(id[0]) == ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(id[1]) == ChipProgrammer.IdState.None)
+                                    if (ChipProgrammer.GetIdState(id[0]) == ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(id[1]) == ChipProgrammer.IdState.Null)
                                     {
                                         SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                         await MessageDialogs.ShowMessageAsync(Langs.check_not_find, null, null);
                                     }
-                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.None)
+                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.Null)
                                     {
                                         SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                         await MessageDialogs.ShowMessageAsync(Langs.not_sup_two, null, null);
@@ -343,12 +343,12 @@ namespace PrileNia
                                         // that shows a warning.
                                         ret = true;
                                         uint chip_id;
-                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None)
+                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null)
                                             chip_id = id[0];
                                         else
                                             chip_id = id[1];
 
-                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.Eeprom)
+                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.PreAssocated)
                                         {
                                             // The previous type index is captured before the
                                             // assignment so that the check below can tell whether
@@ -364,7 +364,7 @@ namespace PrileNia
                                                 ret = false;
                                             }
                                         }
-                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.SpiEeprom)
+                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.AssocatedByMe)
                                         {
                                             int select = chip_sel.listType.SelectedIndex; chip_sel.listType.SelectedIndex = 2;
                                             if (m_last_chip_id != chip_id || select != chip_sel.listType.SelectedIndex)
@@ -396,8 +396,8 @@ namespace PrileNia
                                                         if (recommand.HasValue)
                                                         {
                                                             chip_sel.listType.SelectedIndex = 0;
-                                                            chip_sel.listMFR.SelectedItem = recommand.Value.Mfr;
-                                                            chip_sel.listChip.SelectedItem = recommand.Value.ChipType;
+                                                            chip_sel.listMFR.SelectedItem = recommand.Value.Manufacturer;
+                                                            chip_sel.listChip.SelectedItem = recommand.Value.Model;
                                                         }
                                                     }
                                                 }
@@ -479,28 +479,28 @@ namespace PrileNia
                                     ChipId = id;
                                     // The deep variant shows no dialog when nothing is found and
                                     // returns false.
-                                    if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.None)
+                                    if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null && ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.Null)
                                     {
                                         SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                         await MessageDialogs.ShowMessageAsync(Langs.not_sup_two, null, null);
                                     }
-                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None || ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.None)
+                                    else if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null || ChipProgrammer.GetIdState(id[1]) != ChipProgrammer.IdState.Null)
                                     {
                                         // In the deep variant the EEPROM types are selected
                                         // without a warning, and only an unknown flash ID produces
                                         // a message.
                                         ret = true;
                                         uint chip_id;
-                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.None)
+                                        if (ChipProgrammer.GetIdState(id[0]) != ChipProgrammer.IdState.Null)
                                             chip_id = id[0];
                                         else
                                             chip_id = id[1];
 
-                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.Eeprom)
+                                        if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.PreAssocated)
                                         {
                                             chip_sel.listType.SelectedIndex = 1;
                                         }
-                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.SpiEeprom)
+                                        else if (ChipProgrammer.GetIdState(chip_id) == ChipProgrammer.IdState.AssocatedByMe)
                                         {
                                             chip_sel.listType.SelectedIndex = 2;
                                         }
@@ -521,8 +521,8 @@ namespace PrileNia
                                                         var recommand = await MessageDialogs.SelectChipAsync(chip, mfr, null);
                                                         if (recommand.HasValue)
                                                         {
-                                                            chip_sel.listMFR.SelectedItem = recommand.Value.Mfr;
-                                                            chip_sel.listChip.SelectedItem = recommand.Value.ChipType;
+                                                            chip_sel.listMFR.SelectedItem = recommand.Value.Manufacturer;
+                                                            chip_sel.listChip.SelectedItem = recommand.Value.Model;
                                                         }
                                                     }
                                                 }

@@ -9,6 +9,7 @@ using BinaryBurnVerification;
 using PrileNia.Resources;
 using MaterialDesignThemes.Wpf;
 using OtpBurnerApp;
+using mgonkA7lnr6VcuwWirby;
 
 namespace PrileNia
 {
@@ -248,7 +249,7 @@ namespace PrileNia
                 BurnPara.Instance.Stop = true;
                 return;
             }
-            await BurnWorkflow.ValidateAsync(true);
+            await BurnWorkflow.EraseModeProAsync(true);
         }
 
         private async void OnWriteClick(object sender, RoutedEventArgs e)
@@ -260,7 +261,7 @@ namespace PrileNia
                 BurnPara.Instance.Stop = true;
                 return;
             }
-            await BurnWorkflow.EraseAsync(true);
+            await BurnWorkflow.WriteAsync(true);
         }
 
         private async void OnVerifyClick(object sender, RoutedEventArgs e)
@@ -272,7 +273,7 @@ namespace PrileNia
                 BurnPara.Instance.Stop = true;
                 return;
             }
-            await BurnWorkflow.WriteAsync(true);
+            await BurnWorkflow.VerifyAsync(true);
         }
 
         private async void OnAutoClick(object sender, RoutedEventArgs e)
@@ -290,7 +291,7 @@ namespace PrileNia
             // The warning is shown only when auto-add is enabled, and declining it aborts.
             if (OtpBurner.IsAutoAddToNormEnabled() && !await OtpBurner.ShowAutoLockWarningAsync())
                 return;
-            await BurnWorkflow.Auto(true);
+            await BurnWorkflow.RunAutoProcessAsync(true);
         }
 
         private void OnReset(object sender, RoutedEventArgs e)
@@ -326,12 +327,12 @@ namespace PrileNia
         /// </summary>
         private async void preprocess_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PreDeal(true);
+            await BurnWorkflow.RemoveProtectionAsync(true);
         }
 
         private async void postprocess_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PostProcess(true);
+            await BurnWorkflow.BurnGlbProcess(true);
         }
     }
 }

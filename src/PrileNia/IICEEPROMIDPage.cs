@@ -113,7 +113,7 @@ namespace PrileNia
                 read.IsEnabled = false;
                 lock_btn.IsEnabled = false;
                 check_chip.IsEnabled = false;
-                otp_go.Content = "Auto_START";
+                otp_go.Content = OtpBurnerApp.BurnOTPControl.UITitle_OTP_Stop;
             }
             else
             {
@@ -124,7 +124,7 @@ namespace PrileNia
                 read.IsEnabled = true;
                 lock_btn.IsEnabled = true;
                 check_chip.IsEnabled = true;
-                otp_go.Content = "Fail_Auto";
+                otp_go.Content = OtpBurnerApp.BurnOTPControl.UITitle_AUTO_OTP;
             }
         }
         /// <summary>
@@ -207,7 +207,7 @@ namespace PrileNia
                 // Opens in the folder of the last chosen ID page file.
                 openFile.InitialDirectory = Path.GetDirectoryName(UIInfo.Instance.IDPageFilePath);
             }
-            openFile.Filter = "IIC_id_file_filter";
+            openFile.Filter = Langs.bin_file + "(*.bin)|*.bin|" + Langs.all_files + "(*.*)|*.*";
             openFile.RestoreDirectory = true;
             // A cancelled dialog returns null, read as false, and the stored path stays unchanged.
             bool dr = openFile.ShowDialog().GetValueOrDefault();

@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using MaterialDesignThemes.Wpf;
 using BinaryBurnVerification;
 using OtpBurnerApp;
-using ProgrammerDevice;
+using mgonkA7lnr6VcuwWirby;
 
 namespace PrileNia
 {
@@ -276,7 +276,7 @@ namespace PrileNia
                 BurnPara.Instance.Stop = true;
                 return;
             }
-            await BurnWorkflow.EraseAsync(true);
+            await BurnWorkflow.WriteAsync(true);
         }
 
         private async void verify_Click(object sender, RoutedEventArgs e)
@@ -293,7 +293,7 @@ namespace PrileNia
                 BurnPara.Instance.Stop = true;
                 return;
             }
-            await BurnWorkflow.WriteAsync(true);
+            await BurnWorkflow.VerifyAsync(true);
         }
 
         private async void speedTestBtn_Click(object sender, RoutedEventArgs e)
@@ -322,20 +322,20 @@ namespace PrileNia
                 {
                     return;
                 }
-                await BurnWorkflow.Auto(true);
+                await BurnWorkflow.RunAutoProcessAsync(true);
             }
         }
         private async void preprocess_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PreDeal(true);
+            await BurnWorkflow.RemoveProtectionAsync(true);
         }
         private async void postprocess_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PostDeal(true);
+            await BurnWorkflow.BurnGlbProcess(true);
         }
         private async void readreg_Click(object sender, RoutedEventArgs e)
         {
-            var (success, value) = await BurnWorkflow.Adesto_read();
+            var (success, value) = await BurnWorkflow.ReadChipSerialAsync();
             // On failure the text box keeps its previous value.
             if (success)
             {

@@ -11,7 +11,7 @@ using System.Diagnostics;
 using MaterialDesignThemes.Wpf;
 using BinaryBurnVerification;
 using OtpBurnerApp;
-using ProgrammerCore;
+using mgonkA7lnr6VcuwWirby;
 
 
 namespace PrileNia
@@ -273,7 +273,7 @@ namespace PrileNia
             }
             else
             {
-                await BurnWorkflow.EraseAsync(true);
+                await BurnWorkflow.WriteAsync(true);
             }
         }
 
@@ -291,7 +291,7 @@ namespace PrileNia
             }
             else
             {
-                await BurnWorkflow.WriteAsync(true);
+                await BurnWorkflow.VerifyAsync(true);
             }
         }
 
@@ -319,18 +319,18 @@ namespace PrileNia
                     || (OtpBurner.IsAutoAddToNormEnabled() && await OtpBurner.ShowAutoLockWarningAsync());
                 if (!canProceed)
                     return;
-                await BurnWorkflow.Auto(true);
+                await BurnWorkflow.RunAutoProcessAsync(true);
             }
         }
 
         private async void PreBtn_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PreDeal(true);
+            await BurnWorkflow.RemoveProtectionAsync(true);
         }
 
         private async void PostBtn_Click(object sender, RoutedEventArgs e)
         {
-            await BurnWorkflow.PostDeal(true);
+            await BurnWorkflow.BurnGlbProcess(true);
         }
     }
 }

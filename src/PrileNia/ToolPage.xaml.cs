@@ -199,17 +199,30 @@ namespace PrileNia
 
             if (dialog.ShowDialog() == true)
             {
-                foreach (string path in dialog.FileNames)
-                {
-                    FileInfo fi = new(path);
-                    FileList.Add(new FileItem
-                    {
-                        FilePath = path,
-                        FileLength = fi.Length,//文件大小
-                        FileSize = FormatSize(fi.Length)//文件大小壳
-                    });
-                }
+                AddFilePaths(dialog.FileNames);
             }
+        }
+
+        private void AddFilePaths(string[] paths)
+        {
+            foreach (string path in paths)
+            {
+                System.IO.FileInfo fi = new(path);
+                FileList.Add(new FileItem
+                {
+                    FilePath = path,
+                    FileLength = fi.Length,//文件大小
+                    FileSize = FormatSize(fi.Length)//文件大小壳
+                });
+            }
+        }
+
+        /// <summary>
+        /// Files dropped on the drop zone join the list like files picked with Add.
+        /// </summary>
+        private void FileDragDrop_FilesDropped(string[] paths)
+        {
+            AddFilePaths(paths);
         }
 
         [RelayCommand]
@@ -220,7 +233,7 @@ namespace PrileNia
         {
             foreach (var item in FileList)
             {
-                FileInfo fi = new(item.FilePath);
+                System.IO.FileInfo fi = new(item.FilePath);
                 item.FileLength = fi.Length;//文件大小
                 item.FileSize = FormatSize(fi.Length);//文件大小壳
             }

@@ -12,14 +12,12 @@ using PrileNia.USBs;
 using PrileNia.MyControl;
 
 using MaterialDesignThemes.Wpf;
-using static System.Net.WebRequestMethods;
 
 using File = System.IO.File;
-using ChipProgramming;
+using mgonkA7lnr6VcuwWirby;
 using FirmwareUpdate;
 using ChipInfoReader;
 using DialogHelpers;
-using static PrileNia.Resources.Fonts;
 
 using System.Diagnostics;
 
@@ -234,9 +232,17 @@ namespace PrileNia
         {
             try
             {
-                // UseShellExecute lets a URL open in the default browser. A null NewURL becomes
-                // "", which makes Process.Start throw into the catch below.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(UIInfo.Instance.NewURL ?? "") { UseShellExecute = true });
+                // The new software is downloaded to a file the user picks; when that does not happen,
+                // its page is opened in the browser instead.
+                var (success, _) = await VersionHelper.Instance.DownloadNewSoft(new Progress<HttpDownload.DownloadProgress>(soft_progress));
+                if (success)
+                {
+                    UIInfo.Instance.NoteAddLineString(Langs.download_new_soft);
+                    return;
+                }
+                // UseShellExecute lets a URL open in the default browser. An empty NewURL makes
+                // Process.Start throw into the catch below.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(VersionHelper.Instance.NewURL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

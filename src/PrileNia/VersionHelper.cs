@@ -81,6 +81,9 @@ namespace PrileNia
         }
         private string newFirmVersion = "";
 
+        /// <summary>The page that offers the new software, from the version information.</summary>
+        public string NewURL { get; private set; } = "";
+
         // 1. 版本查询
         /// <summary>
         /// 检查新版本

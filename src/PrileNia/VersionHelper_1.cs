@@ -42,6 +42,7 @@ namespace PrileNia
 
             NewSoftVersion = versionInfo.SoftVersion;
             NewFirmVersion = versionInfo.FirmVersion;
+            NewURL = versionInfo.NewURL;
 
             return true;
         }

@@ -51,6 +51,7 @@ namespace PrileNia
 
                 NewSoftVersion = versionInfo.SoftVersion;
                 NewFirmVersion = versionInfo.FirmVersion;
+                NewURL = versionInfo.NewURL;
                 List<string> rawUrls;
                 // 准备下载URL列表
                 if (type == 0)
@@ -128,7 +129,7 @@ namespace PrileNia
                 var result = await download.SmartDownloadAsync2Buf(fastestUr, CancellationToken.None, progress);
                 if (result.success)
                 {
-                    return (true, result.resultBytes); // 下载成功
+                    return (true, result.data); // 下载成功
                 }
 
                 // 下载失败，从列表中移除这个URL

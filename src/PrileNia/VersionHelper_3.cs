@@ -26,7 +26,7 @@ namespace PrileNia
                 //判断是否需要更新
                 if (!isSoftwareNew())
                 {
-                    return (false, true);
+                    return (false, false);
                 }
                 
                 // 在UI线程显示文件位置选择对话框

@@ -15,8 +15,9 @@ using VendorDatabase;
 namespace RegisterLayouts
 {
 	/// <summary>
-	/// Pack = 1 keeps 36 unpadded bytes: RawBuffer 0-23, flags 24-25, protectionBits 26, sizeInfo
-	/// 28, shifts 32-35. Reordering fields changes how descriptors decode.
+	/// Pack = 1 keeps 36 unpadded bytes: RawBuffer 0-23, Voltage and ExtraFlags 24-25,
+	/// protectionBits 26, sizeInfo 28, shifts 32-35. Reordering fields changes how descriptors
+	/// decode.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct ConfigRegisters
@@ -30,7 +31,7 @@ namespace RegisterLayouts
 
 		internal FixedBuffer RawBuffer;
 
-		internal byte Flags;
+		internal byte Voltage;
 
 		internal byte ExtraFlags;
 
@@ -47,24 +48,24 @@ namespace RegisterLayouts
 		private byte chipShift;
 
 		/// <summary>
-		/// Each ProtectionBitN returns bit N of protectionBits as 0 or 1. No accessor reads bits
-		/// 9-15.
+		/// Each accessor returns one bit of protectionBits as 0 or 1: HasOtp bit 0, PrimaryFlag bit 1,
+		/// RangeFlag bit 2, ProtectionBitN bit N. No accessor reads bits 9-15.
 		/// </summary>
-		internal ushort ProtectionBit0()
+		internal ushort HasOtp()
 		{
 			uint dat = protectionBits;
 			int bit = 0;
 			return (ushort)BitHelper.GetBit(in dat, in bit);
 		}
 
-		internal ushort ProtectionBit1()
+		internal ushort PrimaryFlag()
 		{
 			uint dat = protectionBits;
 			int bit = 1;
 			return (ushort)BitHelper.GetBit(in dat, in bit);
 		}
 
-		internal ushort ProtectionBit2()
+		internal ushort RangeFlag()
 		{
 			uint dat = protectionBits;
 			int bit = 2;

@@ -13,16 +13,16 @@ using VendorDatabase;
 namespace SectorLayouts
 {
 	/// <summary>
-	/// Eight bytes: Offset 0-3, sectorDescriptor 4-5, SectorFlags 6, SectorCount 7.
+	/// Eight bytes: Address 0-3, sectorDescriptor 4-5, LockBit 6, SectorCount 7.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct SectorMapEntry
 	{
-		internal uint Offset;
+		internal uint Address;
 
 		private ushort sectorDescriptor;
 
-		internal byte SectorFlags;
+		internal byte LockBit;
 
 		internal byte SectorCount;
 
@@ -37,7 +37,7 @@ namespace SectorLayouts
 			return (ushort)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
 		}
 
-		internal ushort SectorSizeCode()
+		internal ushort Size()
 		{
 			uint dat = sectorDescriptor;
 			int start_bit = 3;

@@ -18,7 +18,7 @@ namespace SecurityLayouts
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct SecurityRegisters
 	{
-		internal byte Byte0;
+		internal byte BlockedFlag;
 
 		internal byte Byte1;
 
@@ -35,7 +35,7 @@ namespace SecurityLayouts
 		internal byte Byte7;
 
 		/// <summary>
-		/// Bits 0-2, range 0-7. For 0x0D this gives 5 and SecurityFlag gives 1.
+		/// Bits 0-2, range 0-7. For 0x0D this gives 5 and SpecialFlag gives 1.
 		/// </summary>
 		internal byte SecurityLowBits()
 		{
@@ -45,7 +45,7 @@ namespace SecurityLayouts
 			return (byte)BitHelper.ExtractBits(in dat, in start_bit, in end_bit);
 		}
 
-		internal byte SecurityFlag()
+		internal byte SpecialFlag()
 		{
 			uint dat = securityBits;
 			int bit = 3;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using WinUSBNet;
 
 using Localization;
 
@@ -93,7 +92,7 @@ namespace SpiEeprom
         public (bool, LockState) ReadStatus()
         {
             byte[] data;
-            if (TryReadData(UsbCommand.SPIEEPROM_Config, 4, out data, 1))
+            if (TryReceiveData(UsbCommand.SPIEEPROM_Config, 4, out data, 1))
             {
                 // Only the first returned byte is used, cast straight to LockState.
                 return (true, (LockState)data[0]);

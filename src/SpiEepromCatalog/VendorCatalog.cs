@@ -28,10 +28,12 @@ internal class VendorCatalog
     if (this.bInited)
       return;
     // This order sets the order of GetVendorNames and decides which entry wins when two vendors
-    // share a name.
+    // share a name. The tables under HIDDEN_CHIP_TABLES are not in the source (the program's
+    // hidden chip data), so they stay out of the list.
     this.vendors = new List<SPIEEPROMVendorType>()
     {
       EepromCatalogOne.ChipCatalogOne.VendorOne,
+#if HIDDEN_CHIP_TABLES
       EepromCatalogTwo.ChipCatalogTwo.VendorTwo,
       EepromCatalogThree.ChipCatalogThree.VendorThree,
       EepromCatalogFour.ChipCatalogFour.VendorFour,
@@ -42,6 +44,7 @@ internal class VendorCatalog
       EepromCatalogNine.ChipCatalogNine.VendorNine,
       EepromCatalogTen.ChipCatalogTen.VendorTen,
       EepromCatalogEleven.ChipCatalogEleven.VendorEleven,
+#endif
       SpiEepromData.SpiEepromCatalog.spiVendor
     };
   }

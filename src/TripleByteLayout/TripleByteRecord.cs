@@ -10,7 +10,7 @@ namespace TripleByteLayout
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     struct TripleByteRecord
     {
-        internal byte FirstByte;
+        internal byte Supported;
         internal byte SecondByte;
         internal byte ThirdByte;
     }

@@ -69,18 +69,18 @@ namespace UqidChipEncoding
                 {
                     // Cleared before the read so a failed read cannot leave the previous chip's ID
                     // in place.
-                    PrileNia.Resources.UIInfo.Instance.EncodedUqid = null;
+                    PrileNia.Resources.UIInfo.Instance.FileBytes = null;
                     PrileNia.Resources.UIInfo uI = PrileNia.Resources.UIInfo.Instance;
                     var ret = await ChipUidReader.IUidOperations.ReadUid(writer);
-                    // Stored even when the read fails, so EncodedUqid reflects whatever the reader
+                    // Stored even when the read fails, so FileBytes reflects whatever the reader
                     // returned.
-                    uI.EncodedUqid = ret.Item2;
+                    uI.FileBytes = ret.Item2;
                     if (ret.Item1)
                     {
                         // haveshow suppresses the log line when the caller has already shown the
                         // ID.
                         if (!haveshow)
-                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.UqidStr);
+                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.FileContent);
                         return true;
                     }
                 }
@@ -93,14 +93,14 @@ namespace UqidChipEncoding
                 if (PrileNia.Resources.UIInfo.Instance.IsAutoSelInsertUQIDToChip ||
                     PrileNia.Resources.UIInfo.Instance.IsAutoSelEncodeAllByUQID)
                 {
-                    PrileNia.Resources.UIInfo.Instance.EncodedUqid = null;
+                    PrileNia.Resources.UIInfo.Instance.FileBytes = null;
                     PrileNia.Resources.UIInfo uI = PrileNia.Resources.UIInfo.Instance;
                     var ret = await ChipUid.UidReader.ReadUidBytesAsync(writer);
-                    uI.EncodedUqid = ret.Item2;
+                    uI.FileBytes = ret.Item2;
                     if (ret.Item1)
                     {
                         if (!haveshow)
-                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.UqidStr);
+                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.FileContent);
                         return true;
                     }
                 }
@@ -113,14 +113,14 @@ namespace UqidChipEncoding
                 if (PrileNia.Resources.UIInfo.Instance.IsAutoSelInsertUQIDToChip ||
                     PrileNia.Resources.UIInfo.Instance.IsAutoSelEncodeAllByUQID)
                 {
-                    PrileNia.Resources.UIInfo.Instance.EncodedUqid = null;
+                    PrileNia.Resources.UIInfo.Instance.FileBytes = null;
                     PrileNia.Resources.UIInfo uI = PrileNia.Resources.UIInfo.Instance;
                     var ret = await ChipInfoReader.ChipIdentityProbe.ReadUid(writer);
-                    uI.EncodedUqid = ret.Item2;
+                    uI.FileBytes = ret.Item2;
                     if (ret.Item1)
                     {
                         if (!haveshow)
-                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.UqidStr);
+                            PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.get + PrileNia.Resources.UIInfo.Instance.FileContent);
                         return true;
                     }
                 }
@@ -128,12 +128,12 @@ namespace UqidChipEncoding
         }
 
         /// <summary>
-        /// With the user-key option, the result is UqidValue XOR key. Applying the same key again
+        /// With the user-key option, the result is FileChecksum XOR key. Applying the same key again
         /// restores the raw ID, e.g. 0x12345678 ^ 0x0000FFFF = 0x1234A987.
         /// </summary>
         public static UInt32 GetUqidValue()
         {
-            UInt32 encodeuqid = PrileNia.Resources.UIInfo.Instance.UqidValue;
+            UInt32 encodeuqid = PrileNia.Resources.UIInfo.Instance.FileChecksum;
             if (PrileNia.Resources.UIInfo.Instance.IsAutoSelInsertUQIDToChipEncodeByUsrKey)
                 encodeuqid ^= PrileNia.Resources.UIInfo.Instance.UqidEncodeUsrKey;
             return encodeuqid;
@@ -151,7 +151,7 @@ namespace UqidChipEncoding
                 UInt32 encodeuqid = GetUqidValue();
                 if (PrileNia.Resources.UIInfo.Instance.IsAutoSelInsertUQIDToChipEncodeByUsrKey && !bTmp)
                     PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.compress_uqid + System.Environment.NewLine +
-                        PrileNia.Resources.UIInfo.Instance.CompressedUqidStr + System.Environment.NewLine +
+                        PrileNia.Resources.UIInfo.Instance.ChecksumStr + System.Environment.NewLine +
                         PrileNia.Resources.Langs.encode_by_usr_key + " " +
                         "0x" + PrileNia.Resources.UIInfo.Instance.UQIDEncodeUsrKeyStr + System.Environment.NewLine +
                         "0x" + encodeuqid.ToString("X8") + System.Environment.NewLine
@@ -267,7 +267,7 @@ namespace UqidChipEncoding
                 {
                     hasAuto = true;
                     tmpStr += PrileNia.Resources.Langs.encode_all_by_uqid + " " +
-                        "0x" + PrileNia.Resources.UIInfo.Instance.UqidValue.ToString("X8") + System.Environment.NewLine +
+                        "0x" + PrileNia.Resources.UIInfo.Instance.FileChecksum.ToString("X8") + System.Environment.NewLine +
                         PrileNia.Resources.Langs.encode_all_by_usr_key + " " +
                         "0x" + PrileNia.Resources.UIInfo.Instance.UQIDEncodeUsrKeyStr + System.Environment.NewLine +
                         PrileNia.Resources.Langs.final_key + " " +
@@ -277,7 +277,7 @@ namespace UqidChipEncoding
                 {
                     hasAuto = true;
                     tmpStr += PrileNia.Resources.Langs.encode_all_by_uqid + " " +
-                        "0x" + PrileNia.Resources.UIInfo.Instance.UqidValue.ToString("X8") + System.Environment.NewLine;
+                        "0x" + PrileNia.Resources.UIInfo.Instance.FileChecksum.ToString("X8") + System.Environment.NewLine;
                 }
                 else if (PrileNia.Resources.UIInfo.Instance.IsAutoSelEncodeAllByUsrKey)
                 {
@@ -315,7 +315,7 @@ namespace UqidChipEncoding
             {
                 UInt32 allKeyValue = 0;
                 if (PrileNia.Resources.UIInfo.Instance.IsAutoSelEncodeAllByUQID)
-                    allKeyValue ^= PrileNia.Resources.UIInfo.Instance.UqidValue;
+                    allKeyValue ^= PrileNia.Resources.UIInfo.Instance.FileChecksum;
                 if (PrileNia.Resources.UIInfo.Instance.IsAutoSelEncodeAllByUsrKey)
                     allKeyValue ^= PrileNia.Resources.UIInfo.Instance.UqidEncodeUsrKey;
                 return allKeyValue;

@@ -5,7 +5,7 @@ using System.Threading;
 using System.Diagnostics; //Stopwatch
 
 using MadWizard.WinUSBNet;
-using BitOps;
+using BitFields;
 using BufferTools;
 using ImageFormat;
 using Localization;
@@ -73,11 +73,67 @@ namespace UsbSupport
             UPDATE_RESET = 7,
             SECTOR_ERASE = 10,
             WRITE_BLOCK = 11,
+            READ_BLOCK = 12,
             PROGRAM_BLOCK = 13,
             VERIFY_BLOCK = 16,
             WRITE_CHUNK = 17,
             ERASE_BTM_PROCESS = 18,
-            LOCK_BOOT_ARA = 20
+            LOCK_BOOT_ARA = 20,
+            // Chip commands: the channel byte picks the operation, with 0x80 for the second
+            // socket.
+            Vendor = 21,
+            FlashControl = 22,
+            BootControl = 23,
+            EEPROM24_Config = 24,
+            EEPROM24_RW_Status = 25,
+            SPIEEPROM_Config = 26,
+            SPIEEPROM_RW_Status = 27
+        }
+
+        /// <summary>
+        /// The area byte that leads a Vendor 6 (write start) or Vendor 7 (read) request. The main
+        /// array has one code per chip family, and the names used for each are aliases.
+        /// </summary>
+        internal enum AddressCommand : byte
+        {
+            Flash = 0x10,
+            FlashWrite = Flash,
+            FlashRead = Flash,
+            ReadFlash = Flash,
+            ReadSecondaryFlash = Flash,
+            FlashChip = Flash,
+            FlashAddress = Flash,
+            SetFillAddress = Flash,
+            AreaID = Flash,
+            BULK_CTRL = Flash,
+            WriteSIntegrated = Flash,
+            I2cEeprom = 0x20,
+            I2cEepromWrite = I2cEeprom,
+            I2cWrite = I2cEeprom,
+            ReadI2cEeprom = I2cEeprom,
+            EepromRead = I2cEeprom,
+            EepromINFO = I2cEeprom,
+            EEPROM24_Address = I2cEeprom,
+            WriteSplit = I2cEeprom,
+            SpiEeprom = 0x30,
+            SpiEepromWrite = SpiEeprom,
+            SpiWrite = SpiEeprom,
+            SpiFlash = SpiEeprom,
+            ReadSpiEeprom = SpiEeprom,
+            ReadData = SpiEeprom,
+            SPIEEPROM_Address = SpiEeprom,
+            WriteSplit_0x14 = SpiEeprom,
+            // flash OTP blocks
+            Otp = 0x40,
+            // SPI EEPROM ID page
+            IdPage = 0x50,
+            // I2C EEPROM ID (security) page
+            Eeprom = 0x60,
+            // unique ID
+            ReadUid = 0x70,
+            ReadUniqueId = ReadUid,
+            // SFDP table
+            ReadSfdp = 0x80
         }
 
         /* constants */
@@ -151,11 +207,11 @@ namespace UsbSupport
                 get
                 {
                     uint bits = header;
-                    return (byte)BitField.tiK7SFJHXy(bits, 3, 7);
+                    return (byte)BitHelper.ExtractBits(bits, 3, 7);
                 }
                 set
                 {
-                    BitField.pjb7Kn8O6c(ref header, value, 3, 7);
+                    BitHelper.SetBits(ref header, value, 3, 7);
                 }
             }
 
@@ -184,11 +240,11 @@ namespace UsbSupport
                 get
                 {
                     uint bits = header;
-                    return (byte)BitField.tiK7SFJHXy(bits, 3, 7);
+                    return (byte)BitHelper.ExtractBits(bits, 3, 7);
                 }
                 set
                 {
-                    BitField.pjb7Kn8O6c(ref header, value, 3, 7);
+                    BitHelper.SetBits(ref header, value, 3, 7);
                 }
             }
 
@@ -215,11 +271,11 @@ namespace UsbSupport
                 get
                 {
                     uint bits = header;
-                    return (byte)BitField.tiK7SFJHXy(bits, 3, 7);
+                    return (byte)BitHelper.ExtractBits(bits, 3, 7);
                 }
                 set
                 {
-                    BitField.pjb7Kn8O6c(ref header, value, 3, 7);
+                    BitHelper.SetBits(ref header, value, 3, 7);
                 }
             }
 
@@ -248,11 +304,11 @@ namespace UsbSupport
                 get
                 {
                     uint bits = header;
-                    return (byte)BitField.tiK7SFJHXy(bits, 3, 7);
+                    return (byte)BitHelper.ExtractBits(bits, 3, 7);
                 }
                 set
                 {
-                    BitField.pjb7Kn8O6c(ref header, value, 3, 7);
+                    BitHelper.SetBits(ref header, value, 3, 7);
                 }
             }
 
@@ -280,11 +336,11 @@ namespace UsbSupport
                 get
                 {
                     uint bits = header;
-                    return (byte)BitField.tiK7SFJHXy(bits, 3, 7);
+                    return (byte)BitHelper.ExtractBits(bits, 3, 7);
                 }
                 set
                 {
-                    BitField.pjb7Kn8O6c(ref header, value, 3, 7);
+                    BitHelper.SetBits(ref header, value, 3, 7);
                 }
             }
 
@@ -297,20 +353,20 @@ namespace UsbSupport
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         internal struct VersionInfo2
         {
-            internal byte Major;
-            internal byte Minor;
-            internal byte Patch;
-            internal byte Build;
-            internal byte Variant;
-            internal byte Extra;
+            internal byte ProtectEnable;
+            internal byte ProtectMode;
+            internal byte Cmp;
+            internal byte Tb;
+            internal byte Sec;
+            internal byte BlockMask;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         internal struct ResponseHeader
         {
             internal byte ok;
-            internal byte code;
-            internal byte length;
+            internal byte PrimaryFlag;
+            internal byte SecondaryFlag;
         }
 
         /// <summary>
@@ -347,6 +403,28 @@ namespace UsbSupport
             internal fixed byte Payload[700];
             internal fixed byte Data[128];
             internal byte Checksum;
+
+            /// <summary>
+            /// Address of the device's 12-byte info block.
+            /// </summary>
+            internal uint InfoAddress
+            {
+                get { return Value1; }
+            }
+
+            /// <summary>
+            /// The header belongs to the device whose info block is info: Value2 is the xor word
+            /// of info, Byte7 its mix under the operations in Extra, and Checksum the header's own
+            /// checksum.
+            /// </summary>
+            internal unsafe bool Validate(byte[] info)
+            {
+                byte[] operations = new byte[8];
+                fixed (byte* extra = Extra)
+                    for (int index = 0; index < operations.Length; index++)
+                        operations[index] = extra[index];
+                return (XorWord(info) == Value2) && (MixBytes(info, operations) == Byte7) && (ComputeChecksum(ref this) == Checksum);
+            }
 
             /// <summary>
             /// operations is applied cyclically, code i % count on byte i: 0 add, 1 subtract, 2
@@ -462,7 +540,7 @@ namespace UsbSupport
         /**************/
         static void PreparePacket(ref UsbPacket packet)
         {
-            byte[] bytes = ByteSerializer.wXS7kWk5Cr(packet);
+            byte[] bytes = ByteSerializer.Serialize(packet);
             WebAiNative.InvokeF3(bytes);
             packet = (UsbPacket)ByteSerializer.JCL7Hixnga(bytes, typeof(UsbPacket));
         }
@@ -481,6 +559,48 @@ namespace UsbSupport
             packet.Write.Length = 0x5;
             packet.Write.Address = address;
             packet.Write.DataLength = length;
+        }
+
+        static unsafe void BuildDataPacket(ref UsbPacket packet, byte command, byte[] data, byte length)
+        {
+            if (length > packet.Status.DataSize)
+                throw new ArgumentOutOfRangeException(nameof(length));
+            packet.Status.Command = command;
+            packet.Status.Length = length;
+            fixed (byte* bytes = packet.Status.Data)
+                MemoryCopier.mm77Qgd15X(data, bytes, length);
+        }
+
+        static unsafe void BuildWriteDataPacket(ref UsbPacket packet, byte command, uint address, byte[] data, byte length)
+        {
+            if (length > packet.Write.DataSize)
+                throw new ArgumentOutOfRangeException(nameof(length));
+            BuildAddressPacket(ref packet, command, address, length);
+            // The data follows the 5 header bytes.
+            packet.Write.Length = (byte)(0x5 + length);
+            fixed (byte* bytes = packet.Write.Data)
+                MemoryCopier.mm77Qgd15X(data, bytes, length);
+        }
+
+        static unsafe void BuildChannelDataPacket(ref UsbPacket packet, byte command, byte channel, byte[] data, byte length)
+        {
+            if (length > packet.Pipe.DataSize)
+                throw new ArgumentOutOfRangeException(nameof(length));
+            BuildChannelPacket(ref packet, command, channel);
+            // Channel plus data, as ReceiveData expects of a reply.
+            packet.Pipe.Length = (byte)(0x1 + length);
+            fixed (byte* bytes = packet.Pipe.Data)
+                MemoryCopier.mm77Qgd15X(data, bytes, length);
+        }
+
+        static unsafe void BuildSectorDataPacket(ref UsbPacket packet, byte command, byte channel, uint address, byte[] data, byte length)
+        {
+            if (length > packet.Sector.DataSize)
+                throw new ArgumentOutOfRangeException(nameof(length));
+            BuildSectorHeader(ref packet, command, channel, address, length);
+            packet.Sector.Length = (byte)(0x6 + length);
+            fixed (byte* bytes = packet.Sector.Data)
+                MemoryCopier.mm77Qgd15X(data, bytes, length);
         }
 
         static void BuildChannelPacket(ref UsbPacket packet, byte command, byte channel)
@@ -507,7 +627,7 @@ namespace UsbSupport
         /// </summary>
         static bool CheckPacket(ref UsbPacket packet)
         {
-            byte[] bytes = ByteSerializer.wXS7kWk5Cr(packet);
+            byte[] bytes = ByteSerializer.Serialize(packet);
             if (WebAiNative.InvokeF4(bytes) != 0)
             {
                 packet = (UsbPacket)ByteSerializer.JCL7Hixnga(bytes, typeof(UsbPacket));
@@ -831,7 +951,7 @@ namespace UsbSupport
                 Thread.Sleep(10);
                 // statusMessage is reset to "" when no status text comes back, so it never keeps a
                 // previous device's text.
-                var (found, text) = ReadStatusText();
+                var (found, text) = ReadVersion();
                 if (found)
                     statusMessage = text;
                 else
@@ -1625,6 +1745,70 @@ namespace UsbSupport
                 }
             }
             return success;
+        }
+
+        /// <summary>
+        /// READ_BLOCK with the address and length; the device answers READ_BLOCK with Length
+        /// equal to length and the bytes in Status.Data. length is at most 61.
+        /// </summary>
+        internal unsafe bool ReadMemory(uint address, ref byte[] data, byte length)
+        {
+            int attempt;
+            int failures;
+            UsbPacket packet;
+            attempt = 0;
+            failures = 0; // consecutive failure counter
+            while (attempt++ < RetryCount)
+            {
+                packet = new UsbPacket();
+                if (SendAddressCommand(UsbCommand.READ_BLOCK, address, length) && ReceivePacket(ref packet))
+                {
+                    if ((packet.Status.Command != (byte)UsbCommand.READ_BLOCK) || (packet.Status.Length != length))
+                        break;
+                    data = MemoryCopier.kT072MZdsP(packet.Status.Data, length);
+                    return true;
+                }
+
+                failures++;
+                if (failures >= 3)
+                {
+                    OnRepeatedFailure();
+                    failures = 0;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The firmware version is the RevisionText of the header at Writer.RegInfAddr, e.g.
+        /// "1.0.3". Not found when the read fails or the text is empty.
+        /// </summary>
+        internal (bool, string) ReadVersion()
+        {
+            int length = 5;
+            byte[] text = new byte[length];
+            uint address = PrileNia.Resources.Writer.RegInfAddr + (uint)Marshal.OffsetOf(typeof(ImageHeader), nameof(ImageHeader.RevisionText));
+            if (ReadMemory(address, ref text, (byte)length))
+            {
+                string version = "";
+                foreach (byte b in text)
+                    if (b != 0)
+                        version += (char)b;
+                if (version != "")
+                    return (true, version);
+            }
+            return (false, "");
+        }
+
+        /// <summary>
+        /// Takes the next packet the device sends, all 64 bytes. Null when none arrives.
+        /// </summary>
+        internal unsafe byte[] ReadBlock()
+        {
+            UsbPacket packet = new UsbPacket();
+            if (ReceivePacket(ref packet))
+                return MemoryCopier.kT072MZdsP(packet.Raw.Bytes, packet.Raw.Size);
+            return null;
         }
 
         internal unsafe bool ReadMemoryPointer(uint address, void* buffer, byte length)

@@ -35,9 +35,24 @@ namespace mgonkA7lnr6VcuwWirby
 		private static bool isBusy;
 		private static Stopwatch stopwatch;
 
+		/// <summary>
+		/// What GetIdState reads from a socket's chip ID. HomePage names the same states by chip
+		/// family: an I2C EEPROM reports PreAssocated, an SPI EEPROM AssocatedByMe.
+		/// </summary>
+		public enum IdState
+		{
+			Null,
+			PreAssocated,
+			AssocatedByMe,
+			AssocatedByOthers,
+			None = Null,
+			Eeprom = PreAssocated,
+			SpiEeprom = AssocatedByMe
+		}
+
 		public string GetSessionInfo()
 		{
-			return session?.StatusMessage() ?? "";
+			return session?.StatusMessage ?? "";
 		}
 
 		public static bool IsBusy()
@@ -827,7 +842,7 @@ namespace mgonkA7lnr6VcuwWirby
 					use_bulk = true;
 					if (dev.EnterBootloader())
 					{
-						var (isReady, isNormalMode) = dev.QueryDeviceStatus();
+						var (isReady, isNormalMode) = dev.QueryLockFailure();
 						if (isReady)
 						{
 							if (isNormalMode)
@@ -908,7 +923,7 @@ namespace mgonkA7lnr6VcuwWirby
 					use_bulk = true;
 					if (dev.EnterBootloader())
 					{
-						var (isReady, isNormalMode) = dev.QueryDeviceStatus();
+						var (isReady, isNormalMode) = dev.QueryLockFailure();
 						if (isReady && isNormalMode)
 						{
 							regInfo = dev.ReadHeader(Writer.RegInfAddr);
@@ -1214,7 +1229,7 @@ namespace mgonkA7lnr6VcuwWirby
 		{
 			bool result = false;
 			uint num = (uint)Environment.TickCount;
-			while (Environment.TickCount - num < timeout)
+			while ((uint)Environment.TickCount - num < timeout)
 			{
 				uint status = 0u;
 				if (!TryReadStatus(ref status))
@@ -1299,7 +1314,7 @@ namespace mgonkA7lnr6VcuwWirby
 				header.SecondaryFlag = (byte)(secondary ? 1 : 0);
 				header.ok = (byte)(tertiary ? 1 : 0);
 			}
-			byte[] para = Serialization2.ByteSerializer.ToBytes(header);
+			byte[] para = Serialization2.ByteSerializer.Serialize(header);
 			return TrySendData(UsbFlashProgrammer.UsbCommand.Vendor, 4, para, (byte)para.Length);
 		}
 
@@ -1318,7 +1333,10 @@ namespace mgonkA7lnr6VcuwWirby
 			return TrySetFlags(false, true, false);
 		}
 
-		public bool TryClearFlags()
+		/// <summary>
+		/// Neither pass nor fail: the state a stopped job leaves.
+		/// </summary>
+		public bool TrySetStopFlag()
 		{
 			return TrySetFlags(false, false, false);
 		}
@@ -1413,6 +1431,17 @@ namespace mgonkA7lnr6VcuwWirby
 				session = dev;
 			}
 			return result;
+		}
+	}
+
+	/// <summary>
+	/// Disposing resets and closes the session, so a programmer can be used in a using block.
+	/// </summary>
+	internal partial class ChipProgrammer : IDisposable
+	{
+		public void Dispose()
+		{
+			ResetAndClose();
 		}
 	}
 }

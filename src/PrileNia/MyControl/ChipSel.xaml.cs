@@ -116,7 +116,7 @@ namespace PrileNia.MyControl
             // With no vendor selected, the chip list keeps the previous vendor's chips.
             if (listMFR.SelectedItem != null)
             {
-                listChip.ItemsSource = FlashVendorRegistry.Instance.GetChipNames(listMFR.SelectedItem.ToString()!);
+                listChip.ItemsSource = FlashVendorRegistry.Instance.GetChips(listMFR.SelectedItem.ToString()!);
                 listChip.SelectedIndex = 0;
             }
         }
@@ -134,21 +134,25 @@ namespace PrileNia.MyControl
                     // The chip capacity is stored in UIInfo.Instance.IdleTimeout, which the rest
                     // of the program reads. If the chip is not found, both it and the label keep
                     // their old values.
-                    UIInfo.Instance.IdleTimeout = chip.Value.Registers.GetCapacity();
+                    UIInfo.Instance.IdleTimeout = chip.Value.Registers.SectorSize();
 
                     // 视需求换算显示单位
                     string capacityStr;
-                    // Integer division truncates: 2097152 shows "2 Mb", and 1536 shows "1 Kb".
-                    // This method has no bit branch.
+                    // Integer division truncates: 2097152 shows "2 Mb", 1536 shows "1 Kb" and
+                    // 512 shows "512 bit".
                     if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
                     {
                         uint mbNum = UIInfo.Instance.IdleTimeout / 1024 / 1024;
                         capacityStr = mbNum + " Mb";
                     }
-                    else
+                    else if (UIInfo.Instance.IdleTimeout >= 1024)
                     {
                         uint kbNum = UIInfo.Instance.IdleTimeout / 1024;
                         capacityStr = kbNum + " Kb";
+                    }
+                    else
+                    {
+                        capacityStr = UIInfo.Instance.IdleTimeout.ToString() + " bit";
                     }
 
                     cap.Content = capacityStr;
@@ -181,7 +185,7 @@ namespace PrileNia.MyControl
                                   listChip.SelectedItem.ToString()!);
                 if (chip is not null)
                 {
-                    UIInfo.Instance.IdleTimeout = chip.Value.Info.Capacity;
+                    UIInfo.Instance.IdleTimeout = chip.Value.Info.TotalSize;
                     // 3145728 shows "3 Mb", 2048 shows "2 Kb", and 512 shows "512 bit".
                     if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
                     {
@@ -211,7 +215,7 @@ namespace PrileNia.MyControl
         {
             if (listMFR.SelectedItem != null)
             {
-                listChip.ItemsSource = VendorCatalog.Instance.GetChipNames(listMFR.SelectedItem.ToString()!);
+                listChip.ItemsSource = VendorCatalog.Instance.GetChipStrings(listMFR.SelectedItem.ToString()!);
                 listChip.SelectedIndex = 0;
             }
         }

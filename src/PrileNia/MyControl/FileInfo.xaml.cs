@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using WinUSBNet;
 
 namespace PrileNia.MyControl
 {

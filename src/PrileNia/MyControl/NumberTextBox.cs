@@ -25,6 +25,18 @@ public class NumberTextBox : TextBox
             new PropertyMetadata(long.MaxValue));
 
     /// <summary>
+    /// What the number counts, e.g. LENGTH for a byte count.
+    /// </summary>
+    public static readonly DependencyProperty UnitTypeProperty =
+        DependencyProperty.Register(nameof(UnitType), typeof(string), typeof(NumberTextBox), new PropertyMetadata(string.Empty));
+
+    /// <summary>
+    /// Command run on every key press in the box, with the KeyEventArgs as parameter.
+    /// </summary>
+    public static readonly DependencyProperty KeyDown_OutCommandProperty =
+        DependencyProperty.Register(nameof(KeyDown_OutCommand), typeof(ICommand), typeof(NumberTextBox), new PropertyMetadata(null));
+
+    /// <summary>
     /// Restore point for rejected edits. It is refreshed on focus and after each accepted non-empty
     /// edit.
     /// </summary>
@@ -52,6 +64,18 @@ public class NumberTextBox : TextBox
     {
         get { return (long)GetValue(MaxValueProperty); }
         set { SetValue(MaxValueProperty, value); }
+    }
+
+    public string UnitType
+    {
+        get { return (string)GetValue(UnitTypeProperty); }
+        set { SetValue(UnitTypeProperty, value); }
+    }
+
+    public ICommand? KeyDown_OutCommand
+    {
+        get { return (ICommand?)GetValue(KeyDown_OutCommandProperty); }
+        set { SetValue(KeyDown_OutCommandProperty, value); }
     }
 
     public event EventHandler<TextChangedEventArgs>? NumberChanged;
@@ -191,6 +215,15 @@ public class NumberTextBox : TextBox
                     this.SelectionStart = this.Text.Length;
                 }
             }
+        }
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (KeyDown_OutCommand?.CanExecute(e) == true)
+        {
+            KeyDown_OutCommand.Execute(e);
         }
     }
 

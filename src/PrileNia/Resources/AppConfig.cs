@@ -18,10 +18,17 @@ namespace PrileNia.Resources
         /// value differs, so assigning the same value notifies no screen.
         /// </summary>
         [ObservableProperty]
-        private string theme = "DarkSlayer";
+        private string theme = "#FF673AB7";
 
         [ObservableProperty]
         private bool dark;
+
+        /// <summary>
+        /// Base addresses of the update server (version information, announcements, lost-device list),
+        /// separated by ';'.
+        /// </summary>
+        [ObservableProperty]
+        private string updateServer = "http://127.0.0.1:5080/";
 
         [ObservableProperty]
         private string fontfamily = "Arial";

@@ -937,7 +937,13 @@ namespace PrileNia.Resources
             }
         }
         /// <summary>
-        /// Changes only bit 7. No change is raised for Process, whose value is unaffected.
+        /// Layout index BlockReadAsync checks when the cell count is neither 1 nor 2.
+        /// </summary>
+        public int SetIndex { get; set; }
+
+        /// <summary>
+        /// Changes only bit 7. Process is raised too, since the pages set their buttons from
+        /// Process and ProcessAuto on a Process change, and the auto runs end with ProcessAuto.
         /// </summary>
         public bool ProcessAuto
         {
@@ -949,6 +955,7 @@ namespace PrileNia.Resources
                 else
                     _Process &= 0x7F;
                 OnPropertyChanged(nameof(ProcessAuto));
+                OnPropertyChanged(nameof(Process));
             }
         }
 

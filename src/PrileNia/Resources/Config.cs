@@ -1,4 +1,3 @@
-using PrileNia.Models;
 
 namespace PrileNia.Resources
 {

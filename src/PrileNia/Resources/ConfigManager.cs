@@ -1,6 +1,5 @@
 using System.IO;
 using Newtonsoft.Json;
-using PrileNia.Models;
 
 namespace PrileNia.Resources
 {

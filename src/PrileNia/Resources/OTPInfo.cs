@@ -2,7 +2,6 @@ using PrileNia.Resources;
 using Localization;
 using System.ComponentModel;
 using System.Windows;
-using WinUSBNet;
 
 namespace PrileNia.Resources
 {

@@ -495,7 +495,7 @@ namespace PrileNia.Resources
 
                 // The numeric key has a private setter and only follows this string. Every key
                 // change therefore goes through here and also refreshes UqidEncodeUsrKeyChecksum.
-                UqidEncodeUsrKey = NumberHelper.HexStringToUint(encodeUsrKeyStr);
+                UqidEncodeUsrKey = MyTool.HexHelper.StringToUint(encodeUsrKeyStr);
 
                 OnPropertyChanged(nameof(UQIDEncodeUsrKeyStr));
             }
@@ -665,7 +665,7 @@ namespace PrileNia.Resources
 
                 // UQIDInsertToChipAddr has a private setter, so this string is the only way to
                 // change the address.
-                UQIDInsertToChipAddr = NumberHelper.HexStringToUint(uqidInsertToChipAddrStr);
+                UQIDInsertToChipAddr = MyTool.HexHelper.StringToUint(uqidInsertToChipAddrStr);
 
                 OnPropertyChanged(nameof(UQIDInsertToChipAddrStr));
             }
@@ -1807,7 +1807,7 @@ namespace PrileNia.Resources
 
                     if (info.HasValue)
                     {
-                        ChipVoltage = (double)info.Value.Info.Voltage / 10;
+                        ChipVoltage = (double)info.Value.Info.OperatingVoltage / 10;
 
                         // Secondary and tertiary ID page flags are considered only when the chip
                         // has an ID page. Tertiary also needs the secondary one.
@@ -2001,6 +2001,26 @@ namespace PrileNia.Resources
             {
                 csum = value;
             }
+        }
+
+        /// <summary>
+        /// Settings read by the normal mode's checks (BinVerification.Verifier): the switch mode,
+        /// the flags of RunShowResultAsync and the range and layout of BlockReadAsync.
+        /// </summary>
+        public BinVerification.EnumSwitchMode SwitchMode { get; set; }
+        public bool IsEraseMainData { get; set; }
+        public bool EnableChipIDManage { get; set; }
+        public bool IgnoredataWrittenDifferently { get; set; }
+        public bool IgnorePartialDataDifferences { get; set; }
+        internal UsbSupport.UsbFlashProgrammer.AddressCommand IZA85Rx9ioeRGCVNWBUu { get; set; }
+        public bool G4p9DTqKeYl54 { get; set; }
+        public CellLayout KLb3AfpRpc6ZDgeTBMRe { get; set; } = new CellLayout();
+        public uint EndAddress { get; set; }
+        public uint FlashWriteStartAddr { get; set; }
+
+        public class CellLayout
+        {
+            public int CellNum { get; set; }
         }
 
 

@@ -216,5 +216,6 @@ namespace PrileNia.Resources
         public static readonly string check_chip = "check_chip";
         public static readonly string base_theme_changed = "base_theme_changed";
         public static readonly string base_theme_color_changed = "base_theme_color_changed";
+        public static readonly string cmp_theme = "cmp_theme";
     }
 }

@@ -1,6 +1,5 @@
 using PrileNia.Resources;
 using System.Security.Cryptography;
-using WinUSBNet;
 
 namespace PrileNia.USBs
 {
