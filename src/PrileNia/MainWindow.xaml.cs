@@ -4,6 +4,7 @@ using DialogHelpers;
 using HttpDownload;
 using PrileNia.Resources;
 using PrileNia.USBs;
+using mgonkA7lnr6VcuwWirby;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;
@@ -113,27 +114,46 @@ namespace PrileNia
         {
             var propertyMap = new Dictionary<string, string>
             {
-                { nameof(BurnPara.Path),nameof(AppConfig.Path) },
-                { nameof(BurnPara.Erase),nameof(AppConfig.Erase) },
-                { nameof(BurnPara.DelAll),nameof(AppConfig.DelAll)},
-                { nameof(BurnPara.Dual),nameof(AppConfig.Dual)},
-                { nameof(BurnPara.Aging),nameof(AppConfig.Aging)},
-                { nameof(BurnPara.SubPath),nameof(AppConfig.SubPath)},
-                { nameof(BurnPara.Repair),nameof(AppConfig.Repair)},
-                { nameof(BurnPara.HwProtect),nameof(AppConfig.HwProtect)},
-                { nameof(BurnPara.Sn),nameof(AppConfig.Sn)},
-                { nameof(BurnPara.StrSn),nameof(AppConfig.StrSn)},
-                { nameof(BurnPara.LostSn),nameof(AppConfig.LostSn)},
-                { nameof(BurnPara.LogPath),nameof(AppConfig.LogPath)},
-                { nameof(BurnPara.XML),nameof(AppConfig.XML)},
-                { nameof(BurnPara.Retry),nameof(AppConfig.Retry)},
-                { nameof(BurnPara.BatchNum),nameof(AppConfig.BatchNum)},
-                { nameof(BurnPara.BatchMax),nameof(AppConfig.BatchMax)},
-                { nameof(BurnPara.BatchIdx),nameof(AppConfig.BatchIdx)},
-                { nameof(BurnPara.BatchAllRetry),nameof(AppConfig.BatchAllRetry)},
-                { nameof(BurnPara.SpecifiedRange),nameof(AppConfig.SpecifiedRange)},
-                { nameof(BurnPara.StrSpecifiedRange),nameof(AppConfig.StrSpecifiedRange)},
-                { nameof(BurnPara.ExportNWords),nameof(AppConfig.ExportNWords)},
+                { nameof(BurnPara.IsAutoCheckChip),nameof(AppConfig.BAutoCheck) },
+                { nameof(BurnPara.IsAutoErase),nameof(AppConfig.BErase) },
+                { nameof(BurnPara.IsAutoWrite),nameof(AppConfig.BWrite) },
+                { nameof(BurnPara.IsAutoVerify),nameof(AppConfig.BVerify) },
+                { nameof(BurnPara.IsBulk),nameof(AppConfig.BBulk) },
+                { nameof(BurnPara.IsFillID),nameof(AppConfig.BFillID) },
+                { nameof(BurnPara.FillAddrStr),nameof(AppConfig.FillAddr) },
+                { nameof(BurnPara.FillIDStr),nameof(AppConfig.FillID) },
+                { nameof(BurnPara.StepperStr),nameof(AppConfig.Stepper) },
+                { nameof(BurnPara.TotalStr),nameof(AppConfig.IdTotal) },
+                { nameof(BurnPara.FileBaseAddrStr),nameof(AppConfig.FileBaseAddr) },
+                { nameof(BurnPara.ChipBaseAddrStr),nameof(AppConfig.ChipBaseAddr) },
+                { nameof(BurnPara.EraseMode),nameof(AppConfig.EraseMode) },
+                { nameof(BurnPara.IsEnableRemoveWP),nameof(AppConfig.IsEnableRemoveWP) },
+                { nameof(BurnPara.IsRemoveQE),nameof(AppConfig.IsRemoveQE) },
+                { nameof(BurnPara.IsEnableQE),nameof(AppConfig.IsEnableQE) },
+                { nameof(BurnPara.IsEnableWP),nameof(AppConfig.IsEnableWP) },
+                { nameof(BurnPara.IsWPSelBlock),nameof(AppConfig.IsWPSelBlock) },
+                { nameof(BurnPara.IsWPBlockSelCmp),nameof(AppConfig.IsWPBlockSelCMP) },
+                { nameof(BurnPara.IsWPBlockSelTB),nameof(AppConfig.IsWPBlockSelTB) },
+                { nameof(BurnPara.IsWPBlockSelSec),nameof(AppConfig.IsWPBlockSelSec) },
+                { nameof(BurnPara.IsWPBlockSelBP0),nameof(AppConfig.IsWPBlockSelBP0) },
+                { nameof(BurnPara.IsWPBlockSelBP1),nameof(AppConfig.IsWPBlockSelBP1) },
+                { nameof(BurnPara.IsWPBlockSelBP2),nameof(AppConfig.IsWPBlockSelBP2) },
+                { nameof(BurnPara.IsWPBlockSelBP3),nameof(AppConfig.IsWPBlockSelBP3) },
+                { nameof(BurnPara.IsWPBlockSelBP4),nameof(AppConfig.IsWPBlockSelBP4) },
+                { nameof(BurnPara.IsWPBlockSelBP5),nameof(AppConfig.IsWPBlockSelBP5) },
+                { nameof(BurnPara.IsWPBlockSelBP6),nameof(AppConfig.IsWPBlockSelBP6) },
+                { nameof(BurnPara.IsWPBlockSelBP7),nameof(AppConfig.IsWPBlockSelBP7) },
+                { nameof(BurnPara.IsWPSelGlobal),nameof(AppConfig.IsWPSelGlobal) },
+                { nameof(BurnPara.IsWPSelArea),nameof(AppConfig.IsWPSelArea) },
+                { nameof(BurnPara.WPAreaStartStr),nameof(AppConfig.WPAreaStartAddr) },
+                { nameof(BurnPara.WPAreaEndStr),nameof(AppConfig.WPAreaEndAddr) },
+                { nameof(BurnPara.IsOTPMerge),nameof(AppConfig.Otp_merge) },
+                { nameof(BurnPara.IsOTPAutoErase),nameof(AppConfig.IsOTPAutoErase) },
+                { nameof(BurnPara.IsOTPAutoWrite),nameof(AppConfig.IsOTPAutoWrite) },
+                { nameof(BurnPara.IsOTPAutoVerify),nameof(AppConfig.IsOTPAutoVerify) },
+                { nameof(BurnPara.IsOTPAutoLock),nameof(AppConfig.IsOTPAutoLock) },
+                { nameof(BurnPara.IsOTPAutoAddToNormAuto),nameof(AppConfig.IsOTPAutoAddToNormAuto) },
+                { nameof(BurnPara.IsOTPAutoBulk),nameof(AppConfig.IsOTPAutoBulk) },
             };
 
             // 单向同步
@@ -192,23 +212,32 @@ namespace PrileNia
         // 初始化属性同步链
         private void InitPropertySyncFromAppConfigToUIInfo()
         {
-            // Keys are UIInfo property names and values are AppConfig names. nameof(Width) and
-            // nameof(Height) give only the text "Width" and "Height", which match the AppConfig
-            // names.
+            // Keys are UIInfo property names and values are AppConfig names.
             var propertyMap = new Dictionary<string, string>
             {
-                { AppConfig.StCode.AllDevBps, nameof(AppConfig.AllDevBps) },
-                { AppConfig.StCode.AllSpi4BlockErase, nameof(AppConfig.AllSpi4BlockErase) },
-                { AppConfig.StCode.PreventSleepMode, nameof(AppConfig.PreventSleepMode) },
-                { AppConfig.StCode.IsAllowScreenOff , nameof(AppConfig.IsAllowScreenOff)},
-                { AppConfig.StCode.SpiMode, nameof(AppConfig.SpiMode) },
-                { AppConfig.StCode.SpiKey, nameof(AppConfig.SpiKey) },
-                { AppConfig.StCode.ShowFont, nameof(AppConfig.ShowFont) },
-                { AppConfig.StCode.Index, nameof(AppConfig.Index) },
-                { AppConfig.StCode.Width, nameof(Width) },
-                { AppConfig.StCode.Height, nameof(Height) },
-                { AppConfig.StCode.FlowSn, nameof(AppConfig.FlowSn) },
-                { AppConfig.StCode.UsbVid, nameof(AppConfig.UsbVid) }
+                { nameof(UIInfo.PreventSleepMode), nameof(AppConfig.PreventSleepMode) },
+                { nameof(UIInfo.IsAllowScreenOff), nameof(AppConfig.BAllowScreenOff) },
+                { nameof(UIInfo.IsEnableSound), nameof(AppConfig.IsEnableSound) },
+                { nameof(UIInfo.IDPageFilePath), nameof(AppConfig.IDPageFilePath) },
+                { nameof(UIInfo.IsIDPageInsertToAuto), nameof(AppConfig.IsIDPageInsertToAuto) },
+                { nameof(UIInfo.IsSelUQIDInsertToAuto), nameof(AppConfig.IsSelUQIDInsertToAuto) },
+                { nameof(UIInfo.UQIDEncodeUsrKeyStr), nameof(AppConfig.UQIDEncodeUsrKeyStr) },
+                { nameof(UIInfo.IsAutoSelEncodeAllByUQID), nameof(AppConfig.IsAutoSelEncodeAllByUQID) },
+                { nameof(UIInfo.IsAutoSelEncodeAllByUsrKey), nameof(AppConfig.IsAutoSelEncodeAllByUsrKey) },
+                { nameof(UIInfo.IsAutoSelInsertUQIDToChip), nameof(AppConfig.IsAutoSelInsertUQIDToChip) },
+                { nameof(UIInfo.IsAutoSelInsertUQIDToChipEncodeByUsrKey), nameof(AppConfig.IsAutoSelInsertUQIDToChipEncodeByUsrKey) },
+                { nameof(UIInfo.UQIDInsertToChipAddrStr), nameof(AppConfig.UQIDInsertToChipAddrStr) },
+                { nameof(UIInfo.IsAutoSelEncodeAllByAddr), nameof(AppConfig.IsAutoSelEncodeAllByAddr) },
+                { nameof(UIInfo.IsSPIEEPROMSelBP0), nameof(AppConfig.IsSPIEEPROMSelBP0) },
+                { nameof(UIInfo.IsSPIEEPROMSelBP1), nameof(AppConfig.IsSPIEEPROMSelBP1) },
+                { nameof(UIInfo.IsSPIEEPROMSelBP2), nameof(AppConfig.IsSPIEEPROMSelBP2) },
+                { nameof(UIInfo.IsSPIEEPROMSelBP3), nameof(AppConfig.IsSPIEEPROMSelBP3) },
+                { nameof(UIInfo.IsOTPAutoErase), nameof(AppConfig.IsOTPAutoErase) },
+                { nameof(UIInfo.IsOTPAutoWrite), nameof(AppConfig.IsOTPAutoWrite) },
+                { nameof(UIInfo.IsOTPAutoVerify), nameof(AppConfig.IsOTPAutoVerify) },
+                { nameof(UIInfo.IsOTPAutoLock), nameof(AppConfig.IsOTPAutoLock) },
+                { nameof(UIInfo.IsOTPAutoAddToNormAuto), nameof(AppConfig.IsOTPAutoAddToNormAuto) },
+                { nameof(UIInfo.IsOTPAutoBulk), nameof(AppConfig.IsOTPAutoBulk) }
             };
 
             // 单向同步

@@ -321,7 +321,7 @@ namespace PrileNia
             // unticked again, and unticking never prompts.
             if (lock_ckb.IsChecked == true)
             {
-                var msgResult = await LockService.IIdPageWorkflow.ConfirmLockWarning();
+                var msgResult = await IIdPageWorkflow.ConfirmLockWarningAsync();
 
                 if (!msgResult)
                 {

@@ -12,7 +12,7 @@ namespace MaterialDesignThemes.Wpf
     public enum PackIconKind
     {
         Account, AccountRemoveOutline, AutoFix, AutoFixOff, Autorenew, BookOpen, Check, CheckAll, Close, Download,
-        Eraser, LoadingSpinner, Magnify, Pencil, PlayCircle, Refresh, ReloadAlert, Selection, Stop, StopCircle, StorageDownload
+        Cog, Eraser, FileDocumentEdit, Home, LoadingSpinner, Magnify, Pencil, PlayCircle, Refresh, ReloadAlert, Selection, Stop, StopCircle, StorageDownload, Tools, Upload
     }
 
     /// <summary>An icon shown as a short glyph of its kind's name.</summary>

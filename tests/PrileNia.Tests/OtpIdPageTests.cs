@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using PrileNia.Resources;
 using ProgrammerStandIn;
 using UsbSupport;
 using Xunit;
@@ -121,6 +124,31 @@ namespace PrileNia.Tests
             byte[] sfdp = Read(AddressCommand.ReadSfdp, 0, BitConverter.ToUInt16(size, 0));
             Assert.Equal(chip.Sfdp, sfdp);
             Assert.Equal("SFDP"u8.ToArray(), sfdp.Take(4).ToArray());
+        }
+
+        [Fact]
+        public void OtpFileIsCappedToTheBlockAndVerifiedOnItsOverlap()
+        {
+            // OtpBurner.ReadFile feeds the block writes, CompareFile the verify.
+            MethodInfo readFile = typeof(OtpBurnerApp.OtpBurner).GetMethod("ReadFile", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo compareFile = typeof(OtpBurnerApp.OtpBurner).GetMethod("CompareFile", BindingFlags.NonPublic | BindingFlags.Static);
+            string path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, new byte[] { 1, 2, 3, 4, 5 });
+                var (length, data) = ((int, byte[]))readFile.Invoke(null, new object[] { path, 3 });
+                Assert.Equal(5, length);
+                Assert.Equal(new byte[] { 1, 2, 3 }, data);
+                Assert.Equal((0, Array.Empty<byte>()), ((int, byte[]))readFile.Invoke(null, new object[] { path + ".none", 3 }));
+
+                // chip bytes past the file's end are not compared; the first difference is reported
+                Assert.True((((bool, uint, byte, byte))compareFile.Invoke(null, new object[] { path, new byte[] { 1, 2, 3, 4, 5, 0xFF } })).Item1);
+                Assert.Equal((false, 2u, (byte)3, (byte)9), ((bool, uint, byte, byte))compareFile.Invoke(null, new object[] { path, new byte[] { 1, 2, 9, 4, 0 } }));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }

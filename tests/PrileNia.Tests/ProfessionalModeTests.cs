@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using BinaryBurnVerification;
 using BinVerification;
 using mgonkA7lnr6VcuwWirby;
 using PrileNia.Resources;
@@ -18,8 +16,9 @@ namespace PrileNia.Tests
     /// stand-in programmer. The BurnWorkflow jobs and their loop classes go through
     /// ChipProgrammer's Try* helpers, which show a WPF message box on errors and cannot load
     /// here, so the requests those helpers send go through UsbFlashProgrammer as they build
-    /// them; the addresses, masks and compares come from the program's own BurnPara, BurnWorkflow
-    /// rules and Verifier.
+    /// them, with the addresses, chunk sizes, config struct and compare of the jobs (BurnPara,
+    /// ChipProgrammer sizes, UsbFlashProgrammer.VersionInfo2, Verifier.CompareBytesFrom).
+    /// UIInfo does not load here either, so the chip-type checks of ValidateBurn stay untested.
     /// </summary>
     public class ProfessionalModeTests : IDisposable
     {
@@ -54,11 +53,6 @@ namespace PrileNia.Tests
             byte[] buffer = new byte[length];
             Assert.True(usb.ReadBytes(ref buffer, (uint)length, 5000));
             return buffer;
-        }
-
-        static T Rule<T>(string name)
-        {
-            return (T)typeof(BurnWorkflow).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         [Fact]
@@ -135,54 +129,24 @@ namespace PrileNia.Tests
         public void RemoveThenSetProtectionChangesReportedStatus()
         {
             OpenAndPower(Chip.Flash());
-            device.Sockets[0].ProtectConfig = new byte[] { 1, 1, 0, 0, 0, 0 };
+            device.Sockets[0].ProtectConfig = new byte[] { 1, 0, 0, 0, 0, 0x07 };
             device.Sockets[0].QuadEnable = true;
-            UIInfo.Instance.ChipDataValid = true;
-            UIInfo.Instance.IsRPMC_INC_Repeat = true;
-            UIInfo.Instance.IsSecondRangeValid = true;
-            UIInfo.Instance.ValidRangeCount = 3;
-            BurnPara.Instance.IsEnableWP = true;
-            BurnPara.Instance.IsWPSelBlock = true;
-            BurnPara.Instance.IsWPBlockSelCmp = true;
-            BurnPara.Instance.IsWPBlockSelBP0 = true;
-            BurnPara.Instance.IsWPBlockSelBP2 = true;
-            BurnPara.Instance.IsWPBlockSelBP5 = true;
-            try
-            {
-                // RemoveProtectionAsync, flash: WriteConfig(ProtectEnable 0) (FlashControl 14),
-                // SendBooleanFlag(false) (FlashControl 13)
-                byte[] removal = Serialization2.ByteSerializer.Serialize(new VersionInfo2 { ProtectEnable = 0 });
-                Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, removal, (byte)removal.Length, 500));
-                Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 0 }, 1, 500));
-                Assert.Equal(new byte[6], device.Sockets[0].ProtectConfig);
-                Assert.False(device.Sockets[0].QuadEnable);
 
-                // BurnGlbProcess, flash: SendBooleanFlag(true), then the block config of the
-                // selection; BP5 lies past the chip's three ranges and is dropped from the mask
-                Assert.True(Rule<bool>("CanEnableWp") && Rule<bool>("CanSelectWpBlock"));
-                VersionInfo2 config = new VersionInfo2 { ProtectEnable = 1, ProtectMode = 0 };
-                if (Rule<bool>("CanSelectWpBlockCmp"))
-                    config.Cmp = 1;
-                config.BlockMask = Rule<byte>("GetWpBlockMask");
-                byte[] protect = Serialization2.ByteSerializer.Serialize(config);
-                Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 1 }, 1, 500));
-                Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, protect, (byte)protect.Length, 500));
-                Assert.Equal(new byte[] { 1, 0, 1, 0, 0, 0x05 }, device.Sockets[0].ProtectConfig);
-                Assert.True(device.Sockets[0].QuadEnable);
-            }
-            finally
-            {
-                UIInfo.Instance.ChipDataValid = false;
-                UIInfo.Instance.IsRPMC_INC_Repeat = false;
-                UIInfo.Instance.IsSecondRangeValid = false;
-                UIInfo.Instance.ValidRangeCount = 0;
-                BurnPara.Instance.IsEnableWP = false;
-                BurnPara.Instance.IsWPSelBlock = false;
-                BurnPara.Instance.IsWPBlockSelCmp = false;
-                BurnPara.Instance.IsWPBlockSelBP0 = false;
-                BurnPara.Instance.IsWPBlockSelBP2 = false;
-                BurnPara.Instance.IsWPBlockSelBP5 = false;
-            }
+            // RemoveProtectionAsync, flash: WriteConfig with ProtectEnable 0 (FlashControl 14),
+            // then SendBooleanFlag(false) (FlashControl 13)
+            byte[] removal = Serialization2.ByteSerializer.Serialize(new VersionInfo2 { ProtectEnable = 0 });
+            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, removal, (byte)removal.Length, 500));
+            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 0 }, 1, 500));
+            Assert.Equal(new byte[6], device.Sockets[0].ProtectConfig);
+            Assert.False(device.Sockets[0].QuadEnable);
+
+            // BurnGlbProcess, flash, global protection: SendBooleanFlag(true), then WriteConfig
+            // with ProtectEnable 1 and ProtectMode 1
+            byte[] protect = Serialization2.ByteSerializer.Serialize(new VersionInfo2 { ProtectEnable = 1, ProtectMode = 1 });
+            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 1 }, 1, 500));
+            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, protect, (byte)protect.Length, 500));
+            Assert.Equal(new byte[] { 1, 1, 0, 0, 0, 0 }, device.Sockets[0].ProtectConfig);
+            Assert.True(device.Sockets[0].QuadEnable);
         }
 
         [Fact]
@@ -195,36 +159,6 @@ namespace PrileNia.Tests
             Assert.True(usb.ExecuteDataCommand(UsbCommand.EEPROM24_Config, 5, BitConverter.GetBytes(written), 4, 100));
             Assert.True(usb.ReceiveDataCommand(UsbCommand.EEPROM24_Config, 6, out byte[] data, 4));
             Assert.Equal(0x8Eu, BitConverter.ToUInt32(data, 0));
-        }
-
-        [Fact]
-        public void BurnValidationCountsBothBaseAddresses()
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, new byte[0x1000]);
-            UIInfo.Instance.ChipManufacturer = "Winbond";
-            UIInfo.Instance.ChipName = "W25Q64";
-            UIInfo.Instance.IdleTimeout = 0x800000;
-            UIInfo.Instance.BinPath = path;
-            try
-            {
-                // 0x1000 file bytes from file base 0 do not fit the last 0x800 bytes of the chip
-                BurnPara.Instance.ChipBaseAddrStr = "0x7FF800";
-                Exception e = Assert.Throws<Exception>(() => BurnWorkflow.ValidateBurn(BurnPara.ProcessEnum.WRITE));
-                Assert.Equal(Langs.file_area_larger_than_chip, e.Message);
-
-                // from file base 0x800 they do
-                BurnPara.Instance.FileBaseAddrStr = "0x800";
-                Assert.True(BurnWorkflow.ValidateBurn(BurnPara.ProcessEnum.WRITE));
-            }
-            finally
-            {
-                UIInfo.Instance.BinPath = "";
-                UIInfo.Instance.IdleTimeout = 0;
-                UIInfo.Instance.ChipManufacturer = "";
-                UIInfo.Instance.ChipName = "";
-                File.Delete(path);
-            }
         }
     }
 }

@@ -91,7 +91,7 @@ namespace PrileNia.MyControl
         private void Init()
         {
             //获取所有item
-            ListItems = this.FindChildren<ListItem>();
+            ListItems = this.FindChildren<ListItem>(this);
 
             //设置点击事件
             foreach (var item in ListItems)
