@@ -47,6 +47,8 @@ namespace PrileNia
         public MainWindow()
         {
             WPFLocalizeExtension.Providers.ResxLocalizationProvider.SetDefaultAssembly(this, Assembly.GetExecutingAssembly().GetName().Name);
+            // The pages read their texts when they are built, so the saved language comes first.
+            Lang.Set((LangsIdx)Config.Instance.Default.Lang);
             InitializeComponent();
             InitPropertySyncFromAppConfigToBurnPara();
             InitPropertySyncFromAppConfigToUIInfo();

@@ -12,7 +12,7 @@ namespace MaterialDesignThemes.Wpf
     public enum PackIconKind
     {
         Account, AccountRemoveOutline, AutoFix, AutoFixOff, Autorenew, BookOpen, Check, CheckAll, Close, Download,
-        Cog, Eraser, FileDocumentEdit, Home, LoadingSpinner, Magnify, Pencil, PlayCircle, Refresh, ReloadAlert, Selection, Stop, StopCircle, StorageDownload, Tools, Upload
+        Cog, Eraser, FileDocumentEdit, FormatFont, Home, LoadingSpinner, Magnify, MonitorOff, Palette, Pencil, PlayCircle, Refresh, ReloadAlert, Restore, Selection, Sleep, Stop, StopCircle, StorageDownload, Tools, Translate, Upload, VolumeHigh
     }
 
     /// <summary>An icon shown as a short glyph of its kind's name.</summary>

@@ -72,7 +72,7 @@ namespace PrileNia.MyControl
             var orderedSwatches = new List<Swatch>();
 
             // 将所有swatches转换为字典以便快速查找（忽略大小写）
-            var swatchDict = swatches.ToDictionary(s => s.Name.ToLower().Replace("material",""), s => s);
+            var swatchDict = swatches.ToDictionary(s => s.Name.Replace("material", "", StringComparison.OrdinalIgnoreCase), s => s, StringComparer.OrdinalIgnoreCase);
 
             // 按照目标颜色名称顺序添加存在的swatches
             foreach (var colorName in _targetColorNames)
@@ -86,8 +86,8 @@ namespace PrileNia.MyControl
                 {
                     // 尝试查找部分匹配的颜色名称
                     var matchingSwatch = swatchDict.FirstOrDefault(kvp =>
-                        kvp.Key.Contains(colorName) ||
-                        colorName.Contains(kvp.Key)).Value;
+                        kvp.Key.Contains(colorName, StringComparison.OrdinalIgnoreCase) ||
+                        colorName.Contains(kvp.Key, StringComparison.OrdinalIgnoreCase)).Value;
 
                     if (matchingSwatch != null && !orderedSwatches.Contains(matchingSwatch))
                     {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using MaterialDesignThemes.Wpf;
 using PrileNia.Resources;
 
@@ -51,6 +52,17 @@ public partial class TitleBar
     {
         var window = Window.GetWindow(this);
         window.Close();
+    }
+
+    /// <summary>
+    /// The main window has no system title bar, so it is moved by dragging this one.
+    /// </summary>
+    private void TitleBarBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ButtonState == MouseButtonState.Pressed)
+        {
+            Window.GetWindow(this)?.DragMove();
+        }
     }
 
     /// <summary>

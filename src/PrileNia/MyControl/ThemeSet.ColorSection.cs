@@ -30,6 +30,15 @@ public partial class ThemeColor
         PopupColor.IsOpen = !PopupColor.IsOpen;
     }
 
+    /// <summary>
+    /// ColorSet has already applied the colour; it is kept in the Theme setting.
+    /// </summary>
+    private void ColorSet_ColorChanged(object? sender, ColorChangedEventArgs e)
+    {
+        Config.Instance.Default.Theme = ColorSwitch.ToHexString(e.SelectedColor);
+        Config.Instance.Save();
+    }
+
     private void dark_Click(object sender, RoutedEventArgs e)
     {
         // The theme is applied first and the same value is then persisted, so the saved setting

@@ -826,5 +826,21 @@ namespace PrileNia.Resources
 
         /// <summary>Looks up the localized string you_sel_encode_all.</summary>
         public static string you_sel_encode_all => ResourceManager.GetString("you_sel_encode_all", Culture);
+        /// <summary>Looks up the localized string sleep_off.</summary>
+        public static string sleep_off => ResourceManager.GetString("sleep_off", Culture);
+
+        /// <summary>Looks up the localized string sleep_while_running.</summary>
+        public static string sleep_while_running => ResourceManager.GetString("sleep_while_running", Culture);
+
+        /// <summary>Looks up the localized string sleep_always.</summary>
+        public static string sleep_always => ResourceManager.GetString("sleep_always", Culture);
+
+        /// <summary>Looks up the localized string allow_screen_off.</summary>
+        public static string allow_screen_off => ResourceManager.GetString("allow_screen_off", Culture);
+
+        /// <summary>Looks up the localized string enable_sound.</summary>
+        public static string enable_sound => ResourceManager.GetString("enable_sound", Culture);
+        /// <summary>Looks up the localized string restore_defaults.</summary>
+        public static string restore_defaults => ResourceManager.GetString("restore_defaults", Culture);
     }
 }
