@@ -14,43 +14,10 @@ namespace PrileNia.Tests
     /// WPF message box on errors and cannot load here, so the requests they send (Vendor 2, 1,
     /// 6, 7, 9, FlashControl 9) go through UsbFlashProgrammer as they build them.
     /// </summary>
-    public class DeviceTests : IDisposable
+    public class DeviceTests : StandInProgrammerTest
     {
-        readonly ProgrammerDevice device = Bus.Attach(new ProgrammerDevice("20991234"));
-        readonly UsbFlashProgrammer usb = new UsbFlashProgrammer();
-
-        public void Dispose()
+        public DeviceTests() : base("20991234")
         {
-            usb.CloseDevice();
-            Bus.Detach(device);
-        }
-
-        string ListedPath()
-        {
-            return UsbFlashProgrammer.ListDevicePaths(Writer.guid).Single(p => p.EndsWith(device.Path));
-        }
-
-        void OpenAndPower()
-        {
-            Assert.True(usb.OpenDevice(ListedPath()));
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 2, new byte[] { 1 }, 1));
-        }
-
-        // ChipProgrammer.TrySendAddressCommand / TrySendAddressAndLength payloads
-        bool SendAddress(AddressCommand area, uint address)
-        {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).ToArray();
-            return usb.ExecuteDataCommand(UsbCommand.Vendor, 6, para, (byte)para.Length);
-        }
-
-        byte[] Read(AddressCommand area, uint address, uint length)
-        {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes(length)).ToArray();
-            usb.FlushPipe();
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 7, para, (byte)para.Length));
-            byte[] buffer = new byte[length];
-            Assert.True(usb.ReadBytes(ref buffer, length, 5000));
-            return buffer;
         }
 
         [Fact]

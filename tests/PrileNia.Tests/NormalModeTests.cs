@@ -18,24 +18,14 @@ namespace PrileNia.Tests
     /// the requests those helpers send go through UsbFlashProgrammer as they build them, with the
     /// area codes, chunk sizes and compare (Verifier.CompareBytesFrom) of the jobs' loops.
     /// </summary>
-    public class NormalModeTests : IDisposable
+    public class NormalModeTests : StandInProgrammerTest
     {
         const uint ChipSize = 0x2000;
-        readonly ProgrammerDevice device = Bus.Attach(new ProgrammerDevice("20995005"));
-        readonly UsbFlashProgrammer usb = new UsbFlashProgrammer();
 
-        public NormalModeTests()
+        public NormalModeTests() : base("20995005")
         {
             device.Sockets[0] = Chip.I2cEeprom(ChipSize);
-            Assert.True(usb.OpenDevice(UsbFlashProgrammer.ListDevicePaths(Writer.guid).Single(p => p.EndsWith(device.Path))));
-            // ChipProgrammer.TryPowerCycle
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 2, new byte[] { 1 }, 1));
-        }
-
-        public void Dispose()
-        {
-            usb.CloseDevice();
-            Bus.Detach(device);
+            OpenAndPower();
         }
 
         /// <summary>
@@ -44,8 +34,7 @@ namespace PrileNia.Tests
         /// </summary>
         void Stream(AddressCommand area, byte[] data, int chunkSize)
         {
-            byte[] para = new byte[] { (byte)area, 0, 0, 0, 0 };
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 6, para, (byte)para.Length));
+            Assert.True(SendAddress(area, 0));
             Stream source = new MemoryStream(data);
             byte[] chunk = new byte[chunkSize];
             int read;
@@ -55,19 +44,6 @@ namespace PrileNia.Tests
             }
             Assert.True(usb.ReceiveDataCommand(UsbCommand.Vendor, 9, out byte[] status, 4));
             Assert.Equal(0u, BitConverter.ToUInt32(status, 0));
-        }
-
-        /// <summary>
-        /// TrySendWithRetry: the chip bytes at address.
-        /// </summary>
-        byte[] Read(AddressCommand area, uint address, int length)
-        {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes((uint)length)).ToArray();
-            usb.FlushPipe();
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 7, para, (byte)para.Length));
-            byte[] buffer = new byte[length];
-            Assert.True(usb.ReadBytes(ref buffer, (uint)length, 5000));
-            return buffer;
         }
 
         /// <summary>

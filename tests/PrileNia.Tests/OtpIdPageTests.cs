@@ -16,44 +16,20 @@ namespace PrileNia.Tests
     /// helpers, which load WPF types, so each test sends the requests those jobs send (their area
     /// and command codes) through UsbFlashProgrammer.
     /// </summary>
-    public class OtpIdPageTests : IDisposable
+    public class OtpIdPageTests : StandInProgrammerTest
     {
-        readonly ProgrammerDevice device = Bus.Attach(new ProgrammerDevice("20997001"));
-        readonly UsbFlashProgrammer usb = new UsbFlashProgrammer();
-
-        public void Dispose()
+        public OtpIdPageTests() : base("20997001")
         {
-            usb.CloseDevice();
-            Bus.Detach(device);
-        }
-
-        void OpenAndPower()
-        {
-            string path = UsbFlashProgrammer.ListDevicePaths(Writer.guid).Single(p => p.EndsWith(device.Path));
-            Assert.True(usb.OpenDevice(path));
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 2, new byte[] { 1 }, 1));
         }
 
         // TrySendAddressCommand + TrySendWithTimeout + WaitUntilReady (OtpBurner.WriteBlockAsync,
         // the IIdPageWorkflow write blocks)
         void Write(AddressCommand area, uint address, byte[] data)
         {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).ToArray();
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 6, para, (byte)para.Length));
+            Assert.True(SendAddress(area, address));
             Assert.True(usb.WriteAckBytes(data, data.Length, 2000));
             Assert.True(usb.ReceiveDataCommand(UsbCommand.Vendor, 9, out byte[] status, 4));
             Assert.Equal(0u, BitConverter.ToUInt32(status, 0));
-        }
-
-        // TrySendWithRetry (the read blocks and the UID / SFDP reads)
-        byte[] Read(AddressCommand area, uint address, uint length)
-        {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes(length)).ToArray();
-            usb.FlushPipe();
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 7, para, (byte)para.Length));
-            byte[] buffer = new byte[length];
-            Assert.True(usb.ReadBytes(ref buffer, length, 5000));
-            return buffer;
         }
 
         byte Receive(UsbCommand command, byte code)

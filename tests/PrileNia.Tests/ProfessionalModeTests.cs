@@ -20,39 +20,24 @@ namespace PrileNia.Tests
     /// ChipProgrammer sizes, UsbFlashProgrammer.VersionInfo2, Verifier.CompareBytesFrom).
     /// UIInfo does not load here either, so the chip-type checks of ValidateBurn stay untested.
     /// </summary>
-    public class ProfessionalModeTests : IDisposable
+    public class ProfessionalModeTests : StandInProgrammerTest
     {
-        readonly ProgrammerDevice device = Bus.Attach(new ProgrammerDevice("20996006"));
-        readonly UsbFlashProgrammer usb = new UsbFlashProgrammer();
+        public ProfessionalModeTests() : base("20996006")
+        {
+        }
 
-        public void Dispose()
+        public override void Dispose()
         {
             BurnPara.Instance.EraseMode = 0;
             BurnPara.Instance.FileBaseAddrStr = "0";
             BurnPara.Instance.ChipBaseAddrStr = "0";
-            usb.CloseDevice();
-            Bus.Detach(device);
+            base.Dispose();
         }
 
         void OpenAndPower(Chip chip)
         {
             device.Sockets[0] = chip;
-            Assert.True(usb.OpenDevice(UsbFlashProgrammer.ListDevicePaths(Writer.guid).Single(p => p.EndsWith(device.Path))));
-            // ChipProgrammer.TryPowerCycle
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 2, new byte[] { 1 }, 1));
-        }
-
-        /// <summary>
-        /// ChipProgrammer.TrySendWithRetry: the chip bytes at address.
-        /// </summary>
-        byte[] Read(AddressCommand area, uint address, int length)
-        {
-            byte[] para = new byte[] { (byte)area }.Concat(BitConverter.GetBytes(address)).Concat(BitConverter.GetBytes((uint)length)).ToArray();
-            usb.FlushPipe();
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.Vendor, 7, para, (byte)para.Length));
-            byte[] buffer = new byte[length];
-            Assert.True(usb.ReadBytes(ref buffer, (uint)length, 5000));
-            return buffer;
+            OpenAndPower();
         }
 
         [Fact]
