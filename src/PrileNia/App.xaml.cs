@@ -89,16 +89,17 @@ namespace PrileNia
         }
         void PreJob()
         {
-            // A missing or unsupported device throws here. OnStartup catches it, logs it and exits
-            // with code 1 before any window starts.
+            // This runs before the log file is cleared or appended to, since both use
+            // WriterPath.ErrorFile (OnStartup's catch appends to it too).
+            WriterPath.CreateFolderAndFiles();
+
+            // A machine without the USB device interface throws here. OnStartup catches it, logs it
+            // and exits with code 1 before any window starts.
             var (isSupported, errorMsg) = DeviceAccessor.TryAccessDevice();
             if (isSupported == false)
             {
                 throw new Exception(errorMsg);
             }
-            // This runs before the log file is cleared or appended to, since both use
-            // WriterPath.ErrorFile.
-            WriterPath.CreateFolderAndFiles();
 
             ClearLogError();
 
