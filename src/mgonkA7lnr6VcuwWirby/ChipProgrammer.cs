@@ -36,18 +36,15 @@ namespace mgonkA7lnr6VcuwWirby
 		private static Stopwatch stopwatch;
 
 		/// <summary>
-		/// What GetIdState reads from a socket's chip ID. HomePage names the same states by chip
-		/// family: an I2C EEPROM reports PreAssocated, an SPI EEPROM AssocatedByMe.
+		/// What GetIdState reads from a socket's chip ID: an I2C EEPROM reports PreAssocated, an
+		/// SPI EEPROM AssocatedByMe.
 		/// </summary>
 		public enum IdState
 		{
 			Null,
 			PreAssocated,
 			AssocatedByMe,
-			AssocatedByOthers,
-			None = Null,
-			Eeprom = PreAssocated,
-			SpiEeprom = AssocatedByMe
+			AssocatedByOthers
 		}
 
 		public string GetSessionInfo()
