@@ -40,6 +40,20 @@ namespace PrileNia.Tests
         }
 
         [Fact]
+        public void FlashRecordsGiveTheProtectionRangesTheProtectionStepsRead()
+        {
+            foreach (string name in new[] { "W25Q32", "W25Q64", "W25Q128" })
+            {
+                var chip = ChipData.FlashVendorRegistry.Instance.FindChip("Winbond", name).Value;
+                Assert.Equal(1, chip.Registers.RangeFlag());
+                Assert.Equal(new byte[] { 0, 1, 1, 1 }, new[] { chip.ExtendedBlock.RangeBlock.BaseRangeId,
+                    chip.ExtendedBlock.RangeBlock.SecondRangeId, chip.ExtendedBlock.RangeBlock.ThirdRangeId,
+                    chip.ExtendedBlock.RangeBlock.FourthRangeId });
+                Assert.Equal(3, chip.ExtendedBlock.RangeBlock.RangeCount());
+            }
+        }
+
+        [Fact]
         public void I2cRegistryListsVendorAndFindsChipWithPickerCapacity()
         {
             var registry = EepromVendors.VendorRegistry.Instance;

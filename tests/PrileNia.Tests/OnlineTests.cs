@@ -66,6 +66,18 @@ namespace PrileNia.Tests
         }
 
         [Fact]
+        public async Task OfferOfTheInstalledVersionIsNotNew()
+        {
+            string installed = SoftVersionInfo.Instance.Version;
+            WriteVersion(installed, "1.0.0");
+
+            Assert.True(await VersionHelper.Instance.CheckNewVersion());
+
+            Assert.False(VersionHelper.isSoftwareNew());
+            Assert.All(installed.Split('.'), part => Assert.True(int.TryParse(part, out _), installed));
+        }
+
+        [Fact]
         public async Task MirrorThatDoesNotAnswerIsPassedOver()
         {
             WriteVersion("2.0.0", "3.0.0");

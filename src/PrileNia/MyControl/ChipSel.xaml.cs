@@ -66,6 +66,7 @@ namespace PrileNia.MyControl
         /// </summary>
         private void OnTypeChanged(object c, SelectionChangedEventArgs e)
         {
+            listMFR.SelectedIndex = -1;
             if (listType.SelectedIndex == 0)
             {
                 LoadFlashVendors();
@@ -138,21 +139,17 @@ namespace PrileNia.MyControl
 
                     // 视需求换算显示单位
                     string capacityStr;
-                    // Integer division truncates: 2097152 shows "2 Mb", 1536 shows "1 Kb" and
-                    // 512 shows "512 bit".
+                    // Integer division truncates: 2097152 shows "2 Mb", and 1536 shows "1 Kb".
+                    // This method has no bit branch.
                     if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
                     {
                         uint mbNum = UIInfo.Instance.IdleTimeout / 1024 / 1024;
                         capacityStr = mbNum + " Mb";
                     }
-                    else if (UIInfo.Instance.IdleTimeout >= 1024)
+                    else
                     {
                         uint kbNum = UIInfo.Instance.IdleTimeout / 1024;
                         capacityStr = kbNum + " Kb";
-                    }
-                    else
-                    {
-                        capacityStr = UIInfo.Instance.IdleTimeout.ToString() + " bit";
                     }
 
                     cap.Content = capacityStr;
