@@ -24,9 +24,10 @@ namespace PrileNia.Tests
 
     /// <summary>
     /// The settings file (Config / ConfigManager at WriterPath.SettingsFile) and the language switch
-    /// (Lang.Set) that the Langs strings follow. One class, so the tests that write the settings
-    /// file run one after another.
+    /// (Lang.Set) that the Langs strings follow. In the Config collection with OnlineTests, so the
+    /// tests that write the settings file run one after another.
     /// </summary>
+    [Collection("Config")]
     public class ConfigTests
     {
         [Fact]

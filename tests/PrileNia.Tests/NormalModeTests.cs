@@ -12,8 +12,8 @@ using static UsbSupport.UsbFlashProgrammer;
 namespace PrileNia.Tests
 {
     /// <summary>
-    /// Normal mode (HomeNormal → Verifier) on an I2C EEPROM of the plain tables (24C64, 8 KiB)
-    /// in the stand-in programmer. The Verifier jobs and their loop classes read UIInfo, and
+    /// Normal mode (HomeNormal → Verifier) on the stand-in programmer's 8 KiB I2C EEPROM
+    /// (Chip.I2cEeprom(ChipSize)). The Verifier jobs and their loop classes read UIInfo, and
     /// ChipProgrammer's Try* helpers show a WPF message box on errors, so neither loads here:
     /// the requests those helpers send go through UsbFlashProgrammer as they build them, with the
     /// area codes, chunk sizes and compare (Verifier.CompareBytesFrom) of the jobs' loops.

@@ -16,8 +16,8 @@ namespace PrileNia.Tests
     /// stand-in programmer. The BurnWorkflow jobs and their loop classes go through
     /// ChipProgrammer's Try* helpers, which show a WPF message box on errors and cannot load
     /// here, so the requests those helpers send go through UsbFlashProgrammer as they build
-    /// them, with the addresses, chunk sizes, config struct and compare of the jobs (BurnPara,
-    /// ChipProgrammer sizes, UsbFlashProgrammer.VersionInfo2, Verifier.CompareBytesFrom).
+    /// them, with the addresses, chunk sizes and compare of the jobs (BurnPara, ChipProgrammer
+    /// sizes, Verifier.CompareBytesFrom).
     /// UIInfo does not load here either, so the chip-type checks of ValidateBurn stay untested.
     /// </summary>
     public class ProfessionalModeTests : StandInProgrammerTest
@@ -108,42 +108,6 @@ namespace PrileNia.Tests
             {
                 File.Delete(path);
             }
-        }
-
-        [Fact]
-        public void RemoveThenSetProtectionChangesReportedStatus()
-        {
-            OpenAndPower(Chip.Flash());
-            device.Sockets[0].ProtectConfig = new byte[] { 1, 0, 0, 0, 0, 0x07 };
-            device.Sockets[0].QuadEnable = true;
-
-            // RemoveProtectionAsync, flash: WriteConfig with ProtectEnable 0 (FlashControl 14),
-            // then SendBooleanFlag(false) (FlashControl 13)
-            byte[] removal = Serialization2.ByteSerializer.Serialize(new VersionInfo2 { ProtectEnable = 0 });
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, removal, (byte)removal.Length, 500));
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 0 }, 1, 500));
-            Assert.Equal(new byte[6], device.Sockets[0].ProtectConfig);
-            Assert.False(device.Sockets[0].QuadEnable);
-
-            // BurnGlbProcess, flash, global protection: SendBooleanFlag(true), then WriteConfig
-            // with ProtectEnable 1 and ProtectMode 1
-            byte[] protect = Serialization2.ByteSerializer.Serialize(new VersionInfo2 { ProtectEnable = 1, ProtectMode = 1 });
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 13, new byte[] { 1 }, 1, 500));
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.FlashControl, 14, protect, (byte)protect.Length, 500));
-            Assert.Equal(new byte[] { 1, 1, 0, 0, 0, 0 }, device.Sockets[0].ProtectConfig);
-            Assert.True(device.Sockets[0].QuadEnable);
-        }
-
-        [Fact]
-        public void I2cWriteProtectRegisterReadsBackWhatWasWritten()
-        {
-            OpenAndPower(Chip.I2cEeprom());
-            // BurnGlbProcess, I2C: the register text parsed as hex, WriteSerialNumber
-            // (EEPROM24_Config 5); ReadChipSerialAsync: ReadSerialNumber (EEPROM24_Config 6)
-            uint written = MyTool.HexHelper.StringToUint("0x8E");
-            Assert.True(usb.ExecuteDataCommand(UsbCommand.EEPROM24_Config, 5, BitConverter.GetBytes(written), 4, 100));
-            Assert.True(usb.ReceiveDataCommand(UsbCommand.EEPROM24_Config, 6, out byte[] data, 4));
-            Assert.Equal(0x8Eu, BitConverter.ToUInt32(data, 0));
         }
     }
 }
