@@ -105,7 +105,7 @@ private sealed partial class ChipWriteStep
 						step.Session.FilePath = Langs.fill_id_fail + Localization.ResourceDecryptor.LoadString(654642151 ^ 654639711);
 					}
 					byte[] bytes = Verifier.GetUnfilledBytes(step.PrimaryBlocks);
-					if (bytes != null)
+					if (bytes != null && step.Session.State.Flags.Confirmed)
 					{
 						UqidChipEncoding.UqidChipHelper.EncodeBuffer(bytes, bytes.Length, step.UnfilledAddress);
 						step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendWithTimeout(bytes, bytes.Length, 1000);
@@ -139,7 +139,7 @@ private sealed partial class ChipWriteStep
 						step.Session.FilePath = Langs.fill_uqid_fail + Localization.ResourceDecryptor.LoadString(963667126 ^ 963669262);
 					}
 					byte[] bytes2 = Verifier.GetUnfilledBytes(step.SecondaryBlocks);
-					if (bytes2 != null)
+					if (bytes2 != null && step.Session.State.Flags.Confirmed)
 					{
 						UqidChipEncoding.UqidChipHelper.EncodeBuffer(bytes2, bytes2.Length, step.UnfilledAddress);
 						step.Session.State.Flags.Confirmed = step.Session.State.Channel.TrySendWithTimeout(bytes2, bytes2.Length, 1000);
