@@ -116,6 +116,7 @@ namespace BinVerification
                                                 // offset ends at 10000.
                                                 readCount = source.Read(compareBuffer, 0, buffer.Length);
                                                 await drive.Read(buffer, readPosition, buffer.Length);
+                                                Array.Copy(buffer, readCount, compareBuffer, readCount, buffer.Length - readCount);
                                                 if (!CompareBuffers(compareBuffer, buffer))
                                                 {
                                                     // The reported offset is the start of the chunk that
@@ -207,6 +208,7 @@ namespace BinVerification
                                             {
                                                 readCount = source.Read(compareBuffer, 0, buffer.Length);
                                                 await auxDrive.Read(buffer, readPosition, buffer.Length);
+                                                Array.Copy(buffer, readCount, compareBuffer, readCount, buffer.Length - readCount);
                                                 if (!CompareBuffers(compareBuffer, buffer))
                                                 {
                                                     throw new Exception(Langs.verify_ng + "(" + offset + ")");
@@ -277,6 +279,7 @@ namespace BinVerification
                                             {
                                                 readCount = source.Read(compareBuffer, 0, buffer.Length);
                                                 await spiDrive.Read(buffer, readPosition, buffer.Length);
+                                                Array.Copy(buffer, readCount, compareBuffer, readCount, buffer.Length - readCount);
 
                                                 if (!CompareBuffers(compareBuffer, buffer))
                                                 {
