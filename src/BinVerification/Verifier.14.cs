@@ -81,7 +81,7 @@ namespace BinVerification
                                             Reader.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSIntegrated, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
-                                            byte[] ChunkBuffer = new byte[4096];
+                                            byte[] ChunkBuffer = new byte[100 * 4096];
                                             int Percent = 0;
                                             int LastPercent = 0;
                                             long Offset = 0;
@@ -137,9 +137,9 @@ namespace BinVerification
                                             });
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
-                                            // fullyWritten depends only on Offset and the file
-                                            // length. Percent is not compared here.
-                                            if (Offset == Output.Length) fullyWritten = true;
+                                            // fullyWritten needs Offset to equal the file length
+                                            // and Percent to have reached Offset.
+                                            if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
                                             CdWriteContext writer = new CdWriteContext();
                                             writer.Context = new BurnSession2();
@@ -187,7 +187,7 @@ namespace BinVerification
                                             Disc.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
-                                            byte[] Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
+                                            byte[] Buffer = new byte[200 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
                                             long Offset = 0;
@@ -229,7 +229,7 @@ namespace BinVerification
                                             });
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
-                                            if (Offset == Output.Length) fullyWritten = true;
+                                            if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
                                             DvdWriteContext writer = new DvdWriteContext();
                                             writer.Session = new BurnSession2();
@@ -269,7 +269,7 @@ namespace BinVerification
                                             Buffered.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit_0x14, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
-                                            byte[] Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
+                                            byte[] Buffer = new byte[50 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
                                             long Offset = 0;
@@ -311,7 +311,7 @@ namespace BinVerification
                                             });
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
-                                            if (Offset == Output.Length) fullyWritten = true;
+                                            if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
                                             BdWriteContext writer = new BdWriteContext();
                                             writer.Session = new BurnSession2();
