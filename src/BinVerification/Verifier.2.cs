@@ -83,7 +83,7 @@ internal static partial class Verifier
                 }
 
                 byte[] fillBytes = GetUnfilledBytes(PrimaryBlocks);
-                if (fillBytes != null)
+                if (fillBytes != null && Session.State.Flags.Confirmed)
                 {
                     // Encoded with Crc as offset, matching how stream chunks are keyed by file
                     // offset.
@@ -117,7 +117,7 @@ internal static partial class Verifier
                 }
 
                 byte[] fillBytes = GetUnfilledBytes(SecondaryBlocks);
-                if (fillBytes != null)
+                if (fillBytes != null && Session.State.Flags.Confirmed)
                 {
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Crc);
 
@@ -210,7 +210,7 @@ internal static partial class Verifier
                 }
 
                 byte[] fillBytes = GetUnfilledBytes(PrimaryBlocks);
-                if (fillBytes != null)
+                if (fillBytes != null && Session.State.Flags.Confirmed)
                 {
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, UnfilledAddress);
 
@@ -238,7 +238,7 @@ internal static partial class Verifier
                 }
 
                 byte[] fillBytes = GetUnfilledBytes(SecondaryBlocks);
-                if (fillBytes != null)
+                if (fillBytes != null && Session.State.Flags.Confirmed)
                 {
                     // Encoded at UnfilledAddress, like stream chunks at their offsets.
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, UnfilledAddress);
