@@ -77,7 +77,7 @@ internal static partial class Verifier
                 }
 
                 byte[] fillBytes = GetUnfilledBytes(Entries);
-                if (fillBytes != null)
+                if (fillBytes != null && Context.State.Flags.Confirmed)
                 {
                     // Encoded with the target address as offset, the same key the stream uses for
                     // file offsets.
@@ -107,7 +107,7 @@ internal static partial class Verifier
                     Context.FilePath = Langs.fill_uqid_fail + LoadString(569067482 ^ -113728984 ^ -657200054);
                 }
                 byte[] fillBytes = GetUnfilledBytes(PendingEntries);
-                if (fillBytes != null)
+                if (fillBytes != null && Context.State.Flags.Confirmed)
                 {
                     UqidChipEncoding.UqidChipHelper.EncodeBuffer(fillBytes, fillBytes.Length, Address);
 
