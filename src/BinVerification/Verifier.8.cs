@@ -413,17 +413,19 @@ namespace BinVerification
 													res = cf_h.directWriteData(buffer3, num20, num25, (ulong)(num22 + num20), FlashID.Flash1, out errMsgWriteAuto);
 													if (!res)
 													{
-														// This break leaves only the chunk loop; the outer
-														// loop still reads the next block unless
-														// errMsgWriteAuto is checked afterwards.
+														// This break leaves the chunk loop, and the check
+														// after that loop ends the outer loop too.
 														break;
 													}
 													num20 += num25;
 												}
+												if (!res)
+												{
+													break;
+												}
 												// num22 advances by the bytes read, not the bytes
 												// sent. A block that breaks early inside the chunk
-												// loop is still counted, so errMsgWriteAuto is the
-												// signal for that case.
+												// loop ends the outer loop before it is counted.
 												num22 += num21;
 											}
 										});
@@ -564,6 +566,10 @@ namespace BinVerification
 													}
 													num += num6;
 												}
+												if (!res)
+												{
+													break;
+												}
 												num3 += num2;
 											}
 										});
@@ -699,6 +705,10 @@ namespace BinVerification
 													}
 													num7 += num12;
 												}
+												if (!res)
+												{
+													break;
+												}
 												num9 += num8;
 											}
 										});
@@ -766,8 +776,8 @@ namespace BinVerification
 									stopwatch.Stop();
 								}
 								// Verify repeats the session, setup and UQID steps and then reads
-								// the chip back block by block against the file. Unlike write, it
-								// has no total-length check.
+								// the chip back block by block against the file. Like write, it
+								// ends with a total-length check.
 								if (BurnPara.Instance.IsAutoVerify && !BurnPara.Instance.Stop && res)
 								{
 									string errMsgVerifyAuto = "";
@@ -849,15 +859,28 @@ namespace BinVerification
 													}
 													num33 += len2;
 												}
+												if (!res)
+												{
+													break;
+												}
 												num35 += num34;
 											}
 										});
-										// Only a message from directReadAndCheck fails verify; a
-										// loop that broke on SendRecv leaves the message empty.
+										// A message from directReadAndCheck fails verify; a loop
+										// that broke on SendRecv leaves the message empty and is
+										// caught by the length check.
 										if (errMsgVerifyAuto.Length > 0)
 										{
 											res = false;
 											throw new Exception(errMsgVerifyAuto);
+										}
+										if (num35 != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(~-54183964 ^ 54192633));
+											}
 										}
 										buffer6 = null;
 										buffer7 = null;
@@ -976,6 +999,10 @@ namespace BinVerification
 													}
 													num26 += len;
 												}
+												if (!res)
+												{
+													break;
+												}
 												num28 += num27;
 											}
 										});
@@ -983,6 +1010,14 @@ namespace BinVerification
 										{
 											res = false;
 											throw new Exception(errMsgVerifyAuto);
+										}
+										if (num28 != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-841032549 ^ -841024135));
+											}
 										}
 										buffer4 = null;
 										buffer5 = null;
@@ -1106,6 +1141,10 @@ namespace BinVerification
 													}
 													num38 += len3;
 												}
+												if (!res)
+												{
+													break;
+												}
 												num40 += num39;
 											}
 										});
@@ -1113,6 +1152,14 @@ namespace BinVerification
 										{
 											res = false;
 											throw new Exception(errMsgVerifyAuto);
+										}
+										if (num40 != fs.Length)
+										{
+											res = false;
+											if (!BurnPara.Instance.Stop)
+											{
+												throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-1699884399 ^ -1699875981));
+											}
 										}
 										buffer8 = null;
 										buffer9 = null;
