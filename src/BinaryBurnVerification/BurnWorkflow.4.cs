@@ -76,7 +76,7 @@ namespace BinaryBurnVerification
 								context.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1364179761 >> 4 ^ 85258763);
 							}
 							byte[] array = Verifier.GetUnfilledBytes(context.HeadBlocks);
-							if (array != null)
+							if (array != null && context.Owner.State.Succeeded)
 							{
 								// The unfilled bytes are encoded with FillId, the same address
 								// passed just above, just as image chunks are encoded with their
@@ -110,7 +110,7 @@ namespace BinaryBurnVerification
 								context.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(-689266788 ^ -689269212);
 							}
 							byte[] array2 = Verifier.GetUnfilledBytes(context.TailBlocks);
-							if (array2 != null)
+							if (array2 != null && context.Owner.State.Succeeded)
 							{
 								UqidChipHelper.EncodeBuffer(array2, array2.Length, context.FillId);
 								context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendWithTimeout(array2, array2.Length, 2000);
