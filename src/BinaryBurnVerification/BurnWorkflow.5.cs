@@ -74,7 +74,7 @@ namespace BinaryBurnVerification
                         }
                         // A null result means there is nothing to send, and the write is skipped.
                         byte[] idbuf = Verifier.GetUnfilledBytes(PrimaryBlocks);
-                        if (idbuf != null)
+                        if (idbuf != null && Context.State.Succeeded)
                         {
                             // Encoded with BlockAddress, the same address the preceding command
                             // sent.
@@ -113,7 +113,7 @@ namespace BinaryBurnVerification
                             ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + string.Empty;
                         }
                         byte[] idbuf = Verifier.GetUnfilledBytes(SecondaryBlocks);
-                        if (idbuf != null)
+                        if (idbuf != null && Context.State.Succeeded)
                         {
                             UqidChipHelper.EncodeBuffer(idbuf, idbuf.Length, BlockAddress);
                             Context.State.Succeeded = Context.Session.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
