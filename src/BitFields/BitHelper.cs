@@ -81,6 +81,10 @@ namespace BitFields
             int i = 0;
             while (i < bits.Length)
             {
+                if (chars[i] != '1' && chars[i] != '0')
+                {
+                    break;
+                }
                 result <<= 1;
                 if (chars[i] == '1')
                 {
