@@ -19,6 +19,7 @@ namespace Buffering
     private uint windowSize;
     private bool paused;
     private FileSystemWatcher watcher = new FileSystemWatcher();
+    private readonly object syncRoot = new object();
     private int GetBufferCapacity()
     {
       return this.readBuffer.Length;
@@ -141,23 +142,26 @@ namespace Buffering
     /// </summary>
     public void SetPosition(uint value)
     {
-      if (this.stream == null || (long) value >= (long) this.GetFileLength() || this.paused)
-        return;
-      this.position = value;
-      if (this.position < this.bufferStart)
+      lock (this.syncRoot)
       {
-        this.bufferStart = this.position;
-        this.FillBuffer();
-      }
-      else if ((long) (this.position + this.GetWindowSize()) > (long) this.bufferStart + (long) this.bytesInBuffer)
-      {
-        if ((long) this.GetWindowSize() > (long) this.readBuffer.Length)
+        if (this.stream == null || (long) value >= (long) this.GetFileLength() || this.paused)
+          return;
+        this.position = value;
+        if (this.position < this.bufferStart)
+        {
           this.bufferStart = this.position;
-        else if ((this.bufferStart = this.position + this.GetWindowSize()) > (uint) this.readBuffer.Length)
-          this.bufferStart -= (uint) this.readBuffer.Length;
-        else
-          this.bufferStart = 0U;
-        this.FillBuffer();
+          this.FillBuffer();
+        }
+        else if ((long) (this.position + this.GetWindowSize()) > (long) this.bufferStart + (long) this.bytesInBuffer)
+        {
+          if ((long) this.GetWindowSize() > (long) this.readBuffer.Length)
+            this.bufferStart = this.position;
+          else if ((this.bufferStart = this.position + this.GetWindowSize()) > (uint) this.readBuffer.Length)
+            this.bufferStart -= (uint) this.readBuffer.Length;
+          else
+            this.bufferStart = 0U;
+          this.FillBuffer();
+        }
       }
       if (this.positionChanged == null)
         return;
@@ -258,12 +262,15 @@ namespace Buffering
     /// </summary>
     private void Watcher_Changed(object sender, System.IO.FileSystemEventArgs e)
     {
-      if (this.stream == null || this.paused)
-        return;
-      if ((long) this.bufferStart >= (long) this.GetFileLength())
-        this.bufferStart = 0U;
-      this.FillBuffer();
-      this.UpdateChecksum();
+      lock (this.syncRoot)
+      {
+        if (this.stream == null || this.paused)
+          return;
+        if ((long) this.bufferStart >= (long) this.GetFileLength())
+          this.bufferStart = 0U;
+        this.FillBuffer();
+        this.UpdateChecksum();
+      }
       if (this.fileChanged == null)
         return;
       this.fileChanged();
@@ -411,15 +418,18 @@ namespace Buffering
     /// </summary>
     internal uint CopyWindow(ref byte[] destination)
     {
-      if (this.stream == null)
-        return 0;
-      uint num = this.GetWindowSize();
-      if (this.position + this.windowSize >= this.GetBufferEnd() + 1U)
-        num = this.GetBufferEnd() + 1U - this.GetPosition();
-      if ((long) num > (long) destination.Length)
-        num = (uint) destination.Length;
-      Array.Copy((Array) this.readBuffer, (long) (this.GetPosition() - this.bufferStart), (Array) destination, 0L, (long) num);
-      return num;
+      lock (this.syncRoot)
+      {
+        if (this.stream == null)
+          return 0;
+        uint num = this.GetWindowSize();
+        if (this.position + this.windowSize >= this.GetBufferEnd() + 1U)
+          num = this.GetBufferEnd() + 1U - this.GetPosition();
+        if ((long) num > (long) destination.Length)
+          num = (uint) destination.Length;
+        Array.Copy((Array) this.readBuffer, (long) (this.GetPosition() - this.bufferStart), (Array) destination, 0L, (long) num);
+        return num;
+      }
     }
 
     internal long Rewind()
@@ -433,7 +443,7 @@ namespace Buffering
       {
         try
         {
-          this.stream.Seek(offset, origin);
+          return this.stream.Seek(offset, origin);
         }
         catch (Exception ex)
         {
