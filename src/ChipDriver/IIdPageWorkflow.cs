@@ -473,7 +473,7 @@ namespace ChipDriver
             bool ok = false;
             try
             {
-                ok = await Task.Run(() => {
+                ok = await Application.Current.Dispatcher.InvokeAsync(() => {
                     string file = ShowSaveDialog(UI.Instance.ChipName + Langs.BIN, string.Empty);
                     if (file.Length > 0)
                     {
