@@ -131,6 +131,13 @@ namespace FirmwareUpdate {
 		/// </summary>
 		private void OnUpgradeFinished(Task task)
 		{
+			if (task.IsFaulted)
+			{
+				string message = task.Exception.GetBaseException().Message;
+				Play(SoundType.Error);
+				UIInfo.Instance.NoteAddLineString(message);
+				MessageDialogs.ShowMessageAsync(message, null, Langs.upgrade_fail);
+			}
 			task.Dispose();
 			cancellationSource.Dispose();
 			cancellationSource = null;
