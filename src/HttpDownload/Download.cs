@@ -235,9 +235,8 @@ namespace HttpDownload
             // 并发测试所有URL
             foreach (var url in _urls)
             {
-                // The continuation is registered with cts.Token, so once cts is cancelled,
-                // continuations that have not started are skipped. The counter then never reaches
-                // totalCount, which is fine because tcs is already set.
+                // The continuation is registered without a token, so it still runs after cts is
+                // cancelled and every test is counted towards totalCount.
                 TestUrlWithDetailsAsync(url, timeoutSeconds, cts.Token)
                     .ContinueWith(t =>
                     {
@@ -256,7 +255,7 @@ namespace HttpDownload
                             if (!tcs.Task.IsCompleted)
                                 tcs.TrySetResult(null);
                         }
-                    }, cts.Token);
+                    });
             }
 
             // 添加超时保护
@@ -265,7 +264,7 @@ namespace HttpDownload
                 {
                     if (!tcs.Task.IsCompleted)
                         tcs.TrySetResult(null);
-                }, cts.Token);
+                });
 
             try
             {
