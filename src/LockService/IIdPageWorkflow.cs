@@ -784,7 +784,7 @@ namespace LockService
             bool result = false;
             try
             {
-                result = await Task.Run(async () => 
+                result = await new Func<Task<bool>>(async () => 
                 {
                     text = ShowSaveDialog(UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1001738732 ^ -1001774432), "");
                     if (text.Length > 0)
@@ -793,7 +793,7 @@ namespace LockService
                         return true;
                     }
                     return false;
-                });
+                })();
             }
             catch (Exception ex)
             {
