@@ -187,7 +187,7 @@ namespace MyTool
             string _str = value.ToString();
 
             // Trimming runs only when the text has '.', so "120" keeps its zero.
-            if (trimEndZeros && _str.Contains('.'))
+            if (trimEndZeros && _str.Contains('.') && !_str.Contains("E", StringComparison.OrdinalIgnoreCase))
             {
                 _str = _str.TrimEnd('0').TrimEnd('.');
             }
