@@ -200,6 +200,7 @@ namespace PrileNia
 
             if (shouldHandle)
             {
+                RemoveWindowKeyHandler();
                 AddWindowKeyHandler();
             }
             else
