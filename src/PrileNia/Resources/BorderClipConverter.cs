@@ -22,14 +22,14 @@ namespace PrileNia.Resources
                 if (border.ActualWidth <= 0 || border.ActualHeight <= 0)
                     return null;
 
-                // Removes border thickness, margin and padding from both sides. A 200x100 border
+                // Removes border thickness and padding from both sides. A 200x100 border
                 // with thickness 1 and padding 4 gives 190x90. If these insets exceed the actual
                 // size, Size throws on the negative value.
                 Rect rect = new Rect(new Size(
                     border.ActualWidth - border.BorderThickness.Left - border.BorderThickness.Right -
-                    border.Margin.Left - border.Margin.Right - border.Padding.Left - border.Padding.Right,
+                    border.Padding.Left - border.Padding.Right,
                     border.ActualHeight - border.BorderThickness.Top - border.BorderThickness.Bottom -
-                    border.Margin.Top - border.Margin.Bottom - border.Padding.Top - border.Padding.Bottom));
+                    border.Padding.Top - border.Padding.Bottom));
 
                 var geometry = new PathGeometry();
                 // The path starts just after the top-left arc at the origin and runs clockwise, so
