@@ -58,9 +58,9 @@ namespace PrileNia
                 // follows the workflow's busy state.
                 IIdPageWorkflow.AutoRunChanged += UpdateState;
                 IIdPageWorkflow.AutoVerifyChanged += UpdateAutoVerifyState;
-                // Starts from the idle state so all controls are enabled on load.
-                UpdateState(false);
+                // Applies the current run state on load so a run in progress keeps controls disabled.
                 UpdateAutoVerifyState(false);
+                UpdateState(!BurnPara.Instance.Stop);
             }
 
             // 初始化当前状态
