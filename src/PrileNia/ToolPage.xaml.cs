@@ -692,7 +692,7 @@ namespace PrileNia
             }
             catch (Exception)
             {
-                return false;
+                throw;
             }
         }
 
