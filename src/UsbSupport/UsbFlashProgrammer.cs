@@ -851,13 +851,13 @@ namespace UsbSupport
         }
 
         /// <summary>
-        /// Like IsAppDevice, this is case-sensitive on the prefix only.
+        /// Unlike IsAppDevice, this searches the whole entry and ignores case.
         /// </summary>
         internal static bool IsBootDevice(string devicePath)
         {
             int position = devicePath.IndexOf('@');
             if (position >= 0)
-                if (devicePath.Substring(0, position).Contains("VID_0403+PID_6010"))
+                if (devicePath.ToUpper().Contains("VID_0403&PID_6010"))
                     return true;
             return false;
         }
@@ -1296,10 +1296,10 @@ namespace UsbSupport
         {
             UsbPacket packet;
             packet = new UsbPacket();
-            asyncReadCompleted = true;
             MemoryCopier.mm77Qgd15X(readBuffer, packet.Raw.Bytes, 64);
             if (CheckPacket(ref packet))
                 asyncReadPacket = packet;
+            Volatile.Write(ref asyncReadCompleted, true);
         }
 
         bool BeginAsyncRead()
@@ -2131,6 +2131,12 @@ namespace UsbSupport
                                         // Waiting here keeps a single write in flight, since
                                         // BeginWriteBytes reuses one buffer for every transfer.
                                         WaitForWrite();
+                                        EndWriteBytes();
+                                        if (pendingWrite != null)
+                                        {
+                                            result = ProgramResult.DEVICE_WRITE;
+                                            break;
+                                        }
 
                                         offset += chunkLength;
                                         // With 1000 bytes the first chunk reports 56 * 100 / 1000
