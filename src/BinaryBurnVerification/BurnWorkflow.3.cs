@@ -109,7 +109,7 @@ namespace BinaryBurnVerification
 						this.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1025974670 ^ 1025976374);
 					}
 					byte[] array = Verifier.GetUnfilledBytes(this.HeadBlocks);
-					bool flag5 = array != null;
+					bool flag5 = array != null && this.Owner.State.Succeeded;
 					if (flag5)
 					{
 						UqidChipHelper.EncodeBuffer(array, array.Length, this.FillId);
@@ -146,7 +146,7 @@ namespace BinaryBurnVerification
 						this.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922182203);
 					}
 					byte[] array2 = Verifier.GetUnfilledBytes(this.TailBlocks);
-					bool flag10 = array2 != null;
+					bool flag10 = array2 != null && this.Owner.State.Succeeded;
 					if (flag10)
 					{
 						UqidChipHelper.EncodeBuffer(array2, array2.Length, this.FillId);
