@@ -57,6 +57,14 @@ namespace SPIEEPROMLib
 			if (bytes.Length - offset < Size)
 				throw new ArgumentException($"{ResourceDecryptor.LoadString(4900)}{Size}{ResourceDecryptor.LoadString(4932)}");
 
+			if (offset != 0)
+			{
+				var block = new byte[Size];
+				Array.Copy(bytes, offset, block, 0, Size);
+				bytes = block;
+				offset = 0;
+			}
+
 			Decode(ref bytes);
 			Clear();
 
