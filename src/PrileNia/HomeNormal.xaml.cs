@@ -159,6 +159,7 @@ namespace PrileNia
             // window, so F1–F6 do not trigger operations from other pages.
             if (IsVisible && _window.IsActive && _parentFrame != null && _parentFrame.Content == this)
             {
+                UnhookKeyHandler();
                 HookKeyHandler();
             }
             else

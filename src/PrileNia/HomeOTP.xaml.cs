@@ -155,7 +155,10 @@ namespace PrileNia
             // and its window is active. Otherwise another page's keys would trigger chip
             // operations here.
             if (IsVisible && _window.IsActive && _mainFrame?.Content == this)
+            {
+                RemoveShortcuts();
                 RegisterShortcuts();
+            }
             else
                 RemoveShortcuts();
         }

@@ -192,6 +192,7 @@ namespace PrileNia
 
             if (shouldSubscribe)
             {
+                UnsubscribeWindowKeyDown();
                 SubscribeWindowKeyDown();
             }
             else

@@ -191,6 +191,7 @@ namespace PrileNia
             if (IsVisible && _window.IsActive
                 && (_parentFrame != null && ReferenceEquals(_parentFrame.Content, this)))
             {
+                UnsubscribeHotkeys();
                 SubscribeHotkeys();
             }
             else

@@ -144,6 +144,7 @@ namespace PrileNia
                             (parentFrame != null && parentFrame.Content == this);
             if (isActive)
             {
+                UnregisterGlobalShortcuts();
                 RegisterGlobalShortcuts();
             }
             else

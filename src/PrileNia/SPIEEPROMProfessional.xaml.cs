@@ -203,6 +203,7 @@ namespace PrileNia
                 _parentWindow.IsActive &&
                 (_parentFrame?.Content == this))
             {
+                UnsubscribeKeyEvent();
                 SubscribeKeyEvent();
             }
             else
