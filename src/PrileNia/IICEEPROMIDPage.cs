@@ -53,10 +53,10 @@ namespace PrileNia
                 _parentFrame.Navigated += _parentFrame_Navigated;
                 IIdPageWorkflow.OperationBusyChanged += OnLockStateChanged;
                 IIdPageWorkflow.BurnBusyChanged += OnAutoModeChanged;
-                // Sets the initial idle state. The auto call runs last, so the label starts as the
-                // not-auto text.
-                OnLockStateChanged(false);
+                // Applies the current run state on load, so a run in progress keeps the controls
+                // disabled. The label starts as the not-auto text.
                 OnAutoModeChanged(false);
+                OnLockStateChanged(!BurnPara.Instance.Stop);
             }
             updateSubToPage();
         }
