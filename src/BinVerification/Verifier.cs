@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using walid109ruSJxJnLXx4kydGe.s7qT;
+using BinVerification.BlockSetup;
 
 namespace BinVerification
 {
@@ -263,28 +263,28 @@ namespace BinVerification
             {
                 // Setup steps run in this order and the first failure aborts. The using block
                 // disposes the port on every return path.
-                if (!await syjI06figD48HiJDLQ6V.Ufa64FRTO5k9xkKLYjyv(usbPort))
+                if (!await BlockReadSteps.PowerOnAsync(usbPort))
                 {
                     return false;
                 }
-                if (!await syjI06figD48HiJDLQ6V.kCb650wofbUUZPH3F5Uk(usbPort, PrileNia.Resources.UIInfo.Instance.IZA85Rx9ioeRGCVNWBUu, PrileNia.Resources.UIInfo.Instance.IdleTimeout, PrileNia.Resources.UIInfo.Instance.FlashWriteStartAddr))
+                if (!await BlockReadSteps.SendAddressAndLength(usbPort, PrileNia.Resources.UIInfo.Instance.BlockReadCommand, PrileNia.Resources.UIInfo.Instance.IdleTimeout, PrileNia.Resources.UIInfo.Instance.FlashWriteStartAddr))
                 {
                     return false;
                 }
-                if (PrileNia.Resources.UIInfo.Instance.G4p9DTqKeYl54 && (!await syjI06figD48HiJDLQ6V.pDU73pyjhyIIXYT5KP09(usbPort)))
+                if (PrileNia.Resources.UIInfo.Instance.ApplyProtectionOnBlockRead && (!await BlockReadSteps.ApplyProtectionSetting(usbPort)))
                 {
                     return false;
                 }
-                if (!await syjI06figD48HiJDLQ6V.hbe73YExbHvqhpLuKkGK(usbPort))
+                if (!await BlockReadSteps.WriteChipInfo(usbPort))
                 {
                     return false;
                 }
-                if (!await syjI06figD48HiJDLQ6V.EBk73mQWXvl3F8ndMj13(usbPort, 0u, 0u))
+                if (!await BlockReadSteps.SetFlags(usbPort, 0u, 0u))
                 {
                     return false;
                 }
 
-                if (PrileNia.Resources.UIInfo.Instance.KLb3AfpRpc6ZDgeTBMRe.CellNum == 1)
+                if (PrileNia.Resources.UIInfo.Instance.BlockCellLayout.CellNum == 1)
                 {
                     int lastPercent = 0;
 
@@ -324,7 +324,7 @@ namespace BinVerification
                     }
                     usbPort.WaitUntilReady(2000u);
                 }
-                else if (PrileNia.Resources.UIInfo.Instance.KLb3AfpRpc6ZDgeTBMRe.CellNum == 2)
+                else if (PrileNia.Resources.UIInfo.Instance.BlockCellLayout.CellNum == 2)
                 {
 
                     int read = 0;
@@ -447,41 +447,41 @@ namespace BinVerification
     }
 }
 
-namespace walid109ruSJxJnLXx4kydGe.s7qT
+namespace BinVerification.BlockSetup
 {
     /// <summary>
     /// The setup steps BlockReadAsync runs on its I2C EEPROM programmer before it streams data;
     /// each is true when the device accepted it.
     /// </summary>
-    internal static class syjI06figD48HiJDLQ6V
+    internal static class BlockReadSteps
     {
         /// <summary>Opens the programmer and powers the chip.</summary>
-        public static async Task<bool> Ufa64FRTO5k9xkKLYjyv(I2cEeprom.I2cEepromProgrammer port)
+        public static async Task<bool> PowerOnAsync(I2cEeprom.I2cEepromProgrammer port)
         {
             return await port.TryPowerOnAsync();
         }
 
         /// <summary>Announces length bytes from start with the given command.</summary>
-        public static Task<bool> kCb650wofbUUZPH3F5Uk(I2cEeprom.I2cEepromProgrammer port, UsbSupport.UsbFlashProgrammer.AddressCommand command, uint length, uint start)
+        public static Task<bool> SendAddressAndLength(I2cEeprom.I2cEepromProgrammer port, UsbSupport.UsbFlashProgrammer.AddressCommand command, uint length, uint start)
         {
             return Task.FromResult(port.TrySendAddressAndLength(command, start, length));
         }
 
         /// <summary>Sends the chip's protection setting.</summary>
-        public static Task<bool> pDU73pyjhyIIXYT5KP09(I2cEeprom.I2cEepromProgrammer port)
+        public static Task<bool> ApplyProtectionSetting(I2cEeprom.I2cEepromProgrammer port)
         {
             return Task.FromResult(port.ApplyProtectionSetting());
         }
 
         /// <summary>Sends the selected chip's settings block.</summary>
-        public static Task<bool> hbe73YExbHvqhpLuKkGK(I2cEeprom.I2cEepromProgrammer port)
+        public static Task<bool> WriteChipInfo(I2cEeprom.I2cEepromProgrammer port)
         {
             return Task.FromResult(port.WriteChipInfo());
         }
 
         /// <summary>Sets the run flags: the primary (run started) flag when both values are 0,
         /// otherwise the secondary or tertiary flag.</summary>
-        public static Task<bool> EBk73mQWXvl3F8ndMj13(I2cEeprom.I2cEepromProgrammer port, uint secondary, uint tertiary)
+        public static Task<bool> SetFlags(I2cEeprom.I2cEepromProgrammer port, uint secondary, uint tertiary)
         {
             return Task.FromResult(port.TrySetFlags(secondary == 0 && tertiary == 0, secondary != 0, tertiary != 0));
         }

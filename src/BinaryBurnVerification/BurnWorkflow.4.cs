@@ -133,11 +133,11 @@ namespace BinaryBurnVerification
 					{
 						// -2 is set on both paths before the builder completes, so the task is
 						// faulted or completed exactly once.
-						a8q7Xapew6D = -2;
+						State = -2;
 						Builder.SetException(exception);
 						return;
 					}
-					a8q7Xapew6D = -2;
+					State = -2;
 					Builder.SetResult();
 				}
 
@@ -156,7 +156,7 @@ namespace BinaryBurnVerification
 				ReadStateMachine stateMachine = default(ReadStateMachine);
 				stateMachine.Builder = AsyncTaskMethodBuilder.Create();
 				stateMachine.Owner = this;
-				stateMachine.a8q7Xapew6D = -1;
+				stateMachine.State = -1;
 				stateMachine.Builder.Start(ref stateMachine);
 				return stateMachine.Builder.Task;
 			}
@@ -164,7 +164,7 @@ namespace BinaryBurnVerification
 			[StructLayout(LayoutKind.Auto)]
 			private partial struct ReadStateMachine
 			{
-				public int a8q7Xapew6D;
+				public int State;
 
 				public AsyncTaskMethodBuilder Builder;
 

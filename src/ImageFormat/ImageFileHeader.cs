@@ -10,10 +10,10 @@ namespace ImageFormat
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     internal unsafe struct ImageFileHeader
     {
-        internal fixed byte PFh7EDXSgc[16];
-        internal Guid MZ57XnC2yQ;
-        internal uint j8J7AefNpR;
-        internal byte EnM7uy59JI;
-        internal uint XG17f9MRu7;
+        internal fixed byte Title[16];
+        internal Guid DeviceGuid;
+        internal uint PayloadLength;
+        internal byte XorSum;
+        internal uint AddSum;
     }
 }

@@ -7,7 +7,7 @@ namespace MemoryUtil
     /// </summary>
     internal static unsafe class MemoryCopier
     {
-        internal static byte[] kT072MZdsP(void* source, int length)
+        internal static byte[] ToArray(void* source, int length)
         {
             byte[] bytes = new byte[length];
             byte* src = (byte*)source;
@@ -16,7 +16,7 @@ namespace MemoryUtil
             return bytes;
         }
 
-        internal static void mm77Qgd15X(byte[] source, void* destination, int length)
+        internal static void CopyTo(byte[] source, void* destination, int length)
         {
             byte* dst = (byte*)destination;
             for (int index = 0; index < length; index++)
@@ -26,7 +26,7 @@ namespace MemoryUtil
         /// <summary>
         /// True when the first length bytes of both arrays are equal.
         /// </summary>
-        internal static bool dUm7PLbakk(byte[] first, byte[] second, int length)
+        internal static bool AreEqual(byte[] first, byte[] second, int length)
         {
             if (first.Length < length || second.Length < length)
                 return false;

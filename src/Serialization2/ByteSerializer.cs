@@ -29,7 +29,7 @@ namespace Serialization2
         /// <summary>
         /// Null when bytes is shorter than the struct.
         /// </summary>
-        internal static object JCL7Hixnga(byte[] bytes, Type type)
+        internal static object Deserialize(byte[] bytes, Type type)
         {
             int size = Marshal.SizeOf(type);
             if (bytes == null || bytes.Length < size)

@@ -540,7 +540,7 @@ namespace UsbSupport
         {
             byte[] bytes = ByteSerializer.Serialize(packet);
             WebAiNative.InvokeF3(bytes);
-            packet = (UsbPacket)ByteSerializer.JCL7Hixnga(bytes, typeof(UsbPacket));
+            packet = (UsbPacket)ByteSerializer.Deserialize(bytes, typeof(UsbPacket));
         }
 
         static void BuildCommandPacket(ref UsbPacket packet, byte command)
@@ -566,7 +566,7 @@ namespace UsbSupport
             packet.Status.Command = command;
             packet.Status.Length = length;
             fixed (byte* bytes = packet.Status.Data)
-                MemoryCopier.mm77Qgd15X(data, bytes, length);
+                MemoryCopier.CopyTo(data, bytes, length);
         }
 
         static unsafe void BuildWriteDataPacket(ref UsbPacket packet, byte command, uint address, byte[] data, byte length)
@@ -577,7 +577,7 @@ namespace UsbSupport
             // The data follows the 5 header bytes.
             packet.Write.Length = (byte)(0x5 + length);
             fixed (byte* bytes = packet.Write.Data)
-                MemoryCopier.mm77Qgd15X(data, bytes, length);
+                MemoryCopier.CopyTo(data, bytes, length);
         }
 
         static unsafe void BuildChannelDataPacket(ref UsbPacket packet, byte command, byte channel, byte[] data, byte length)
@@ -588,7 +588,7 @@ namespace UsbSupport
             // Channel plus data, as ReceiveData expects of a reply.
             packet.Pipe.Length = (byte)(0x1 + length);
             fixed (byte* bytes = packet.Pipe.Data)
-                MemoryCopier.mm77Qgd15X(data, bytes, length);
+                MemoryCopier.CopyTo(data, bytes, length);
         }
 
         static unsafe void BuildSectorDataPacket(ref UsbPacket packet, byte command, byte channel, uint address, byte[] data, byte length)
@@ -598,7 +598,7 @@ namespace UsbSupport
             BuildSectorHeader(ref packet, command, channel, address, length);
             packet.Sector.Length = (byte)(0x6 + length);
             fixed (byte* bytes = packet.Sector.Data)
-                MemoryCopier.mm77Qgd15X(data, bytes, length);
+                MemoryCopier.CopyTo(data, bytes, length);
         }
 
         static void BuildChannelPacket(ref UsbPacket packet, byte command, byte channel)
@@ -628,7 +628,7 @@ namespace UsbSupport
             byte[] bytes = ByteSerializer.Serialize(packet);
             if (WebAiNative.InvokeF4(bytes) != 0)
             {
-                packet = (UsbPacket)ByteSerializer.JCL7Hixnga(bytes, typeof(UsbPacket));
+                packet = (UsbPacket)ByteSerializer.Deserialize(bytes, typeof(UsbPacket));
                 return true;
             }
             return false;
@@ -658,7 +658,7 @@ namespace UsbSupport
                     valid = false;
                 else
                 {
-                    parsed = ByteSerializer.JCL7Hixnga(content, typeof(ImageFileHeader));
+                    parsed = ByteSerializer.Deserialize(content, typeof(ImageFileHeader));
                     if (parsed != null)
                     {
                         string title;
@@ -674,25 +674,25 @@ namespace UsbSupport
                         // first.
                         for (index = 0; index < 16; index++)
                         {
-                            if (header.PFh7EDXSgc[index] == 0x00)
+                            if (header.Title[index] == 0x00)
                                 break;
-                            title += (char)header.PFh7EDXSgc[index];
+                            title += (char)header.Title[index];
                         }
-                        if ((title == ResourceDecryptor.LoadString(-197141460 ^ -197143112)) && (header.MZ57XnC2yQ == guid))
+                        if ((title == ResourceDecryptor.LoadString(-197141460 ^ -197143112)) && (header.DeviceGuid == guid))
                         {
                             // Header plus declared payload must be shorter than the file, which
                             // also keeps the summing loop inside content.
-                            if ((header.j8J7AefNpR + Marshal.SizeOf<ImageFileHeader>(header)) < length)
+                            if ((header.PayloadLength + Marshal.SizeOf<ImageFileHeader>(header)) < length)
                             {
                                 start = (uint)Marshal.SizeOf<ImageFileHeader>(header);
-                                for (index = start; index < (start + header.j8J7AefNpR); index++)
+                                for (index = start; index < (start + header.PayloadLength); index++)
                                 {
                                     // xorSum is a byte and addSum a uint, so both wrap. A payload
                                     // of {0x10, 0xF0, 0x01} gives xorSum 0xE1 and addSum 257.
                                     xorSum ^= content[index];
                                     addSum += content[index];
                                 }
-                                if ((header.EnM7uy59JI == xorSum) && (header.XG17f9MRu7 == addSum))
+                                if ((header.XorSum == xorSum) && (header.AddSum == addSum))
                                     valid = true;
                             }
                         }
@@ -725,7 +725,7 @@ namespace UsbSupport
                     valid = false;
                 else
                 {
-                    parsed = ByteSerializer.JCL7Hixnga(content, typeof(ImageFileHeader));
+                    parsed = ByteSerializer.Deserialize(content, typeof(ImageFileHeader));
                     if (parsed != null)
                     {
                         string title;
@@ -739,21 +739,21 @@ namespace UsbSupport
                         uint index;
                         for (index = 0; index < 16; index++)
                         {
-                            if (header.PFh7EDXSgc[index] == 0x00)
+                            if (header.Title[index] == 0x00)
                                 break;
-                            title += (char)header.PFh7EDXSgc[index];
+                            title += (char)header.Title[index];
                         }
-                        if ((title == ResourceDecryptor.LoadString(516902595 ^ 516900695)) && (header.MZ57XnC2yQ == guid))
+                        if ((title == ResourceDecryptor.LoadString(516902595 ^ 516900695)) && (header.DeviceGuid == guid))
                         {
-                            if ((header.j8J7AefNpR + Marshal.SizeOf<ImageFileHeader>(header)) < length)
+                            if ((header.PayloadLength + Marshal.SizeOf<ImageFileHeader>(header)) < length)
                             {
                                 start = (uint)Marshal.SizeOf<ImageFileHeader>(header);
-                                for (index = start; index < (start + header.j8J7AefNpR); index++)
+                                for (index = start; index < (start + header.PayloadLength); index++)
                                 {
                                     xorSum ^= content[index];
                                     addSum += content[index];
                                 }
-                                if ((header.EnM7uy59JI == xorSum) && (header.XG17f9MRu7 == addSum))
+                                if ((header.XorSum == xorSum) && (header.AddSum == addSum))
                                     valid = true;
                             }
                         }
@@ -1017,7 +1017,7 @@ namespace UsbSupport
 
         unsafe bool BeginWritePointer(byte* data, int length, int timeout)
         {
-            byte[] bytes = MemoryCopier.kT072MZdsP(data, length);
+            byte[] bytes = MemoryCopier.ToArray(data, length);
             return BeginWriteBytes(bytes, length, timeout);
         }
 
@@ -1052,7 +1052,7 @@ namespace UsbSupport
 
         unsafe bool WritePointer(byte* data, int length, int timeout)
         {
-            byte[] bytes = MemoryCopier.kT072MZdsP(data, length);
+            byte[] bytes = MemoryCopier.ToArray(data, length);
             return WriteBytes(bytes, length, timeout);
         }
 
@@ -1193,7 +1193,7 @@ namespace UsbSupport
             byte[] buffer = new byte[size];
             if (read(ref buffer, size, time_out))
             {
-                MemoryCopier.mm77Qgd15X(buffer, data, size);
+                MemoryCopier.CopyTo(buffer, data, size);
                 return true;
             }
             return false;
@@ -1242,7 +1242,7 @@ namespace UsbSupport
             byte[] bytes = new byte[count];
             if (ReadBytes(ref bytes, count, timeout))
             {
-                MemoryCopier.mm77Qgd15X(bytes, buffer, (int)count);
+                MemoryCopier.CopyTo(bytes, buffer, (int)count);
                 return true;
             }
             return false;
@@ -1283,7 +1283,7 @@ namespace UsbSupport
 
         public unsafe bool WriteAckPointer(byte* data, int length, int timeout)
         {
-            byte[] bytes = MemoryCopier.kT072MZdsP(data, length);
+            byte[] bytes = MemoryCopier.ToArray(data, length);
             return WriteAckBytes(bytes, length, timeout);
         }
 
@@ -1296,7 +1296,7 @@ namespace UsbSupport
         {
             UsbPacket packet;
             packet = new UsbPacket();
-            MemoryCopier.mm77Qgd15X(readBuffer, packet.Raw.Bytes, 64);
+            MemoryCopier.CopyTo(readBuffer, packet.Raw.Bytes, 64);
             if (CheckPacket(ref packet))
                 asyncReadPacket = packet;
             Volatile.Write(ref asyncReadCompleted, true);
@@ -1565,7 +1565,7 @@ namespace UsbSupport
             packet = new UsbPacket();
             if (ReceiveChannelReply(ref packet, command, channel) && packet.Pipe.Length == length + 1)
             {
-                data = MemoryCopier.kT072MZdsP(packet.Pipe.Data, length);
+                data = MemoryCopier.ToArray(packet.Pipe.Data, length);
                 return true;
             }
             data = new byte[0];
@@ -1763,7 +1763,7 @@ namespace UsbSupport
                 {
                     if ((packet.Status.Command != (byte)UsbCommand.READ_BLOCK) || (packet.Status.Length != length))
                         break;
-                    data = MemoryCopier.kT072MZdsP(packet.Status.Data, length);
+                    data = MemoryCopier.ToArray(packet.Status.Data, length);
                     return true;
                 }
 
@@ -1805,7 +1805,7 @@ namespace UsbSupport
         {
             UsbPacket packet = new UsbPacket();
             if (ReceivePacket(ref packet))
-                return MemoryCopier.kT072MZdsP(packet.Raw.Bytes, packet.Raw.Size);
+                return MemoryCopier.ToArray(packet.Raw.Bytes, packet.Raw.Size);
             return null;
         }
 
@@ -1814,7 +1814,7 @@ namespace UsbSupport
             byte[] bytes = new byte[length];
             if (ReadMemory(address, ref bytes, length))
             {
-                MemoryCopier.mm77Qgd15X(bytes, buffer, length);
+                MemoryCopier.CopyTo(bytes, buffer, length);
                 return true;
             }
             return false;
@@ -1831,7 +1831,7 @@ namespace UsbSupport
             {
                 readBack = new byte[length];
                 if (ReadMemory(address, ref readBack, length))
-                    if (MemoryCopier.dUm7PLbakk(readBack, data, length))
+                    if (MemoryCopier.AreEqual(readBack, data, length))
                         return true;
             }
             return false;
@@ -1839,7 +1839,7 @@ namespace UsbSupport
 
         internal unsafe bool WriteMemoryPointer(uint address, void* data, byte length)
         {
-            byte[] bytes = MemoryCopier.kT072MZdsP(data, length);
+            byte[] bytes = MemoryCopier.ToArray(data, length);
             return WriteMemory(address, bytes, length);
         }
 
@@ -2036,7 +2036,7 @@ namespace UsbSupport
         /// </summary>
         internal unsafe bool WriteWord(uint address, uint value)
         {
-            MemoryCopier.kT072MZdsP(&value, 4);
+            MemoryCopier.ToArray(&value, 4);
             return WriteMemoryPointer(address, &value, 4);
         }
 
@@ -2071,7 +2071,7 @@ namespace UsbSupport
                             dataLength = (uint)(length - Marshal.SizeOf(typeof(ImageFileHeader)));
                             data = new byte[dataLength];
                             Array.Copy(image, 0, headerBytes, 0, headerBytes.Length);
-                            fileHeader = (ImageFileHeader)ByteSerializer.JCL7Hixnga(headerBytes, typeof(ImageFileHeader));
+                            fileHeader = (ImageFileHeader)ByteSerializer.Deserialize(headerBytes, typeof(ImageFileHeader));
                             Array.Copy(image, Marshal.SizeOf(typeof(ImageFileHeader)), data, 0, dataLength);
                             /* Write each data at a block, make sure only one action send every time to the MCU.*/
                             try
@@ -2091,11 +2091,11 @@ namespace UsbSupport
                                 percent = 0;
                                 lastPercent = 0;
                                 offset = 0;
-                                // Validation needs more than j8J7AefNpR bytes after the header, so
+                                // Validation needs more than PayloadLength bytes after the header, so
                                 // this cap always applies after it and bytes past the declared
                                 // payload are never sent.
-                                if (dataLength > fileHeader.j8J7AefNpR)
-                                    dataLength = fileHeader.j8J7AefNpR;
+                                if (dataLength > fileHeader.PayloadLength)
+                                    dataLength = fileHeader.PayloadLength;
                                 // The read is begun before the first chunk so a FAILED report
                                 // (command 1) sent during streaming is seen. After each completed
                                 // read a new one is begun.

@@ -92,10 +92,10 @@ namespace PrileNia.Tests
             byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)(i ^ 0x5C)).ToArray();
             ImageFileHeader file = new ImageFileHeader
             {
-                MZ57XnC2yQ = header.GetGuid().Value,
-                j8J7AefNpR = (uint)payload.Length,
-                EnM7uy59JI = payload.Aggregate((byte)0, (x, b) => (byte)(x ^ b)),
-                XG17f9MRu7 = (uint)payload.Sum(b => b),
+                DeviceGuid = header.GetGuid().Value,
+                PayloadLength = (uint)payload.Length,
+                XorSum = payload.Aggregate((byte)0, (x, b) => (byte)(x ^ b)),
+                AddSum = (uint)payload.Sum(b => b),
             };
             byte[] image = Serialization2.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray();
 

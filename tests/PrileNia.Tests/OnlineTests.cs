@@ -156,10 +156,10 @@ namespace PrileNia.Tests
                 byte[] payload = Enumerable.Range(0, 200).Select(i => (byte)(i * 3 + 1)).ToArray();
                 var file = new ImageFileHeader
                 {
-                    MZ57XnC2yQ = header.GetGuid().Value,
-                    j8J7AefNpR = (uint)payload.Length,
-                    EnM7uy59JI = payload.Aggregate((byte)0, (x, b) => (byte)(x ^ b)),
-                    XG17f9MRu7 = (uint)payload.Sum(b => b) + 1,
+                    DeviceGuid = header.GetGuid().Value,
+                    PayloadLength = (uint)payload.Length,
+                    XorSum = payload.Aggregate((byte)0, (x, b) => (byte)(x ^ b)),
+                    AddSum = (uint)payload.Sum(b => b) + 1,
                 };
                 WriteVersion("1.0.0", "9.0.0");
                 Directory.CreateDirectory(Path.Combine(_folder, "firm"));
@@ -172,7 +172,7 @@ namespace PrileNia.Tests
                 Assert.Equal(ProgramResult.FILE_NOT_RIGHT, usb.FlashImage(image, image.Length, header, null));
                 Assert.All(device.Mcu.Read(app, payload.Length), b => Assert.Equal(0xFF, b));
 
-                file.XG17f9MRu7--;
+                file.AddSum--;
                 File.WriteAllBytes(served, Serialization2.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray());
                 (ok, image) = await VersionHelper.Instance.DownloadNewFirm2Buf();
                 var percents = new List<int>();

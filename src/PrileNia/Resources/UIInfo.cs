@@ -2012,9 +2012,9 @@ namespace PrileNia.Resources
         public bool EnableChipIDManage { get; set; }
         public bool IgnoredataWrittenDifferently { get; set; }
         public bool IgnorePartialDataDifferences { get; set; }
-        internal UsbSupport.UsbFlashProgrammer.AddressCommand IZA85Rx9ioeRGCVNWBUu { get; set; }
-        public bool G4p9DTqKeYl54 { get; set; }
-        public CellLayout KLb3AfpRpc6ZDgeTBMRe { get; set; } = new CellLayout();
+        internal UsbSupport.UsbFlashProgrammer.AddressCommand BlockReadCommand { get; set; }
+        public bool ApplyProtectionOnBlockRead { get; set; }
+        public CellLayout BlockCellLayout { get; set; } = new CellLayout();
         public uint EndAddress { get; set; }
         public uint FlashWriteStartAddr { get; set; }
 
