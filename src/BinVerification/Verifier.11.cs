@@ -16,7 +16,7 @@ namespace BinVerification
         {
             // This exits before any UI or device state is touched. Finally is not reached from
             // here.
-            if (!await mgonkA7lnr6VcuwWirby.ChipProgrammer.CheckDeviceAndChipAsync())
+            if (!await ChipProgramming.ChipProgrammer.CheckDeviceAndChipAsync())
                 return false;
             ReadSession info = new();
             info.Succeeded = false;
@@ -39,7 +39,7 @@ namespace BinVerification
                     // FileMode.Create truncates any previous cache dump, so an earlier read never
                     // bleeds into this one.
                     info.Output = File.Open(PrileNia.Resources.WriterPath.CacheReadFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
-                    mgonkA7lnr6VcuwWirby.ChipProgrammer.StartTimer();
+                    ChipProgramming.ChipProgrammer.StartTimer();
                     PrileNia.Resources.BurnPara.Instance.Process = 4;
                     // Stop is cleared here so the Stop checks in finally reflect only a stop
                     // requested during this read. Finally sets it back to true.
@@ -50,7 +50,7 @@ namespace BinVerification
                     needShowRes = true;
                     PrileNia.Resources.UIInfo.LogInsertTitle(PrileNia.Resources.Langs.read + Localization.ResourceDecryptor.LoadString(~-826153385 ^ 826167340) + PrileNia.Resources.Langs.changgui);
                     PrileNia.Resources.UIInfo.Instance.ProgressValue = 0;
-                    mgonkA7lnr6VcuwWirby.ChipProgrammer.BeginBusy();
+                    ChipProgramming.ChipProgrammer.BeginBusy();
 
                     // If none of the three chip types is set, nothing is opened and execution
                     // falls through to return false after finally.
@@ -113,7 +113,7 @@ namespace BinVerification
                             {
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_start + Localization.ResourceDecryptor.LoadString(854772915 ^ 854740849) + PrileNia.Resources.UIInfo.Instance.ChipName + Localization.ResourceDecryptor.LoadString(-1096483115 ^ -1096485017) + PrileNia.Resources.UIInfo.Instance.ChipManufacturer);
                             }
-                            secondaryJob.ChunkBuffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.BlockSize];
+                            secondaryJob.ChunkBuffer = new byte[ChipProgramming.ChipProgrammer.BlockSize];
                             secondaryJob.Percent = 0;
                             secondaryJob.LastPercent = 0;
                             secondaryJob.Offset = 0;
@@ -142,7 +142,7 @@ namespace BinVerification
                             {
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_start + Localization.ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292040388) + PrileNia.Resources.UIInfo.Instance.ChipName + Localization.ResourceDecryptor.LoadString(-828968521 ^ -828966907) + PrileNia.Resources.UIInfo.Instance.ChipManufacturer);
                             }
-                            tertiaryJob.ChunkBuffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.SectorSize];
+                            tertiaryJob.ChunkBuffer = new byte[ChipProgramming.ChipProgrammer.SectorSize];
                             tertiaryJob.Percent = 0;
                             tertiaryJob.LastPercent = 0;
                             tertiaryJob.Offset = 0;
@@ -242,7 +242,7 @@ namespace BinVerification
                 // errors.
                 PrileNia.Resources.UIInfo.Instance.ProgressValue = 100;
                 PrileNia.Resources.BurnPara.Instance.Process = 0;
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.EndBusy();
+                ChipProgramming.ChipProgrammer.EndBusy();
 
                 if (errStr.Length > 0)
                     await DialogHelpers.MessageDialogs.ShowMessageAsync(errStr);
@@ -265,10 +265,10 @@ namespace BinVerification
                         PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(-47029932 ^ -47038282));
                     }
 
-                    PrileNia.Resources.UIInfo.Instance.NoteAddString(Localization.ResourceDecryptor.LoadString(~-32190109 ^ 32220330) + mgonkA7lnr6VcuwWirby.ChipProgrammer.GetElapsedText());
+                    PrileNia.Resources.UIInfo.Instance.NoteAddString(Localization.ResourceDecryptor.LoadString(~-32190109 ^ 32220330) + ChipProgramming.ChipProgrammer.GetElapsedText());
                 }
 
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.StopTimer();
+                ChipProgramming.ChipProgrammer.StopTimer();
 
                 // The save prompt depends only on HasWritten, not on Succeeded, so a partial or
                 // failed dump can still be saved.

@@ -7,7 +7,7 @@ using SpiEeprom;
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using static mgonkA7lnr6VcuwWirby.ChipProgrammer;
+using static ChipProgramming.ChipProgrammer;
 
 namespace BinVerification
 {

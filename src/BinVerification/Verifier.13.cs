@@ -1,4 +1,4 @@
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using System;
 using System.Threading.Tasks;
 

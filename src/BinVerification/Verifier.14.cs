@@ -24,7 +24,7 @@ namespace BinVerification
             {
                 // If the device or chip check fails, the method returns false with no sound or
                 // message here.
-                if (await mgonkA7lnr6VcuwWirby.ChipProgrammer.CheckDeviceAndChipAsync())
+                if (await ChipProgramming.ChipProgrammer.CheckDeviceAndChipAsync())
                 {
                     Reader = null; Disc = null; Buffered = null; Output = null;
                     // The note is cleared for each run, so the log entry appended at the end holds
@@ -52,7 +52,7 @@ namespace BinVerification
                                 {
                                     // The timer starts before power-on, so the logged time
                                     // includes power-up and setup.
-                                    mgonkA7lnr6VcuwWirby.ChipProgrammer.StartTimer();
+                                    ChipProgramming.ChipProgrammer.StartTimer();
 
                                     // From here on, burnStarted tells the finally block to set the
                                     // chip's final state. Stop is cleared so that a flag left true
@@ -64,7 +64,7 @@ namespace BinVerification
                                     UIInfo.Instance.ProgressValue = 0;
                                     // This is paired with EndBusy in the finally block, which runs
                                     // on every exit from this point.
-                                    mgonkA7lnr6VcuwWirby.ChipProgrammer.BeginBusy();
+                                    ChipProgramming.ChipProgrammer.BeginBusy();
                                     if (UIInfo.Instance.IsOtpChipType)
                                     {
                                         Reader = new Flashing.FlashProgrammer(true);
@@ -94,7 +94,7 @@ namespace BinVerification
                                                 Reader.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
-                                                    mgonkA7lnr6VcuwWirby.ChipProgrammer.c7eOPkjafd();
+                                                    ChipProgramming.ChipProgrammer.c7eOPkjafd();
                                                     // The stop flag is polled once per chunk, so a stop
                                                     // takes effect only between chunks.
                                                     if (PrileNia.Resources.BurnPara.Instance.Stop) { break; }
@@ -187,7 +187,7 @@ namespace BinVerification
                                             Disc.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
-                                            byte[] Buffer = new byte[200 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
+                                            byte[] Buffer = new byte[200 * ChipProgramming.ChipProgrammer.MaxReadSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
                                             long Offset = 0;
@@ -198,15 +198,15 @@ namespace BinVerification
                                                 Disc.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
-                                                    mgonkA7lnr6VcuwWirby.ChipProgrammer.c7eOPkjafd();
+                                                    ChipProgramming.ChipProgrammer.c7eOPkjafd();
                                                     if (PrileNia.Resources.BurnPara.Instance.Stop) { break; }
-                                                    if (Percent + 200 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize > Offset)
+                                                    if (Percent + 200 * ChipProgramming.ChipProgrammer.MaxReadSize > Offset)
                                                     {
                                                         LastPercent = (int)(Offset - Percent);
                                                     }
                                                     else
                                                     {
-                                                        LastPercent = 200 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize;
+                                                        LastPercent = 200 * ChipProgramming.ChipProgrammer.MaxReadSize;
                                                     }
                                                     Output.Read(Buffer, 0, LastPercent);
                                                     int count = Disc.sHl7OZLOhtB(Buffer, LastPercent, out long address);
@@ -236,7 +236,7 @@ namespace BinVerification
                                             writer.Session.Succeeded = true;
                                             writer.Session.Output = Output;
                                             writer.Session.Disc = Disc;
-                                            writer.Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxReadSize];
+                                            writer.Buffer = new byte[ChipProgramming.ChipProgrammer.MaxReadSize];
                                             writer.Percent = 0;
                                             writer.LastPercent = 0;
                                             writer.Offset = 0;
@@ -269,7 +269,7 @@ namespace BinVerification
                                             Buffered.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit_0x14, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
-                                            byte[] Buffer = new byte[50 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
+                                            byte[] Buffer = new byte[50 * ChipProgramming.ChipProgrammer.MaxWriteSize];
                                             int Percent = 0;
                                             int LastPercent = 0;
                                             long Offset = 0;
@@ -280,15 +280,15 @@ namespace BinVerification
                                                 Buffered.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
-                                                    mgonkA7lnr6VcuwWirby.ChipProgrammer.c7eOPkjafd();
+                                                    ChipProgramming.ChipProgrammer.c7eOPkjafd();
                                                     if (PrileNia.Resources.BurnPara.Instance.Stop) { break; }
-                                                    if (Percent + 50 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize > Offset)
+                                                    if (Percent + 50 * ChipProgramming.ChipProgrammer.MaxWriteSize > Offset)
                                                     {
                                                         LastPercent = (int)(Offset - Percent);
                                                     }
                                                     else
                                                     {
-                                                        LastPercent = 50 * mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize;
+                                                        LastPercent = 50 * ChipProgramming.ChipProgrammer.MaxWriteSize;
                                                     }
                                                     Output.Read(Buffer, 0, LastPercent);
                                                     int count = Buffered.uPB7Y3cky1Y(Buffer, LastPercent, out long address);
@@ -318,7 +318,7 @@ namespace BinVerification
                                             writer.Session.Succeeded = true;
                                             writer.Session.Output = Output;
                                             writer.Session.Buffered = Buffered;
-                                            writer.Buffer = new byte[mgonkA7lnr6VcuwWirby.ChipProgrammer.MaxWriteSize];
+                                            writer.Buffer = new byte[ChipProgramming.ChipProgrammer.MaxWriteSize];
                                             writer.Percent = 0;
                                             writer.LastPercent = 0;
                                             writer.Offset = 0;
@@ -406,7 +406,7 @@ namespace BinVerification
                         // not.
                         PrileNia.Resources.UIInfo.Instance.ProgressValue = 100;
                         PrileNia.Resources.BurnPara.Instance.Process = 0;
-                        mgonkA7lnr6VcuwWirby.ChipProgrammer.EndBusy();
+                        ChipProgramming.ChipProgrammer.EndBusy();
                         // The error dialog is shown only after the device is closed and the busy
                         // state has ended.
                         if (errorMessage.Length > 0)
@@ -430,9 +430,9 @@ namespace BinVerification
                                 UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_ng + "書込が失敗しました");
                             }
                             // The elapsed text is read before StopTimer below.
-                            UIInfo.Instance.NoteAddString(PrileNia.Resources.Langs.sub_time_cost + mgonkA7lnr6VcuwWirby.ChipProgrammer.GetElapsedText());
+                            UIInfo.Instance.NoteAddString(PrileNia.Resources.Langs.sub_time_cost + ChipProgramming.ChipProgrammer.GetElapsedText());
                         }
-                        mgonkA7lnr6VcuwWirby.ChipProgrammer.StopTimer();
+                        ChipProgramming.ChipProgrammer.StopTimer();
                         PrileNia.Resources.UIInfo.LogAppendContent(PrileNia.Resources.UIInfo.Instance.Note, true);
 
                         // The result dialog appears only for a write that ran to its end without a

@@ -18,7 +18,7 @@ using DialogHelpers;
 using Flashing;
 using I2cEeprom;
 using Localization;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using SpiEeprom;
 using UsbSupport;
 using static OtpBurnerApp.OtpBurner;

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using DialogHelpers;
 using I2cEeprom;
 using PrileNia.Resources;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 
 namespace BinaryBurnVerification
 {

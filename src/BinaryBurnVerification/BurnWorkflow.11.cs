@@ -6,7 +6,7 @@ using Flashing;
 using I2cEeprom;
 using PrileNia.Resources;
 using Localization;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using SpiEeprom;
 using UsbSupport;
 

@@ -5,7 +5,7 @@ using I2cEeprom;
 using PrileNia.Resources;
 using Localization;
 using OtpBurnerApp;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using SpiEeprom;
 using System;
 using System.Diagnostics;

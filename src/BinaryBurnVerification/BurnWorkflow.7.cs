@@ -4,7 +4,7 @@ using DialogHelpers;
 using Flashing;
 using PrileNia.Resources;
 using Localization;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 
 namespace BinaryBurnVerification
 {

@@ -6,7 +6,7 @@ using DialogHelpers;
 using Flashing;
 using I2cEeprom;
 using PrileNia.Resources;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using SpiEeprom;
 using static PrileNia.Resources.BurnPara;
 using static PrileNia.Resources.Langs;

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
 using Flashing;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using OtpBurnerApp;
 using Localization;
 using UsbSupport;

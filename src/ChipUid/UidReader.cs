@@ -111,8 +111,8 @@ namespace ChipUid
                 writer?.SendLockBits();
                 writer?.ResetAndClose();
 
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.StopTimer();
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.EndBusy();
+                ChipProgramming.ChipProgrammer.StopTimer();
+                ChipProgramming.ChipProgrammer.EndBusy();
 
                 // The dialog is awaited only after the device is closed and the busy state has
                 // ended.

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using PrileNia;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using DialogHelpers;
 using Localization;
 using LockService;

@@ -12,7 +12,7 @@ using MaterialDesignThemes.Wpf;
 using PrileNia;
 using PrileNia.Resources;
 using ChipData;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using DialogHelpers;
 using Localization;
 using UsbSupport;

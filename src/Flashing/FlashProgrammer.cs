@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ChipData;
 using PrileNia.Resources;
 using Localization;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using System;
 using System.Diagnostics;
 using System.Text.Json;

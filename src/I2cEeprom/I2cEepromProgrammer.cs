@@ -11,7 +11,7 @@ using static UsbSupport.UsbFlashProgrammer;
 
 namespace I2cEeprom
 {
-    class I2cEepromProgrammer : mgonkA7lnr6VcuwWirby.ChipProgrammer
+    class I2cEepromProgrammer : ChipProgramming.ChipProgrammer
     {
 
         protected String ChipModel;

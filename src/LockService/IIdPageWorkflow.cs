@@ -7,7 +7,7 @@ using DialogHelpers;
 using I2cEeprom;
 using PrileNia.Resources;
 using Localization;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using Microsoft.Win32;
 using UsbSupport;
 

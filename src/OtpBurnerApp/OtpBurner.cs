@@ -354,7 +354,7 @@ namespace OtpBurnerApp
 
         async static Task<bool> CheckDeviceAsync()
         {
-            return await mgonkA7lnr6VcuwWirby.ChipProgrammer.CheckDeviceAndChipAsync();
+            return await ChipProgramming.ChipProgrammer.CheckDeviceAndChipAsync();
         }
 
         async static Task<bool> PowerOnAsync(Flashing.FlashProgrammer writer)
@@ -389,7 +389,7 @@ namespace OtpBurnerApp
             {
                 // Busy is begun only after the device check passes. Callers end it in their
                 // finally blocks.
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.BeginBusy();
+                ChipProgramming.ChipProgrammer.BeginBusy();
                 EnsureWriter(ref wr);
 
                 var res = await PowerOnAsync(wr!);
@@ -589,7 +589,7 @@ namespace OtpBurnerApp
 
                 info = $"{operate_name} {PrileNia.Resources.UIInfo.Instance.ChipName}{Localization.ResourceDecryptor.LoadString(unchecked(-(-1567113075)) ^ 1567143309)}";
                 PrileNia.Resources.UIInfo.LogInsertTitle(info);
-                mgonkA7lnr6VcuwWirby.ChipProgrammer.StartTimer();
+                ChipProgramming.ChipProgrammer.StartTimer();
                 try
                 {
                     try
@@ -637,11 +637,11 @@ namespace OtpBurnerApp
                         wr?.SendModeCommand();
                         wr?.ResetAndClose();
 
-                        PrileNia.Resources.UIInfo.Instance.NoteAddString($"  {mgonkA7lnr6VcuwWirby.ChipProgrammer.GetElapsedText()}");
+                        PrileNia.Resources.UIInfo.Instance.NoteAddString($"  {ChipProgramming.ChipProgrammer.GetElapsedText()}");
                         PrileNia.Resources.UIInfo.LogAppendContent(PrileNia.Resources.UIInfo.Instance.Note, true);
                     }
-                    mgonkA7lnr6VcuwWirby.ChipProgrammer.StopTimer();
-                    mgonkA7lnr6VcuwWirby.ChipProgrammer.EndBusy();
+                    ChipProgramming.ChipProgrammer.StopTimer();
+                    ChipProgramming.ChipProgrammer.EndBusy();
                     // The error dialog is shown only after the writer is closed and the timer is
                     // stopped. The device is therefore released before the UI blocks on the
                     // dialog.
@@ -753,7 +753,7 @@ namespace OtpBurnerApp
                             break;
 
                         Flashing.FlashProgrammer? wr = null;
-                        mgonkA7lnr6VcuwWirby.ChipProgrammer.StartTimer();
+                        ChipProgramming.ChipProgrammer.StartTimer();
                         try
                         {
                             try
@@ -809,7 +809,7 @@ namespace OtpBurnerApp
                                 wr?.SendModeCommand();
                                 wr?.ResetAndClose();
 
-                                PrileNia.Resources.UIInfo.Instance.NoteAddString(Localization.ResourceDecryptor.LoadString(2014206499 ^ 2014236693) + mgonkA7lnr6VcuwWirby.ChipProgrammer.GetElapsedText());
+                                PrileNia.Resources.UIInfo.Instance.NoteAddString(Localization.ResourceDecryptor.LoadString(2014206499 ^ 2014236693) + ChipProgramming.ChipProgrammer.GetElapsedText());
                                 PrileNia.Resources.UIInfo.LogAppendContent(PrileNia.Resources.UIInfo.Instance.Note, true);
                             }
                             else if (errStr.Length > 0)
@@ -817,7 +817,7 @@ namespace OtpBurnerApp
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(errStr);
                             }
 
-                            mgonkA7lnr6VcuwWirby.ChipProgrammer.StopTimer();
+                            ChipProgramming.ChipProgrammer.StopTimer();
                             if (errStr.Length > 0)
                             {
                                 await DialogHelpers.MessageDialogs.ShowMessageAsync(errStr, null, null);
@@ -841,7 +841,7 @@ namespace OtpBurnerApp
 
                     if (PrileNia.Resources.BurnPara.Instance.Stop)
                         PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.stop_manually);
-                    mgonkA7lnr6VcuwWirby.ChipProgrammer.EndBusy();
+                    ChipProgramming.ChipProgrammer.EndBusy();
                     // Stop is left set once the run ends.
                     PrileNia.Resources.BurnPara.Instance.Stop = true;
                 }

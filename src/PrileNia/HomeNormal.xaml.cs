@@ -364,7 +364,7 @@ namespace PrileNia
             // it fails, no run begins.
             bool ready = await Dispatcher.Invoke(async () =>
             {
-                return await mgonkA7lnr6VcuwWirby.ChipProgrammer.CheckDeviceAndChipAsync();
+                return await ChipProgramming.ChipProgrammer.CheckDeviceAndChipAsync();
             });
             if (ready)
             {

@@ -1,5 +1,5 @@
 using PrileNia.Resources;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using OtpBurnerApp;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;

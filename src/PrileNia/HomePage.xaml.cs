@@ -3,7 +3,7 @@ using DialogHelpers;
 using PrileNia.MyControl;
 using PrileNia.Resources;
 using PrileNia.USBs;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,7 @@ using BinaryBurnVerification;
 using PrileNia.Resources;
 using MaterialDesignThemes.Wpf;
 using OtpBurnerApp;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 
 namespace PrileNia
 {

@@ -1,6 +1,6 @@
 using PrileNia.Resources;
 using LockService;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows;

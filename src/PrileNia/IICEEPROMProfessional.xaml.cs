@@ -12,7 +12,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using MaterialDesignThemes.Wpf;
 using BinaryBurnVerification;
 using OtpBurnerApp;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 
 namespace PrileNia
 {

@@ -4,7 +4,7 @@ using DialogHelpers;
 using HttpDownload;
 using PrileNia.Resources;
 using PrileNia.USBs;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,7 @@ using System.Windows.Media;
 using System.Windows.Navigation;
 
 using ChipDriver;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using PrileNia.Resources;
 
 

@@ -11,7 +11,7 @@ using System.Diagnostics;
 using MaterialDesignThemes.Wpf;
 using BinaryBurnVerification;
 using OtpBurnerApp;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 
 
 namespace PrileNia

@@ -14,7 +14,7 @@ using PrileNia.MyControl;
 using MaterialDesignThemes.Wpf;
 
 using File = System.IO.File;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using FirmwareUpdate;
 using ChipInfoReader;
 using DialogHelpers;

@@ -8,7 +8,7 @@ using static UsbSupport.UsbFlashProgrammer;
 
 namespace SpiEeprom
 {
-    class SpiEepromProgrammer : mgonkA7lnr6VcuwWirby.ChipProgrammer
+    class SpiEepromProgrammer : ChipProgramming.ChipProgrammer
     {
 
         protected String ChipModel;

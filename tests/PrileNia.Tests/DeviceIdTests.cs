@@ -1,5 +1,5 @@
 using System;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using Xunit;
 
 namespace PrileNia.Tests

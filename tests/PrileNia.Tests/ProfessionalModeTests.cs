@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using BinVerification;
-using mgonkA7lnr6VcuwWirby;
+using ChipProgramming;
 using PrileNia.Resources;
 using ProgrammerStandIn;
 using UsbSupport;

@@ -12,7 +12,7 @@ using Localization;
 using DialogHelpers;
 using UsbSupport;
 
-namespace mgonkA7lnr6VcuwWirby
+namespace ChipProgramming
 {
 	internal partial class ChipProgrammer
 	{
