@@ -48,7 +48,7 @@ namespace BinVerification
                 started = true;
                 UIInfo.LogInsertTitle(Langs.erase + "[" + Langs.changgui);
                 ChipProgrammer.BeginBusy();
-                if (UIInfo.Instance.IsOtpChipType)
+                if (UIInfo.Instance.IsFlashChipType)
                 {
                     primaryEraser = new FlashProgrammer(true);
                     if (!await primaryEraser.TryPowerOnAsync())
@@ -128,7 +128,7 @@ namespace BinVerification
                     completed = true;
                     return succeeded;
                 }
-                if (UIInfo.Instance.IsSpiChipType)
+                if (UIInfo.Instance.IsSpiEepromChipType)
                 {
                     UIInfo.Instance.ProgressAuto = false;
                     context.Channel = new SpiEepromProgrammer();

@@ -54,7 +54,7 @@ namespace BinVerification
 
                     // If none of the three chip types is set, nothing is opened and execution
                     // falls through to return false after finally.
-                    if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType)
+                    if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType)
                     {
                         info.Reader = new Flashing.FlashProgrammer(true);
                         if (await info.Reader.TryPowerOnAsync())
@@ -127,7 +127,7 @@ namespace BinVerification
                         else
                             throw new Exception(PrileNia.Resources.Langs.dev_cannot_open + Localization.ResourceDecryptor.LoadString(1361473442 ^ 1361464896));
                     }
-                    else if (PrileNia.Resources.UIInfo.Instance.IsSpiChipType)
+                    else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType)
                     {
                         info.Buffered = new SpiEeprom.SpiEepromProgrammer();
                         if (await info.Buffered.TryPowerOnAsync())

@@ -75,7 +75,7 @@ namespace BinVerification
 
                             // Only one driver is created. If no chip type matches, passRan stays
                             // false and no result is reported.
-                            if (UIInfo.Instance.IsOtpChipType)
+                            if (UIInfo.Instance.IsFlashChipType)
                             {
                                 drive = new FlashProgrammer(true);
                                 if (await drive.TryPowerOnAsync())
@@ -252,7 +252,7 @@ namespace BinVerification
                                 }
 
                             }
-                            else if (UIInfo.Instance.IsSpiChipType)
+                            else if (UIInfo.Instance.IsSpiEepromChipType)
                             {
                                 spiDrive = new SpiEepromProgrammer();
                                 if (await spiDrive.TryPowerOnAsync())

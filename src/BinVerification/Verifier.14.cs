@@ -65,7 +65,7 @@ namespace BinVerification
                                     // This is paired with EndBusy in the finally block, which runs
                                     // on every exit from this point.
                                     ChipProgramming.ChipProgrammer.BeginBusy();
-                                    if (UIInfo.Instance.IsOtpChipType)
+                                    if (UIInfo.Instance.IsFlashChipType)
                                     {
                                         Reader = new Flashing.FlashProgrammer(true);
                                         if (await Reader.TryPowerOnAsync())
@@ -253,7 +253,7 @@ namespace BinVerification
                                         else
                                         { throw new Exception(PrileNia.Resources.Langs.dev_cannot_open + "8"); }
                                     }
-                                    else if (PrileNia.Resources.UIInfo.Instance.IsSpiChipType)
+                                    else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType)
                                     {
                                         Buffered = new SpiEeprom.SpiEepromProgrammer();
                                         if (await Buffered.TryPowerOnAsync())

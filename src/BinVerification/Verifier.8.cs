@@ -186,7 +186,7 @@ namespace BinVerification
 									stopwatch = Stopwatch.StartNew();
 									// For OTP the progress bar is put in automatic mode for erase,
 									// while the EEPROM and SPI branches turn it off.
-									if (UIInfo.Instance.IsOtpChipType)
+									if (UIInfo.Instance.IsFlashChipType)
 									{
 										UIInfo.Instance.ProgressAuto = true;
 										cf_h ??= new FlashProgrammer(true);
@@ -266,7 +266,7 @@ namespace BinVerification
 											throw new Exception(Langs.dev_cannot_open + ResourceDecryptor.LoadString(unchecked(482903496 - -1965013921) ^ -1847041909));
 										}
 									}
-									else if (UIInfo.Instance.IsSpiChipType)
+									else if (UIInfo.Instance.IsSpiEepromChipType)
 									{
 										sf_h ??= new SpiEepromProgrammer();
 										UIInfo.Instance.ProgressAuto = false;
@@ -315,7 +315,7 @@ namespace BinVerification
 									BurnPara.Instance.Process = 2;
 									UIInfo.Instance.ProgressAuto = false;
 									UIInfo.Instance.ProgressValue = 0;
-									if (UIInfo.Instance.IsOtpChipType)
+									if (UIInfo.Instance.IsFlashChipType)
 									{
 										cf_h ??= new FlashProgrammer(true);
 										// This reduces to: reuse an existing session, or else open
@@ -630,7 +630,7 @@ namespace BinVerification
 										}
 #endif
 									}
-									else if (UIInfo.Instance.IsSpiChipType)
+									else if (UIInfo.Instance.IsSpiEepromChipType)
 									{
 										// The SPI write mirrors the other two. It starts at the
 										// SpiFlash region and uses MaxWriteSize for both the block
@@ -785,7 +785,7 @@ namespace BinVerification
 									UIInfo.Instance.ProgressAuto = false;
 									UIInfo.Instance.ProgressValue = 0;
 									BurnPara.Instance.Process = 3;
-									if (UIInfo.Instance.IsOtpChipType)
+									if (UIInfo.Instance.IsFlashChipType)
 									{
 										cf_h ??= new FlashProgrammer(true);
 										if (!(cf_h.HasSession() || !cf_h.HasSession() && await cf_h.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -1066,7 +1066,7 @@ namespace BinVerification
 										}
 #endif
 									}
-									else if (UIInfo.Instance.IsSpiChipType)
+									else if (UIInfo.Instance.IsSpiEepromChipType)
 									{
 										sf_h ??= new SpiEepromProgrammer();
 										if (!(sf_h.HasSession() || !sf_h.HasSession() && await sf_h.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
@@ -1226,7 +1226,7 @@ namespace BinVerification
 								// The final step depends on the chip type and runs only on a
 								// successful, unstopped run whose handle was created by an earlier
 								// stage.
-								if (UIInfo.Instance.IsOtpChipType)
+								if (UIInfo.Instance.IsFlashChipType)
 								{
 									if (IsAutoAddToNormEnabled() && !BurnPara.Instance.Stop && res && cf_h != null)
 									{
@@ -1242,7 +1242,7 @@ namespace BinVerification
 										res = await RunWriteVerifyLock(id_h);
 									}
 								}
-								else if (UIInfo.Instance.IsSpiChipType && CanInsertIdPageAuto() && !BurnPara.Instance.Stop && res && sf_h != null)
+								else if (UIInfo.Instance.IsSpiEepromChipType && CanInsertIdPageAuto() && !BurnPara.Instance.Stop && res && sf_h != null)
 								{
 									// For SPI the ID page is written, verified and locked, and its
 									// result replaces res.

@@ -54,7 +54,7 @@ namespace BinVerification
 
                 // At most one of the three programmers is created. The null-conditional calls in
                 // finally therefore reach only that one.
-                if (UIInfo.Instance.IsOtpChipType)
+                if (UIInfo.Instance.IsFlashChipType)
                 {
                     primaryPort = new FlashProgrammer(true);
                     if (await primaryPort.TryPowerOnAsync())
@@ -180,7 +180,7 @@ namespace BinVerification
                     else
                         throw new Exception(Langs.dev_cannot_open + Langs.check);
                 }
-                else if (UIInfo.Instance.IsSpiChipType)
+                else if (UIInfo.Instance.IsSpiEepromChipType)
                 {
                     session = new SpiEepromProgrammer();
                     if (await session.TryPowerOnAsync())

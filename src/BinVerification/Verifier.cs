@@ -60,7 +60,7 @@ namespace BinVerification
         {
             // OTP chips also accept auto erase alone. EEPROM24 and SPI chips need auto write or
             // verify, and any other chip type always passes.
-            if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType)
+            if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType)
             {
                 if (!PrileNia.Resources.BurnPara.Instance.IsAutoErase && !PrileNia.Resources.BurnPara.Instance.IsAutoWrite && !PrileNia.Resources.BurnPara.Instance.IsAutoVerify)
                 {
@@ -74,7 +74,7 @@ namespace BinVerification
                     return false;
                 }
             }
-            else if (PrileNia.Resources.UIInfo.Instance.IsSpiChipType && !PrileNia.Resources.BurnPara.Instance.IsAutoWrite && !PrileNia.Resources.BurnPara.Instance.IsAutoVerify)
+            else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType && !PrileNia.Resources.BurnPara.Instance.IsAutoWrite && !PrileNia.Resources.BurnPara.Instance.IsAutoVerify)
             {
                 return false;
             }

@@ -65,7 +65,7 @@ namespace BinaryBurnVerification
                     UIInfo.LogInsertTitle(Langs.write + ResourceDecryptor.LoadString(927825269 ^ 927806705) + Langs.professional);
                     UIInfo.Instance.ProgressValue = 0;
                     ChipProgrammer.BeginBusy();
-                    if (UIInfo.Instance.IsOtpChipType)
+                    if (UIInfo.Instance.IsFlashChipType)
                     {
                         context.Transport = new FlashProgrammer(true);
                         if (!await context.Transport.TryPowerOnAsync())
@@ -181,7 +181,7 @@ namespace BinaryBurnVerification
                             return allWritten;
                         }
                     }
-                    else if (UIInfo.Instance.IsSpiChipType)
+                    else if (UIInfo.Instance.IsSpiEepromChipType)
                     {
                         context.Session = new SpiEepromProgrammer();
                         if (!await context.Session.TryPowerOnAsync())

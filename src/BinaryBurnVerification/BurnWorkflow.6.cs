@@ -175,7 +175,7 @@ namespace BinaryBurnVerification
                                 autoStarted = true;
                                 ChipProgrammer.BeginBusy();
 
-                                if (UIInfo.Instance.IsOtpChipType)
+                                if (UIInfo.Instance.IsFlashChipType)
                                 {
                                     // Flash pre-processing runs only if lifting write protection
                                     // or clearing QE is selectable. It always opens a fresh
@@ -998,7 +998,7 @@ namespace BinaryBurnVerification
                                         }
                                     }
                                 }
-                                else if (UIInfo.Instance.IsSpiChipType)
+                                else if (UIInfo.Instance.IsSpiEepromChipType)
                                 {
                                     // SPI pre-processing runs only when SPI protection is active
                                     // and removal is enabled. A session failure here is skipped
@@ -1214,7 +1214,7 @@ namespace BinaryBurnVerification
                                     }
                                     // The SPI ID-page step needs a session handle from an earlier
                                     // phase. Its result replaces Succeeded without throwing.
-                                    if (UIInfo.Instance.IsSpiChipType && ChipDriver.IIdPageWorkflow.CanInsertIdPageAuto() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.Session != null)
+                                    if (UIInfo.Instance.IsSpiEepromChipType && ChipDriver.IIdPageWorkflow.CanInsertIdPageAuto() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.Session != null)
                                     {
                                         UIInfo.Instance.NoteAddLineString(Langs.exe_spiidpage ?? "");
                                         runContext.Succeeded = await ChipDriver.IIdPageWorkflow.WriteVerifyLockAsync(burnContext.Session);

@@ -35,7 +35,7 @@ namespace BinaryBurnVerification
 			{
 				try
 				{
-					if (!UIInfo.Instance.IsOtpChipType)
+					if (!UIInfo.Instance.IsFlashChipType)
 					{
 						throw new Exception(Langs.only_for_flash + ResourceDecryptor.LoadString(8674));
 					}

@@ -43,7 +43,7 @@ namespace BinaryBurnVerification
                 {
                     // The chip-type checks are tried in order. A chip matching none of them does
                     // nothing, shows no message and returns false.
-                    if (true == UIInfo.Instance.IsOtpChipType)
+                    if (true == UIInfo.Instance.IsFlashChipType)
                     {
                         // At least one of quad-enable or write protection must be available.
                         // Otherwise the user is told nothing is selected, before any device
@@ -250,7 +250,7 @@ namespace BinaryBurnVerification
                             throw new Exception(Langs.none_sel_note + ":" + new StackTrace().GetFrame(0).GetFileLineNumber());
                         }
                     }
-                    else if (true == UIInfo.Instance.IsSpiChipType)
+                    else if (true == UIInfo.Instance.IsSpiEepromChipType)
                     {
                         // Needs active SPI protection and write protection enabled in the burn
                         // parameters. Otherwise the user is told nothing is selected, before any

@@ -34,7 +34,7 @@ partial class BurnWorkflow
 
         try
         {
-            if (UIInfo.Instance.IsOtpChipType)
+            if (UIInfo.Instance.IsFlashChipType)
             {
                 // An OTP chip needs at least one of QE removal or WP removal selected. This check
                 // runs before attempted is set, so a rejection here gets the catch message but no
@@ -186,7 +186,7 @@ partial class BurnWorkflow
                 }
 
             }
-            else if (UIInfo.Instance.IsSpiChipType)
+            else if (UIInfo.Instance.IsSpiEepromChipType)
             {
                 // SPI removal needs the chip to report active protection and WP removal to be
                 // enabled.

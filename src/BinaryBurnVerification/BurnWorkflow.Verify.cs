@@ -57,7 +57,7 @@ namespace BinaryBurnVerification
               UIInfo.LogInsertTitle(verify + "-" + professional);
               UIInfo.Instance.ProgressValue = 0;
               ChipProgrammer.BeginBusy();
-              if (UIInfo.Instance.IsOtpChipType)
+              if (UIInfo.Instance.IsFlashChipType)
               {
                 context.Device = new FlashProgrammer(true);
                 if (await context.Device.TryPowerOnAsync())
@@ -147,7 +147,7 @@ namespace BinaryBurnVerification
                 else
                   throw new Exception(dev_cannot_open + " sn rd ld fail.");
               }
-              else if (UIInfo.Instance.IsSpiChipType)
+              else if (UIInfo.Instance.IsSpiEepromChipType)
               {
                 context.ProgramLink = new SpiEepromProgrammer();
                 if (await context.ProgramLink.TryPowerOnAsync())

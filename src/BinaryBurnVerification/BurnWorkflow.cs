@@ -171,7 +171,7 @@ namespace BinaryBurnVerification
             SPIEEPROMLib.SPIEEPROMChipDetailType? spiEeprom_detail = null;
 
 
-            if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType)
+            if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType)
             {
                 spi24_detail = ChipData.FlashVendorRegistry.Instance.FindChip(PrileNia.Resources.UIInfo.Instance.ChipManufacturer, PrileNia.Resources.UIInfo.Instance.ChipName);
                 if (!spi24_detail.HasValue)
@@ -366,7 +366,7 @@ namespace BinaryBurnVerification
                     throw new Exception(PrileNia.Resources.Langs.file_area_larger_than_chip + Localization.ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292064484));
                 }
             }
-            else if (PrileNia.Resources.UIInfo.Instance.IsSpiChipType)
+            else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType)
             {
                 spiEeprom_detail = SpiEepromCatalog.VendorCatalog.Instance.FindChip(PrileNia.Resources.UIInfo.Instance.ChipManufacturer,
                                                                                     PrileNia.Resources.UIInfo.Instance.ChipName);

@@ -54,7 +54,7 @@ namespace ChipDriver
         }
         public static bool CanInsertIdPageAuto()
         {
-            return UI.Instance.IsSpiChipType && UI.Instance.IsSpiSecondaryAvailable && UI.Instance.IsIDPageInsertToAuto;
+            return UI.Instance.IsSpiEepromChipType && UI.Instance.IsSpiSecondaryAvailable && UI.Instance.IsIDPageInsertToAuto;
         }
         public static async Task<bool> ConfirmLockWarningAsync()
         {
@@ -107,7 +107,7 @@ namespace ChipDriver
         {
             bool ok = false;
             string message = string.Empty;
-            if (UI.Instance.IsSpiChipType)
+            if (UI.Instance.IsSpiEepromChipType)
             {
                 if (UI.Instance.IDPageFilePath.Length > 0)
                 {
@@ -217,7 +217,7 @@ namespace ChipDriver
 
         private static async Task<bool> IdPageAutoCheckAsync(FtVar writer)
         {
-            if (UI.Instance.IsSpiChipType)
+            if (UI.Instance.IsSpiEepromChipType)
             {
                 if (await writer.TryPowerOnAsync())
                 {

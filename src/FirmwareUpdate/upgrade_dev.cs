@@ -367,7 +367,7 @@ namespace PrileNia.MyControl
 			}
 			int selectedIndex;
 
-			if (UIInfo.Instance.IsOtpChipType)
+			if (UIInfo.Instance.IsFlashChipType)
 			{
 				proTab.IsEnabled = true;
 				otpTab.IsEnabled = true;
@@ -415,7 +415,7 @@ namespace PrileNia.MyControl
 				selectedIndex = tab.SelectedIndex;
 				tab.SelectedIndex = ToNomalEepromTab1(selectedIndex);
 			}
-			else if (UIInfo.Instance.IsSpiChipType)
+			else if (UIInfo.Instance.IsSpiEepromChipType)
 			{
 				proTab.IsEnabled = false;
 				otpTab.IsEnabled = false;

@@ -81,7 +81,7 @@ namespace OtpBurnerApp
 
         public static bool IsAutoAddToNormEnabled()
         {
-            if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType && PrileNia.Resources.UIInfo.Instance.HasOtpBlocks && PrileNia.Resources.UIInfo.Instance.IsOTPAutoAddToNormAuto)
+            if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType && PrileNia.Resources.UIInfo.Instance.HasOtpBlocks && PrileNia.Resources.UIInfo.Instance.IsOTPAutoAddToNormAuto)
                 return true;
             else
                 return false;
@@ -362,7 +362,7 @@ namespace OtpBurnerApp
             bool ret = false;
             // Power-on is only attempted for the OTP chip type. Any other type returns false
             // without touching the writer.
-            if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType && await writer.TryPowerOnAsync())
+            if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType && await writer.TryPowerOnAsync())
                 ret = true;
             return ret;
         }

@@ -19,7 +19,7 @@ namespace UqidChipEncoding
         /// </summary>
         public static bool IsUqidInsertEnabled()
         {
-            if (PrileNia.Resources.UIInfo.Instance.IsOtpChipType &&
+            if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType &&
                 PrileNia.Resources.UIInfo.Instance.IsSelUqidAvailable &&
                 PrileNia.Resources.UIInfo.Instance.IsSelUQIDInsertToAuto)
                 return true;
@@ -27,7 +27,7 @@ namespace UqidChipEncoding
                 PrileNia.Resources.UIInfo.Instance.IsSecondaryIdAvailable &&
                 PrileNia.Resources.UIInfo.Instance.IsSelUQIDInsertToAuto)
                 return true;
-            if (PrileNia.Resources.UIInfo.Instance.IsSpiChipType &&
+            if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType &&
                 PrileNia.Resources.UIInfo.Instance.IsSpiIdPageAvailable &&
                 PrileNia.Resources.UIInfo.Instance.IsSelUQIDInsertToAuto)
                 return true;

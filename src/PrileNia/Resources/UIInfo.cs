@@ -1424,11 +1424,11 @@ namespace PrileNia.Resources
 
 
         #region Chip 品牌
-        private const int ChipTypeSpiEeprom = 0;
+        private const int ChipTypeFlash = 0;
         private const int ChipTypeI2cEeprom = 1;
-        private const int ChipTypeSpiNand = 2;
+        private const int ChipTypeSpiEeprom = 2;
 
-        private int type = ChipTypeSpiEeprom;
+        private int type = ChipTypeFlash;
         public int ChipType
         {
             get => type;
@@ -1445,11 +1445,11 @@ namespace PrileNia.Resources
         /// This and the two type checks below are computed from ChipType on each read. Setting
         /// ChipType raises no notification for them.
         /// </summary>
-        public bool IsOtpChipType
+        public bool IsFlashChipType
         {
             get
             {
-                if (ChipType == ChipTypeSpiEeprom)
+                if (ChipType == ChipTypeFlash)
                 {
                     return true;
                 }
@@ -1473,11 +1473,11 @@ namespace PrileNia.Resources
         }
 
 
-        public bool IsSpiChipType
+        public bool IsSpiEepromChipType
         {
             get
             {
-                if (ChipType == ChipTypeSpiNand)
+                if (ChipType == ChipTypeSpiEeprom)
                 {
                     return true;
                 }
@@ -1509,7 +1509,7 @@ namespace PrileNia.Resources
                 // ChipType and ChipManufacturer must already hold the new chip's values. The
                 // lookup reads both, and ChipType picks which family is filled. Each branch first
                 // clears the other two families, so only the selected family's flags stay set.
-                if (ChipType == ChipTypeSpiEeprom)
+                if (ChipType == ChipTypeFlash)
                 {
                     ClearI2CInfo();
                     ClearSPINAND();
@@ -1881,7 +1881,7 @@ namespace PrileNia.Resources
                         ClearI2CInfo();
                     }
                 }
-                else if (ChipType == ChipTypeSpiNand)
+                else if (ChipType == ChipTypeSpiEeprom)
                 {
                     CleanSPI_EEPROM_OTP_Info();
                     ClearI2CInfo();
