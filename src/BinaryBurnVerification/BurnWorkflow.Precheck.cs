@@ -1,7 +1,7 @@
 // Left out of the build (FOREIGN_PRECHECK is never defined). These methods were lines 406-686 of
 // BurnWorkflow.cs: a config-bin copy / trust / trans / report pre-check workflow that reads members
 // which exist nowhere in the program (see the README). Its WriteAsync(bool) repeated the write
-// operation of BurnWorkflow.11.cs; the pages call the device operations instead.
+// operation of BurnWorkflow.Write.cs; the pages call the device operations instead.
 #if FOREIGN_PRECHECK
 using System.IO;
 using System.Threading.Tasks;

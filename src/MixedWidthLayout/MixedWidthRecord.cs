@@ -5,7 +5,7 @@ using System.Runtime.InteropServices.ComTypes;
 namespace MixedWidthLayout
 {
     /// <summary>
-    /// Same layout as the ConfigBlock left out in ConfigBlock.2.cs: the ushort is at offset 1 and
+    /// Same layout as the ConfigBlock left out in ConfigBlock.ShortCopy.cs: the ushort is at offset 1 and
     /// the total is 4 bytes.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
