@@ -166,7 +166,7 @@ namespace BinaryBurnVerification
         {
             bool bRead = true, bWrite = true, bErase = false, bSel = false;
 
-            Cryptography2.ChipInfo? spi24_detail = null;
+            ChipDescriptors.ChipInfo? spi24_detail = null;
             IICEEPROMLib.EEPROM24ChipDetailType? iic24_detail = null;
             SPIEEPROMLib.SPIEEPROMChipDetailType? spiEeprom_detail = null;
 

@@ -4,7 +4,7 @@ using RegisterLayouts;
 using ConfigLayouts;
 using SecurityLayouts;
 using SectorLayouts;
-using Cryptography2;
+using ChipDescriptors;
 using CompositeLayout;
 using PackedBlockLayout;
 using VendorDatabase;

@@ -141,10 +141,10 @@ namespace ChipData
             return null;
         }
 
-        public Cryptography2.ChipInfo? FindChip(string vendorName, string chipType)
+        public ChipDescriptors.ChipInfo? FindChip(string vendorName, string chipType)
         {
             // The result is null when the vendor or the chip name is not found.
-            Cryptography2.ChipInfo? result = null;
+            ChipDescriptors.ChipInfo? result = null;
             if (flash_vendor0 != null)
             {
                 foreach (flash_vendor0_type vendor in flash_vendor0)

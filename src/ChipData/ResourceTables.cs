@@ -26,7 +26,7 @@ namespace Resources
             0x00, 0x30, 0x00, 0x00, 0x00, 0x08, 0x05, 0x01, // Block3: security register 3
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, // Block4
         };
-        private static Cryptography2.ChipInfo chipInfo1 = new Cryptography2.ChipInfo(chipBytes1);
+        private static ChipDescriptors.ChipInfo chipInfo1 = new ChipDescriptors.ChipInfo(chipBytes1);
 
         private static byte[] chipBytes2 =
         {
@@ -46,7 +46,7 @@ namespace Resources
             0x00, 0x30, 0x00, 0x00, 0x00, 0x08, 0x05, 0x01, // Block3: security register 3
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, // Block4
         };
-        private static Cryptography2.ChipInfo chipInfo2 = new Cryptography2.ChipInfo(chipBytes2);
+        private static ChipDescriptors.ChipInfo chipInfo2 = new ChipDescriptors.ChipInfo(chipBytes2);
 
         private static byte[] chipBytes3 =
         {
@@ -66,12 +66,12 @@ namespace Resources
             0x00, 0x30, 0x00, 0x00, 0x00, 0x08, 0x05, 0x01, // Block3: security register 3
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, // Block4
         };
-        private static Cryptography2.ChipInfo chipInfo3 = new Cryptography2.ChipInfo(chipBytes3);
+        private static ChipDescriptors.ChipInfo chipInfo3 = new ChipDescriptors.ChipInfo(chipBytes3);
 
         /// <summary>
         /// Static fields initialize in textual order, so this array must stay below the records.
         /// </summary>
-        private static Cryptography2.ChipInfo[] chipInfos = new Cryptography2.ChipInfo[] { chipInfo1, chipInfo2, chipInfo3 };
+        private static ChipDescriptors.ChipInfo[] chipInfos = new ChipDescriptors.ChipInfo[] { chipInfo1, chipInfo2, chipInfo3 };
 
         internal static PrileNia.flash_vendor0_type Writer = new PrileNia.flash_vendor0_type("Winbond", chipInfos);
     }

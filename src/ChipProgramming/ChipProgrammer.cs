@@ -1311,7 +1311,7 @@ namespace ChipProgramming
 				header.SecondaryFlag = (byte)(secondary ? 1 : 0);
 				header.ok = (byte)(tertiary ? 1 : 0);
 			}
-			byte[] para = Serialization2.ByteSerializer.Serialize(header);
+			byte[] para = Serialization.ByteSerializer.Serialize(header);
 			return TrySendData(UsbFlashProgrammer.UsbCommand.Vendor, 4, para, (byte)para.Length);
 		}
 

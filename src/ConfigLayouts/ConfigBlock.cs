@@ -5,7 +5,7 @@ using ByteConversion;
 using RegisterLayouts;
 using SecurityLayouts;
 using SectorLayouts;
-using Cryptography2;
+using ChipDescriptors;
 using CompositeLayout;
 using PackedBlockLayout;
 using VendorDatabase;

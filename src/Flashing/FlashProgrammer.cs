@@ -18,7 +18,7 @@ class FlashProgrammer : ChipProgrammer
     protected string modelName;
     protected string variantName;
     protected string prod_type;
-    public Cryptography2.ChipInfo currentDevice;
+    public ChipDescriptors.ChipInfo currentDevice;
 
     public byte GetLevel()
     {
@@ -265,13 +265,13 @@ class FlashProgrammer : ChipProgrammer
                 // only when all four are accepted.
                 if (session.ExecuteDataCommand(UsbFlashProgrammer.UsbCommand.FlashControl, 1, buf, (byte)buf.Length, 100))
                 {
-                    buf = Serialization2.ByteSerializer.Serialize(flashPara.Registers);
+                    buf = Serialization.ByteSerializer.Serialize(flashPara.Registers);
                     if (session.ExecuteDataCommand(UsbFlashProgrammer.UsbCommand.FlashControl, 3, buf, (byte)buf.Length, 100))
                     {
-                        buf = Serialization2.ByteSerializer.Serialize(flashPara.ExtendedBlock);
+                        buf = Serialization.ByteSerializer.Serialize(flashPara.ExtendedBlock);
                         if (session.ExecuteDataCommand(UsbFlashProgrammer.UsbCommand.FlashControl, 4, buf, (byte)buf.Length, 100))
                         {
-                            buf = Serialization2.ByteSerializer.Serialize(flashPara.Timing);
+                            buf = Serialization.ByteSerializer.Serialize(flashPara.Timing);
                             if (session.ExecuteDataCommand(UsbFlashProgrammer.UsbCommand.FlashControl, 5, buf, (byte)buf.Length, 100))
                             {
                                 ret = true;
@@ -535,7 +535,7 @@ class FlashProgrammer : ChipProgrammer
 
     public bool WriteConfig(UsbFlashProgrammer.VersionInfo2 uiwrte)
     {
-        byte[] txbuf = Serialization2.ByteSerializer.Serialize(uiwrte);
+        byte[] txbuf = Serialization.ByteSerializer.Serialize(uiwrte);
         byte tx_idx = 14;
         if (PrileNia.Resources.UIInfo.Instance.ChipCheckIndex != 0)
             tx_idx |= 0x80;

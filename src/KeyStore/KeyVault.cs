@@ -15,28 +15,28 @@ namespace KeyStore {
         public static readonly string ResolvedKey = Localization.ResourceDecryptor.LoadString(-1371482489 ^ -1371485525);
 
         private static byte[] chipBytes1 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo1 = new  Cryptography2.ChipInfo(chipBytes1);
+        private static ChipDescriptors.ChipInfo chipInfo1 = new  ChipDescriptors.ChipInfo(chipBytes1);
 
         private static byte[] chipBytes2 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo2 = new  Cryptography2.ChipInfo(chipBytes2);
+        private static ChipDescriptors.ChipInfo chipInfo2 = new  ChipDescriptors.ChipInfo(chipBytes2);
 
         private static byte[] chipBytes3 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo3 = new  Cryptography2.ChipInfo(chipBytes3);
+        private static ChipDescriptors.ChipInfo chipInfo3 = new  ChipDescriptors.ChipInfo(chipBytes3);
 
         private static byte[] chipBytes4 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo4 = new  Cryptography2.ChipInfo(chipBytes4);
+        private static ChipDescriptors.ChipInfo chipInfo4 = new  ChipDescriptors.ChipInfo(chipBytes4);
 
         private static byte[] chipBytes5 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo5 = new  Cryptography2.ChipInfo(chipBytes5);
+        private static ChipDescriptors.ChipInfo chipInfo5 = new  ChipDescriptors.ChipInfo(chipBytes5);
 
         private static byte[] chipBytes6 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo6 = new  Cryptography2.ChipInfo(chipBytes6);
+        private static ChipDescriptors.ChipInfo chipInfo6 = new  ChipDescriptors.ChipInfo(chipBytes6);
 
         private static byte[] chipBytes7 =  new byte[123];
-        private static Cryptography2.ChipInfo chipInfo7 = new  Cryptography2.ChipInfo(chipBytes7);
+        private static ChipDescriptors.ChipInfo chipInfo7 = new  ChipDescriptors.ChipInfo(chipBytes7);
 
         private static byte[] chipBytes8 = new byte[123];
-        private static Cryptography2.ChipInfo chipInfo8 = new  Cryptography2.ChipInfo(chipBytes8);
+        private static ChipDescriptors.ChipInfo chipInfo8 = new  ChipDescriptors.ChipInfo(chipBytes8);
 
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace KeyStore {
         /// descriptors, or it would hold nulls. Its order differs from the field numbering and is
         /// kept as written.
         /// </summary>
-        private static Cryptography2.ChipInfo[] chipInfos = new Cryptography2.ChipInfo[] {chipInfo1, chipInfo7, chipInfo2, chipInfo4, chipInfo3, chipInfo5, chipInfo6, chipInfo8};
+        private static ChipDescriptors.ChipInfo[] chipInfos = new ChipDescriptors.ChipInfo[] {chipInfo1, chipInfo7, chipInfo2, chipInfo4, chipInfo3, chipInfo5, chipInfo6, chipInfo8};
 
         /// <summary>
         /// Declared last because it reads chipInfos, which must already be filled when this

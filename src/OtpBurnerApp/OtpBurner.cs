@@ -28,7 +28,7 @@ namespace OtpBurnerApp
             AutoStateChanged?.Invoke(c);
         }
 
-        static Cryptography2.ChipInfo? FindSelectedChip()
+        static ChipDescriptors.ChipInfo? FindSelectedChip()
         {
             return ChipData.FlashVendorRegistry.Instance.FindChip(PrileNia.Resources.UIInfo.Instance.ChipManufacturer, PrileNia.Resources.UIInfo.Instance.ChipName);
         }

@@ -7,7 +7,7 @@ using ByteConversion;
 using ConfigLayouts;
 using SecurityLayouts;
 using SectorLayouts;
-using Cryptography2;
+using ChipDescriptors;
 using CompositeLayout;
 using PackedBlockLayout;
 using VendorDatabase;

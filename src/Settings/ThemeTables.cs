@@ -1,6 +1,6 @@
 /*
  * Builds, once per process, a single vendor entry out of eleven fixed 123-byte records. Each byte
- * array is wrapped in a Cryptography2.ChipInfo. The eleven ChipInfo objects go into chipList in a
+ * array is wrapped in a ChipDescriptors.ChipInfo. The eleven ChipInfo objects go into chipList in a
  * fixed order that differs from their numbering. chipList and a name string from
  * Localization.ResourceDecryptor.LoadString are then handed to a PrileNia.flash_vendor0_type,
  * exposed as VendorTables. All of this runs in static field initializers, which execute from top
@@ -161,7 +161,7 @@ namespace Settings
     /// above the array, ChipInfo would be constructed with null instead of the 123 bytes. chip1
     /// ends up at index 2 of chipList.
     /// </summary>
-    private static Cryptography2.ChipInfo chip1 = new Cryptography2.ChipInfo(ThemeTables.chipData1);
+    private static ChipDescriptors.ChipInfo chip1 = new ChipDescriptors.ChipInfo(ThemeTables.chipData1);
     /// <summary>
     /// Second record, wrapped by chip2, which sits at index 6 of chipList.
     /// </summary>
@@ -296,7 +296,7 @@ namespace Settings
     /// ChipInfo, and therefore only chipList[6], because each array is passed to its own
     /// constructor.
     /// </summary>
-    private static Cryptography2.ChipInfo chip2 = new Cryptography2.ChipInfo(ThemeTables.chipData2);
+    private static ChipDescriptors.ChipInfo chip2 = new ChipDescriptors.ChipInfo(ThemeTables.chipData2);
     /// <summary>
     /// Third record, wrapped by chip3 and placed at chipList[7].
     /// </summary>
@@ -430,7 +430,7 @@ namespace Settings
     /// Private like every chipN field, so code outside the class can reach chip3 only through
     /// VendorTables.
     /// </summary>
-    private static Cryptography2.ChipInfo chip3 = new Cryptography2.ChipInfo(ThemeTables.chipData3);
+    private static ChipDescriptors.ChipInfo chip3 = new ChipDescriptors.ChipInfo(ThemeTables.chipData3);
     /// <summary>
     /// Fourth record, feeding chip4 at chipList[8].
     /// </summary>
@@ -564,7 +564,7 @@ namespace Settings
     /// Built after chip1 through chip3 and before chip5. Construction order does not decide a
     /// record's place in chipList; only the array initializer further down does.
     /// </summary>
-    private static Cryptography2.ChipInfo chip4 = new Cryptography2.ChipInfo(ThemeTables.chipData4);
+    private static ChipDescriptors.ChipInfo chip4 = new ChipDescriptors.ChipInfo(ThemeTables.chipData4);
     /// <summary>
     /// Fifth record, feeding chip5 at chipList[9].
     /// </summary>
@@ -698,7 +698,7 @@ namespace Settings
     /// Constructed once. The initializer of chipList stores this same object reference, so chip5
     /// and chipList[9] are one instance.
     /// </summary>
-    private static Cryptography2.ChipInfo chip5 = new Cryptography2.ChipInfo(ThemeTables.chipData5);
+    private static ChipDescriptors.ChipInfo chip5 = new ChipDescriptors.ChipInfo(ThemeTables.chipData5);
     /// <summary>
     /// Sixth record, feeding chip6, the last entry of chipList at index 10.
     /// </summary>
@@ -832,7 +832,7 @@ namespace Settings
     /// As the final element of chipList, chip6 is reached last by any reader walking the list from
     /// index 0.
     /// </summary>
-    private static Cryptography2.ChipInfo chip6 = new Cryptography2.ChipInfo(ThemeTables.chipData6);
+    private static ChipDescriptors.ChipInfo chip6 = new ChipDescriptors.ChipInfo(ThemeTables.chipData6);
     /// <summary>
     /// Seventh record. Although declared seventh, the ChipInfo built from it, chip7, is
     /// chipList[0].
@@ -967,7 +967,7 @@ namespace Settings
     /// chip7 leads chipList. Moving it to another place in that initializer shifts the indices of
     /// the records it passes.
     /// </summary>
-    private static Cryptography2.ChipInfo chip7 = new Cryptography2.ChipInfo(ThemeTables.chipData7);
+    private static ChipDescriptors.ChipInfo chip7 = new ChipDescriptors.ChipInfo(ThemeTables.chipData7);
     /// <summary>
     /// Eighth record, feeding chip8 at chipList[1].
     /// </summary>
@@ -1100,7 +1100,7 @@ namespace Settings
     /// <summary>
     /// Fully built before chipList reads it, because chipList is declared after every chipN field.
     /// </summary>
-    private static Cryptography2.ChipInfo chip8 = new Cryptography2.ChipInfo(ThemeTables.chipData8);
+    private static ChipDescriptors.ChipInfo chip8 = new ChipDescriptors.ChipInfo(ThemeTables.chipData8);
     /// <summary>
     /// Ninth record, feeding chip9 at chipList[3].
     /// </summary>
@@ -1233,7 +1233,7 @@ namespace Settings
     /// <summary>
     /// Sits between chip1 and chip10 in chipList, at index 3.
     /// </summary>
-    private static Cryptography2.ChipInfo chip9 = new Cryptography2.ChipInfo(ThemeTables.chipData9);
+    private static ChipDescriptors.ChipInfo chip9 = new ChipDescriptors.ChipInfo(ThemeTables.chipData9);
     /// <summary>
     /// Tenth record, feeding chip10 at chipList[4].
     /// </summary>
@@ -1367,7 +1367,7 @@ namespace Settings
     /// Declared after chipData10 for the same top-to-bottom reason as every other ChipInfo field.
     /// If it were above the array, it would receive null.
     /// </summary>
-    private static Cryptography2.ChipInfo chip10 = new Cryptography2.ChipInfo(ThemeTables.chipData10);
+    private static ChipDescriptors.ChipInfo chip10 = new ChipDescriptors.ChipInfo(ThemeTables.chipData10);
     /// <summary>
     /// Eleventh and last record, feeding chip11 at chipList[5].
     /// </summary>
@@ -1500,7 +1500,7 @@ namespace Settings
     /// <summary>
     /// Last ChipInfo built. Once this line has run, every element chipList needs exists.
     /// </summary>
-    private static Cryptography2.ChipInfo chip11 = new Cryptography2.ChipInfo(ThemeTables.chipData11);
+    private static ChipDescriptors.ChipInfo chip11 = new ChipDescriptors.ChipInfo(ThemeTables.chipData11);
     /// <summary>
     /// Indices 0 to 10 hold chip7, chip8, chip1, chip9, chip10, chip11, chip2, chip3, chip4, chip5
     /// and chip6, so a position here does not match the number in a field name. The explicit size
@@ -1508,7 +1508,7 @@ namespace Settings
     /// means changing both. If this declaration moved above any chipN field, that slot would hold
     /// null.
     /// </summary>
-    private static Cryptography2.ChipInfo[] chipList = new Cryptography2.ChipInfo[11]
+    private static ChipDescriptors.ChipInfo[] chipList = new ChipDescriptors.ChipInfo[11]
     {
       ThemeTables.chip7,
       ThemeTables.chip8,

@@ -10,7 +10,7 @@ using BufferTools;
 using ImageFormat;
 using Localization;
 using MemoryUtil;
-using Serialization2;
+using Serialization;
 
 namespace UsbSupport
 {

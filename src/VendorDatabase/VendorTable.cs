@@ -6,7 +6,7 @@ using RegisterLayouts;
 using ConfigLayouts;
 using SecurityLayouts;
 using SectorLayouts;
-using Cryptography2;
+using ChipDescriptors;
 using CompositeLayout;
 using PackedBlockLayout;
 

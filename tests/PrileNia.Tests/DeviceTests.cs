@@ -97,7 +97,7 @@ namespace PrileNia.Tests
                 XorSum = payload.Aggregate((byte)0, (x, b) => (byte)(x ^ b)),
                 AddSum = (uint)payload.Sum(b => b),
             };
-            byte[] image = Serialization2.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray();
+            byte[] image = Serialization.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray();
 
             Assert.True(usb.StartCommand());
             Assert.Equal(ProgramResult.NO, usb.FlashImage(image, image.Length, header, null));

@@ -166,14 +166,14 @@ namespace PrileNia.Tests
                 string served = Path.Combine(_folder, "firm", "image.bin");
                 uint app = header.AppStartAddress - ProgrammerDevice.McuBase;
 
-                File.WriteAllBytes(served, Serialization2.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray());
+                File.WriteAllBytes(served, Serialization.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray());
                 var (ok, image) = await VersionHelper.Instance.DownloadNewFirm2Buf();
                 Assert.True(ok);
                 Assert.Equal(ProgramResult.FILE_NOT_RIGHT, usb.FlashImage(image, image.Length, header, null));
                 Assert.All(device.Mcu.Read(app, payload.Length), b => Assert.Equal(0xFF, b));
 
                 file.AddSum--;
-                File.WriteAllBytes(served, Serialization2.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray());
+                File.WriteAllBytes(served, Serialization.ByteSerializer.Serialize(file).Concat(payload).Concat(new byte[4]).ToArray());
                 (ok, image) = await VersionHelper.Instance.DownloadNewFirm2Buf();
                 var percents = new List<int>();
                 Assert.True(usb.StartCommand());

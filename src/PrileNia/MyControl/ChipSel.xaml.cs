@@ -1,6 +1,6 @@
 using PrileNia.Resources;
 using ChipData;
-using Cryptography2;
+using ChipDescriptors;
 using EepromVendors;
 using IICEEPROMLib;
 using SpiEepromCatalog;

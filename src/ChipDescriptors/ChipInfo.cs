@@ -11,7 +11,7 @@ using CompositeLayout;
 using PackedBlockLayout;
 using VendorDatabase;
 
-namespace Cryptography2
+namespace ChipDescriptors
 {
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	internal struct ChipInfo

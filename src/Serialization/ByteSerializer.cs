@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace Serialization2
+namespace Serialization
 {
     /// <summary>
     /// Copies a sequential struct to its marshalled bytes and back, the form in which structs
