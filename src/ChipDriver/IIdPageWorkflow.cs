@@ -4,12 +4,12 @@ using Microsoft.Win32;
 using MsgBox = DialogHelpers.MessageDialogs;
 using UI = PrileNia.Resources.UIInfo;
 using BP = PrileNia.Resources.BurnPara;
-using Spi1 = UsbSupport.UsbFlashProgrammer;
-using Timer = ChipProgramming.ChipProgrammer;
-using GPIO = BinVerification.Verifier;
+using UsbFlashProgrammer = UsbSupport.UsbFlashProgrammer;
+using ChipProgrammer = ChipProgramming.ChipProgrammer;
+using Verifier = BinVerification.Verifier;
 using SW = PrileNia.Resources.SoundPlayer;
 using Langs = PrileNia.Resources.Langs;
-using FtVar = SpiEeprom.SpiEepromProgrammer;
+using SpiEepromProgrammer = SpiEeprom.SpiEepromProgrammer;
 
 namespace ChipDriver
 {
@@ -202,20 +202,20 @@ namespace ChipDriver
             }
             return false;
         }
-        private static void EnsureWriter(ref FtVar writer)
+        private static void EnsureWriter(ref SpiEepromProgrammer writer)
         {
             if (writer == null)
             {
-                writer = new FtVar();
+                writer = new SpiEepromProgrammer();
             }
         }
 
         private static async Task<bool> CheckSessionAsync()
         {
-            return await Timer.CheckDeviceAndChipAsync();
+            return await ChipProgrammer.CheckDeviceAndChipAsync();
         }
 
-        private static async Task<bool> IdPageAutoCheckAsync(FtVar writer)
+        private static async Task<bool> IdPageAutoCheckAsync(SpiEepromProgrammer writer)
         {
             if (UI.Instance.IsSpiEepromChipType)
             {
@@ -227,7 +227,7 @@ namespace ChipDriver
             return false;
         }
 
-        private static bool IsDeviceReady(FtVar writer)
+        private static bool IsDeviceReady(SpiEepromProgrammer writer)
         {
             if (writer.TrySetPrimaryFlag() && writer.WriteChipInfo() && writer.ApplyProtectionSetting())
             {
@@ -244,14 +244,14 @@ namespace ChipDriver
         /// fails, so the caller still runs its power-down cleanup. The writer stays null when the
         /// session check fails, and BeginBusy runs only when that check passes.
         /// </summary>
-        public static async Task<(bool Process, bool Successful, FtVar writer)> PrepareWriterAsync()
+        public static async Task<(bool Process, bool Successful, SpiEepromProgrammer writer)> PrepareWriterAsync()
         {
             bool Successful = false;
             bool Process = false;
-            FtVar writer = null!;
+            SpiEepromProgrammer writer = null!;
             if (await CheckSessionAsync())
             {
-                Timer.BeginBusy();
+                ChipProgrammer.BeginBusy();
                 EnsureWriter(ref writer);
                 if (await IdPageAutoCheckAsync(writer))
                 {
@@ -287,9 +287,9 @@ namespace ChipDriver
                     return false;
                 }
             }
-            FtVar writer = null!;
+            SpiEepromProgrammer writer = null!;
             UI.LogInsertTitle($"{operate_name}{UI.Instance.ChipName}{Langs.Start}");
-            Timer.StartTimer();
+            ChipProgrammer.StartTimer();
             try
             {
                 try
@@ -338,11 +338,11 @@ namespace ChipDriver
                     // then the device is reset and closed.
                     writer?.SendLockBits();
                     writer?.ResetAndClose();
-                    UI.Instance.NoteAddString($"{Langs.End}{Timer.GetElapsedText()}");
+                    UI.Instance.NoteAddString($"{Langs.End}{ChipProgrammer.GetElapsedText()}");
                     UI.LogAppendContent(UI.Instance.Note, true);
                 }
-                Timer.StopTimer();
-                Timer.EndBusy();
+                ChipProgrammer.StopTimer();
+                ChipProgrammer.EndBusy();
                 if (error.Length > 0)
                 {
                     // The error dialog comes last, after the timer and the busy state have ended.
@@ -356,11 +356,11 @@ namespace ChipDriver
         /// Sends the ID page address command first, then the data, using a 2000 ms timeout for the
         /// send and for the ready wait.
         /// </summary>
-        private static async Task<bool> WriteBlockAsync(FtVar writer, uint addr, byte[] buf, int length)
+        private static async Task<bool> WriteBlockAsync(SpiEepromProgrammer writer, uint addr, byte[] buf, int length)
         {
             return await Task.Run(() =>
             {
-                if (writer.TrySendAddressCommand(Spi1.AddressCommand.IdPage, addr) && writer.TrySendWithTimeout(buf, length, 2000))
+                if (writer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.IdPage, addr) && writer.TrySendWithTimeout(buf, length, 2000))
                 {
                     writer.WaitUntilReady(2000);
                     return true;
@@ -368,7 +368,7 @@ namespace ChipDriver
                 return false;
             });
         }
-        private static async Task<bool> WriteFileAsync(FtVar writer)
+        private static async Task<bool> WriteFileAsync(SpiEepromProgrammer writer)
         {
             return await Task.Run(async () =>
             {
@@ -385,7 +385,7 @@ namespace ChipDriver
                 return ok;
             });
         }
-        private static async Task<bool> WriteDeviceAsync(FtVar writer)
+        private static async Task<bool> WriteDeviceAsync(SpiEepromProgrammer writer)
         {
             if (await WriteFileAsync(writer))
             {
@@ -402,18 +402,18 @@ namespace ChipDriver
         /// <summary>
         /// One read of the whole range at address 0 with a 1000 ms timeout.
         /// </summary>
-        private static async Task<bool> ReadBlockAsync(FtVar writer, uint addr, byte[] buf, int length)
+        private static async Task<bool> ReadBlockAsync(SpiEepromProgrammer writer, uint addr, byte[] buf, int length)
         {
             return await Task.Run(() =>
             {
-                if (writer.TrySendWithRetry(Spi1.AddressCommand.IdPage, addr, buf, (uint)length, 1000))
+                if (writer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.IdPage, addr, buf, (uint)length, 1000))
                 {
                     return true;
                 }
                 return false;
             });
         }
-        private static async Task<(bool ok, byte[] Data)> ReadDeviceAsync(FtVar writer)
+        private static async Task<(bool ok, byte[] Data)> ReadDeviceAsync(SpiEepromProgrammer writer)
         {
             byte[] buffer = Array.Empty<byte>();
             bool ok = await Task.Run(async () => { 
@@ -427,7 +427,7 @@ namespace ChipDriver
             });
             return (ok : ok, Data : buffer);
         }
-        private static async Task<bool> ReadFileAsync(FtVar writer)
+        private static async Task<bool> ReadFileAsync(SpiEepromProgrammer writer)
         {
             verifyInProgress = false;
             var (read_ok, Data) = await ReadDeviceAsync(writer);
@@ -529,7 +529,7 @@ namespace ChipDriver
             }
             return (equal, position, b_diff, c_diff);
         }
-        private static async Task<bool> VerifyDeviceAsync(FtVar writer)
+        private static async Task<bool> VerifyDeviceAsync(SpiEepromProgrammer writer)
         {
             bool ok = await Task.Run(async () => {
                 bool equal = false;
@@ -566,9 +566,9 @@ namespace ChipDriver
         /// The state stays Failed, and the UI lock state is left unchanged, when the status read
         /// fails.
         /// </summary>
-        private static async Task<bool> LockStatusCheckAsync(FtVar writer)
+        private static async Task<bool> LockStatusCheckAsync(SpiEepromProgrammer writer)
         {
-            var state = Spi1.LockState.Failed;
+            var state = UsbFlashProgrammer.LockState.Failed;
             bool ok = await Task.Run(() =>
             {
                 var (read_ok, a) = writer.ReadStatus();
@@ -597,7 +597,7 @@ namespace ChipDriver
         /// <summary>
         /// Locking is done by SendEraseRequest. The failure note adds the cannot-relock text.
         /// </summary>
-        private static async Task<bool> LockDeviceAsync(FtVar writer)
+        private static async Task<bool> LockDeviceAsync(SpiEepromProgrammer writer)
         {
             var ok = false;
             await Task.Run(() =>
@@ -626,7 +626,7 @@ namespace ChipDriver
         /// message after cleanup. The Stop flag is checked before every step. If it is already set,
         /// this returns the validation result without touching the device.
         /// </summary>
-        public static async Task<bool> WriteVerifyLockAsync(FtVar writer)
+        public static async Task<bool> WriteVerifyLockAsync(SpiEepromProgrammer writer)
         {
             var (valid, message) = ValidateAutoOptions();
             if (!valid)
@@ -696,7 +696,7 @@ namespace ChipDriver
                 if (IsAutoBulkEnabled())
                 {
                     UI.Instance.NoteAddLineString($"{Langs.wait_chip_on}{Langs.Colon}{Langs.Wait}");
-                    chip_ok = await GPIO.WaitChipOnAsync();
+                    chip_ok = await Verifier.WaitChipOnAsync();
                     if (!BP.Instance.Stop && chip_ok)
                     {
                         UI.Instance.NoteAddLineString($"{Langs.chip_on}{Langs.Colon}{Langs.Start}");
@@ -708,8 +708,8 @@ namespace ChipDriver
                 {
                     break;
                 }
-                FtVar writer = null!;
-                Timer.StartTimer();
+                SpiEepromProgrammer writer = null!;
+                ChipProgrammer.StartTimer();
                 try
                 {
                     try
@@ -762,14 +762,14 @@ namespace ChipDriver
                         }
                         writer?.SendLockBits();
                         writer?.ResetAndClose();
-                        UI.Instance.NoteAddString($"{Langs.End}{Timer.GetElapsedText()}");
+                        UI.Instance.NoteAddString($"{Langs.End}{ChipProgrammer.GetElapsedText()}");
                         UI.LogAppendContent(UI.Instance.Note, true);
                     }
                     else if (exec_err.Length > 0)
                     {
                         UI.Instance.NoteAddLineString(exec_err);
                     }
-                    Timer.StopTimer();
+                    ChipProgrammer.StopTimer();
                     if (exec_err.Length > 0)
                     {
                         await MsgBox.ShowMessageAsync(exec_err, null, null);
@@ -784,7 +784,7 @@ namespace ChipDriver
                 UI.Instance.NoteAddLineString($"{Langs.wait_chip_off}{Langs.Colon}{Langs.Wait}");
                 // Waits for the chip to be removed before the next cycle. If that wait fails, the
                 // batch ends.
-                if (!await GPIO.ValidateChipAsync())
+                if (!await Verifier.ValidateChipAsync())
                 {
                     break;
                 }
@@ -797,7 +797,7 @@ namespace ChipDriver
             }
             // BeginBusy may run once per chip inside PrepareWriterAsync, but the busy state is
             // ended once, after the whole batch.
-            Timer.EndBusy();
+            ChipProgrammer.EndBusy();
             // Stop is left set when the batch returns.
             BP.Instance.Stop = true;
             RaiseAutoVerifyChanged(false);
@@ -806,6 +806,6 @@ namespace ChipDriver
         /// <summary>
         /// Signature shared by the per-device steps that RunOperationAsync wraps.
         /// </summary>
-        private delegate Task<bool> WriterOperation(FtVar writer);
+        private delegate Task<bool> WriterOperation(SpiEepromProgrammer writer);
     }
 }
