@@ -176,7 +176,7 @@ namespace BinVerification
 								// lock command. Process 1, 2 and 3 mark erase, write and verify,
 								// and 0 marks idle.
 								ChipProgrammer.StartTimer();
-								BurnPara.Instance.Process = 1;
+								BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
 								started = true;
 								ChipProgrammer.BeginBusy();
 								// Each stage picks one chip type; the order of the checks means an
@@ -312,7 +312,7 @@ namespace BinVerification
 								{
 									string errMsgWriteAuto = "";
 									stopwatch = Stopwatch.StartNew();
-									BurnPara.Instance.Process = 2;
+									BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
 									UIInfo.Instance.ProgressAuto = false;
 									UIInfo.Instance.ProgressValue = 0;
 									if (UIInfo.Instance.IsFlashChipType)
@@ -784,7 +784,7 @@ namespace BinVerification
 									stopwatch = Stopwatch.StartNew();
 									UIInfo.Instance.ProgressAuto = false;
 									UIInfo.Instance.ProgressValue = 0;
-									BurnPara.Instance.Process = 3;
+									BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
 									if (UIInfo.Instance.IsFlashChipType)
 									{
 										cf_h ??= new FlashProgrammer(true);
@@ -1308,7 +1308,7 @@ namespace BinVerification
 							sf_h?.ResetAndClose();
 							fs?.Close();
 							UIInfo.Instance.ProgressValue = 100;
-							BurnPara.Instance.Process = 0;
+							BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
 							// The error dialog waits until cleanup is done, so the device is
 							// already closed while the user reads it.
 							if (errMsg.Length > 0)

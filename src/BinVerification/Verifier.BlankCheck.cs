@@ -42,7 +42,7 @@ namespace BinVerification
             try
             {
                 ChipProgrammer.StartTimer();
-                BurnPara.Instance.Process = 5;
+                BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.CHECK_BLANK;
                 BurnPara.Instance.Stop = false;
                 // From here on, the finally block cancels or flags the programmer and adds the
                 // manual-stop line.
@@ -278,7 +278,7 @@ namespace BinVerification
                 session?.ResetAndClose();
 
                 UIInfo.Instance.ProgressValue = 100;
-                BurnPara.Instance.Process = 0;
+                BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
                 // The device is released before any dialog is awaited, so it is not held while the
                 // user reads a message.
                 ChipProgrammer.EndBusy();

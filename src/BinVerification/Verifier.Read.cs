@@ -40,7 +40,7 @@ namespace BinVerification
                     // bleeds into this one.
                     info.Output = File.Open(PrileNia.Resources.WriterPath.CacheReadFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                     ChipProgramming.ChipProgrammer.StartTimer();
-                    PrileNia.Resources.BurnPara.Instance.Process = 4;
+                    PrileNia.Resources.BurnPara.Instance.Process = (byte)PrileNia.Resources.BurnPara.ProcessEnum.READ;
                     // Stop is cleared here so the Stop checks in finally reflect only a stop
                     // requested during this read. Finally sets it back to true.
                     PrileNia.Resources.BurnPara.Instance.Stop = false;
@@ -241,7 +241,7 @@ namespace BinVerification
                 // Progress is forced to 100 and Process back to 0 on every outcome, including
                 // errors.
                 PrileNia.Resources.UIInfo.Instance.ProgressValue = 100;
-                PrileNia.Resources.BurnPara.Instance.Process = 0;
+                PrileNia.Resources.BurnPara.Instance.Process = (byte)PrileNia.Resources.BurnPara.ProcessEnum.NO;
                 ChipProgramming.ChipProgrammer.EndBusy();
 
                 if (errStr.Length > 0)

@@ -59,7 +59,7 @@ namespace BinVerification
 
                             StartTimer();
 
-                            BurnPara.Instance.Process = 3;
+                            BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
                             // Stop is cleared here because the finally block always sets it to
                             // true. The finally block reads it to choose between the stopped,
                             // passed and failed flags.
@@ -396,7 +396,7 @@ namespace BinVerification
 
                     // Forced to 100 on every path, including failures.
                     UIInfo.Instance.ProgressValue = 100;
-                    BurnPara.Instance.Process = 0;
+                    BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
 
 
                     EndBusy();

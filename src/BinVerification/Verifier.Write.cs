@@ -57,7 +57,7 @@ namespace BinVerification
                                     // From here on, burnStarted tells the finally block to set the
                                     // chip's final state. Stop is cleared so that a flag left true
                                     // by the previous run does not end the loop at once.
-                                    PrileNia.Resources.BurnPara.Instance.Process = 2;
+                                    PrileNia.Resources.BurnPara.Instance.Process = (byte)PrileNia.Resources.BurnPara.ProcessEnum.WRITE;
                                     PrileNia.Resources.BurnPara.Instance.Stop = false;
                                     burnStarted = true;
                                     UIInfo.LogInsertTitle(PrileNia.Resources.Langs.write + "chip" + PrileNia.Resources.Langs.changgui);
@@ -405,7 +405,7 @@ namespace BinVerification
                         // Progress is forced to 100 on every exit, whether the write failed or
                         // not.
                         PrileNia.Resources.UIInfo.Instance.ProgressValue = 100;
-                        PrileNia.Resources.BurnPara.Instance.Process = 0;
+                        PrileNia.Resources.BurnPara.Instance.Process = (byte)PrileNia.Resources.BurnPara.ProcessEnum.NO;
                         ChipProgramming.ChipProgrammer.EndBusy();
                         // The error dialog is shown only after the device is closed and the busy
                         // state has ended.

@@ -48,7 +48,7 @@ namespace BinaryBurnVerification
 					// logged.
 					eraseStarted = true;
 					ChipProgrammer.StartTimer();
-					BurnPara.Instance.Process = 1;
+					BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
 					BurnPara.Instance.Stop = false;
 					UIInfo.LogInsertTitle(Langs.erase + ResourceDecryptor.LoadString(18820) + Langs.professional);
 					// A whole-chip erase has no address range to track, so progress runs
@@ -176,7 +176,7 @@ namespace BinaryBurnVerification
 				UIInfo.Instance.ProgressAuto = false;
 				// Progress is forced to 100 on every exit path.
 				UIInfo.Instance.ProgressValue = 100;
-				BurnPara.Instance.Process = 0;
+				BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
 				ChipProgrammer.EndBusy();
 				if (errorText.Length > 0)
 				{

@@ -49,7 +49,7 @@ namespace BinaryBurnVerification
               // open for writing.
               context.ImageStream = File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
               ChipProgrammer.StartTimer();
-              BurnPara.Instance.Process = 3;
+              BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
               BurnPara.Instance.Stop = false;
               // This marks the point from which the finally block sets the lights, sends the
               // closing commands, stops the timer and writes the log.
@@ -227,7 +227,7 @@ namespace BinaryBurnVerification
           context.ProgramLink?.ResetAndClose();
           context.ImageStream?.Close();
           UIInfo.Instance.ProgressValue = 100;
-          BurnPara.Instance.Process = 0;
+          BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
           ChipProgrammer.EndBusy();
           // The error dialog is shown only after the device is closed and the busy state ended, so
           // the hardware is not held while the user reads it.

@@ -57,7 +57,7 @@ namespace BinaryBurnVerification
                     // holds it open for writing.
                     context.SourceStream = File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     ChipProgrammer.StartTimer();
-                    BurnPara.Instance.Process = 2;
+                    BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                     BurnPara.Instance.Stop = false;
                     // Only after this point does the finally block write a result flag to the
                     // device, log the note and show a result. Earlier failures skip all of that.
@@ -278,7 +278,7 @@ namespace BinaryBurnVerification
                 // Progress is forced to 100 and Process reset to 0 on every exit path, including
                 // early validation failure.
                 UIInfo.Instance.ProgressValue = 100;
-                BurnPara.Instance.Process = 0;
+                BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;
                 ChipProgrammer.EndBusy();
                 // Only exceptions fill errorMessage. A partial write with no exception is reported
                 // through the completed branch below instead.
