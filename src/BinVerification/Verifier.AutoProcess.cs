@@ -165,7 +165,7 @@ namespace BinVerification
 									// The file length is compared against
 									// UIInfo.Instance.IdleTimeout; a larger file aborts through
 									// the catch block before the device is made busy.
-									if (fs.Length > (long)UIInfo.Instance.IdleTimeout)
+									if (fs.Length > UIInfo.Instance.IdleTimeout)
 									{
 										throw new Exception(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(unchecked(-(-1198704321)) ^ 1198712611));
 									}

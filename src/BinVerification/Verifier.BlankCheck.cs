@@ -113,7 +113,7 @@ namespace BinVerification
                         // Blank only when every chunk was read and matched. A stop, a read
                         // failure or a mismatch leaves Offset short or clears succeeded. An
                         // IdleTimeout of zero skips the loop and counts as blank.
-                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
                         {
                             isBlank = true;
                         }
@@ -168,7 +168,7 @@ namespace BinVerification
                         loop.Offset = 0;
                         System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
                         await Task.Run(loop.Run);
-                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
                         {
                             isBlank = true;
                         }
@@ -223,7 +223,7 @@ namespace BinVerification
                         loop.Offset = 0;
                         System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
                         await Task.Run(loop.Run);
-                        if (job.succeeded && loop.Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
                         {
                             isBlank = true;
                         }

@@ -49,7 +49,7 @@ namespace BinVerification
                         // A file longer than IdleTimeout is rejected before the timer, busy state
                         // or any driver is started. verifyStarted stays false, so the finally
                         // block sends nothing to the device.
-                        if (source.Length > (long)UIInfo.Instance.IdleTimeout)
+                        if (source.Length > UIInfo.Instance.IdleTimeout)
                         {
                             UIInfo.Instance.NoteAddLineString(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(~-985133406 ^ 985125055));
                             await MessageDialogs.ShowMessageAsync(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(-1181964359 >> 2 ^ -295499764), null, null);

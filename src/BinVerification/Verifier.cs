@@ -155,9 +155,9 @@ namespace BinVerification
                 FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr, (byte)PrileNia.Resources.BurnPara.Instance.FillID));
                 // The ID is split little-endian. FillID 0x12345678 at FillAddr 0x100 gives 0x78,
                 // 0x56, 0x34, 0x12 at 0x100..0x103.
-                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 1, (byte)(((uint)(PrileNia.Resources.BurnPara.Instance.FillID)) >> 8)));
-                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 2, (byte)(((uint)(PrileNia.Resources.BurnPara.Instance.FillID)) >> 16)));
-                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 3, (byte)(((uint)(PrileNia.Resources.BurnPara.Instance.FillID)) >> 24)));
+                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 1, (byte)(PrileNia.Resources.BurnPara.Instance.FillID >> 8)));
+                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 2, (byte)(PrileNia.Resources.BurnPara.Instance.FillID >> 16)));
+                FillIDList.Add(new FillEntry(PrileNia.Resources.BurnPara.Instance.FillAddr + 3, (byte)(PrileNia.Resources.BurnPara.Instance.FillID >> 24)));
             }
 
             return FillIDList;
@@ -305,7 +305,7 @@ namespace BinVerification
                             read = (int)(length - writeTotal);
                         }
 
-                        bool worked = usbPort.TrySendWithTimeout(buffer, (int)read, 2000);
+                        bool worked = usbPort.TrySendWithTimeout(buffer, read, 2000);
                         if (!worked)
                         {
                             return false;
@@ -362,7 +362,7 @@ namespace BinVerification
                             }
                         }
 
-                        bool worked = usbPort.TrySendWithTimeout(buffer, (int)v14, 2000);
+                        bool worked = usbPort.TrySendWithTimeout(buffer, v14, 2000);
                         if (!worked)
                         {
                             return false;
@@ -394,7 +394,7 @@ namespace BinVerification
                             read = (int)(length - writeTotal);
                         }
 
-                        bool worked = usbPort.TrySendWithTimeout(buffer, (int)read, 2000);
+                        bool worked = usbPort.TrySendWithTimeout(buffer, read, 2000);
                         if (!worked)
                         {
                             return false;

@@ -55,7 +55,7 @@ namespace BinaryBurnVerification
 					this.read = this.Buffer.Length;
 					// Clamps the last chunk to the bytes left. For example, with length 10000, a
 					// 4096-byte buffer and Position 8192, read becomes 1808.
-					bool flag = this.Position + (long)this.read > this.Owner.Stream.Length;
+					bool flag = this.Position + read > this.Owner.Stream.Length;
 					if (flag)
 					{
 						this.read = (int)(this.Owner.Stream.Length - this.Position);
@@ -78,9 +78,9 @@ namespace BinaryBurnVerification
 						this.ErrorMessage = Langs.write_ng + ResourceDecryptor.LoadString(~-826153385 ^ 826185150);
 						break;
 					}
-					this.Position += (long)this.read;
-					this.chip_addr += (long)this.read;
-					this.BytesDone += (long)this.read;
+					this.Position += read;
+					this.chip_addr += read;
+					this.BytesDone += read;
 					// Progress is pushed to the UI only when the whole-number percent rises. For
 					// example, 5000 of 10000 bytes gives 50.
 					this.Percent = (int)(this.BytesDone * 100L / this.TotalLength);
@@ -202,7 +202,7 @@ namespace BinaryBurnVerification
 				while (this.Position < this.Owner.Stream.Length && !BurnPara.Instance.Stop)
 				{
 					this.read = this.Buffer.Length;
-					bool flag = this.Position + (long)this.read > this.Owner.Stream.Length;
+					bool flag = this.Position + read > this.Owner.Stream.Length;
 					if (flag)
 					{
 						this.read = (int)(this.Owner.Stream.Length - this.Position);
@@ -233,18 +233,18 @@ namespace BinaryBurnVerification
 								+ ResourceDecryptor.LoadString(1364179761 >> 4 ^ 85226051)
 								+ this.Buffer[num].ToString(ResourceDecryptor.LoadString(-1032619251 ^ -1032623345))
 								+ ResourceDecryptor.LoadString(-251686508 >> 2 ^ -62952033)
-								+ (this.Position + (long)num).ToString(ResourceDecryptor.LoadString(unchecked(-678031025 + -981251822) ^ -1659284009))
+								+ (this.Position + num).ToString(ResourceDecryptor.LoadString(unchecked(-678031025 + -981251822) ^ -1659284009))
 								+ ResourceDecryptor.LoadString(unchecked(-1738414805 - -375393201) ^ -1363051296)
 								+ Langs.chip
 								+ ResourceDecryptor.LoadString(1184366890 ^ 1184401626)
 								+ this.VerifyBuffer[num].ToString(ResourceDecryptor.LoadString(~-54183964 ^ 54188057))
 								+ ResourceDecryptor.LoadString(654642151 ^ 654672413)
-								+ ((long)(BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset) + (long)num).ToString(ResourceDecryptor.LoadString(307943298 << 5 ^ 1264254966));
+								+ (BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset + num).ToString(ResourceDecryptor.LoadString(307943298 << 5 ^ 1264254966));
 							break;
 						}
-						this.Position += (long)this.read;
-						this.chip_addr += (long)this.read;
-						this.ChipOffset += (long)this.read;
+						this.Position += read;
+						this.chip_addr += read;
+						this.ChipOffset += read;
 						// Verify progress is measured by ChipOffset, not by bytes written.
 						this.Percent = (int)(this.ChipOffset * 100L / this.TotalLength);
 						bool flag4 = this.Percent > this.LastPercent;

@@ -74,7 +74,7 @@ namespace BinaryBurnVerification
                   UIInfo.Instance.NoteAddLineString($"{verify_start}-{UIInfo.Instance.ChipName}-{UIInfo.Instance.ChipManufacturer}");
                   string str2 = UIInfo.Instance.BinPath ?? "";
                   UIInfo.Instance.NoteAddLineString(str2);
-                  string str3 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{(uint) BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{(uint) BurnPara.Instance.ChipBaseAddr}";
+                  string str3 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{BurnPara.Instance.ChipBaseAddr}";
                   UIInfo.Instance.NoteAddLineString(str3);
                   // This family compares in fixed 4096-byte chunks. The other two use BlockSize
                   // and SectorSize.
@@ -92,9 +92,9 @@ namespace BinaryBurnVerification
                   {
                     // The worker reads from the stream's current position, so the seek must come
                     // before it starts.
-                    fileContext.Job.ImageStream.Seek((long) BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
+                    fileContext.Job.ImageStream.Seek(BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
                     // The comparison runs off the UI thread so the progress display stays live.
-                    await Task.Run((Func<Task>) fileContext.WriteAsync);
+                    await Task.Run(fileContext.WriteAsync);
                     // Passing requires that every byte be reached. A run stopped early or ended on
                     // a mismatch leaves ChipOffset short.
                     if (fileContext.ChipOffset == fileContext.TotalLength)
@@ -125,7 +125,7 @@ namespace BinaryBurnVerification
                   UIInfo.Instance.NoteAddLineString($"{verify_start}-{UIInfo.Instance.ChipName}-{UIInfo.Instance.ChipManufacturer}");
                   string str6 = UIInfo.Instance.BinPath ?? "";
                   UIInfo.Instance.NoteAddLineString(str6);
-                  string str7 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{(uint) BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{(uint) BurnPara.Instance.ChipBaseAddr}";
+                  string str7 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{BurnPara.Instance.ChipBaseAddr}";
                   UIInfo.Instance.NoteAddLineString(str7);
                   secondContext.Buffer = new byte[ChipProgrammer.BlockSize];
                   secondContext.ReadBuffer = new byte[ChipProgrammer.BlockSize];
@@ -136,8 +136,8 @@ namespace BinaryBurnVerification
                   secondContext.TotalLength = secondContext.Job.ImageStream.Length - BurnPara.Instance.FileBaseAddr;
                   if (secondContext.TotalLength > 0L)
                   {
-                    secondContext.Job.ImageStream.Seek((long) BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
-                    await Task.Run((Func<Task>) secondContext.ProgramAsync);
+                    secondContext.Job.ImageStream.Seek(BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
+                    await Task.Run(secondContext.ProgramAsync);
                     if (secondContext.ChipOffset == secondContext.TotalLength)
                       secondContext.Job.Succeeded = true;
                     verified = true;
@@ -162,7 +162,7 @@ namespace BinaryBurnVerification
                   UIInfo.Instance.NoteAddLineString($"{verify_start}-{UIInfo.Instance.ChipName}-{UIInfo.Instance.ChipManufacturer}");
                   string str10 = UIInfo.Instance.BinPath ?? "";
                   UIInfo.Instance.NoteAddLineString(str10);
-                  string str11 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{(uint) BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{(uint) BurnPara.Instance.ChipBaseAddr}";
+                  string str11 = $"{file_length}{UIInfo.Instance.BinFileLength}-{file_base_addr}{BurnPara.Instance.FileBaseAddr}-{chip_base_addr}{BurnPara.Instance.ChipBaseAddr}";
                   UIInfo.Instance.NoteAddLineString(str11);
                   thirdContext.Buffer = new byte[ChipProgrammer.SectorSize];
                   thirdContext.ReadBuffer = new byte[ChipProgrammer.SectorSize];
@@ -173,8 +173,8 @@ namespace BinaryBurnVerification
                   thirdContext.TotalLength = thirdContext.Job.ImageStream.Length - BurnPara.Instance.FileBaseAddr;
                   if (thirdContext.TotalLength > 0L)
                   {
-                    thirdContext.Job.ImageStream.Seek((long) BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
-                    await Task.Run((Func<Task>) thirdContext.CompareAsync);
+                    thirdContext.Job.ImageStream.Seek(BurnPara.Instance.FileBaseAddr, SeekOrigin.Begin);
+                    await Task.Run(thirdContext.CompareAsync);
                     if (thirdContext.ChipOffset == thirdContext.TotalLength)
                       thirdContext.Job.Succeeded = true;
                     verified = true;

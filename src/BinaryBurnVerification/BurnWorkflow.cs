@@ -105,34 +105,34 @@ namespace BinaryBurnVerification
         }
         private static byte GetWpBlockMask()
         {
-            byte mask = (byte)0;
+            byte mask = 0;
             // Returns 0 unless the chip data is valid and the IsRPMC_INC_Repeat flag is set. Any
             // other result has bit n set for each ticked BPn.
             if (PrileNia.Resources.UIInfo.Instance.ChipDataValid && PrileNia.Resources.UIInfo.Instance.IsRPMC_INC_Repeat)
             {
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP0)
-                    mask |= (byte)(1 << 0);
+                    mask |= 1 << 0;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP1)
-                    mask |= (byte)(1 << 1);
+                    mask |= 1 << 1;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP2)
-                    mask |= (byte)(1 << 2);
+                    mask |= 1 << 2;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP3)
-                    mask |= (byte)(1 << 3);
+                    mask |= 1 << 3;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP4)
-                    mask |= (byte)(1 << 4);
+                    mask |= 1 << 4;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP5)
-                    mask |= (byte)(1 << 5);
+                    mask |= 1 << 5;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP6)
-                    mask |= (byte)(1 << 6);
+                    mask |= 1 << 6;
 
                 if (PrileNia.Resources.BurnPara.Instance.IsWPBlockSelBP7)
-                    mask |= (byte)(1 << 7);
+                    mask |= 1 << 7;
 
                 // Bits at or above ValidRangeCount are cleared, so only the chip's valid ranges
                 // stay selectable. With ValidRangeCount 3 and BP0 to BP7 all ticked, the mask goes

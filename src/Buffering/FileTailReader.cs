@@ -60,7 +60,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.PositionChangedHandler updated = (FileTailReader.PositionChangedHandler) System.Delegate.Combine((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.PositionChangedHandler updated = (FileTailReader.PositionChangedHandler) System.Delegate.Combine(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.PositionChangedHandler>(ref this.positionChanged, updated, comparand);
       }
       while (current != comparand);
@@ -73,7 +73,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.PositionChangedHandler updated = (FileTailReader.PositionChangedHandler) System.Delegate.Remove((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.PositionChangedHandler updated = (FileTailReader.PositionChangedHandler) System.Delegate.Remove(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.PositionChangedHandler>(ref this.positionChanged, updated, comparand);
       }
       while (current != comparand);
@@ -87,7 +87,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.FileChangedHandler updated = (FileTailReader.FileChangedHandler) System.Delegate.Combine((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.FileChangedHandler updated = (FileTailReader.FileChangedHandler) System.Delegate.Combine(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.FileChangedHandler>(ref this.fileChanged, updated, comparand);
       }
       while (current != comparand);
@@ -100,7 +100,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.FileChangedHandler updated = (FileTailReader.FileChangedHandler) System.Delegate.Remove((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.FileChangedHandler updated = (FileTailReader.FileChangedHandler) System.Delegate.Remove(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.FileChangedHandler>(ref this.fileChanged, updated, comparand);
       }
       while (current != comparand);
@@ -114,7 +114,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.FileOpenedHandler updated = (FileTailReader.FileOpenedHandler) System.Delegate.Combine((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.FileOpenedHandler updated = (FileTailReader.FileOpenedHandler) System.Delegate.Combine(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.FileOpenedHandler>(ref this.fileOpened, updated, comparand);
       }
       while (current != comparand);
@@ -127,7 +127,7 @@ namespace Buffering
       do
       {
         comparand = current;
-        FileTailReader.FileOpenedHandler updated = (FileTailReader.FileOpenedHandler) System.Delegate.Remove((System.Delegate) comparand, (System.Delegate) handler);
+        FileTailReader.FileOpenedHandler updated = (FileTailReader.FileOpenedHandler) System.Delegate.Remove(comparand, handler);
         current = System.Threading.Interlocked.CompareExchange<FileTailReader.FileOpenedHandler>(ref this.fileOpened, updated, comparand);
       }
       while (current != comparand);
@@ -144,7 +144,7 @@ namespace Buffering
     {
       lock (this.syncRoot)
       {
-        if (this.stream == null || (long) value >= (long) this.GetFileLength() || this.paused)
+        if (this.stream == null || value >= this.GetFileLength() || this.paused)
           return;
         this.position = value;
         if (this.position < this.bufferStart)
@@ -152,9 +152,9 @@ namespace Buffering
           this.bufferStart = this.position;
           this.FillBuffer();
         }
-        else if ((long) (this.position + this.GetWindowSize()) > (long) this.bufferStart + (long) this.bytesInBuffer)
+        else if (this.position + this.GetWindowSize() > bufferStart + bytesInBuffer)
         {
-          if ((long) this.GetWindowSize() > (long) this.readBuffer.Length)
+          if (this.GetWindowSize() > readBuffer.Length)
             this.bufferStart = this.position;
           else if ((this.bufferStart = this.position + this.GetWindowSize()) > (uint) this.readBuffer.Length)
             this.bufferStart -= (uint) this.readBuffer.Length;
@@ -266,7 +266,7 @@ namespace Buffering
       {
         if (this.stream == null || this.paused)
           return;
-        if ((long) this.bufferStart >= (long) this.GetFileLength())
+        if (bufferStart >= this.GetFileLength())
           this.bufferStart = 0U;
         this.FillBuffer();
         this.UpdateChecksum();
@@ -311,7 +311,7 @@ namespace Buffering
         return;
       try
       {
-        this.stream.Seek((long) this.bufferStart, SeekOrigin.Begin);
+        this.stream.Seek(bufferStart, SeekOrigin.Begin);
         this.bytesInBuffer = this.stream.Read(this.readBuffer, 0, this.GetBufferCapacity());
       }
       catch (Exception ex)
@@ -327,7 +327,7 @@ namespace Buffering
       this.StopWatching();
       if (this.stream != null)
         this.stream.Close();
-      this.stream = (FileStream) null;
+      this.stream = null;
       this.ResetState();
     }
 
@@ -347,14 +347,14 @@ namespace Buffering
         long num3 = 0L;
         for (length = fileStream.Length; num3 < length; num3 += num2)
         {
-          num2 = (long) buffer.Length;
+          num2 = buffer.Length;
           if (num2 + num3 > length)
             num2 = length - num3;
-          num2 = (long) fileStream.Read(buffer, 0, (int) num2);
+          num2 = fileStream.Read(buffer, 0, (int)num2);
           if (num2 <= 0L)
             break;
-          for (int index = 0; (long) index < num2; ++index)
-            num1 += (uint) buffer[index];
+          for (int index = 0; index < num2; ++index)
+            num1 += buffer[index];
         }
         fileStream.Close();
       }
@@ -425,9 +425,9 @@ namespace Buffering
         uint num = this.GetWindowSize();
         if (this.position + this.windowSize >= this.GetBufferEnd() + 1U)
           num = this.GetBufferEnd() + 1U - this.GetPosition();
-        if ((long) num > (long) destination.Length)
+        if (num > destination.Length)
           num = (uint) destination.Length;
-        Array.Copy((Array) this.readBuffer, (long) (this.GetPosition() - this.bufferStart), (Array) destination, 0L, (long) num);
+        Array.Copy(readBuffer, this.GetPosition() - this.bufferStart, destination, 0L, num);
         return num;
       }
     }
@@ -469,7 +469,7 @@ namespace Buffering
         {
         }
       }
-      return (long) num;
+      return num;
     }
 
     /// <summary>

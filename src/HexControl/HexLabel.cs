@@ -1247,7 +1247,7 @@ public class HexLabel : Label
             else
             {
                 uint u = selAddr >> 4;
-                selAddr -= (uint)u * 16;
+                selAddr -= u * 16;
                 Window.SetPosition(0);
             }
             LoadWindow();
@@ -1383,7 +1383,7 @@ public class HexLabel : Label
                 if (charS != '\0' && this.EnableEdit)
                 {
                     PushEdit(selAddr, GetByte(selAddr), (byte)charS);
-                    this.SetChar(selAddr, (char)charS);
+                    this.SetChar(selAddr, charS);
                     MoveForward(1);
                 }
                 else

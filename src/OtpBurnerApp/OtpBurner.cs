@@ -314,7 +314,7 @@ namespace OtpBurnerApp
                                     else
                                     {
                                         System.IO.FileInfo fi = new System.IO.FileInfo(PrileNia.Resources.UIInfo.Instance.OTP[i].FilePath);
-                                        if (fi.Length > (long)PrileNia.Resources.UIInfo.Instance.OTP[i].SizeDec)
+                                        if (fi.Length > PrileNia.Resources.UIInfo.Instance.OTP[i].SizeDec)
                                         {
                                             ret = false;
                                             err = $"{PrileNia.Resources.Langs.file_larger_otp}{Environment.NewLine}{PrileNia.Resources.UIInfo.Instance.OTP[i].FilePath}{Environment.NewLine}{PrileNia.Resources.UIInfo.Instance.OTP[i].AddrString}";

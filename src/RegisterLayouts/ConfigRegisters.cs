@@ -145,7 +145,7 @@ namespace RegisterLayouts
 		{
 			if (primaryShift != 0)
 			{
-				return (uint)(1 << (int)primaryShift);
+				return (uint)(1 << primaryShift);
 			}
 			return 0u;
 		}
@@ -154,7 +154,7 @@ namespace RegisterLayouts
 		{
 			if (sectorShift != 0)
 			{
-				return (uint)(1 << (int)sectorShift);
+				return (uint)(1 << sectorShift);
 			}
 			return 0u;
 		}
@@ -163,7 +163,7 @@ namespace RegisterLayouts
 		{
 			if (blockShift != 0)
 			{
-				return (uint)(1 << (int)blockShift);
+				return (uint)(1 << blockShift);
 			}
 			return 0u;
 		}
@@ -172,7 +172,7 @@ namespace RegisterLayouts
 		{
 			if (chipShift != 0)
 			{
-				return (uint)(1 << (int)chipShift);
+				return (uint)(1 << chipShift);
 			}
 			return 0u;
 		}

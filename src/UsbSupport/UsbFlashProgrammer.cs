@@ -2107,7 +2107,7 @@ namespace UsbSupport
                                         if ((offset + chunkLength) > dataLength)
                                             chunkLength = (byte)(dataLength - offset);
 
-                                        Array.Copy(data, (long)offset, chunk, 0, chunkLength);
+                                        Array.Copy(data, offset, chunk, 0, chunkLength);
                                         if (!SendWriteChunk(baseAddress + offset, chunk, chunkLength))
                                         {
                                             result = ProgramResult.DEVICE_WRITE;

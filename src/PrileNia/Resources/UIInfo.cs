@@ -351,7 +351,7 @@ namespace PrileNia.Resources
                 c3 ^= data[i];
             }
 
-            uint c = ((uint)c3 << 24) | ((uint)c2 << 16) | ((uint)c1 << 8) | (uint)c0;
+            uint c = (c3 << 24) | (c2 << 16) | (c1 << 8) | c0;
 
 
             return c;
