@@ -55,8 +55,7 @@ namespace BinaryBurnVerification
 					this.read = this.Buffer.Length;
 					// Clamps the last chunk to the bytes left. For example, with length 10000, a
 					// 4096-byte buffer and Position 8192, read becomes 1808.
-					bool flag = this.Position + read > this.Owner.Stream.Length;
-					if (flag)
+					if (this.Position + read > this.Owner.Stream.Length)
 					{
 						this.read = (int)(this.Owner.Stream.Length - this.Position);
 					}
@@ -84,8 +83,7 @@ namespace BinaryBurnVerification
 					// Progress is pushed to the UI only when the whole-number percent rises. For
 					// example, 5000 of 10000 bytes gives 50.
 					this.Percent = (int)(this.BytesDone * 100L / this.TotalLength);
-					bool flag2 = this.Percent > this.LastPercent;
-					if (flag2)
+					if (this.Percent > this.LastPercent)
 					{
 						UIInfo.Instance.ProgressValue = this.Percent;
 						this.LastPercent = this.Percent;
@@ -97,25 +95,21 @@ namespace BinaryBurnVerification
 				// The non-short-circuit & calls TryGetUnfilledAddress even after a failure, so
 				// FillId is updated either way. The block runs only when the call returns false,
 				// earlier steps succeeded and no stop was requested.
-				bool flag3 = !Verifier.TryGetUnfilledAddress(this.HeadBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop;
-				if (flag3)
+				if (!Verifier.TryGetUnfilledAddress(this.HeadBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 				{
 					// The target address is sent first, then the bytes at 91 are written there,
 					// encoded with that same address.
 					this.Owner.State.Succeeded = this.Owner.Programmer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
-					bool flag4 = !this.Owner.State.Succeeded;
-					if (flag4)
+					if (!this.Owner.State.Succeeded)
 					{
 						this.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1025974670 ^ 1025976374);
 					}
 					byte[] array = Verifier.GetUnfilledBytes(this.HeadBlocks);
-					bool flag5 = array != null && this.Owner.State.Succeeded;
-					if (flag5)
+					if (array != null && this.Owner.State.Succeeded)
 					{
 						UqidChipHelper.EncodeBuffer(array, array.Length, this.FillId);
 						this.Owner.State.Succeeded = this.Owner.Programmer.TrySendWithTimeout(array, array.Length, 1000);
-						bool flag6 = !this.Owner.State.Succeeded;
-						if (flag6)
+						if (!this.Owner.State.Succeeded)
 						{
 							this.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1025974670 ^ 1026010540);
 						}
@@ -124,8 +118,7 @@ namespace BinaryBurnVerification
 						this.Owner.Programmer.WaitUntilReady(300u);
 					}
 				}
-				bool flag7 = this.Owner.State.Succeeded && this.HeadBlocks != null && !BurnPara.Instance.Stop;
-				if (flag7)
+				if (this.Owner.State.Succeeded && this.HeadBlocks != null && !BurnPara.Instance.Stop)
 				{
 					UIInfo instance = UIInfo.Instance;
 					instance.NoteAddLineString(
@@ -136,31 +129,26 @@ namespace BinaryBurnVerification
 						+ BurnPara.Instance.FillAddrStr
 						+ ResourceDecryptor.LoadString(unchecked(-1158809876 + -1054855268) ^ 2081304368));
 				}
-				bool flag8 = !Verifier.TryGetUnfilledAddress(this.TailBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop;
-				if (flag8)
+				if (!Verifier.TryGetUnfilledAddress(this.TailBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 				{
 					this.Owner.State.Succeeded = this.Owner.Programmer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
-					bool flag9 = !this.Owner.State.Succeeded;
-					if (flag9)
+					if (!this.Owner.State.Succeeded)
 					{
 						this.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922182203);
 					}
 					byte[] array2 = Verifier.GetUnfilledBytes(this.TailBlocks);
-					bool flag10 = array2 != null && this.Owner.State.Succeeded;
-					if (flag10)
+					if (array2 != null && this.Owner.State.Succeeded)
 					{
 						UqidChipHelper.EncodeBuffer(array2, array2.Length, this.FillId);
 						this.Owner.State.Succeeded = this.Owner.Programmer.TrySendWithTimeout(array2, array2.Length, 1000);
-						bool flag11 = !this.Owner.State.Succeeded;
-						if (flag11)
+						if (!this.Owner.State.Succeeded)
 						{
 							this.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(unchecked(-(-1198704321)) ^ 1198672611);
 						}
 						this.Owner.Programmer.WaitUntilReady(300u);
 					}
 				}
-				bool flag12 = this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop;
-				if (flag12)
+				if (this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop)
 				{
 					// Receives Finished as it was before this pass sets it.
 					UqidChipHelper.NoteFilledUqid(this.Owner.State.Finished);
@@ -202,8 +190,7 @@ namespace BinaryBurnVerification
 				while (this.Position < this.Owner.Stream.Length && !BurnPara.Instance.Stop)
 				{
 					this.read = this.Buffer.Length;
-					bool flag = this.Position + read > this.Owner.Stream.Length;
-					if (flag)
+					if (this.Position + read > this.Owner.Stream.Length)
 					{
 						this.read = (int)(this.Owner.Stream.Length - this.Position);
 					}
@@ -212,8 +199,7 @@ namespace BinaryBurnVerification
 					Verifier.FillBytesFromEntries(ref this.TailBlocks, (uint)this.chip_addr, ref this.Buffer, this.read);
 					// Reads back the same span from ChipBaseAddr plus ChipOffset. ChipOffset
 					// advances in step with Position, so file and chip bytes line up.
-					bool flag2 = this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset, this.VerifyBuffer, (uint)this.read, 2000);
-					if (flag2)
+					if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset, this.VerifyBuffer, (uint)this.read, 2000))
 					{
 						// The comparison against the unencoded file bytes matches only if
 						// EncodeBuffer, applied with the same address, reverses the write-time
@@ -222,8 +208,7 @@ namespace BinaryBurnVerification
 						// A result of 0 or more is the index of the first mismatch in this chunk.
 						// For example, Position 4096 and index 5 report file offset 4101.
 						int num = Verifier.CompareBytesFrom(ref this.Buffer, ref this.VerifyBuffer, 0, this.read);
-						bool flag3 = num >= 0;
-						if (flag3)
+						if (num >= 0)
 						{
 							this.Owner.State.Succeeded = false;
 							this.ErrorMessage =
@@ -247,8 +232,7 @@ namespace BinaryBurnVerification
 						this.ChipOffset += read;
 						// Verify progress is measured by ChipOffset, not by bytes written.
 						this.Percent = (int)(this.ChipOffset * 100L / this.TotalLength);
-						bool flag4 = this.Percent > this.LastPercent;
-						if (flag4)
+						if (this.Percent > this.LastPercent)
 						{
 							UIInfo.Instance.ProgressValue = this.Percent;
 							this.LastPercent = this.Percent;
@@ -263,19 +247,15 @@ namespace BinaryBurnVerification
 				}
 				// Uses the same evaluation rule as the write pass. The identifier bytes are read
 				// back from FillId and checked separately from the bulk data.
-				bool flag5 = !Verifier.TryGetUnfilledAddress(this.HeadBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop;
-				if (flag5)
+				if (!Verifier.TryGetUnfilledAddress(this.HeadBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 				{
 					byte[] array = Verifier.GetUnfilledBytes(this.HeadBlocks);
-					bool flag6 = array != null;
-					if (flag6)
+					if (array != null)
 					{
-						bool flag7 = this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array.Length, 2000);
-						if (flag7)
+						if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(this.VerifyBuffer, array.Length, this.FillId);
-							bool flag8 = Verifier.CompareBytesFrom(ref array, ref this.VerifyBuffer, 0, array.Length) >= 0;
-							if (flag8)
+							if (Verifier.CompareBytesFrom(ref array, ref this.VerifyBuffer, 0, array.Length) >= 0)
 							{
 								this.Owner.State.Succeeded = false;
 								this.ErrorMessage = Langs.fillid_verify_fail + ResourceDecryptor.LoadString(-1843188813 >> 4 ^ -115207335);
@@ -288,15 +268,13 @@ namespace BinaryBurnVerification
 						}
 					}
 				}
-				bool flag9 = BurnPara.Instance.Stop;
-				if (flag9)
+				if (BurnPara.Instance.Stop)
 				{
 					this.Owner.Programmer.TryPingDevice();
 				}
 				// ErrorMessage must be non-null before VerifyAsync runs, or the Length check
 				// throws.
-				bool flag10 = this.ErrorMessage.Length == 0 & this.Owner.State.Succeeded && this.HeadBlocks != null && !BurnPara.Instance.Stop;
-				if (flag10)
+				if (this.ErrorMessage.Length == 0 & this.Owner.State.Succeeded && this.HeadBlocks != null && !BurnPara.Instance.Stop)
 				{
 					UIInfo instance = UIInfo.Instance;
 					instance.NoteAddLineString(
@@ -307,19 +285,15 @@ namespace BinaryBurnVerification
 						+ BurnPara.Instance.FillAddrStr
 						+ ResourceDecryptor.LoadString(-231534935 ^ -1018888277 ^ 829946042));
 				}
-				bool flag11 = !Verifier.TryGetUnfilledAddress(this.TailBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop;
-				if (flag11)
+				if (!Verifier.TryGetUnfilledAddress(this.TailBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 				{
 					byte[] array2 = Verifier.GetUnfilledBytes(this.TailBlocks);
-					bool flag12 = array2 != null;
-					if (flag12)
+					if (array2 != null)
 					{
-						bool flag13 = this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array2.Length, 2000);
-						if (flag13)
+						if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array2.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(this.VerifyBuffer, array2.Length, this.FillId);
-							bool flag14 = Verifier.CompareBytesFrom(ref array2, ref this.VerifyBuffer, 0, array2.Length) >= 0;
-							if (flag14)
+							if (Verifier.CompareBytesFrom(ref array2, ref this.VerifyBuffer, 0, array2.Length) >= 0)
 							{
 								this.Owner.State.Succeeded = false;
 								this.ErrorMessage = Langs.fill_uqid_verify_fail + ResourceDecryptor.LoadString(-1340308933 ^ -1340300327);
@@ -332,13 +306,11 @@ namespace BinaryBurnVerification
 						}
 					}
 				}
-				bool flag15 = BurnPara.Instance.Stop;
-				if (flag15)
+				if (BurnPara.Instance.Stop)
 				{
 					this.Owner.Programmer.TryPingDevice();
 				}
-				bool flag16 = this.ErrorMessage.Length == 0 & this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop;
-				if (flag16)
+				if (this.ErrorMessage.Length == 0 & this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop)
 				{
 					// Receives Finished as it was before this pass sets it.
 					UqidChipHelper.NoteVerifiedUqid(this.Owner.State.Finished);
