@@ -215,8 +215,8 @@ namespace BinVerification
         }
 
         /// <summary>
-        /// State shared between a read job and its caller. Each job uses only one of Reader, Disc
-        /// or Buffered, and Output must be open for writing before the job starts.
+        /// State shared between a read job and its caller. Each job uses only one of FlashPort, I2cPort
+        /// or SpiPort, and Output must be open for writing before the job starts.
         /// </summary>
         private sealed class ReadSession
         {
@@ -227,10 +227,10 @@ namespace BinVerification
             /// the caller set it.
             /// </summary>
             public bool Succeeded;
-            public FlashProgrammer Reader;
+            public FlashProgrammer FlashPort;
             public FileStream Output;
-            public I2cEepromProgrammer Disc;
-            public SpiEepromProgrammer Buffered;
+            public I2cEepromProgrammer I2cPort;
+            public SpiEepromProgrammer SpiPort;
         }
 
         private sealed class PrimaryReadJob
@@ -254,7 +254,7 @@ namespace BinVerification
                     if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
                         read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
 
-                    if (Context.Reader.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
+                    if (Context.FlashPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
                     {
                         // Marks that the output file may now hold chip data, even if a later chunk
@@ -289,12 +289,12 @@ namespace BinVerification
                 Context.Output.Flush();
 
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Context.Reader.TryPingDevice();
+                    Context.FlashPort.TryPingDevice();
             }
         }
 
         /// <summary>
-        /// Same read loop as PrimaryReadJob, reading the I2C EEPROM through Context.Disc.
+        /// Same read loop as PrimaryReadJob, reading the I2C EEPROM through Context.I2cPort.
         /// </summary>
         private sealed class SecondaryReadJob
         {
@@ -313,7 +313,7 @@ namespace BinVerification
                     if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
                         read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
 
-                    if (Context.Disc.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
+                    if (Context.I2cPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
                     {
                         Context.HasWritten = true;
@@ -340,12 +340,12 @@ namespace BinVerification
                 Context.Output.Flush();
 
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Context.Disc.TryPingDevice();
+                    Context.I2cPort.TryPingDevice();
             }
         }
 
         /// <summary>
-        /// Same read loop as PrimaryReadJob, reading the SPI EEPROM through Context.Buffered.
+        /// Same read loop as PrimaryReadJob, reading the SPI EEPROM through Context.SpiPort.
         /// </summary>
         private sealed class TertiaryReadJob
         {
@@ -364,7 +364,7 @@ namespace BinVerification
                     if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
                         read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
 
-                    if (Context.Buffered.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
+                    if (Context.SpiPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
                     {
                         Context.HasWritten = true;
@@ -391,31 +391,31 @@ namespace BinVerification
                 Context.Output.Flush();
 
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Context.Buffered.TryPingDevice();
+                    Context.SpiPort.TryPingDevice();
             }
         }
 
         /// <summary>
         /// Holds the output stream and the three programmer handles for the loop state in
-        /// CdWriteContext.
+        /// FlashWriteContext.
         /// </summary>
-        private sealed class BurnSession2
+        private sealed class WriteSession
         {
             public bool Succeeded;
             public FileStream Output;
-            public FlashProgrammer Reader;
-            public I2cEepromProgrammer Disc;
-            public SpiEepromProgrammer Buffered;
+            public FlashProgrammer FlashPort;
+            public I2cEepromProgrammer I2cPort;
+            public SpiEepromProgrammer SpiPort;
         }
 
-        private sealed partial class CdWriteContext
+        private sealed partial class FlashWriteContext
         {
             public int read;
             public byte[] ChunkBuffer;
             public long Offset;
             public int Percent;
             public int LastPercent;
-            public BurnSession2 Context;
+            public WriteSession Context;
         }
     }
 }

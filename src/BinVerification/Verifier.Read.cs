@@ -27,9 +27,9 @@ namespace BinVerification
             string errStr = "";
             // Every programmer field starts null so finally can tell which programmer, if any, was
             // opened and needs flags and closing.
-            info.Reader = null;
-            info.Disc = null;
-            info.Buffered = null;
+            info.FlashPort = null;
+            info.I2cPort = null;
+            info.SpiPort = null;
             info.Output = null;
             PrileNia.Resources.UIInfo.Instance.NoteClear();
             try
@@ -56,17 +56,17 @@ namespace BinVerification
                     // falls through to return false after finally.
                     if (PrileNia.Resources.UIInfo.Instance.IsFlashChipType)
                     {
-                        info.Reader = new Flashing.FlashProgrammer(true);
-                        if (await info.Reader.TryPowerOnAsync())
+                        info.FlashPort = new Flashing.FlashProgrammer(true);
+                        if (await info.FlashPort.TryPowerOnAsync())
                         {
                             PrimaryReadJob primaryJob = new();
                             primaryJob.Context = info;
-                            primaryJob.Context.Reader.TrySetPrimaryFlag();
-                            // A throw after power-on leaves info.Reader set, so finally still
+                            primaryJob.Context.FlashPort.TrySetPrimaryFlag();
+                            // A throw after power-on leaves info.FlashPort set, so finally still
                             // sends its flags and closes it.
-                            if (!primaryJob.Context.Reader.ProgramDevice())
+                            if (!primaryJob.Context.FlashPort.ProgramDevice())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(unchecked(-1493173207 - -2147269611) ^ 654088694));
-                            if (!primaryJob.Context.Reader.SendUiFlaggedCommand())
+                            if (!primaryJob.Context.FlashPort.SendUiFlaggedCommand())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(2110299328 >> 2 ^ 527566546));
                             {
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_start + Localization.ResourceDecryptor.LoadString(unchecked(-1125739698 - 739848275) ^ -1865555655) + PrileNia.Resources.UIInfo.Instance.ChipName + Localization.ResourceDecryptor.LoadString(2014206499 ^ 2014204817) + PrileNia.Resources.UIInfo.Instance.ChipManufacturer);
@@ -100,15 +100,15 @@ namespace BinVerification
                     }
                     else if (PrileNia.Resources.UIInfo.Instance.IsEeprom24ChipType)
                     {
-                        info.Disc = new I2cEeprom.I2cEepromProgrammer();
-                        if (await info.Disc.TryPowerOnAsync())
+                        info.I2cPort = new I2cEeprom.I2cEepromProgrammer();
+                        if (await info.I2cPort.TryPowerOnAsync())
                         {
                             SecondaryReadJob secondaryJob = new();
                             secondaryJob.Context = info;
-                            secondaryJob.Context.Disc.TrySetPrimaryFlag();
-                            if (!secondaryJob.Context.Disc.WriteChipInfo())
+                            secondaryJob.Context.I2cPort.TrySetPrimaryFlag();
+                            if (!secondaryJob.Context.I2cPort.WriteChipInfo())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(unchecked(-(-1567113075)) ^ 1567104657));
-                            if (!secondaryJob.Context.Disc.ApplyProtectionSetting())
+                            if (!secondaryJob.Context.I2cPort.ApplyProtectionSetting())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(-1181964359 >> 2 ^ -295499764));
                             {
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_start + Localization.ResourceDecryptor.LoadString(854772915 ^ 854740849) + PrileNia.Resources.UIInfo.Instance.ChipName + Localization.ResourceDecryptor.LoadString(-1096483115 ^ -1096485017) + PrileNia.Resources.UIInfo.Instance.ChipManufacturer);
@@ -129,15 +129,15 @@ namespace BinVerification
                     }
                     else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType)
                     {
-                        info.Buffered = new SpiEeprom.SpiEepromProgrammer();
-                        if (await info.Buffered.TryPowerOnAsync())
+                        info.SpiPort = new SpiEeprom.SpiEepromProgrammer();
+                        if (await info.SpiPort.TryPowerOnAsync())
                         {
                             TertiaryReadJob tertiaryJob = new();
                             tertiaryJob.Context = info;
-                            tertiaryJob.Context.Buffered.TrySetPrimaryFlag();
-                            if (!tertiaryJob.Context.Buffered.WriteChipInfo())
+                            tertiaryJob.Context.SpiPort.TrySetPrimaryFlag();
+                            if (!tertiaryJob.Context.SpiPort.WriteChipInfo())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(-1915032609 ^ -1774051009 ^ 463006466));
-                            if (!tertiaryJob.Context.Buffered.ApplyProtectionSetting())
+                            if (!tertiaryJob.Context.SpiPort.ApplyProtectionSetting())
                                 throw new Exception(PrileNia.Resources.Langs.read_ng + Localization.ResourceDecryptor.LoadString(unchecked(-(-593038006)) ^ 593046356));
                             {
                                 PrileNia.Resources.UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.read_start + Localization.ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292040388) + PrileNia.Resources.UIInfo.Instance.ChipName + Localization.ResourceDecryptor.LoadString(-828968521 ^ -828966907) + PrileNia.Resources.UIInfo.Instance.ChipManufacturer);
@@ -175,64 +175,64 @@ namespace BinVerification
             {
                 if (needShowRes)
                 {
-                    if (info.Reader != null)
+                    if (info.FlashPort != null)
                     {
                         // On a manual stop, only TrySetStopFlag is sent. Otherwise the secondary or
                         // tertiary flag reports failure or success.
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Reader.TrySetStopFlag();
+                            info.FlashPort.TrySetStopFlag();
                         else
                         {
 
                             if (!info.Succeeded)
-                                info.Reader.TrySetSecondaryFlag();
+                                info.FlashPort.TrySetSecondaryFlag();
                             else
                             {
-                                info.Reader.TrySetTertiaryFlag();
+                                info.FlashPort.TrySetTertiaryFlag();
                             }
                         }
                     }
-                    if (info.Disc != null)
+                    if (info.I2cPort != null)
                     {
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Disc.TrySetStopFlag();
+                            info.I2cPort.TrySetStopFlag();
                         else
                         {
                             if (!info.Succeeded)
-                                info.Disc.TrySetSecondaryFlag();
+                                info.I2cPort.TrySetSecondaryFlag();
                             else
                             {
-                                info.Disc.TrySetTertiaryFlag();
+                                info.I2cPort.TrySetTertiaryFlag();
                             }
                         }
                     }
-                    if (info.Buffered != null)
+                    if (info.SpiPort != null)
                     {
                         if (PrileNia.Resources.BurnPara.Instance.Stop)
-                            info.Buffered.TrySetStopFlag();
+                            info.SpiPort.TrySetStopFlag();
                         else
                         {
                             if (!info.Succeeded)
-                                info.Buffered.TrySetSecondaryFlag();
+                                info.SpiPort.TrySetSecondaryFlag();
                             else
                             {
-                                info.Buffered.TrySetTertiaryFlag();
+                                info.SpiPort.TrySetTertiaryFlag();
                             }
                         }
                     }
 
                     // Mode and lock commands follow the flag for the same programmer, and only
                     // when the read got past opening the cache file.
-                    info.Reader?.SendModeCommand();
-                    info.Disc?.SendLockBits();
-                    info.Buffered?.SendLockBits();
+                    info.FlashPort?.SendModeCommand();
+                    info.I2cPort?.SendLockBits();
+                    info.SpiPort?.SendLockBits();
                 }
 
                 // Closing runs on every path, whether or not needShowRes is set, so an opened
                 // programmer is always reset.
-                info.Reader?.ResetAndClose();
-                info.Disc?.ResetAndClose();
-                info.Buffered?.ResetAndClose();
+                info.FlashPort?.ResetAndClose();
+                info.I2cPort?.ResetAndClose();
+                info.SpiPort?.ResetAndClose();
 
                 // The cache stream must be closed before the save step below copies CacheReadFile,
                 // so that everything the job wrote is in the file.

@@ -5,7 +5,7 @@ namespace BinVerification
 {
     internal static partial class Verifier
     {
-        private sealed partial class ThirdCopyState
+        private sealed partial class SpiVerifyState
         {
             internal async Task CompareWithChipAsync()
             {

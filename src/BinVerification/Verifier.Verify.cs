@@ -145,7 +145,7 @@ namespace BinVerification
                                     // Set after any completed pass, matching or not. It gates the
                                     // result sound, the elapsed time and the result dialog.
 #else
-                                    FileVerifyState state = new FileVerifyState();
+                                    FlashVerifyState state = new FlashVerifyState();
                                     state.Job = new VerifyJob();
                                     state.Job.Succeeded = true;
                                     state.Job.ErrorMessage = "";
@@ -227,7 +227,7 @@ namespace BinVerification
                                     if (offset == source.Length) succeeded = true;
 
 #else
-                                    DiscVerifyState state = new DiscVerifyState();
+                                    I2cVerifyState state = new I2cVerifyState();
                                     state.Job = new VerifyJob();
                                     state.Job.Succeeded = true;
                                     state.Job.ErrorMessage = "";
@@ -239,7 +239,7 @@ namespace BinVerification
                                     state.Percent = 0;
                                     state.LastPercent = 0;
                                     source.Seek(0, SeekOrigin.Begin);
-                                    await Task.Run(state.VerifyDiscAsync);
+                                    await Task.Run(state.VerifyFileAsync);
                                     jobErrorMessage = state.Job.ErrorMessage;
                                     if (state.Job.Succeeded && state.Offset == source.Length) succeeded = true;
 #endif
@@ -298,7 +298,7 @@ namespace BinVerification
                                     await verifyTask;
                                     if (offset == source.Length) succeeded = true;
 #else
-                                    ThirdCopyState state = new ThirdCopyState();
+                                    SpiVerifyState state = new SpiVerifyState();
                                     state.Job = new VerifyJob();
                                     state.Job.Succeeded = true;
                                     state.Job.ErrorMessage = "";

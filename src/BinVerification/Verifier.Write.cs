@@ -17,7 +17,7 @@ namespace BinVerification
     /// </summary>
     public static async Task<bool> WriteBinAsync(bool showRes = true)
         {
-            bool Succeeded = true; Flashing.FlashProgrammer Reader = null; I2cEeprom.I2cEepromProgrammer Disc = null; SpiEeprom.SpiEepromProgrammer Buffered = null;  FileStream Output = null;
+            bool Succeeded = true; Flashing.FlashProgrammer FlashPort = null; I2cEeprom.I2cEepromProgrammer I2cPort = null; SpiEeprom.SpiEepromProgrammer SpiPort = null;  FileStream Output = null;
             string errorMessage = ""; bool fullyWritten = false, writeAttempted = false, burnStarted = false;
             // An empty path only prompts the user to open a file, and nothing reaches the device.
             if (PrileNia.Resources.UIInfo.Instance.BinPath.Length > 0)
@@ -26,7 +26,7 @@ namespace BinVerification
                 // message here.
                 if (await ChipProgramming.ChipProgrammer.CheckDeviceAndChipAsync())
                 {
-                    Reader = null; Disc = null; Buffered = null; Output = null;
+                    FlashPort = null; I2cPort = null; SpiPort = null; Output = null;
                     // The note is cleared for each run, so the log entry appended at the end holds
                     // only this run.
                     UIInfo.Instance.NoteClear();
@@ -67,18 +67,18 @@ namespace BinVerification
                                     ChipProgramming.ChipProgrammer.BeginBusy();
                                     if (UIInfo.Instance.IsFlashChipType)
                                     {
-                                        Reader = new Flashing.FlashProgrammer(true);
-                                        if (await Reader.TryPowerOnAsync())
+                                        FlashPort = new Flashing.FlashProgrammer(true);
+                                        if (await FlashPort.TryPowerOnAsync())
                                         {
-                                            Reader.TrySetPrimaryFlag();
-                                            Succeeded = Reader.ProgramDevice();
+                                            FlashPort.TrySetPrimaryFlag();
+                                            Succeeded = FlashPort.ProgramDevice();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                            Succeeded = Reader.SendUiFlaggedCommand();
+                                            Succeeded = FlashPort.SendUiFlaggedCommand();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
-                                            Reader.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSIntegrated, 0u);
+                                            FlashPort.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSIntegrated, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] ChunkBuffer = new byte[100 * 4096];
@@ -91,7 +91,7 @@ namespace BinVerification
                                                 // RBp7eVdmj5Z fills Offset, which is the byte target
                                                 // for the loop below. Percent counts the bytes
                                                 // accepted so far, not a percentage.
-                                                Reader.RBp7eVdmj5Z(out Offset);
+                                                FlashPort.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
                                                     ChipProgramming.ChipProgrammer.c7eOPkjafd();
@@ -107,20 +107,20 @@ namespace BinVerification
                                                         LastPercent = 100 * 4096;
                                                     }
                                                     Output.Read(ChunkBuffer, 0, LastPercent);
-                                                    int count = Reader.IYi7OufAKvH(ChunkBuffer, LastPercent, out long address);
+                                                    int count = FlashPort.IYi7OufAKvH(ChunkBuffer, LastPercent, out long address);
                                                     // A count of zero or less ends the loop without
                                                     // raising an error.
                                                     if (count > 0)
                                                     {
-                                                        Reader.PcQ7OcyaJ12();
+                                                        FlashPort.PcQ7OcyaJ12();
                                                         // After each accepted chunk, the same two steps as
                                                         // before the loop are repeated. A failure throws
                                                         // with "Si" or "ST", so the logged message tells the
                                                         // two steps apart.
-                                                        Succeeded = Reader.ProgramDevice();
+                                                        Succeeded = FlashPort.ProgramDevice();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                                        Succeeded = Reader.SendUiFlaggedCommand();
+                                                        Succeeded = FlashPort.SendUiFlaggedCommand();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                                         // Progress is the share of Offset done, so 250,000
@@ -141,11 +141,11 @@ namespace BinVerification
                                             // and Percent to have reached Offset.
                                             if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
-                                            CdWriteContext writer = new CdWriteContext();
-                                            writer.Context = new BurnSession2();
+                                            FlashWriteContext writer = new FlashWriteContext();
+                                            writer.Context = new WriteSession();
                                             writer.Context.Succeeded = true;
                                             writer.Context.Output = Output;
-                                            writer.Context.Reader = Reader;
+                                            writer.Context.FlashPort = FlashPort;
                                             writer.ChunkBuffer = new byte[4096];
                                             writer.Percent = 0;
                                             writer.LastPercent = 0;
@@ -173,18 +173,18 @@ namespace BinVerification
                                     }
                                     else if (PrileNia.Resources.UIInfo.Instance.IsEeprom24ChipType)
                                     {
-                                        Disc = new I2cEeprom.I2cEepromProgrammer();
-                                        if (await Disc.TryPowerOnAsync())
+                                        I2cPort = new I2cEeprom.I2cEepromProgrammer();
+                                        if (await I2cPort.TryPowerOnAsync())
                                         {
-                                            Disc.TrySetPrimaryFlag();
-                                            Succeeded = Disc.WriteChipInfo();
+                                            I2cPort.TrySetPrimaryFlag();
+                                            Succeeded = I2cPort.WriteChipInfo();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                            Succeeded = Disc.ApplyProtectionSetting();
+                                            Succeeded = I2cPort.ApplyProtectionSetting();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
-                                            Disc.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit, 0u);
+                                            I2cPort.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] Buffer = new byte[200 * ChipProgramming.ChipProgrammer.MaxReadSize];
@@ -195,7 +195,7 @@ namespace BinVerification
                                             await Task.Run(async () =>
                                             {
 
-                                                Disc.RBp7eVdmj5Z(out Offset);
+                                                I2cPort.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
                                                     ChipProgramming.ChipProgrammer.c7eOPkjafd();
@@ -209,14 +209,14 @@ namespace BinVerification
                                                         LastPercent = 200 * ChipProgramming.ChipProgrammer.MaxReadSize;
                                                     }
                                                     Output.Read(Buffer, 0, LastPercent);
-                                                    int count = Disc.sHl7OZLOhtB(Buffer, LastPercent, out long address);
+                                                    int count = I2cPort.sHl7OZLOhtB(Buffer, LastPercent, out long address);
                                                     if (count > 0)
                                                     {
-                                                        Disc.yNq7My6rxqf();
-                                                        Succeeded = Disc.WriteChipInfo();
+                                                        I2cPort.yNq7My6rxqf();
+                                                        Succeeded = I2cPort.WriteChipInfo();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                                        Succeeded = Disc.ApplyProtectionSetting();
+                                                        Succeeded = I2cPort.ApplyProtectionSetting();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                                         Percent += count; UIInfo.Instance.ProgressValue = (int)(100 * ((double)Percent) / Offset);
@@ -231,17 +231,17 @@ namespace BinVerification
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
                                             if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
-                                            DvdWriteContext writer = new DvdWriteContext();
-                                            writer.Session = new BurnSession2();
+                                            I2cWriteContext writer = new I2cWriteContext();
+                                            writer.Session = new WriteSession();
                                             writer.Session.Succeeded = true;
                                             writer.Session.Output = Output;
-                                            writer.Session.Disc = Disc;
+                                            writer.Session.I2cPort = I2cPort;
                                             writer.Buffer = new byte[ChipProgramming.ChipProgrammer.MaxReadSize];
                                             writer.Percent = 0;
                                             writer.LastPercent = 0;
                                             writer.Offset = 0;
                                             Output.Seek(0, System.IO.SeekOrigin.Begin);
-                                            await Task.Run(writer.ReadStreamAsync);
+                                            await Task.Run(writer.SendFileAsync);
                                             Succeeded = writer.Session.Succeeded;
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
@@ -255,18 +255,18 @@ namespace BinVerification
                                     }
                                     else if (PrileNia.Resources.UIInfo.Instance.IsSpiEepromChipType)
                                     {
-                                        Buffered = new SpiEeprom.SpiEepromProgrammer();
-                                        if (await Buffered.TryPowerOnAsync())
+                                        SpiPort = new SpiEeprom.SpiEepromProgrammer();
+                                        if (await SpiPort.TryPowerOnAsync())
                                         {
-                                            Buffered.TrySetPrimaryFlag();
-                                            Succeeded = Buffered.WriteChipInfo();
+                                            SpiPort.TrySetPrimaryFlag();
+                                            Succeeded = SpiPort.WriteChipInfo();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                            Succeeded = Buffered.ApplyProtectionSetting();
+                                            Succeeded = SpiPort.ApplyProtectionSetting();
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                             UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.write_start + " " + UIInfo.Instance.ChipName + " / " + UIInfo.Instance.ChipManufacturer);
-                                            Buffered.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit_0x14, 0u);
+                                            SpiPort.TrySendAddressCommand(UsbSupport.UsbFlashProgrammer.AddressCommand.WriteSplit_0x14, 0u);
 #if VERIFIER_INLINE_LOOPS
                                             // Left out of the build: the inline form of the loop that the #else part runs through its loop class; it calls members that exist nowhere.
                                             byte[] Buffer = new byte[50 * ChipProgramming.ChipProgrammer.MaxWriteSize];
@@ -277,7 +277,7 @@ namespace BinVerification
                                             await Task.Run(async () =>
                                             {
 
-                                                Buffered.RBp7eVdmj5Z(out Offset);
+                                                SpiPort.RBp7eVdmj5Z(out Offset);
                                                 while (Percent < Offset)
                                                 {
                                                     ChipProgramming.ChipProgrammer.c7eOPkjafd();
@@ -291,14 +291,14 @@ namespace BinVerification
                                                         LastPercent = 50 * ChipProgramming.ChipProgrammer.MaxWriteSize;
                                                     }
                                                     Output.Read(Buffer, 0, LastPercent);
-                                                    int count = Buffered.uPB7Y3cky1Y(Buffer, LastPercent, out long address);
+                                                    int count = SpiPort.uPB7Y3cky1Y(Buffer, LastPercent, out long address);
                                                     if (count > 0)
                                                     {
-                                                        Buffered.LQm7YYr83Yc();
-                                                        Succeeded = Buffered.WriteChipInfo();
+                                                        SpiPort.LQm7YYr83Yc();
+                                                        Succeeded = SpiPort.WriteChipInfo();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "Si"); }
-                                                        Succeeded = Buffered.ApplyProtectionSetting();
+                                                        Succeeded = SpiPort.ApplyProtectionSetting();
                                                         if (!Succeeded)
                                                         { throw new Exception(PrileNia.Resources.Langs.write_ng + "ST"); }
                                                         Percent += count; UIInfo.Instance.ProgressValue = (int)(100 * ((double)Percent) / Offset);
@@ -313,17 +313,17 @@ namespace BinVerification
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
                                             if (Offset == Output.Length && Percent >= Offset) fullyWritten = true;
 #else
-                                            BdWriteContext writer = new BdWriteContext();
-                                            writer.Session = new BurnSession2();
+                                            SpiWriteContext writer = new SpiWriteContext();
+                                            writer.Session = new WriteSession();
                                             writer.Session.Succeeded = true;
                                             writer.Session.Output = Output;
-                                            writer.Session.Buffered = Buffered;
+                                            writer.Session.SpiPort = SpiPort;
                                             writer.Buffer = new byte[ChipProgramming.ChipProgrammer.MaxWriteSize];
                                             writer.Percent = 0;
                                             writer.LastPercent = 0;
                                             writer.Offset = 0;
                                             Output.Seek(0, System.IO.SeekOrigin.Begin);
-                                            await Task.Run(writer.ReadChannelAsync);
+                                            await Task.Run(writer.SendFileAsync);
                                             Succeeded = writer.Session.Succeeded;
                                             if (!Succeeded)
                                             { throw new Exception(PrileNia.Resources.Langs.write_ng + "Sd"); }
@@ -370,37 +370,37 @@ namespace BinVerification
                         {
                             if (PrileNia.Resources.BurnPara.Instance.Stop)
                             {
-                                Reader?.TrySetStopFlag();
-                                Disc?.TrySetStopFlag();
-                                Buffered?.TrySetStopFlag();
+                                FlashPort?.TrySetStopFlag();
+                                I2cPort?.TrySetStopFlag();
+                                SpiPort?.TrySetStopFlag();
                             }
                             else
                             {
                                 if (fullyWritten)
                                 {
-                                    Reader?.TrySetTertiaryFlag();
-                                    Disc?.TrySetTertiaryFlag();
-                                    Buffered?.TrySetTertiaryFlag();
+                                    FlashPort?.TrySetTertiaryFlag();
+                                    I2cPort?.TrySetTertiaryFlag();
+                                    SpiPort?.TrySetTertiaryFlag();
                                 }
                                 else
                                 {
-                                    Reader?.TrySetSecondaryFlag();
-                                    Disc?.TrySetSecondaryFlag();
-                                    Buffered?.TrySetSecondaryFlag();
+                                    FlashPort?.TrySetSecondaryFlag();
+                                    I2cPort?.TrySetSecondaryFlag();
+                                    SpiPort?.TrySetSecondaryFlag();
                                 }
                             }
                             // The flash family finishes with SendModeCommand, while both EEPROM
                             // families finish with SendLockBits. These run after the state flags
                             // on every started burn, whether it was stopped or not.
-                            Reader?.SendModeCommand();
-                            Disc?.SendLockBits();
-                            Buffered?.SendLockBits();
+                            FlashPort?.SendModeCommand();
+                            I2cPort?.SendLockBits();
+                            SpiPort?.SendLockBits();
                         }
                         // This runs on every path past the device check, so the device and file
                         // are released even when an exception ended the write.
-                        Reader?.ResetAndClose();
-                        Disc?.ResetAndClose();
-                        Buffered?.ResetAndClose();
+                        FlashPort?.ResetAndClose();
+                        I2cPort?.ResetAndClose();
+                        SpiPort?.ResetAndClose();
                         Output?.Close();
                         // Progress is forced to 100 on every exit, whether the write failed or
                         // not.

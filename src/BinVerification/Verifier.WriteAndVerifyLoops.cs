@@ -11,7 +11,7 @@ namespace BinVerification
 {
     static partial class Verifier
     {
-        private sealed partial class CdWriteContext
+        private sealed partial class FlashWriteContext
         {
             internal async Task SendFileAsync()
             {
@@ -31,7 +31,7 @@ namespace BinVerification
                     read = Context.Output.Read(ChunkBuffer, 0, read);
                     // Succeeded keeps the result of the last send. On failure, Offset still points
                     // at the start of the chunk that failed.
-                    Context.Succeeded = Context.Reader.TrySendWithTimeout(ChunkBuffer, read, 1000);
+                    Context.Succeeded = Context.FlashPort.TrySendWithTimeout(ChunkBuffer, read, 1000);
                     if (!Context.Succeeded)
                     {
                         break;
@@ -50,23 +50,23 @@ namespace BinVerification
                     }
                 }
                 // Runs however the loop ended: complete, stopped or failed.
-                Context.Reader.WaitUntilReady(2000);
+                Context.FlashPort.WaitUntilReady(2000);
             }
         }
 
         /// <summary>
-        /// Same loop as the Cd context, but it sends through Disc with a 2000 ms timeout.
+        /// Same loop as the flash context, but it sends through I2cPort with a 2000 ms timeout.
         /// </summary>
-        private sealed class DvdWriteContext
+        private sealed class I2cWriteContext
         {
             public int read;
             public byte[] Buffer;
             public long Offset;
             public int Percent;
             public int LastPercent;
-            public BurnSession2 Session;
+            public WriteSession Session;
 
-            internal async Task ReadStreamAsync()
+            internal async Task SendFileAsync()
             {
                 while (Offset < Session.Output.Length && !BurnPara.Instance.Stop)
                 {
@@ -76,7 +76,7 @@ namespace BinVerification
                         read = (int)(Session.Output.Length - Offset);
                     }
                     read = Session.Output.Read(Buffer, 0, read);
-                    Session.Succeeded = Session.Disc.TrySendWithTimeout(Buffer, read, 2000);
+                    Session.Succeeded = Session.I2cPort.TrySendWithTimeout(Buffer, read, 2000);
                     if (!Session.Succeeded)
                     {
                         break;
@@ -90,23 +90,23 @@ namespace BinVerification
                         LastPercent = Percent;
                     }
                 }
-                Session.Disc.WaitUntilReady(2000);
+                Session.I2cPort.WaitUntilReady(2000);
             }
         }
 
         /// <summary>
-        /// Same loop again, but it sends through Buffered.
+        /// Same loop again, but it sends through SpiPort.
         /// </summary>
-        private sealed class BdWriteContext
+        private sealed class SpiWriteContext
         {
             public int read;
             public byte[] Buffer;
             public long Offset;
             public int Percent;
             public int LastPercent;
-            public BurnSession2 Session;
+            public WriteSession Session;
 
-            internal async Task ReadChannelAsync()
+            internal async Task SendFileAsync()
             {
                 while (Offset < Session.Output.Length && !BurnPara.Instance.Stop)
                 {
@@ -116,7 +116,7 @@ namespace BinVerification
                         read = (int)(Session.Output.Length - Offset);
                     }
                     read = Session.Output.Read(Buffer, 0, read);
-                    Session.Succeeded = Session.Buffered.TrySendWithTimeout(Buffer, read, 2000);
+                    Session.Succeeded = Session.SpiPort.TrySendWithTimeout(Buffer, read, 2000);
                     if (!Session.Succeeded)
                     {
                         break;
@@ -130,7 +130,7 @@ namespace BinVerification
                         LastPercent = Percent;
                     }
                 }
-                Session.Buffered.WaitUntilReady(2000);
+                Session.SpiPort.WaitUntilReady(2000);
             }
         }
 
@@ -151,7 +151,7 @@ namespace BinVerification
         /// <summary>
         /// Compares the file with flash contents read back chunk by chunk.
         /// </summary>
-        private sealed class FileVerifyState
+        private sealed class FlashVerifyState
         {
             public int read;
             public byte[] Buffer;
@@ -227,9 +227,9 @@ namespace BinVerification
         }
 
         /// <summary>
-        /// Same check as FileVerifyState, but it reads back through AuxDrive with EepromRead.
+        /// Same check as FlashVerifyState, but it reads back through AuxDrive with EepromRead.
         /// </summary>
-        private sealed class DiscVerifyState
+        private sealed class I2cVerifyState
         {
             public int read;
             public byte[] Buffer;
@@ -239,7 +239,7 @@ namespace BinVerification
             public int LastPercent;
             public VerifyJob Job;
 
-            internal async Task VerifyDiscAsync()
+            internal async Task VerifyFileAsync()
             {
                 while (Offset < Job.Source.Length && !BurnPara.Instance.Stop)
                 {
@@ -296,7 +296,7 @@ namespace BinVerification
             }
         }
 
-        private sealed partial class ThirdCopyState
+        private sealed partial class SpiVerifyState
         {
             public int read;
             public byte[] Buffer;
