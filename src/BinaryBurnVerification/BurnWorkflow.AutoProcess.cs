@@ -121,15 +121,15 @@ namespace BinaryBurnVerification
                         // start as null and are created lazily by the first phase that needs them.
                         // The finally block relies on the null-conditional calls, so it touches
                         // only the handles that were created.
-                        BurnContext2 burnContext = new BurnContext2();
+                        AutoBurnContext burnContext = new AutoBurnContext();
                         // The transfer contexts below are handed this burnContext, and through
                         // State they reach runContext. A background pass can therefore clear
                         // runContext.Succeeded, which is why Succeeded is checked again after
                         // every awaited pass.
                         burnContext.State = runContext;
-                        burnContext.Programmer = null;
-                        burnContext.Descriptor = null;
-                        burnContext.Session = null;
+                        burnContext.FlashPort = null;
+                        burnContext.I2cPort = null;
+                        burnContext.SpiPort = null;
                         burnContext.Stream = null;
                         // Null until a phase starts, so the finally block can stop the latest
                         // stopwatch whether or not any phase ran.
@@ -184,17 +184,17 @@ namespace BinaryBurnVerification
                                     {
                                         errStr = Langs.pre_deal + ResourceDecryptor.LoadString(unchecked(-1775327603 - 837083439) ^ 1682523804) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(825176751 >> 1 ^ 412586213) + UIInfo.Instance.ChipManufacturer;
                                         UIInfo.Instance.NoteAddLineString(errStr);
-                                        if (burnContext.Programmer == null)
-                                            burnContext.Programmer = new FlashProgrammer(true);
+                                        if (burnContext.FlashPort == null)
+                                            burnContext.FlashPort = new FlashProgrammer(true);
                                         // Pre-processing opens the session with the bulk check.
                                         // Later phases reuse that session if it is still open.
-                                        if (await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken))
+                                        if (await burnContext.FlashPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken))
                                         {
-                                            burnContext.Programmer.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Programmer.ProgramDevice();
+                                            burnContext.FlashPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.FlashPort.ProgramDevice();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(1012694057 ^ 1012686283));
-                                            runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
+                                            runContext.Succeeded = burnContext.FlashPort.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(-251686508 >> 2 ^ -62929579));
                                             errStr = "";
@@ -216,7 +216,7 @@ namespace BinaryBurnVerification
                                                 // their default values.
                                                 UsbFlashProgrammer.VersionInfo2 info = default;
                                                 info.ProtectEnable = 0;
-                                                runContext.Succeeded = burnContext.Programmer.WriteConfig(info);
+                                                runContext.Succeeded = burnContext.FlashPort.WriteConfig(info);
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(~-826153385 ^ 826161226));
                                             }
@@ -226,7 +226,7 @@ namespace BinaryBurnVerification
                                                 // Protection is lifted before this flag and restored
                                                 // after it in post-processing, so protection is the
                                                 // first thing removed and the last thing written.
-                                                runContext.Succeeded = burnContext.Programmer.SendBooleanFlag(false);
+                                                runContext.Succeeded = burnContext.FlashPort.SendBooleanFlag(false);
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(unchecked(-1794573037 + 1899065036) ^ 104483389));
                                             }
@@ -254,24 +254,24 @@ namespace BinaryBurnVerification
                                             UIInfo.Instance.ProgressValue = 0;
                                         }
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
-                                        if (burnContext.Programmer == null)
-                                            burnContext.Programmer = new FlashProgrammer(true);
+                                        if (burnContext.FlashPort == null)
+                                            burnContext.FlashPort = new FlashProgrammer(true);
                                         // A session opened by an earlier phase of this chip is
                                         // reused. Otherwise a bulk check opens one, honouring
                                         // IsBulk and the stop token. If no session can be had, the
                                         // phase throws dev_cannot_open.
-                                        if (burnContext.Programmer.HasSession() || (!burnContext.Programmer.HasSession() && await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.FlashPort.HasSession() || (!burnContext.FlashPort.HasSession() && await burnContext.FlashPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
                                             // Every flash phase repeats the same prelude in the
                                             // same order: primary flag, ProgramDevice, then
                                             // SendUiFlaggedCommand. A false result from either
                                             // call aborts the phase with that phase's own error
                                             // text.
-                                            burnContext.Programmer.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Programmer.ProgramDevice();
+                                            burnContext.FlashPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.FlashPort.ProgramDevice();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(unchecked(-1125739698 - 739848275) ^ -1865596135));
-                                            runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
+                                            runContext.Succeeded = burnContext.FlashPort.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(unchecked(-436338850 + -1355224390) ^ -1791570950));
                                             errStr = Langs.erase_start + ResourceDecryptor.LoadString(-3163241 ^ -3196843) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1096483115 ^ -1096485017) + UIInfo.Instance.ChipManufacturer;
@@ -291,7 +291,7 @@ namespace BinaryBurnVerification
                                             if (BurnPara.Instance.EraseMode == 0)
                                             {
                                                 UIInfo.Instance.NoteAddLineString(Langs.erasing ?? "");
-                                                runContext.Succeeded = await burnContext.Programmer.WaitStatusAsync();
+                                                runContext.Succeeded = await burnContext.FlashPort.WaitStatusAsync();
                                                 if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                     throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-34406032 ^ -34398062));
                                             }
@@ -367,7 +367,7 @@ namespace BinaryBurnVerification
                                                 // EraseMode is cast straight to EraseModeEnum, so
                                                 // its numeric values must match that enum. Only
                                                 // modes 1 to 3 get here.
-                                                runContext.Succeeded = await burnContext.Programmer.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, BurnPara.Instance.ChipEraseAddr, chipEraseEndAddr);
+                                                runContext.Succeeded = await burnContext.FlashPort.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, BurnPara.Instance.ChipEraseAddr, chipEraseEndAddr);
                                                 if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                     throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-1417103595 >> 2 ^ -354284505));
 
@@ -380,7 +380,7 @@ namespace BinaryBurnVerification
                                                     chipEraseStartAddr = BurnPara.Instance.FillAddr / eraseSize * eraseSize;
                                                     chipEraseEndAddr = chipEraseStartAddr + eraseSize;
                                                     UIInfo.Instance.NoteAddLineString(Langs.erase_id_area + ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292038484) + chipEraseStartAddr.ToString(ResourceDecryptor.LoadString(1012694057 ^ 1012691871)) + ResourceDecryptor.LoadString(-3163241 ^ -3198465) + (chipEraseEndAddr - 1).ToString(ResourceDecryptor.LoadString(-1250442747 ^ -1250439757)) + ResourceDecryptor.LoadString(-324242588 ^ -324208330) + (chipEraseEndAddr - chipEraseStartAddr).ToString(ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922181685)));
-                                                    runContext.Succeeded = await burnContext.Programmer.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, chipEraseStartAddr, chipEraseEndAddr);
+                                                    runContext.Succeeded = await burnContext.FlashPort.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, chipEraseStartAddr, chipEraseEndAddr);
                                                     if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                         throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(unchecked(-(-58892890)) ^ 58885048));
                                                 }
@@ -393,7 +393,7 @@ namespace BinaryBurnVerification
                                                     chipEraseStartAddr = UIInfo.Instance.UQIDInsertToChipAddr / eraseSize * eraseSize;
                                                     chipEraseEndAddr = chipEraseStartAddr + eraseSize;
                                                     UIInfo.Instance.NoteAddLineString(Langs.erase_uqid_area + ResourceDecryptor.LoadString(-1001738732 ^ -1001774010) + chipEraseStartAddr.ToString(ResourceDecryptor.LoadString(-2106807245 ^ -2106809467)) + ResourceDecryptor.LoadString(-861180136 ^ -861149840) + (chipEraseEndAddr - 1).ToString(ResourceDecryptor.LoadString(unchecked(482903496 - -1965013921) ^ -1847046433)) + ResourceDecryptor.LoadString(2068523749 ^ 2068553911) + (chipEraseEndAddr - chipEraseStartAddr).ToString(ResourceDecryptor.LoadString(~37577878 ^ -37579553)));
-                                                    runContext.Succeeded = await burnContext.Programmer.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, chipEraseStartAddr, chipEraseEndAddr);
+                                                    runContext.Succeeded = await burnContext.FlashPort.EraseRangeAsync((EraseModeEnum)BurnPara.Instance.EraseMode, chipEraseStartAddr, chipEraseEndAddr);
                                                     if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                         throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-757218276 ^ -757209602));
                                                 }
@@ -421,15 +421,15 @@ namespace BinaryBurnVerification
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        if (burnContext.Programmer == null)
-                                            burnContext.Programmer = new FlashProgrammer(true);
-                                        if (burnContext.Programmer.HasSession() || (!burnContext.Programmer.HasSession() && await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.FlashPort == null)
+                                            burnContext.FlashPort = new FlashProgrammer(true);
+                                        if (burnContext.FlashPort.HasSession() || (!burnContext.FlashPort.HasSession() && await burnContext.FlashPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Programmer.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Programmer.ProgramDevice();
+                                            burnContext.FlashPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.FlashPort.ProgramDevice();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(796418503 ^ 796409893));
-                                            runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
+                                            runContext.Succeeded = burnContext.FlashPort.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-1181964359 >> 2 ^ -295459854));
 
@@ -437,7 +437,7 @@ namespace BinaryBurnVerification
 
                                             // The start address is sent before streaming. The pass
                                             // starts its own chip_addr at the same ChipBaseAddr.
-                                            burnContext.Programmer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.FlashWrite, BurnPara.Instance.ChipBaseAddr);
+                                            burnContext.FlashPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.FlashWrite, BurnPara.Instance.ChipBaseAddr);
 
                                             writeContext.Buffer = new byte[4096];
                                             writeContext.Percent = 0;
@@ -466,7 +466,7 @@ namespace BinaryBurnVerification
                                                 // as tail blocks. On failure TailBlocks stays null
                                                 // and the pass runs without UQID data instead of
                                                 // failing.
-                                                if (await UqidChipHelper.ReadUqidFromChipWriterCAsync(burnContext.Programmer, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromChipWriterCAsync(burnContext.FlashPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     writeContext.TailBlocks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -516,22 +516,22 @@ namespace BinaryBurnVerification
                                         // The verify context shares the same burnContext, and so
                                         // the same open stream and programmer session, as the
                                         // write pass.
-                                        VerifyContext2 verifyContext = new VerifyContext2();
+                                        FlashVerifyContext verifyContext = new FlashVerifyContext();
                                         verifyContext.Owner = burnContext;
                                         verifyContext.ErrorMessage = "";
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
-                                        if (burnContext.Programmer == null)
-                                            burnContext.Programmer = new FlashProgrammer(true);
-                                        if (burnContext.Programmer.HasSession() || (!burnContext.Programmer.HasSession() && await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.FlashPort == null)
+                                            burnContext.FlashPort = new FlashProgrammer(true);
+                                        if (burnContext.FlashPort.HasSession() || (!burnContext.FlashPort.HasSession() && await burnContext.FlashPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Programmer.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Programmer.ProgramDevice();
+                                            burnContext.FlashPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.FlashPort.ProgramDevice();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(unchecked(-706879656 - 128537238) ^ -835408608));
-                                            runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
+                                            runContext.Succeeded = burnContext.FlashPort.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(~-985133406 ^ 985103169));
 
@@ -554,7 +554,7 @@ namespace BinaryBurnVerification
                                             if (verifyContext.TotalLength > 0 || verifyContext.HeadBlocks != null)
                                             {
                                                 verifyContext.TailBlocks = null;
-                                                if (await UqidChipHelper.ReadUqidFromChipWriterCAsync(burnContext.Programmer, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromChipWriterCAsync(burnContext.FlashPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     verifyContext.TailBlocks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -609,24 +609,24 @@ namespace BinaryBurnVerification
                                     // earlier phase. Its result replaces Succeeded without
                                     // throwing, so a failed sequence skips post-processing and the
                                     // chip is not marked successful.
-                                    if (OtpBurner.IsAutoAddToNormEnabled() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.Programmer != null)
+                                    if (OtpBurner.IsAutoAddToNormEnabled() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.FlashPort != null)
                                     {
                                         UIInfo.Instance.NoteAddLineString(Langs.exe_otp ?? "");
-                                        runContext.Succeeded = await OtpBurner.RunBurnSequenceAsync(burnContext.Programmer);
+                                        runContext.Succeeded = await OtpBurner.RunBurnSequenceAsync(burnContext.FlashPort);
                                     }
                                     if (!BurnPara.Instance.Stop && runContext.Succeeded && (CanEnableQe() || CanEnableWp()))
                                     {
                                         errStr = Langs.post_process + ResourceDecryptor.LoadString(-1843188813 >> 4 ^ -115166855) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(unchecked(-1006534657 - -990649699) ^ -15887152) + UIInfo.Instance.ChipManufacturer;
                                         UIInfo.Instance.NoteAddLineString(errStr);
-                                        if (burnContext.Programmer == null)
-                                            burnContext.Programmer = new FlashProgrammer(true);
-                                        if (burnContext.Programmer.HasSession() || (!burnContext.Programmer.HasSession() && await burnContext.Programmer.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.FlashPort == null)
+                                            burnContext.FlashPort = new FlashProgrammer(true);
+                                        if (burnContext.FlashPort.HasSession() || (!burnContext.FlashPort.HasSession() && await burnContext.FlashPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Programmer.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Programmer.ProgramDevice();
+                                            burnContext.FlashPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.FlashPort.ProgramDevice();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(unchecked(-2026151791 + 2146620343) ^ 120460714));
-                                            runContext.Succeeded = burnContext.Programmer.SendUiFlaggedCommand();
+                                            runContext.Succeeded = burnContext.FlashPort.SendUiFlaggedCommand();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-317688746 << 2 ^ -1270746950));
 
@@ -651,7 +651,7 @@ namespace BinaryBurnVerification
                                                 // Sets the flag again, mirroring the pre-processing
                                                 // step. It is written before the protection config
                                                 // below.
-                                                runContext.Succeeded = burnContext.Programmer.SendBooleanFlag(true);
+                                                runContext.Succeeded = burnContext.FlashPort.SendBooleanFlag(true);
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-1052518901 ^ -1052510231));
                                             }
@@ -705,7 +705,7 @@ namespace BinaryBurnVerification
                                                     errStr = Langs.glb_protect ?? "";
                                                 }
                                                 UIInfo.Instance.NoteAddLineString(errStr);
-                                                runContext.Succeeded = burnContext.Programmer.WriteConfig(info);
+                                                runContext.Succeeded = burnContext.FlashPort.WriteConfig(info);
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(1233770837 ^ 1233778871));
                                                 UIInfo.Instance.NoteAddLineString(Langs.post_deal_ok + ResourceDecryptor.LoadString(-592310293 ^ -592312749));
@@ -735,19 +735,19 @@ namespace BinaryBurnVerification
                                         // again.
                                         if (runContext.Succeeded)
                                         {
-                                            if (burnContext.Descriptor == null)
-                                                burnContext.Descriptor = new I2cEepromProgrammer();
-                                            if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                            if (burnContext.I2cPort == null)
+                                                burnContext.I2cPort = new I2cEepromProgrammer();
+                                            if (burnContext.I2cPort.HasSession() || (!burnContext.I2cPort.HasSession() && await burnContext.I2cPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                             {
                                                 // I2C and SPI phases repeat this prelude in order:
                                                 // primary flag, WriteChipInfo,
                                                 // ApplyProtectionSetting. A false result from either
                                                 // aborts the phase with its own error text.
-                                                burnContext.Descriptor.TrySetPrimaryFlag();
-                                                runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
+                                                burnContext.I2cPort.TrySetPrimaryFlag();
+                                                runContext.Succeeded = burnContext.I2cPort.WriteChipInfo();
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(~1132270508 ^ -1132278351));
-                                                runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
+                                                runContext.Succeeded = burnContext.I2cPort.ApplyProtectionSetting();
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(~-1797655733 ^ 1797664086));
                                                 // The register value comes from the UI as a hex
@@ -756,7 +756,7 @@ namespace BinaryBurnVerification
                                                 uint remobeData = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegRemoveShow);
                                                 UIInfo.Instance.NoteAddLineString(Langs.pre_deal + ResourceDecryptor.LoadString(-1001738732 ^ -1001771562) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(unchecked(-436338850 + -1355224390) ^ -1791564886) + UIInfo.Instance.ChipManufacturer);
                                                 UIInfo.Instance.NoteAddLineString(Langs.remove_write_protection + ResourceDecryptor.LoadString(~-812546357 ^ 812577620) + UIInfo.Instance.IICEEPROMWPRegRemoveShow + ResourceDecryptor.LoadString(-1417103595 >> 2 ^ -354271233));
-                                                runContext.Succeeded = burnContext.Descriptor.WriteSerialNumber(remobeData);
+                                                runContext.Succeeded = burnContext.I2cPort.WriteSerialNumber(remobeData);
                                                 if (!runContext.Succeeded)
                                                     throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(-464039624 ^ -464031526));
                                             }
@@ -767,9 +767,9 @@ namespace BinaryBurnVerification
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
-                                        if (burnContext.Descriptor == null)
-                                            burnContext.Descriptor = new I2cEepromProgrammer();
-                                        if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.I2cPort == null)
+                                            burnContext.I2cPort = new I2cEepromProgrammer();
+                                        if (burnContext.I2cPort.HasSession() || (!burnContext.I2cPort.HasSession() && await burnContext.I2cPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
                                             // For this chip type the erase phase shows the two
                                             // notes and then runs ReadPayloadAsync as its action,
@@ -777,16 +777,16 @@ namespace BinaryBurnVerification
                                             // erase.
                                             UIInfo.Instance.NoteAddLineString(ResourceDecryptor.LoadString(unchecked(-(-58892890)) ^ 58861640) + Langs.eeprom_no_need_erase + ResourceDecryptor.LoadString(-1371482489 ^ -1371513707));
                                             UIInfo.Instance.NoteAddLineString(Langs.eeprom_erase_to_ff ?? "");
-                                            burnContext.Descriptor.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
+                                            burnContext.I2cPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.I2cPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-34406032 ^ -34398062));
-                                            runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.I2cPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-1032619251 ^ -1032627473));
                                             UIInfo.Instance.NoteAddLineString(Langs.erase_start + ResourceDecryptor.LoadString(-384830946 ^ -384863780) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1262215708 ^ -2129106480 ^ 903642502) + UIInfo.Instance.ChipManufacturer);
                                             UIInfo.Instance.NoteAddLineString(Langs.erasing ?? "");
-                                            runContext.Succeeded = await burnContext.Descriptor.ReadPayloadAsync();
+                                            runContext.Succeeded = await burnContext.I2cPort.ReadPayloadAsync();
                                             if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-1564476090 ^ -1564484444));
                                         }
@@ -809,20 +809,20 @@ namespace BinaryBurnVerification
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        if (burnContext.Descriptor == null)
-                                            burnContext.Descriptor = new I2cEepromProgrammer();
-                                        if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.I2cPort == null)
+                                            burnContext.I2cPort = new I2cEepromProgrammer();
+                                        if (burnContext.I2cPort.HasSession() || (!burnContext.I2cPort.HasSession() && await burnContext.I2cPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Descriptor.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
+                                            burnContext.I2cPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.I2cPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-1794573037 + 1899065036) ^ 104483389));
-                                            runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.I2cPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-1886415027 ^ -1886446255));
                                             UIInfo.Instance.NoteAddLineString(Langs.write_start + ResourceDecryptor.LoadString(2139469925 ^ 2139437991) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(unchecked(-2026151791 + 2146620343) ^ 120471034) + UIInfo.Instance.ChipManufacturer);
 
-                                            burnContext.Descriptor.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.I2cEepromWrite, BurnPara.Instance.ChipBaseAddr);
+                                            burnContext.I2cPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.I2cEepromWrite, BurnPara.Instance.ChipBaseAddr);
 
                                             // Write buffer size is ChipProgrammer.MaxReadSize for
                                             // I2C. Verify below uses ChipProgrammer.BlockSize for
@@ -842,7 +842,7 @@ namespace BinaryBurnVerification
                                                 // The UQID is read through the I2C handle. On
                                                 // success it is attached as secondary blocks, and on
                                                 // failure the pass continues without UQID bytes.
-                                                if (await UqidChipHelper.ReadUqidFromWriterAsync(burnContext.Descriptor, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromWriterAsync(burnContext.I2cPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     postWriteContext.TailBlocks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -885,15 +885,15 @@ namespace BinaryBurnVerification
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
-                                        if (burnContext.Descriptor == null)
-                                            burnContext.Descriptor = new I2cEepromProgrammer();
-                                        if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.I2cPort == null)
+                                            burnContext.I2cPort = new I2cEepromProgrammer();
+                                        if (burnContext.I2cPort.HasSession() || (!burnContext.I2cPort.HasSession() && await burnContext.I2cPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Descriptor.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
+                                            burnContext.I2cPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.I2cPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-905875672 >> 6 ^ -14146466));
-                                            runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.I2cPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-678963479 ^ -678994699));
                                             UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(unchecked(1707437377 - -504114613) ^ -2083448524) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(1184366890 ^ 1184368792) + UIInfo.Instance.ChipManufacturer);
@@ -911,7 +911,7 @@ namespace BinaryBurnVerification
                                             if (postVerifyContext.TotalLength > 0 || postVerifyContext.PrimaryBlocks != null)
                                             {
                                                 postVerifyContext.SecondaryBlocks = null;
-                                                if (await UqidChipHelper.ReadUqidFromWriterAsync(burnContext.Descriptor, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromWriterAsync(burnContext.I2cPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     postVerifyContext.SecondaryBlocks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -955,10 +955,10 @@ namespace BinaryBurnVerification
                                     // The ID-page step needs an I2C handle left by an earlier
                                     // phase. Its result replaces Succeeded without throwing, which
                                     // skips WP restore on failure.
-                                    if (UIInfo.Instance.IsEeprom24ChipType && LockService.IIdPageWorkflow.CanAutoInsertIdPage() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.Descriptor != null)
+                                    if (UIInfo.Instance.IsEeprom24ChipType && LockService.IIdPageWorkflow.CanAutoInsertIdPage() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.I2cPort != null)
                                     {
                                         UIInfo.Instance.NoteAddLineString(Langs.exe_idpage ?? "");
-                                        runContext.Succeeded = await LockService.IIdPageWorkflow.RunWriteVerifyLock(burnContext.Descriptor);
+                                        runContext.Succeeded = await LockService.IIdPageWorkflow.RunWriteVerifyLock(burnContext.I2cPort);
                                     }
                                     // WP restore mirrors the removal step. It runs last, requires
                                     // ID-page content and WP enable, and rejects an empty register
@@ -970,15 +970,15 @@ namespace BinaryBurnVerification
                                             throw new Exception(Langs.wp_reg_enable_not_set + ResourceDecryptor.LoadString(unchecked(675316455 - 577594160) ^ 97730133));
                                         if (UIInfo.Instance.IICEEPROMWPRegEnableShow.Equals(ResourceDecryptor.LoadString(1190437848 ^ -705924065 ^ -1827086815), StringComparison.OrdinalIgnoreCase))
                                             throw new Exception(Langs.wp_reg_enable_not_set + ResourceDecryptor.LoadString(unchecked(-(807198750)) ^ -807191040));
-                                        if (burnContext.Descriptor == null)
-                                            burnContext.Descriptor = new I2cEepromProgrammer();
-                                        if (burnContext.Descriptor.HasSession() || (!burnContext.Descriptor.HasSession() && await burnContext.Descriptor.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.I2cPort == null)
+                                            burnContext.I2cPort = new I2cEepromProgrammer();
+                                        if (burnContext.I2cPort.HasSession() || (!burnContext.I2cPort.HasSession() && await burnContext.I2cPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Descriptor.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Descriptor.WriteChipInfo();
+                                            burnContext.I2cPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.I2cPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-1371482489 ^ -1371474075));
-                                            runContext.Succeeded = burnContext.Descriptor.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.I2cPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(796418503 ^ 796409893));
                                             // The enable value is parsed from hex and written
@@ -987,7 +987,7 @@ namespace BinaryBurnVerification
                                             uint wPData = MyTool.HexHelper.StringToUint(UIInfo.Instance.IICEEPROMWPRegEnableShow);
                                             UIInfo.Instance.NoteAddLineString(Langs.post_process + ResourceDecryptor.LoadString(~1545715533 ^ -1545682064) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-592310293 ^ -592312743) + UIInfo.Instance.ChipManufacturer);
                                             UIInfo.Instance.NoteAddLineString(Langs.write_protect + ResourceDecryptor.LoadString(874045265 ^ 874009905) + UIInfo.Instance.IICEEPROMWPRegEnableShow + ResourceDecryptor.LoadString(unchecked(-1859969372 - -1089500070) ^ -770473872));
-                                            runContext.Succeeded = burnContext.Descriptor.WriteSerialNumber(wPData);
+                                            runContext.Succeeded = burnContext.I2cPort.WriteSerialNumber(wPData);
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-1371482489 ^ -1371474075));
                                         }
@@ -1005,22 +1005,22 @@ namespace BinaryBurnVerification
                                     // without an error.
                                     if (UIInfo.Instance.IsSpiProtectionActive && BurnPara.Instance.IsEnableRemoveWP && runContext.Succeeded)
                                     {
-                                        if (burnContext.Session == null)
-                                            burnContext.Session = new SpiEepromProgrammer();
-                                        if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.SpiPort == null)
+                                            burnContext.SpiPort = new SpiEepromProgrammer();
+                                        if (burnContext.SpiPort.HasSession() || (!burnContext.SpiPort.HasSession() && await burnContext.SpiPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Session.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Session.WriteChipInfo();
+                                            burnContext.SpiPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.SpiPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(unchecked(-436338850 + -1355224390) ^ -1791570950));
-                                            runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.SpiPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(-317688746 << 2 ^ -1270746950));
                                             UIInfo.Instance.NoteAddLineString(Langs.pre_deal + ResourceDecryptor.LoadString(1504732530 << 1 ^ -1285535450) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(1184366890 ^ 1184368792) + UIInfo.Instance.ChipManufacturer);
                                             UIInfo.Instance.NoteAddLineString(Langs.remove_write_protection ?? "");
                                             // Writing 0 clears every block-protect bit before
                                             // erase and write.
-                                            runContext.Succeeded = burnContext.Session.WriteVersion(0);
+                                            runContext.Succeeded = burnContext.SpiPort.WriteVersion(0);
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.pre_deal_ng + ResourceDecryptor.LoadString(796418503 ^ 796409893));
                                         }
@@ -1030,24 +1030,24 @@ namespace BinaryBurnVerification
                                         stopwatch = Stopwatch.StartNew();
                                         UIInfo.Instance.ProgressAuto = false;
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.ERASE;
-                                        if (burnContext.Session == null)
-                                            burnContext.Session = new SpiEepromProgrammer();
-                                        if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.SpiPort == null)
+                                            burnContext.SpiPort = new SpiEepromProgrammer();
+                                        if (burnContext.SpiPort.HasSession() || (!burnContext.SpiPort.HasSession() && await burnContext.SpiPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
                                             UIInfo.Instance.NoteAddLineString(ResourceDecryptor.LoadString(unchecked(-272940524 + -1841268864) ^ -2114243706) + Langs.eeprom_no_need_erase + ResourceDecryptor.LoadString(-1262215708 ^ -2129106480 ^ 903675430));
                                             UIInfo.Instance.NoteAddLineString(Langs.eeprom_erase_to_ff ?? "");
-                                            burnContext.Session.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Session.WriteChipInfo();
+                                            burnContext.SpiPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.SpiPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(-1001738732 ^ -1001746442));
-                                            runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.SpiPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(2139469925 ^ 2139462023));
                                             UIInfo.Instance.NoteAddLineString(Langs.erase_start + ResourceDecryptor.LoadString(1838232859 ^ 1838266073) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(45693035 << 6 ^ -1370614926) + UIInfo.Instance.ChipManufacturer);
                                             UIInfo.Instance.NoteAddLineString(Langs.erasing ?? "");
                                             // SPI EEPROM erase is a single whole-chip call, with
                                             // no range or alignment handling.
-                                            runContext.Succeeded = await burnContext.Session.ReadPayloadAsync();
+                                            runContext.Succeeded = await burnContext.SpiPort.ReadPayloadAsync();
                                             if (!runContext.Succeeded && !BurnPara.Instance.Stop)
                                                 throw new Exception(Langs.erase_ng + ResourceDecryptor.LoadString(~-812546357 ^ 812538070));
                                         }
@@ -1070,20 +1070,20 @@ namespace BinaryBurnVerification
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.WRITE;
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
-                                        if (burnContext.Session == null)
-                                            burnContext.Session = new SpiEepromProgrammer();
-                                        if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.SpiPort == null)
+                                            burnContext.SpiPort = new SpiEepromProgrammer();
+                                        if (burnContext.SpiPort.HasSession() || (!burnContext.SpiPort.HasSession() && await burnContext.SpiPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Session.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Session.WriteChipInfo();
+                                            burnContext.SpiPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.SpiPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(516902595 ^ 516910881));
-                                            runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.SpiPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-678963479 ^ -678994699));
                                             UIInfo.Instance.NoteAddLineString(Langs.write_start + ResourceDecryptor.LoadString(1190437848 ^ -705924065 ^ -1827122171) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(2068523749 ^ 2068521815) + UIInfo.Instance.ChipManufacturer);
 
-                                            burnContext.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.SpiEepromWrite, BurnPara.Instance.ChipBaseAddr);
+                                            burnContext.SpiPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.SpiEepromWrite, BurnPara.Instance.ChipBaseAddr);
 
                                             // SPI write uses ChipProgrammer.MaxWriteSize chunks.
                                             // Verify uses ChipProgrammer.SectorSize for both
@@ -1103,7 +1103,7 @@ namespace BinaryBurnVerification
                                                 // The UQID is read through the SPI handle, with the
                                                 // same first-call flags and null fallback as the
                                                 // other chip types.
-                                                if (await UqidChipHelper.ReadUqidFromChipWriterBAsync(burnContext.Session, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromChipWriterBAsync(burnContext.SpiPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     idWriteContext.SecondaryBlocks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -1143,15 +1143,15 @@ namespace BinaryBurnVerification
                                         UIInfo.Instance.ProgressAuto = false;
                                         UIInfo.Instance.ProgressValue = 0;
                                         BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.VERIFY;
-                                        if (burnContext.Session == null)
-                                            burnContext.Session = new SpiEepromProgrammer();
-                                        if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.SpiPort == null)
+                                            burnContext.SpiPort = new SpiEepromProgrammer();
+                                        if (burnContext.SpiPort.HasSession() || (!burnContext.SpiPort.HasSession() && await burnContext.SpiPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Session.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Session.WriteChipInfo();
+                                            burnContext.SpiPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.SpiPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(2110299328 >> 2 ^ 527566546));
-                                            runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.SpiPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.verify_ng + ResourceDecryptor.LoadString(-251686508 >> 2 ^ -62951815));
                                             UIInfo.Instance.NoteAddLineString(Langs.verify_start + ResourceDecryptor.LoadString(874045265 ^ 874011795) + UIInfo.Instance.ChipName + ResourceDecryptor.LoadString(-1995606112 ^ -1995604462) + UIInfo.Instance.ChipManufacturer);
@@ -1171,7 +1171,7 @@ namespace BinaryBurnVerification
                                             if (idVerifyContext.TotalBytes > 0 || idVerifyContext.FillIdChunks != null)
                                             {
                                                 idVerifyContext.FillUidChunks = null;
-                                                if (await UqidChipHelper.ReadUqidFromChipWriterBAsync(burnContext.Session, protectInitialized))
+                                                if (await UqidChipHelper.ReadUqidFromChipWriterBAsync(burnContext.SpiPort, protectInitialized))
                                                 {
                                                     protectInitialized = true;
                                                     idVerifyContext.FillUidChunks = UqidChipHelper.BuildUqidChipBytes(bufferReady);
@@ -1214,22 +1214,22 @@ namespace BinaryBurnVerification
                                     }
                                     // The SPI ID-page step needs a session handle from an earlier
                                     // phase. Its result replaces Succeeded without throwing.
-                                    if (UIInfo.Instance.IsSpiEepromChipType && ChipDriver.IIdPageWorkflow.CanInsertIdPageAuto() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.Session != null)
+                                    if (UIInfo.Instance.IsSpiEepromChipType && ChipDriver.IIdPageWorkflow.CanInsertIdPageAuto() && !BurnPara.Instance.Stop && runContext.Succeeded && burnContext.SpiPort != null)
                                     {
                                         UIInfo.Instance.NoteAddLineString(Langs.exe_spiidpage ?? "");
-                                        runContext.Succeeded = await ChipDriver.IIdPageWorkflow.WriteVerifyLockAsync(burnContext.Session);
+                                        runContext.Succeeded = await ChipDriver.IIdPageWorkflow.WriteVerifyLockAsync(burnContext.SpiPort);
                                     }
                                     if (!BurnPara.Instance.Stop && runContext.Succeeded && UIInfo.Instance.IsSpiProtectionActive && BurnPara.Instance.IsEnableWP)
                                     {
-                                        if (burnContext.Session == null)
-                                            burnContext.Session = new SpiEepromProgrammer();
-                                        if (burnContext.Session.HasSession() || (!burnContext.Session.HasSession() && await burnContext.Session.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
+                                        if (burnContext.SpiPort == null)
+                                            burnContext.SpiPort = new SpiEepromProgrammer();
+                                        if (burnContext.SpiPort.HasSession() || (!burnContext.SpiPort.HasSession() && await burnContext.SpiPort.StartBulkCheckAsync(BurnPara.Instance.IsBulk, BurnPara.Instance.StopToken)))
                                         {
-                                            burnContext.Session.TrySetPrimaryFlag();
-                                            runContext.Succeeded = burnContext.Session.WriteChipInfo();
+                                            burnContext.SpiPort.TrySetPrimaryFlag();
+                                            runContext.Succeeded = burnContext.SpiPort.WriteChipInfo();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-353908947 ^ -353900849));
-                                            runContext.Succeeded = burnContext.Session.ApplyProtectionSetting();
+                                            runContext.Succeeded = burnContext.SpiPort.ApplyProtectionSetting();
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(-1564476090 ^ -1564484444));
                                             string wpString = Langs.write_protect + ResourceDecryptor.LoadString(2049325535 ^ 2049321429);
@@ -1263,7 +1263,7 @@ namespace BinaryBurnVerification
                                             // The assembled bits are written in one status
                                             // register write, after the ID page, as the final step
                                             // for the chip.
-                                            runContext.Succeeded = burnContext.Session.WriteVersion(wpBits);
+                                            runContext.Succeeded = burnContext.SpiPort.WriteVersion(wpBits);
                                             if (!runContext.Succeeded)
                                                 throw new Exception(Langs.post_deal_ng + ResourceDecryptor.LoadString(2007197107 ^ 2007188561));
                                         }
@@ -1306,27 +1306,27 @@ namespace BinaryBurnVerification
                                 // sent to each open handle.
                                 if (BurnPara.Instance.Stop)
                                 {
-                                    burnContext.Programmer?.TrySetStopFlag();
-                                    burnContext.Descriptor?.TrySetStopFlag();
-                                    burnContext.Session?.TrySetStopFlag();
+                                    burnContext.FlashPort?.TrySetStopFlag();
+                                    burnContext.I2cPort?.TrySetStopFlag();
+                                    burnContext.SpiPort?.TrySetStopFlag();
                                 }
                                 else if (autoSucceeded)
                                 {
-                                    burnContext.Programmer?.TrySetTertiaryFlag();
-                                    burnContext.Descriptor?.TrySetTertiaryFlag();
-                                    burnContext.Session?.TrySetTertiaryFlag();
+                                    burnContext.FlashPort?.TrySetTertiaryFlag();
+                                    burnContext.I2cPort?.TrySetTertiaryFlag();
+                                    burnContext.SpiPort?.TrySetTertiaryFlag();
                                 }
                                 else
                                 {
-                                    burnContext.Programmer?.TrySetSecondaryFlag();
-                                    burnContext.Descriptor?.TrySetSecondaryFlag();
-                                    burnContext.Session?.TrySetSecondaryFlag();
+                                    burnContext.FlashPort?.TrySetSecondaryFlag();
+                                    burnContext.I2cPort?.TrySetSecondaryFlag();
+                                    burnContext.SpiPort?.TrySetSecondaryFlag();
                                 }
                                 // Sent after the outcome flag on every open handle, whatever the
                                 // outcome, and before the handles are reset and closed below.
-                                burnContext.Programmer?.SendModeCommand();
-                                burnContext.Descriptor?.SendLockBits();
-                                burnContext.Session?.SendLockBits();
+                                burnContext.FlashPort?.SendModeCommand();
+                                burnContext.I2cPort?.SendLockBits();
+                                burnContext.SpiPort?.SendLockBits();
                             }
                             UIInfo.Instance.ProgressAuto = false;
                             // Stops the stopwatch of whichever phase ran last. It is null-safe
@@ -1335,9 +1335,9 @@ namespace BinaryBurnVerification
                             // Handles and the image stream are closed on every path, including
                             // validation errors, before any dialog is awaited. The device is
                             // therefore released while the message is on screen.
-                            burnContext.Programmer?.ResetAndClose();
-                            burnContext.Descriptor?.ResetAndClose();
-                            burnContext.Session?.ResetAndClose();
+                            burnContext.FlashPort?.ResetAndClose();
+                            burnContext.I2cPort?.ResetAndClose();
+                            burnContext.SpiPort?.ResetAndClose();
                             burnContext.Stream?.Close();
                             UIInfo.Instance.ProgressValue = 100;
                             BurnPara.Instance.Process = (byte)BurnPara.ProcessEnum.NO;

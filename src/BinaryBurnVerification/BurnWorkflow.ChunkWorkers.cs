@@ -35,7 +35,7 @@ namespace BinaryBurnVerification
 
                             // A rejected chunk ends streaming. IsChunkAccepted stays false on the
                             // context so the caller can tell a rejection from a normal finish.
-                            verifier.Context.IsChunkAccepted = verifier.Context.Connection.TrySendWithTimeout(verifier.Buffer, verifier.read, 2000);
+                            verifier.Context.IsChunkAccepted = verifier.Context.I2cPort.TrySendWithTimeout(verifier.Buffer, verifier.read, 2000);
                             if (!verifier.Context.IsChunkAccepted)
                                 break;
 
@@ -50,7 +50,7 @@ namespace BinaryBurnVerification
                         }
                         // Runs after every exit from the loop, including a user stop and a
                         // rejected chunk.
-                        verifier.Context.Connection.WaitUntilReady(2000);
+                        verifier.Context.I2cPort.WaitUntilReady(2000);
                     }
                     catch (Exception ex)
                     {
@@ -96,7 +96,7 @@ namespace BinaryBurnVerification
 
                     // Same rule as the other send loop: a chunk the session does not accept ends
                     // streaming, and the flag stays on the context.
-                    Job.IsChunkAccepted = Job.Session.TrySendWithTimeout(Buffer, read, 2000);
+                    Job.IsChunkAccepted = Job.SpiPort.TrySendWithTimeout(Buffer, read, 2000);
                     if (!Job.IsChunkAccepted)
                         break;
 
@@ -110,7 +110,7 @@ namespace BinaryBurnVerification
                     }
                 }
                 // Called whether the loop ended normally, was stopped or hit a rejected chunk.
-                Job.Session.WaitUntilReady(2000);
+                Job.SpiPort.WaitUntilReady(2000);
             }
         }
 

@@ -30,15 +30,15 @@ namespace BinaryBurnVerification
 		/// Holds the open image stream, the programmer and the run state that the write and verify
 		/// passes share.
 		/// </summary>
-		private sealed class BurnContext2
+		private sealed class AutoBurnContext
 		{
 			public FileStream Stream;
 
-			public FlashProgrammer Programmer;
+			public FlashProgrammer FlashPort;
 
-			public I2cEepromProgrammer Descriptor;
+			public I2cEepromProgrammer I2cPort;
 
-			public SpiEepromProgrammer Session;
+			public SpiEepromProgrammer SpiPort;
 
 			public BurnWorkflow.RunContext State;
 		}
@@ -70,7 +70,7 @@ namespace BinaryBurnVerification
 					UqidChipHelper.EncodeBuffer(this.Buffer, this.read, (uint)this.chip_addr);
 					// The encoding depends on chip_addr, so each chunk must be encoded with the
 					// address it lands at.
-					this.Owner.State.Succeeded = this.Owner.Programmer.TrySendWithTimeout(this.Buffer, this.read, 1000);
+					this.Owner.State.Succeeded = this.Owner.FlashPort.TrySendWithTimeout(this.Buffer, this.read, 1000);
 					bool succeeded = this.Owner.State.Succeeded;
 					if (!succeeded)
 					{
@@ -91,7 +91,7 @@ namespace BinaryBurnVerification
 				}
 				// The chip must be ready after the bulk write before the separate identifier
 				// writes start.
-				this.Owner.Programmer.WaitUntilReady(2000u);
+				this.Owner.FlashPort.WaitUntilReady(2000u);
 				// The non-short-circuit & calls TryGetUnfilledAddress even after a failure, so
 				// FillId is updated either way. The block runs only when the call returns false,
 				// earlier steps succeeded and no stop was requested.
@@ -99,7 +99,7 @@ namespace BinaryBurnVerification
 				{
 					// The target address is sent first, then the bytes at 91 are written there,
 					// encoded with that same address.
-					this.Owner.State.Succeeded = this.Owner.Programmer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
+					this.Owner.State.Succeeded = this.Owner.FlashPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
 					if (!this.Owner.State.Succeeded)
 					{
 						this.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1025974670 ^ 1025976374);
@@ -108,14 +108,14 @@ namespace BinaryBurnVerification
 					if (array != null && this.Owner.State.Succeeded)
 					{
 						UqidChipHelper.EncodeBuffer(array, array.Length, this.FillId);
-						this.Owner.State.Succeeded = this.Owner.Programmer.TrySendWithTimeout(array, array.Length, 1000);
+						this.Owner.State.Succeeded = this.Owner.FlashPort.TrySendWithTimeout(array, array.Length, 1000);
 						if (!this.Owner.State.Succeeded)
 						{
 							this.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1025974670 ^ 1026010540);
 						}
 						// Gives the chip time to finish the identifier write before the next
 						// command.
-						this.Owner.Programmer.WaitUntilReady(300u);
+						this.Owner.FlashPort.WaitUntilReady(300u);
 					}
 				}
 				if (this.Owner.State.Succeeded && this.HeadBlocks != null && !BurnPara.Instance.Stop)
@@ -131,7 +131,7 @@ namespace BinaryBurnVerification
 				}
 				if (!Verifier.TryGetUnfilledAddress(this.TailBlocks, ref this.FillId) & this.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 				{
-					this.Owner.State.Succeeded = this.Owner.Programmer.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
+					this.Owner.State.Succeeded = this.Owner.FlashPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, this.FillId);
 					if (!this.Owner.State.Succeeded)
 					{
 						this.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922182203);
@@ -140,12 +140,12 @@ namespace BinaryBurnVerification
 					if (array2 != null && this.Owner.State.Succeeded)
 					{
 						UqidChipHelper.EncodeBuffer(array2, array2.Length, this.FillId);
-						this.Owner.State.Succeeded = this.Owner.Programmer.TrySendWithTimeout(array2, array2.Length, 1000);
+						this.Owner.State.Succeeded = this.Owner.FlashPort.TrySendWithTimeout(array2, array2.Length, 1000);
 						if (!this.Owner.State.Succeeded)
 						{
 							this.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(unchecked(-(-1198704321)) ^ 1198672611);
 						}
-						this.Owner.Programmer.WaitUntilReady(300u);
+						this.Owner.FlashPort.WaitUntilReady(300u);
 					}
 				}
 				if (this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop)
@@ -180,10 +180,10 @@ namespace BinaryBurnVerification
 
 			public List<Verifier.FillEntry> TailBlocks;
 
-			public BurnWorkflow.BurnContext2 Owner;
+			public BurnWorkflow.AutoBurnContext Owner;
 		}
 
-		private sealed class VerifyContext2
+		private sealed class FlashVerifyContext
 		{
 			internal async Task VerifyAsync()
 			{
@@ -199,7 +199,7 @@ namespace BinaryBurnVerification
 					Verifier.FillBytesFromEntries(ref this.TailBlocks, (uint)this.chip_addr, ref this.Buffer, this.read);
 					// Reads back the same span from ChipBaseAddr plus ChipOffset. ChipOffset
 					// advances in step with Position, so file and chip bytes line up.
-					if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset, this.VerifyBuffer, (uint)this.read, 2000))
+					if (this.Owner.FlashPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)this.ChipOffset, this.VerifyBuffer, (uint)this.read, 2000))
 					{
 						// The comparison against the unencoded file bytes matches only if
 						// EncodeBuffer, applied with the same address, reverses the write-time
@@ -252,7 +252,7 @@ namespace BinaryBurnVerification
 					byte[] array = Verifier.GetUnfilledBytes(this.HeadBlocks);
 					if (array != null)
 					{
-						if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array.Length, 2000))
+						if (this.Owner.FlashPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(this.VerifyBuffer, array.Length, this.FillId);
 							if (Verifier.CompareBytesFrom(ref array, ref this.VerifyBuffer, 0, array.Length) >= 0)
@@ -270,7 +270,7 @@ namespace BinaryBurnVerification
 				}
 				if (BurnPara.Instance.Stop)
 				{
-					this.Owner.Programmer.TryPingDevice();
+					this.Owner.FlashPort.TryPingDevice();
 				}
 				// ErrorMessage must be non-null before VerifyAsync runs, or the Length check
 				// throws.
@@ -290,7 +290,7 @@ namespace BinaryBurnVerification
 					byte[] array2 = Verifier.GetUnfilledBytes(this.TailBlocks);
 					if (array2 != null)
 					{
-						if (this.Owner.Programmer.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array2.Length, 2000))
+						if (this.Owner.FlashPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, this.FillId, this.VerifyBuffer, (uint)array2.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(this.VerifyBuffer, array2.Length, this.FillId);
 							if (Verifier.CompareBytesFrom(ref array2, ref this.VerifyBuffer, 0, array2.Length) >= 0)
@@ -308,7 +308,7 @@ namespace BinaryBurnVerification
 				}
 				if (BurnPara.Instance.Stop)
 				{
-					this.Owner.Programmer.TryPingDevice();
+					this.Owner.FlashPort.TryPingDevice();
 				}
 				if (this.ErrorMessage.Length == 0 & this.Owner.State.Succeeded && this.TailBlocks != null && !BurnPara.Instance.Stop)
 				{
@@ -344,7 +344,7 @@ namespace BinaryBurnVerification
 
 			public List<Verifier.FillEntry> TailBlocks;
 
-			public BurnWorkflow.BurnContext2 Owner;
+			public BurnWorkflow.AutoBurnContext Owner;
 		}
 
 		private sealed partial class PostWriteContext
@@ -373,7 +373,7 @@ namespace BinaryBurnVerification
 
 			public List<Verifier.FillEntry> TailBlocks;
 
-			public BurnWorkflow.BurnContext2 Owner;
+			public BurnWorkflow.AutoBurnContext Owner;
 		}
 	}
 }

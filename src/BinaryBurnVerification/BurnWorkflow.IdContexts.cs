@@ -38,7 +38,7 @@ namespace BinaryBurnVerification
                     // Verification depends on the same transform, at the same address, turning the
                     // read-back bytes into the file bytes again.
                     UqidChipHelper.EncodeBuffer(Buffer, read, (uint)chip_addr);
-                    Context.State.Succeeded = Context.Session.TrySendWithTimeout(Buffer, read, 2000);
+                    Context.State.Succeeded = Context.SpiPort.TrySendWithTimeout(Buffer, read, 2000);
                     if (!Context.State.Succeeded)
                     {
                         // Leaves Offset on the failed chunk. Succeeded stays false, which skips
@@ -60,14 +60,14 @@ namespace BinaryBurnVerification
                     }
                 }
                 // Runs even when the loop ended on a failure or a stop.
-                Context.Session.WaitUntilReady(2000);
+                Context.SpiPort.WaitUntilReady(2000);
 
                 // The non-short-circuit & means TryGetUnfilledAddress always runs and sets
                 // BlockAddress, even after a failure.
                 if (!Verifier.TryGetUnfilledAddress(PrimaryBlocks, ref BlockAddress) & Context.State.Succeeded)
                     if (!PrileNia.Resources.BurnPara.Instance.Stop)
                     {
-                        Context.State.Succeeded = Context.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
+                        Context.State.Succeeded = Context.SpiPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
                         if (!Context.State.Succeeded)
                         {
                             ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + string.Empty;
@@ -79,12 +79,12 @@ namespace BinaryBurnVerification
                             // Encoded with BlockAddress, the same address the preceding command
                             // sent.
                             UqidChipHelper.EncodeBuffer(idbuf, idbuf.Length, BlockAddress);
-                            Context.State.Succeeded = Context.Session.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
+                            Context.State.Succeeded = Context.SpiPort.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
                             if (!Context.State.Succeeded)
                             {
                                 ErrorMessage = PrileNia.Resources.Langs.fill_id_fail + string.Empty;
                             }
-                            Context.Session.WaitUntilReady(300);
+                            Context.SpiPort.WaitUntilReady(300);
                         }
                     }
 
@@ -107,7 +107,7 @@ namespace BinaryBurnVerification
                 if (!Verifier.TryGetUnfilledAddress(SecondaryBlocks, ref BlockAddress) & Context.State.Succeeded)
                     if (!PrileNia.Resources.BurnPara.Instance.Stop)
                     {
-                        Context.State.Succeeded = Context.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
+                        Context.State.Succeeded = Context.SpiPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.BULK_CTRL, BlockAddress);
                         if (!Context.State.Succeeded)
                         {
                             ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + string.Empty;
@@ -116,12 +116,12 @@ namespace BinaryBurnVerification
                         if (idbuf != null && Context.State.Succeeded)
                         {
                             UqidChipHelper.EncodeBuffer(idbuf, idbuf.Length, BlockAddress);
-                            Context.State.Succeeded = Context.Session.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
+                            Context.State.Succeeded = Context.SpiPort.TrySendWithTimeout(idbuf, idbuf.Length, 2000);
                             if (!Context.State.Succeeded)
                             {
                                 ErrorMessage = PrileNia.Resources.Langs.fill_uqid_fail + string.Empty;
                             }
-                            Context.Session.WaitUntilReady(300);
+                            Context.SpiPort.WaitUntilReady(300);
                         }
                     }
 
@@ -156,7 +156,7 @@ namespace BinaryBurnVerification
             public int LastProgress;
             public uint VerifyAddress;
             public List<Verifier.FillEntry> FillUidChunks;
-            public BurnContext2 Device;
+            public AutoBurnContext Device;
 
             internal async Task RunVerifyAsync()
             {
@@ -174,7 +174,7 @@ namespace BinaryBurnVerification
                     Verifier.FillBytesFromEntries(ref FillUidChunks, (uint)chip_addr, ref ChunkBuffer, read);
 
                     // The uint cast wraps addresses beyond 4 GiB.
-                    if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + (uint)VerifiedBytes, VerifyBuffer, (uint)read, 2000))
+                    if (Device.SpiPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + (uint)VerifiedBytes, VerifyBuffer, (uint)read, 2000))
                     {
                         // Decodes with the chip address of this chunk, which must match the one
                         // used when it was written.
@@ -219,7 +219,7 @@ namespace BinaryBurnVerification
                         byte[] idbuf = Verifier.GetUnfilledBytes(FillIdChunks);
                         if (idbuf != null)
                         {
-                            if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
+                            if (Device.SpiPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
                             {
                                 UqidChipHelper.EncodeBuffer(VerifyBuffer, idbuf.Length, VerifyAddress);
 
@@ -241,7 +241,7 @@ namespace BinaryBurnVerification
 
                 // Checked after each ID section, so a stop can make this call twice.
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Device.Session.TrySetStopFlag();
+                    Device.SpiPort.TrySetStopFlag();
 
                 // ErrorMessage must not be null here, or Length throws.
                 if (ErrorMessage.Length == 0 & Device.State.Succeeded)
@@ -262,7 +262,7 @@ namespace BinaryBurnVerification
                         byte[] idbuf = Verifier.GetUnfilledBytes(FillUidChunks);
                         if (idbuf != null)
                         {
-                            if (Device.Session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
+                            if (Device.SpiPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.BULK_CTRL, VerifyAddress, VerifyBuffer, (uint)idbuf.Length, 2000))
                             {
                                 UqidChipHelper.EncodeBuffer(VerifyBuffer, idbuf.Length, VerifyAddress);
 
@@ -282,7 +282,7 @@ namespace BinaryBurnVerification
                     }
 
                 if (PrileNia.Resources.BurnPara.Instance.Stop)
-                    Device.Session.TrySetStopFlag();
+                    Device.SpiPort.TrySetStopFlag();
 
                 if (ErrorMessage.Length == 0 & Device.State.Succeeded)
                     if (FillUidChunks != null)

@@ -43,7 +43,7 @@ namespace BinaryBurnVerification
 							Verifier.FillBytesFromEntries(ref context.HeadBlocks, (uint)context.chip_addr, ref context.Buffer, context.read);
 							Verifier.FillBytesFromEntries(ref context.TailBlocks, (uint)context.chip_addr, ref context.Buffer, context.read);
 							UqidChipHelper.EncodeBuffer(context.Buffer, context.read, (uint)context.chip_addr);
-							context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendWithTimeout(context.Buffer, context.read, 2000);
+							context.Owner.State.Succeeded = context.Owner.I2cPort.TrySendWithTimeout(context.Buffer, context.read, 2000);
 							if (!context.Owner.State.Succeeded)
 							{
 								context.ErrorMessage = Langs.write_ng + ResourceDecryptor.LoadString(unchecked(297633511 + 1624546972) ^ 1922214293);
@@ -65,12 +65,12 @@ namespace BinaryBurnVerification
 								context.LastPercent = context.Percent;
 							}
 						}
-						context.Owner.Descriptor.WaitUntilReady(2000u);
+						context.Owner.I2cPort.WaitUntilReady(2000u);
 						// The ID region is only handled after the whole image has been streamed,
 						// and only if nothing has failed and no stop was requested.
 						if (!Verifier.TryGetUnfilledAddress(context.HeadBlocks, ref context.FillId) && context.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 						{
-							context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, context.FillId);
+							context.Owner.State.Succeeded = context.Owner.I2cPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, context.FillId);
 							if (!context.Owner.State.Succeeded)
 							{
 								context.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(1364179761 >> 4 ^ 85258763);
@@ -82,12 +82,12 @@ namespace BinaryBurnVerification
 								// passed just above, just as image chunks are encoded with their
 								// own chip address.
 								UqidChipHelper.EncodeBuffer(array, array.Length, context.FillId);
-								context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendWithTimeout(array, array.Length, 2000);
+								context.Owner.State.Succeeded = context.Owner.I2cPort.TrySendWithTimeout(array, array.Length, 2000);
 								if (!context.Owner.State.Succeeded)
 								{
 									context.ErrorMessage = Langs.fill_id_fail + ResourceDecryptor.LoadString(-1854600596 ^ -568796539 ^ 1332567243);
 								}
-								context.Owner.Descriptor.WaitUntilReady(300u);
+								context.Owner.I2cPort.WaitUntilReady(300u);
 							}
 						}
 						if (context.Owner.State.Succeeded && context.HeadBlocks != null && !BurnPara.Instance.Stop)
@@ -104,7 +104,7 @@ namespace BinaryBurnVerification
 						}
 						if (!Verifier.TryGetUnfilledAddress(context.TailBlocks, ref context.FillId) && context.Owner.State.Succeeded && !BurnPara.Instance.Stop)
 						{
-							context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, context.FillId);
+							context.Owner.State.Succeeded = context.Owner.I2cPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.Flash, context.FillId);
 							if (!context.Owner.State.Succeeded)
 							{
 								context.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(-689266788 ^ -689269212);
@@ -113,12 +113,12 @@ namespace BinaryBurnVerification
 							if (array2 != null && context.Owner.State.Succeeded)
 							{
 								UqidChipHelper.EncodeBuffer(array2, array2.Length, context.FillId);
-								context.Owner.State.Succeeded = context.Owner.Descriptor.TrySendWithTimeout(array2, array2.Length, 2000);
+								context.Owner.State.Succeeded = context.Owner.I2cPort.TrySendWithTimeout(array2, array2.Length, 2000);
 								if (!context.Owner.State.Succeeded)
 								{
 									context.ErrorMessage = Langs.fill_uqid_fail + ResourceDecryptor.LoadString(-384830946 ^ -384860612);
 								}
-								context.Owner.Descriptor.WaitUntilReady(300u);
+								context.Owner.I2cPort.WaitUntilReady(300u);
 							}
 						}
 						if (context.Owner.State.Succeeded && context.TailBlocks != null && !BurnPara.Instance.Stop)
@@ -204,7 +204,7 @@ namespace BinaryBurnVerification
 
 			public List<Verifier.FillEntry> SecondaryBlocks;
 
-			public BurnContext2 Context;
+			public AutoBurnContext Context;
 
 			internal async Task VerifyAsync()
 			{
@@ -221,7 +221,7 @@ namespace BinaryBurnVerification
 					// The chip is addressed as ChipBaseAddr plus ChipOffset. ScratchBuffer has to
 					// be at least as long as Buffer and as any unfilled block, since up to that
 					// many bytes go into it.
-					if (Context.Descriptor.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)ChipOffset, ScratchBuffer, (uint)read, 2000))
+					if (Context.I2cPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BurnPara.Instance.ChipBaseAddr + (uint)ChipOffset, ScratchBuffer, (uint)read, 2000))
 					{
 						// The chip data is encoded with the same address used when writing, so it
 						// can be compared byte for byte with the overlaid image chunk.
@@ -271,7 +271,7 @@ namespace BinaryBurnVerification
 					byte[] array = Verifier.GetUnfilledBytes(PrimaryBlocks);
 					if (array != null)
 					{
-						if (Context.Descriptor.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BlockAddress, ScratchBuffer, (uint)array.Length, 2000))
+						if (Context.I2cPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BlockAddress, ScratchBuffer, (uint)array.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(ScratchBuffer, array.Length, BlockAddress);
 							if (Verifier.CompareBytesFrom(ref array, ref ScratchBuffer, 0, array.Length) >= 0)
@@ -291,7 +291,7 @@ namespace BinaryBurnVerification
 				// both the report and the unique-ID check.
 				if (BurnPara.Instance.Stop)
 				{
-					Context.Descriptor.TrySetStopFlag();
+					Context.I2cPort.TrySetStopFlag();
 				}
 				if (ErrorMessage.Length == 0 && Context.State.Succeeded && PrimaryBlocks != null && !BurnPara.Instance.Stop)
 				{
@@ -310,7 +310,7 @@ namespace BinaryBurnVerification
 					byte[] array2 = Verifier.GetUnfilledBytes(SecondaryBlocks);
 					if (array2 != null)
 					{
-						if (Context.Descriptor.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BlockAddress, ScratchBuffer, (uint)array2.Length, 2000))
+						if (Context.I2cPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.Flash, BlockAddress, ScratchBuffer, (uint)array2.Length, 2000))
 						{
 							UqidChipHelper.EncodeBuffer(ScratchBuffer, array2.Length, BlockAddress);
 							if (Verifier.CompareBytesFrom(ref array2, ref ScratchBuffer, 0, array2.Length) >= 0)
@@ -328,7 +328,7 @@ namespace BinaryBurnVerification
 				}
 				if (BurnPara.Instance.Stop)
 				{
-					Context.Descriptor.TrySetStopFlag();
+					Context.I2cPort.TrySetStopFlag();
 				}
 				if (ErrorMessage.Length == 0 && Context.State.Succeeded && SecondaryBlocks != null && !BurnPara.Instance.Stop)
 				{
@@ -366,7 +366,7 @@ namespace BinaryBurnVerification
 
 			public List<Verifier.FillEntry> SecondaryBlocks;
 
-			public BurnContext2 Context;
+			public AutoBurnContext Context;
 
 			[AsyncStateMachine(typeof(ReadStateMachine))]
 			internal Task ReadAsync()

@@ -44,9 +44,9 @@ namespace BinaryBurnVerification
             }
             // Only the member for the chosen chip family gets set below. The finally block calls
             // all three through null-conditionals and relies on the other two staying null.
-            context.Transport = null;
-            context.Connection = null;
-            context.Session = null;
+            context.FlashPort = null;
+            context.I2cPort = null;
+            context.SpiPort = null;
             context.SourceStream = null;
             UIInfo.Instance.NoteClear();
             try
@@ -67,8 +67,8 @@ namespace BinaryBurnVerification
                     ChipProgrammer.BeginBusy();
                     if (UIInfo.Instance.IsFlashChipType)
                     {
-                        context.Transport = new FlashProgrammer(true);
-                        if (!await context.Transport.TryPowerOnAsync())
+                        context.FlashPort = new FlashProgrammer(true);
+                        if (!await context.FlashPort.TryPowerOnAsync())
                         {
                             throw new Exception(Langs.dev_cannot_open + ResourceDecryptor.LoadString(-1564476090 ^ -1564484444));
                         }
@@ -76,13 +76,13 @@ namespace BinaryBurnVerification
                         reader.Context = context;
                         // Marks the device as in progress. The finally block later replaces this
                         // mark with a stopped, failed or success mark.
-                        reader.Context.Transport.TrySetPrimaryFlag();
-                        reader.Context.IsChunkAccepted = reader.Context.Transport.ProgramDevice();
+                        reader.Context.FlashPort.TrySetPrimaryFlag();
+                        reader.Context.IsChunkAccepted = reader.Context.FlashPort.ProgramDevice();
                         if (!reader.Context.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-1052518901 ^ -1052510231));
                         }
-                        reader.Context.IsChunkAccepted = reader.Context.Transport.SendUiFlaggedCommand();
+                        reader.Context.IsChunkAccepted = reader.Context.FlashPort.SendUiFlaggedCommand();
                         if (!reader.Context.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-678031025 + -981251822) ^ -1659252657));
@@ -94,7 +94,7 @@ namespace BinaryBurnVerification
                         UIInfo.Instance.NoteAddLineString(text);
                         // The chip start address is sent before any data, so the streamed bytes
                         // land at ChipBaseAddr rather than at FileBaseAddr.
-                        reader.Context.Transport.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.FlashChip, BurnPara.Instance.ChipBaseAddr);
+                        reader.Context.FlashPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.FlashChip, BurnPara.Instance.ChipBaseAddr);
                         // Each family uses its own chunk size: a fixed 4096 bytes here,
                         // ChipProgrammer.MaxReadSize for I2C and ChipProgrammer.MaxWriteSize for
                         // SPI.
@@ -133,20 +133,20 @@ namespace BinaryBurnVerification
                     }
                     else if (UIInfo.Instance.IsEeprom24ChipType)
                     {
-                        context.Connection = new I2cEepromProgrammer();
-                        if (!await context.Connection.TryPowerOnAsync())
+                        context.I2cPort = new I2cEepromProgrammer();
+                        if (!await context.I2cPort.TryPowerOnAsync())
                         {
                             throw new Exception(Langs.dev_cannot_open + ResourceDecryptor.LoadString(219438982 ^ 219446884));
                         }
                         ChunkVerifier verifier = new ChunkVerifier();
                         verifier.Context = context;
-                        verifier.Context.Connection.TrySetPrimaryFlag();
-                        verifier.Context.IsChunkAccepted = verifier.Context.Connection.WriteChipInfo();
+                        verifier.Context.I2cPort.TrySetPrimaryFlag();
+                        verifier.Context.IsChunkAccepted = verifier.Context.I2cPort.WriteChipInfo();
                         if (!verifier.Context.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-706879656 - 128537238) ^ -835408608));
                         }
-                        verifier.Context.IsChunkAccepted = verifier.Context.Connection.ApplyProtectionSetting();
+                        verifier.Context.IsChunkAccepted = verifier.Context.I2cPort.ApplyProtectionSetting();
                         if (!verifier.Context.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(unchecked(-1794573037 + 1899065036) ^ 104522225));
@@ -158,7 +158,7 @@ namespace BinaryBurnVerification
                         UIInfo.Instance.NoteAddLineString(text);
                         // Same sequence as the OTP branch, but it addresses the I2C EEPROM and
                         // verifies chunks instead of reading them.
-                        verifier.Context.Connection.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.I2cEeprom, BurnPara.Instance.ChipBaseAddr);
+                        verifier.Context.I2cPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.I2cEeprom, BurnPara.Instance.ChipBaseAddr);
                         verifier.Buffer = new byte[ChipProgrammer.MaxReadSize];
                         verifier.Percent = 0;
                         verifier.LastPercent = 0;
@@ -183,20 +183,20 @@ namespace BinaryBurnVerification
                     }
                     else if (UIInfo.Instance.IsSpiEepromChipType)
                     {
-                        context.Session = new SpiEepromProgrammer();
-                        if (!await context.Session.TryPowerOnAsync())
+                        context.SpiPort = new SpiEepromProgrammer();
+                        if (!await context.SpiPort.TryPowerOnAsync())
                         {
                             throw new Exception(Langs.dev_cannot_open + ResourceDecryptor.LoadString(-47029932 ^ -47038282));
                         }
                         StreamSender sender = new StreamSender();
                         sender.Job = context;
-                        sender.Job.Session.TrySetPrimaryFlag();
-                        sender.Job.IsChunkAccepted = sender.Job.Session.WriteChipInfo();
+                        sender.Job.SpiPort.TrySetPrimaryFlag();
+                        sender.Job.IsChunkAccepted = sender.Job.SpiPort.WriteChipInfo();
                         if (!sender.Job.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-1181964359 >> 2 ^ -295499764));
                         }
-                        sender.Job.IsChunkAccepted = sender.Job.Session.ApplyProtectionSetting();
+                        sender.Job.IsChunkAccepted = sender.Job.SpiPort.ApplyProtectionSetting();
                         if (!sender.Job.IsChunkAccepted)
                         {
                             throw new Exception(Langs.write_ng + ResourceDecryptor.LoadString(-374092585 ^ -374126855));
@@ -208,7 +208,7 @@ namespace BinaryBurnVerification
                         UIInfo.Instance.NoteAddLineString(text);
                         // Same sequence again for SPI. The progress fields have different names
                         // here, so keep them in step with the other two branches when editing.
-                        sender.Job.Session.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.SpiEeprom, BurnPara.Instance.ChipBaseAddr);
+                        sender.Job.SpiPort.TrySendAddressCommand(UsbFlashProgrammer.AddressCommand.SpiEeprom, BurnPara.Instance.ChipBaseAddr);
                         sender.Buffer = new byte[ChipProgrammer.MaxWriteSize];
                         sender.Percent = 0;
                         sender.LastPercent = 0;
@@ -247,33 +247,33 @@ namespace BinaryBurnVerification
                     // stopped even if every byte was already sent.
                     if (BurnPara.Instance.Stop)
                     {
-                        context.Transport?.TrySetStopFlag();
-                        context.Connection?.TrySetStopFlag();
-                        context.Session?.TrySetStopFlag();
+                        context.FlashPort?.TrySetStopFlag();
+                        context.I2cPort?.TrySetStopFlag();
+                        context.SpiPort?.TrySetStopFlag();
                     }
                     else if (allWritten)
                     {
-                        context.Transport?.TrySetTertiaryFlag();
-                        context.Connection?.TrySetTertiaryFlag();
-                        context.Session?.TrySetTertiaryFlag();
+                        context.FlashPort?.TrySetTertiaryFlag();
+                        context.I2cPort?.TrySetTertiaryFlag();
+                        context.SpiPort?.TrySetTertiaryFlag();
                     }
                     else
                     {
-                        context.Transport?.TrySetSecondaryFlag();
-                        context.Connection?.TrySetSecondaryFlag();
-                        context.Session?.TrySetSecondaryFlag();
+                        context.FlashPort?.TrySetSecondaryFlag();
+                        context.I2cPort?.TrySetSecondaryFlag();
+                        context.SpiPort?.TrySetSecondaryFlag();
                     }
                     // The closing command runs after the result flag for every started run,
                     // whether it succeeded, failed or was stopped.
-                    context.Transport?.SendModeCommand();
-                    context.Connection?.SendLockBits();
-                    context.Session?.SendLockBits();
+                    context.FlashPort?.SendModeCommand();
+                    context.I2cPort?.SendLockBits();
+                    context.SpiPort?.SendLockBits();
                 }
                 // The device and the file are closed before any dialog is awaited, so the hardware
                 // is released even while a message is still open.
-                context.Transport?.ResetAndClose();
-                context.Connection?.ResetAndClose();
-                context.Session?.ResetAndClose();
+                context.FlashPort?.ResetAndClose();
+                context.I2cPort?.ResetAndClose();
+                context.SpiPort?.ResetAndClose();
                 context.SourceStream?.Close();
                 // Progress is forced to 100 and Process reset to 0 on every exit path, including
                 // early validation failure.

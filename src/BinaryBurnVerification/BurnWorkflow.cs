@@ -416,15 +416,15 @@ namespace BinaryBurnVerification
 
             public FileStream SourceStream;
 
-            public Flashing.FlashProgrammer Transport;
+            public Flashing.FlashProgrammer FlashPort;
 
-            public I2cEeprom.I2cEepromProgrammer Connection;
+            public I2cEeprom.I2cEepromProgrammer I2cPort;
 
-            public SpiEeprom.SpiEepromProgrammer Session;
+            public SpiEeprom.SpiEepromProgrammer SpiPort;
         }
 
         /// <summary>
-        /// Streams SourceStream to Transport in chunks of Buffer.Length bytes. Progress is reported
+        /// Streams SourceStream to FlashPort in chunks of Buffer.Length bytes. Progress is reported
         /// against Length.
         /// </summary>
         private sealed class ChunkReader
@@ -468,7 +468,7 @@ namespace BinaryBurnVerification
 
                     // 1000 is passed as the send timeout. A refused chunk stops the loop before
                     // Position moves, and IsChunkAccepted stays false.
-                    Context.IsChunkAccepted = Context.Transport.TrySendWithTimeout(Buffer, read, 1000);
+                    Context.IsChunkAccepted = Context.FlashPort.TrySendWithTimeout(Buffer, read, 1000);
                     if (!Context.IsChunkAccepted)
                     {
                         break;
@@ -488,7 +488,7 @@ namespace BinaryBurnVerification
                     }
                 }
                 // This runs after every exit from the loop, including a stop or a refused chunk.
-                Context.Transport.WaitUntilReady(2000u);
+                Context.FlashPort.WaitUntilReady(2000u);
             }
         }
 
@@ -515,7 +515,7 @@ namespace BinaryBurnVerification
             public BurnWorkflow.BurnContext Context;
 
             /// <summary>
-            /// Streams SourceStream to the I2C Connection (ReadLoopStateMachine.MoveNext holds the
+            /// Streams SourceStream to the I2C I2cPort (ReadLoopStateMachine.MoveNext holds the
             /// loop). MoveNext never awaits, so the whole transfer runs inside Start.
             /// </summary>
             [System.Runtime.CompilerServices.AsyncStateMachine(typeof(ReadLoopStateMachine))]
