@@ -163,9 +163,9 @@ namespace BinVerification
 									// write or verify is enabled, and those stages read from it.
 									fs = File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 									// The file length is compared against
-									// UIInfo.Instance.IdleTimeout; a larger file aborts through
+									// UIInfo.Instance.ChipSize; a larger file aborts through
 									// the catch block before the device is made busy.
-									if (fs.Length > UIInfo.Instance.IdleTimeout)
+									if (fs.Length > UIInfo.Instance.ChipSize)
 									{
 										throw new Exception(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(unchecked(-(-1198704321)) ^ 1198712611));
 									}

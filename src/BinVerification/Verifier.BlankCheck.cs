@@ -82,17 +82,17 @@ namespace BinVerification
                         // the await.
                         await Task.Run(() =>
                         {
-                            while (Offset < (long)UIInfo.Instance.IdleTimeout && !BurnPara.Instance.Stop)
+                            while (Offset < (long)UIInfo.Instance.ChipSize && !BurnPara.Instance.Stop)
                             {
                                 primaryPort.ReadChunk(ref ChunkBuffer, ref Percent);
                                 primaryPort.CheckChunk(ref ReadBuffer, ref LastPercent);
                                 Offset++;
                             }
                         });
-                        // Blank only when the loop ran all IdleTimeout passes. A stop partway
-                        // leaves Offset short, so the chip counts as not blank. An IdleTimeout of
+                        // Blank only when the loop ran all ChipSize passes. A stop partway
+                        // leaves Offset short, so the chip counts as not blank. An ChipSize of
                         // zero skips the loop and counts as blank.
-                        if (Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (Offset == (long)UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }
@@ -112,8 +112,8 @@ namespace BinVerification
                         await Task.Run(loop.Run);
                         // Blank only when every chunk was read and matched. A stop, a read
                         // failure or a mismatch leaves Offset short or clears succeeded. An
-                        // IdleTimeout of zero skips the loop and counts as blank.
-                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
+                        // ChipSize of zero skips the loop and counts as blank.
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }
@@ -147,14 +147,14 @@ namespace BinVerification
                         System.Array.Fill<byte>(ChunkBuffer, 0xFF);
                         await Task.Run(() =>
                         {
-                            while (Offset < (long)UIInfo.Instance.IdleTimeout && !BurnPara.Instance.Stop)
+                            while (Offset < (long)UIInfo.Instance.ChipSize && !BurnPara.Instance.Stop)
                             {
                                 secondaryPort.ReadChunk(ref ChunkBuffer, ref Percent);
                                 secondaryPort.CheckChunk(ref ReadBuffer, ref LastPercent);
                                 Offset++;
                             }
                         });
-                        if (Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (Offset == (long)UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }
@@ -168,7 +168,7 @@ namespace BinVerification
                         loop.Offset = 0;
                         System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
                         await Task.Run(loop.Run);
-                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }
@@ -202,14 +202,14 @@ namespace BinVerification
                         System.Array.Fill<byte>(ChunkBuffer, 0xFF);
                         await Task.Run(() =>
                         {
-                            while (Offset < (long)UIInfo.Instance.IdleTimeout && !BurnPara.Instance.Stop)
+                            while (Offset < (long)UIInfo.Instance.ChipSize && !BurnPara.Instance.Stop)
                             {
                                 session.ReadChunk(ref ChunkBuffer, ref Percent);
                                 session.CheckChunk(ref ReadBuffer, ref LastPercent);
                                 Offset++;
                             }
                         });
-                        if (Offset == (long)UIInfo.Instance.IdleTimeout)
+                        if (Offset == (long)UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }
@@ -223,7 +223,7 @@ namespace BinVerification
                         loop.Offset = 0;
                         System.Array.Fill<byte>(loop.ChunkBuffer, 0xFF);
                         await Task.Run(loop.Run);
-                        if (job.succeeded && loop.Offset == UIInfo.Instance.IdleTimeout)
+                        if (job.succeeded && loop.Offset == UIInfo.Instance.ChipSize)
                         {
                             isBlank = true;
                         }

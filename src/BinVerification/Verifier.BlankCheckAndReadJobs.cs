@@ -22,14 +22,14 @@ namespace BinVerification
                 // The stop flag is checked once per chunk, so a stop request takes effect only
                 // after the transfer in flight finishes. If Offset already sits at or past the
                 // end, nothing is read and the result flag is left as it was.
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    // UIInfo.Instance.IdleTimeout is read as the end address of the range. The
+                    // UIInfo.Instance.ChipSize is read as the end address of the range. The
                     // last chunk is cut to what is left: with a 4096-byte chunk and an end of
                     // 10000, reads are 4096, 4096 and then 1808.
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Job.primaryPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
                         (uint)Offset, ReadBuffer, (uint)read, 2000))
@@ -59,7 +59,7 @@ namespace BinVerification
                         // Offset * 100L is done in long so large chips cannot overflow int. With
                         // an end of 10000 and Offset 8192 this gives 81; integer division means
                         // 100 is reached only once Offset equals the end.
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         // Progress is only pushed when the whole percentage rises, so the UI sees
                         // at most about a hundred updates however small the chunks are.
                         if (Percent > LastPercent)
@@ -105,11 +105,11 @@ namespace BinVerification
 
             internal void Run()
             {
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Job.secondaryPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                         (uint)Offset, ReadBuffer, (uint)read, 2000))
@@ -130,7 +130,7 @@ namespace BinVerification
                         }
 
                         Offset += read;
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         if (Percent > LastPercent)
                         {
                             PrileNia.Resources.UIInfo.Instance.ProgressValue = Percent;
@@ -167,11 +167,11 @@ namespace BinVerification
 
             internal void Run()
             {
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Job.session.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
                         (uint)Offset, ReadBuffer, (uint)read, 2000))
@@ -192,7 +192,7 @@ namespace BinVerification
                         }
 
                         Offset += read;
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         if (Percent > LastPercent)
                         {
                             PrileNia.Resources.UIInfo.Instance.ProgressValue = Percent;
@@ -248,11 +248,11 @@ namespace BinVerification
             /// </summary>
             internal async Task StartAsync()
             {
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Context.FlashPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadFlash,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
@@ -265,7 +265,7 @@ namespace BinVerification
                         Context.Output.Write(ChunkBuffer, 0, read);
                         Offset += read;
 
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         if (Percent > LastPercent)
                         {
                             PrileNia.Resources.UIInfo.Instance.ProgressValue = Percent;
@@ -307,11 +307,11 @@ namespace BinVerification
 
             internal async Task StartAsync()
             {
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Context.I2cPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadI2cEeprom,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
@@ -320,7 +320,7 @@ namespace BinVerification
                         Context.Output.Write(ChunkBuffer, 0, read);
                         Offset += read;
 
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         if (Percent > LastPercent)
                         {
                             PrileNia.Resources.UIInfo.Instance.ProgressValue = Percent;
@@ -358,11 +358,11 @@ namespace BinVerification
 
             internal async Task StartAsync()
             {
-                while (Offset < PrileNia.Resources.UIInfo.Instance.IdleTimeout && !PrileNia.Resources.BurnPara.Instance.Stop)
+                while (Offset < PrileNia.Resources.UIInfo.Instance.ChipSize && !PrileNia.Resources.BurnPara.Instance.Stop)
                 {
                     read = ChunkBuffer.Length;
-                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.IdleTimeout)
-                        read = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - Offset);
+                    if (Offset + read > PrileNia.Resources.UIInfo.Instance.ChipSize)
+                        read = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - Offset);
 
                     if (Context.SpiPort.TrySendWithRetry(UsbFlashProgrammer.AddressCommand.ReadSpiEeprom,
                         (uint)Offset, ChunkBuffer, (uint)read, 2000))
@@ -371,7 +371,7 @@ namespace BinVerification
                         Context.Output.Write(ChunkBuffer, 0, read);
                         Offset += read;
 
-                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.IdleTimeout);
+                        Percent = (int)(Offset * 100L / PrileNia.Resources.UIInfo.Instance.ChipSize);
                         if (Percent > LastPercent)
                         {
                             PrileNia.Resources.UIInfo.Instance.ProgressValue = Percent;

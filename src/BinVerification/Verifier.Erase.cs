@@ -110,7 +110,7 @@ namespace BinVerification
                     firstPass.TotalWritten        = 0L;
                     // Success needs TotalWritten to equal this value exactly. A pass that stops
                     // early leaves succeeded false without raising an exception.
-                    firstPass.TotalLength         = UIInfo.Instance.IdleTimeout;
+                    firstPass.TotalLength         = UIInfo.Instance.ChipSize;
                     // 0xFF is the blank byte value, so writing this buffer over the whole range
                     // erases it.
                     Array.Fill(firstPass.Buffer, (byte)0xFF);
@@ -156,7 +156,7 @@ namespace BinVerification
                     secondPass.Percent             = 0;
                     secondPass.LastReportedPercent = 0;
                     secondPass.TotalWritten        = 0L;
-                    secondPass.TotalLength         = UIInfo.Instance.IdleTimeout;
+                    secondPass.TotalLength         = UIInfo.Instance.ChipSize;
                     Array.Fill(secondPass.Buffer, (byte)0xFF);
                     await Task.Run(secondPass.RunWriteAsync);
                     if (!secondPass.Context.ReadSucceeded)
@@ -281,7 +281,7 @@ namespace BinVerification
 
         /// <summary>
         /// Fills the I2C EEPROM with 0xFF. The programmer's ReadPayloadAsync streams the 0xFF
-        /// buffer over IdleTimeout bytes from address 0 and is true only when every byte went out.
+        /// buffer over ChipSize bytes from address 0 and is true only when every byte went out.
         /// </summary>
         private sealed class FirstPassRunner
         {

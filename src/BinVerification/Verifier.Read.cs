@@ -82,9 +82,9 @@ namespace BinVerification
                             // set Stop while the read is in progress.
                             await Task.Run(primaryJob.StartAsync);
                             // Success is decided only here: the job's final Offset must equal
-                            // UIInfo.Instance.IdleTimeout. A job that returns early leaves
+                            // UIInfo.Instance.ChipSize. A job that returns early leaves
                             // Succeeded false, even if some data reached the cache file.
-                            if (primaryJob.Offset == PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                            if (primaryJob.Offset == PrileNia.Resources.UIInfo.Instance.ChipSize)
                                 primaryJob.Context.Succeeded = true;
                             // runFail is set only once a read job has actually run. In finally it
                             // gates the result sound, the ok/ng note, the elapsed time and the
@@ -119,7 +119,7 @@ namespace BinVerification
                             secondaryJob.Offset = 0;
                             secondaryJob.Context.Output.Seek(0, SeekOrigin.Begin);
                             await Task.Run(secondaryJob.StartAsync);
-                            if (secondaryJob.Offset == PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                            if (secondaryJob.Offset == PrileNia.Resources.UIInfo.Instance.ChipSize)
                                 secondaryJob.Context.Succeeded = true;
                             runFail = true;
                             return secondaryJob.Context.Succeeded;
@@ -148,7 +148,7 @@ namespace BinVerification
                             tertiaryJob.Offset = 0;
                             tertiaryJob.Context.Output.Seek(0, SeekOrigin.Begin);
                             await Task.Run(tertiaryJob.StartAsync);
-                            if (tertiaryJob.Offset == PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                            if (tertiaryJob.Offset == PrileNia.Resources.UIInfo.Instance.ChipSize)
                                 tertiaryJob.Context.Succeeded = true;
                             runFail = true;
                             return tertiaryJob.Context.Succeeded;

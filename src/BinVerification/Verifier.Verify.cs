@@ -46,10 +46,10 @@ namespace BinVerification
                     {
                         UIInfo.Instance.NoteAddLineString(UIInfo.Instance.BinPath);
                         source = File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                        // A file longer than IdleTimeout is rejected before the timer, busy state
+                        // A file longer than ChipSize is rejected before the timer, busy state
                         // or any driver is started. verifyStarted stays false, so the finally
                         // block sends nothing to the device.
-                        if (source.Length > UIInfo.Instance.IdleTimeout)
+                        if (source.Length > UIInfo.Instance.ChipSize)
                         {
                             UIInfo.Instance.NoteAddLineString(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(~-985133406 ^ 985125055));
                             await MessageDialogs.ShowMessageAsync(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(-1181964359 >> 2 ^ -295499764), null, null);

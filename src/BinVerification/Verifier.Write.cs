@@ -40,9 +40,9 @@ namespace BinVerification
                                 // FileShare.ReadWrite lets the file be opened even while another
                                 // program has it open for writing.
                                 Output = System.IO.File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                                // A file longer than UIInfo.Instance.IdleTimeout is refused before
+                                // A file longer than UIInfo.Instance.ChipSize is refused before
                                 // anything is sent. A file of exactly that length passes.
-                                if (Output.Length > UIInfo.Instance.IdleTimeout)
+                                if (Output.Length > UIInfo.Instance.ChipSize)
                                 {
                                     SoundPlayer.Play(SoundPlayer.SoundType.Warning);
                                     UIInfo.Instance.NoteAddLineString(PrileNia.Resources.Langs.file_larger_than_chip + "chip埋め込みサイズではありません。");

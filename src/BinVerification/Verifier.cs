@@ -231,7 +231,7 @@ namespace BinVerification
             // All four ID bytes must fit at or below the limit. With a limit of 256, FillAddr may
             // be at most 252, so the last byte lands at 255.
             if (PrileNia.Resources.BurnPara.Instance.IsFillID
-                && PrileNia.Resources.BurnPara.Instance.FillAddr > PrileNia.Resources.UIInfo.Instance.IdleTimeout - 4)
+                && PrileNia.Resources.BurnPara.Instance.FillAddr > PrileNia.Resources.UIInfo.Instance.ChipSize - 4)
             {
                 return true;
             }
@@ -267,7 +267,7 @@ namespace BinVerification
                 {
                     return false;
                 }
-                if (!await BlockReadSteps.SendAddressAndLength(usbPort, PrileNia.Resources.UIInfo.Instance.BlockReadCommand, PrileNia.Resources.UIInfo.Instance.IdleTimeout, PrileNia.Resources.UIInfo.Instance.FlashWriteStartAddr))
+                if (!await BlockReadSteps.SendAddressAndLength(usbPort, PrileNia.Resources.UIInfo.Instance.BlockReadCommand, PrileNia.Resources.UIInfo.Instance.ChipSize, PrileNia.Resources.UIInfo.Instance.FlashWriteStartAddr))
                 {
                     return false;
                 }

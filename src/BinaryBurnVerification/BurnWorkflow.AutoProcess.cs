@@ -156,10 +156,10 @@ namespace BinaryBurnVerification
                                     UIInfo.Instance.NoteAddLineString(UIInfo.Instance.BinPath);
                                     burnContext.Stream = File.Open(UIInfo.Instance.BinPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                                     // The opened image may not be longer than
-                                    // UIInfo.Instance.IdleTimeout bytes. A longer file aborts
+                                    // UIInfo.Instance.ChipSize bytes. A longer file aborts
                                     // here, before the timer starts and before any chip command is
                                     // sent.
-                                    if (burnContext.Stream.Length > UIInfo.Instance.IdleTimeout)
+                                    if (burnContext.Stream.Length > UIInfo.Instance.ChipSize)
                                         throw new Exception(Langs.file_larger_than_chip + ResourceDecryptor.LoadString(unchecked(-(450658404)) ^ -450666882));
                                     errStr = Langs.file_length + ResourceDecryptor.LoadString(307943298 << 5 ^ 1264220690) + UIInfo.Instance.BinFileLength.ToString(ResourceDecryptor.LoadString(~-812546357 ^ 812545666)) + ResourceDecryptor.LoadString(-828968521 ^ -828972611) + Langs.file_base_addr + ResourceDecryptor.LoadString(~-54183964 ^ 54149705) +
                                         BurnPara.Instance.FileBaseAddr.ToString(ResourceDecryptor.LoadString(854772915 ^ 854770437)) + ResourceDecryptor.LoadString(-464039624 ^ -464043726) + Langs.chip_base_addr + ResourceDecryptor.LoadString(-1839021762 ^ -1839051924) + BurnPara.Instance.ChipBaseAddr.ToString(ResourceDecryptor.LoadString(-1839021762 ^ -1839018360));

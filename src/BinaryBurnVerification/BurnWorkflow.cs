@@ -223,10 +223,10 @@ namespace BinaryBurnVerification
                     bSel = true;
                 }
 
-                // The chip base must stay below IdleTimeout minus one, where IdleTimeout is used
-                // here as the chip size. With IdleTimeout 256, a base of 254 passes and 255 is
+                // The chip base must stay below ChipSize minus one, where ChipSize is used
+                // here as the chip size. With ChipSize 256, a base of 254 passes and 255 is
                 // rejected.
-                if (bWrite && PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                if (bWrite && PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.ChipSize)
                 {
                     throw new Exception(PrileNia.Resources.Langs.chip_base_addr_out_of_cap + Localization.ResourceDecryptor.LoadString(-562420263 ^ -562428869));
                 }
@@ -248,7 +248,7 @@ namespace BinaryBurnVerification
                     // long from base 0x100 leaves 0xFF00 bytes, and chip 0x10000 from base 0x200
                     // leaves 0xFE00, so this is rejected.
                     int fileRemain = (int)(PrileNia.Resources.UIInfo.Instance.BinFileLength - PrileNia.Resources.BurnPara.Instance.FileBaseAddr);
-                    int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
+                    int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
                     if (fileRemain > chipRemain)
                     {
                         throw new Exception(PrileNia.Resources.Langs.file_area_larger_than_chip + Localization.ResourceDecryptor.LoadString(-1854600596 ^ -568796539 ^ 1332605195));
@@ -347,7 +347,7 @@ namespace BinaryBurnVerification
                 {
                     throw new Exception(PrileNia.Resources.Langs.auto_set_error + Localization.ResourceDecryptor.LoadString(unchecked(- (-1198704321)) ^ 1198712611));
                 }
-                if (PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                if (PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.ChipSize)
                 {
                     throw new Exception(PrileNia.Resources.Langs.chip_base_addr_out_of_cap + Localization.ResourceDecryptor.LoadString(1428851069 ^ 1005646190 ^ 1859803633));
                 }
@@ -360,7 +360,7 @@ namespace BinaryBurnVerification
                     throw new Exception(PrileNia.Resources.Langs.file_base_addr_out_of_cap + Localization.ResourceDecryptor.LoadString(-1311087088 << 5 ^ 994894818));
                 }
                 int fileRemain = (int)(PrileNia.Resources.UIInfo.Instance.BinFileLength - PrileNia.Resources.BurnPara.Instance.FileBaseAddr);
-                int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
+                int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
                 if (fileRemain > chipRemain)
                 {
                     throw new Exception(PrileNia.Resources.Langs.file_area_larger_than_chip + Localization.ResourceDecryptor.LoadString(-1117173219 ^ 1409161443 ^ -292064484));
@@ -379,7 +379,7 @@ namespace BinaryBurnVerification
                 {
                     throw new Exception(PrileNia.Resources.Langs.auto_set_error + Localization.ResourceDecryptor.LoadString(1818153966 ^ 1818161676));
                 }
-                if (PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.IdleTimeout)
+                if (PrileNia.Resources.BurnPara.Instance.ChipBaseAddr + 1u >= PrileNia.Resources.UIInfo.Instance.ChipSize)
                 {
                     throw new Exception(PrileNia.Resources.Langs.chip_base_addr_out_of_cap + Localization.ResourceDecryptor.LoadString(-374092585 ^ -374084299));
                 }
@@ -392,7 +392,7 @@ namespace BinaryBurnVerification
                     throw new Exception(PrileNia.Resources.Langs.file_base_addr_out_of_cap + Localization.ResourceDecryptor.LoadString(7033429 ^ 7041975));
                 }
                 int fileRemain = (int)(PrileNia.Resources.UIInfo.Instance.BinFileLength - PrileNia.Resources.BurnPara.Instance.FileBaseAddr);
-                int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.IdleTimeout - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
+                int chipRemain = (int)(PrileNia.Resources.UIInfo.Instance.ChipSize - PrileNia.Resources.BurnPara.Instance.ChipBaseAddr);
                 if (fileRemain > chipRemain)
                 {
                     throw new Exception(PrileNia.Resources.Langs.file_area_larger_than_chip + Localization.ResourceDecryptor.LoadString(331120407 ^ 331112181));

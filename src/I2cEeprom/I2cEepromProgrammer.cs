@@ -132,7 +132,7 @@ namespace I2cEeprom
             int percent = 0;
             int lastPercent = 0;
             long done = 0L;
-            uint total = PrileNia.Resources.UIInfo.Instance.IdleTimeout;
+            uint total = PrileNia.Resources.UIInfo.Instance.ChipSize;
             bool ok = true;
             Array.Fill<byte>(buffer, 0xFF);
             // Every transfer starts at address 0; the stream below carries no address of its own.

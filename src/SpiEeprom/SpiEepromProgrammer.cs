@@ -120,7 +120,7 @@ namespace SpiEeprom
             int percent = 0;
             int lastPercent = 0;
             long done = 0L;
-            uint total = PrileNia.Resources.UIInfo.Instance.IdleTimeout;
+            uint total = PrileNia.Resources.UIInfo.Instance.ChipSize;
             bool ok = true;
             Array.Fill<byte>(buffer, 0xFF);
             TrySendAddressCommand(AddressCommand.SPIEEPROM_Address, 0u);

@@ -227,13 +227,13 @@ namespace UqidChipEncoding
         }
 
         /// <summary>
-        /// The ID takes four bytes from UQIDInsertToChipAddr, so an address above IdleTimeout - 4
+        /// The ID takes four bytes from UQIDInsertToChipAddr, so an address above ChipSize - 4
         /// is flagged.
         /// </summary>
         public static bool IsUqidNearEnd()
         {
             if (CanAutoInsertUqidToChip() &&
-                PrileNia.Resources.UIInfo.Instance.UQIDInsertToChipAddr > PrileNia.Resources.UIInfo.Instance.IdleTimeout - 4)
+                PrileNia.Resources.UIInfo.Instance.UQIDInsertToChipAddr > PrileNia.Resources.UIInfo.Instance.ChipSize - 4)
                 return true;
             return false;
         }

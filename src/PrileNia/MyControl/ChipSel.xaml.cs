@@ -132,23 +132,23 @@ namespace PrileNia.MyControl
 
                 if (chip is not null)
                 {
-                    // The chip capacity is stored in UIInfo.Instance.IdleTimeout, which the rest
+                    // The chip capacity is stored in UIInfo.Instance.ChipSize, which the rest
                     // of the program reads. If the chip is not found, both it and the label keep
                     // their old values.
-                    UIInfo.Instance.IdleTimeout = chip.Value.Registers.SectorSize();
+                    UIInfo.Instance.ChipSize = chip.Value.Registers.SectorSize();
 
                     // 视需求换算显示单位
                     string capacityStr;
                     // Integer division truncates: 2097152 shows "2 Mb", and 1536 shows "1 Kb".
                     // This method has no bit branch.
-                    if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
+                    if (UIInfo.Instance.ChipSize >= (1024 * 1024))
                     {
-                        uint mbNum = UIInfo.Instance.IdleTimeout / 1024 / 1024;
+                        uint mbNum = UIInfo.Instance.ChipSize / 1024 / 1024;
                         capacityStr = mbNum + " Mb";
                     }
                     else
                     {
-                        uint kbNum = UIInfo.Instance.IdleTimeout / 1024;
+                        uint kbNum = UIInfo.Instance.ChipSize / 1024;
                         capacityStr = kbNum + " Kb";
                     }
 
@@ -182,21 +182,21 @@ namespace PrileNia.MyControl
                                   listChip.SelectedItem.ToString()!);
                 if (chip is not null)
                 {
-                    UIInfo.Instance.IdleTimeout = chip.Value.Info.TotalSize;
+                    UIInfo.Instance.ChipSize = chip.Value.Info.TotalSize;
                     // 3145728 shows "3 Mb", 2048 shows "2 Kb", and 512 shows "512 bit".
-                    if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
+                    if (UIInfo.Instance.ChipSize >= (1024 * 1024))
                     {
-                        uint mbNum = UIInfo.Instance.IdleTimeout / 1024 / 1024;
+                        uint mbNum = UIInfo.Instance.ChipSize / 1024 / 1024;
                         cap.Content = mbNum + " Mb";
                     }
-                    else if (UIInfo.Instance.IdleTimeout >= 1024)
+                    else if (UIInfo.Instance.ChipSize >= 1024)
                     {
-                        uint kbNum = UIInfo.Instance.IdleTimeout / 1024;
+                        uint kbNum = UIInfo.Instance.ChipSize / 1024;
                         cap.Content = kbNum + " Kb";
                     }
                     else
                     {
-                        cap.Content = UIInfo.Instance.IdleTimeout.ToString() + " bit";
+                        cap.Content = UIInfo.Instance.ChipSize.ToString() + " bit";
                     }
                 }
             }
@@ -226,20 +226,20 @@ namespace PrileNia.MyControl
                                   listChip.SelectedItem.ToString()!);
                 if (chip is not null)
                 {
-                    UIInfo.Instance.IdleTimeout = chip.Value.Info.Capacity;
-                    if (UIInfo.Instance.IdleTimeout >= (1024 * 1024))
+                    UIInfo.Instance.ChipSize = chip.Value.Info.Capacity;
+                    if (UIInfo.Instance.ChipSize >= (1024 * 1024))
                     {
-                        uint mbNum = UIInfo.Instance.IdleTimeout / 1024 / 1024;
+                        uint mbNum = UIInfo.Instance.ChipSize / 1024 / 1024;
                         cap.Content = mbNum + " Mb";
                     }
-                    else if (UIInfo.Instance.IdleTimeout >= 1024)
+                    else if (UIInfo.Instance.ChipSize >= 1024)
                     {
-                        uint kbNum = UIInfo.Instance.IdleTimeout / 1024;
+                        uint kbNum = UIInfo.Instance.ChipSize / 1024;
                         cap.Content = kbNum + " Kb";
                     }
                     else
                     {
-                        cap.Content = UIInfo.Instance.IdleTimeout.ToString() + " bit";
+                        cap.Content = UIInfo.Instance.ChipSize.ToString() + " bit";
                     }
                 }
             }

@@ -1992,14 +1992,14 @@ namespace PrileNia.Resources
 
 
         #region 其他
-        private uint csum = 0;
+        private uint chipSize = 0;
 
-        public uint IdleTimeout
+        public uint ChipSize
         {
-            get => csum;
+            get => chipSize;
             set
             {
-                csum = value;
+                chipSize = value;
             }
         }
 
