@@ -127,7 +127,8 @@ namespace FirmwareUpdate {
 		}
 
 		/// <summary>
-		/// Clears the run state so a later StartUpgrade starts with a new token and session.
+		/// Reports a run that failed, then clears the run state so a later StartUpgrade starts with a
+		/// new token and session.
 		/// </summary>
 		private void OnUpgradeFinished(Task task)
 		{
