@@ -90,10 +90,6 @@ namespace BitFields
                 {
                     result |= 1u;
                 }
-                else if (chars[i] != '0')
-                {
-                    break;
-                }
                 int next = i + 1;
                 i = next;
             }
