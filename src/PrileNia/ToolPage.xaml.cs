@@ -673,27 +673,20 @@ namespace PrileNia
         private async Task<bool> CopyToFile(FileStream srcFile, int start, int end, string newpath)
         {
             // 将文件内容写入到其中
-            try
+            using FileStream it = new(newpath, FileMode.Create, FileAccess.Write);
+            srcFile.Seek(start, SeekOrigin.Begin);
+            byte[] buffer = new byte[4096];
+            int read;
+            // end is inclusive, so [start, end] covers end - start + 1 bytes.
+            int remaining = end - start + 1;
+            // The loop also stops when Read returns 0, so a range running past the end of the
+            // source copies only what exists.
+            while (remaining > 0 && (read = srcFile.Read(buffer, 0, Math.Min(buffer.Length, remaining))) > 0)
             {
-                using FileStream it = new(newpath, FileMode.Create, FileAccess.Write);
-                srcFile.Seek(start, SeekOrigin.Begin);
-                byte[] buffer = new byte[4096];
-                int read;
-                // end is inclusive, so [start, end] covers end - start + 1 bytes.
-                int remaining = end - start + 1;
-                // The loop also stops when Read returns 0, so a range running past the end of the
-                // source copies only what exists.
-                while (remaining > 0 && (read = srcFile.Read(buffer, 0, Math.Min(buffer.Length, remaining))) > 0)
-                {
-                    it.Write(buffer, 0, read);
-                    remaining -= read;
-                }
-                return true;
+                it.Write(buffer, 0, read);
+                remaining -= read;
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            return true;
         }
 
         [RelayCommand]
