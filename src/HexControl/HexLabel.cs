@@ -218,10 +218,12 @@ public class HexLabel : Label
     }
 
     /// <summary>
-    /// Records one keystroke for undo: the old shown value and the new value at addr.
+    /// Records one keystroke for undo: the old shown value and the new value at addr. A new edit
+    /// drops what was undone, so a later redo cannot overwrite it.
     /// </summary>
     private void PushEdit(uint addr, byte oldByte, byte newByte)
     {
+        this.redoStack.Clear();
         AddressRecord record = new()
         {
             addr = addr,
