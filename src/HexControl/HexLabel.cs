@@ -1573,7 +1573,8 @@ public class HexLabel : Label
     }
 
     /// <summary>
-    /// Maps a click in the hex or text column to a byte and, in hex mode, a nibble.
+    /// Maps a click in the hex or text column to a byte and, in hex mode, a nibble. A click on a
+    /// cell past the file end selects the last byte.
     /// </summary>
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
@@ -1602,12 +1603,12 @@ public class HexLabel : Label
                 if (col >= 49)
                 {
                     asciiMode = true;
-                    selAddr = this.Window.GetPosition() + (uint)(row * 16 + (col - 49));
+                    this.SetSelAddr(this.Window.GetPosition() + (uint)(row * 16 + (col - 49)));
                 }
                 else
                 {
                     asciiMode = false;
-                    selAddr = this.Window.GetPosition() + (uint)(row * 16 + (col / 3));
+                    this.SetSelAddr(this.Window.GetPosition() + (uint)(row * 16 + (col / 3)));
                     if ((col % 3) == 2)
                     {
                         highNibble = false;
