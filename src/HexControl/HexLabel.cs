@@ -1351,6 +1351,9 @@ public class HexLabel : Label
 
         if (!this.HandleNavigationKey(c))
         {
+            // A wheel scroll leaves selAddr where it was, and the edits below index buffer
+            // relative to the window, so the window is first brought back over selAddr.
+            this.SetSelAddr(this.selAddr);
             if (c.Key == Key.Left)
             {
                 MoveBack(1);
@@ -1407,6 +1410,9 @@ public class HexLabel : Label
 
         if (!this.HandleNavigationKey(c))
         {
+            // A wheel scroll leaves selAddr where it was, and the edits below index buffer
+            // relative to the window, so the window is first brought back over selAddr.
+            this.SetSelAddr(this.selAddr);
             if (c.Key == Key.Left)
             {
                 // Left from a low digit goes to the high digit of the same byte. From a high digit
