@@ -1105,8 +1105,9 @@ namespace OtpBurnerApp
             {
                 ret = await Task.Run(async () =>
                 {
-                    // An empty path means the dialog was cancelled, and no file is written.
-                    path = OtpBurner.AskSavePath(PrileNia.Resources.UIInfo.Instance.ChipName, "");
+                    // An empty path means the dialog was cancelled, and no file is written. The
+                    // modal dialog needs the UI thread, so it is shown through the dispatcher.
+                    path = System.Windows.Application.Current.Dispatcher.Invoke(() => OtpBurner.AskSavePath(PrileNia.Resources.UIInfo.Instance.ChipName, ""));
                     if (path.Length > 0)
                     {
                         // The extension is stripped so block files can share one base name.
